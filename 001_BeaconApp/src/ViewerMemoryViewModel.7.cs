@@ -1,0 +1,198 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Windows.Media;
+using Beacon.Core;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Win32;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Beacon.App;
+
+public sealed partial class ViewerMemoryViewModel : ObservableObject
+{
+    private static readonly MemoryCategory[] EverydaySubjects =
+    [
+        MemoryCategory.Pet, MemoryCategory.Hobby, MemoryCategory.Food, MemoryCategory.Family,
+        MemoryCategory.Partner, MemoryCategory.Work, MemoryCategory.Goal, MemoryCategory.Story,
+        MemoryCategory.Other
+    ];
+
+    partial void OnSelectedNoteChanged(ViewerNote? value)
+    {
+        // Clearing the selection empties the edit box instead of keeping the old note's text.
+        EditingNoteText = value?.Text ?? string.Empty;
+        OnPropertyChanged(nameof(HasSelectedNote));
+    }
+
+    partial void OnSelectedTagChanged(ViewerTag? value)
+    {
+        EditingTagName = value?.Name ?? string.Empty;
+        OnPropertyChanged(nameof(HasSelectedTag));
+    }
+
+    partial void OnSearchChanged(string value)
+    {
+        // Cancelling first stops an older, slower search from finishing after a newer one and
+        // overwriting its results; each keystroke gets a fresh token.
+        _searchCancellation?.Cancel();
+        _searchCancellation?.Dispose();
+        _searchCancellation = new CancellationTokenSource();
+        _ = SearchAsync(_searchCancellation.Token);
+    }
+
+    /// <summary>
+    /// Any non-sensitive text clears the warning by setting it to an empty string, so it never goes
+    /// stale after an edit.
+    /// </summary>
+    partial void OnManualMemorySummaryChanged(string value) => SensitiveWarning = LooksSensitive(value) ? "This may contain sensitive information. Save only with the viewer's privacy in mind." : string.Empty;
+
+    partial void OnEditingMemorySummaryChanged(string value)
+    {
+        EditingMemoryPrivacyWarning = PrivacyWarningFor(value);
+    }
+
+    // MARK: - Link account
+
+    partial void OnLinkSearchChanged(string value)
+    {
+        // Only the newest link search may complete; the previous token is cancelled before a new
+        // debounced search starts.
+        _linkSearchCancellation?.Cancel();
+        _linkSearchCancellation = new CancellationTokenSource();
+        _ = DebouncedLinkSearchAsync(_linkSearchCancellation.Token);
+    }
+
+    partial void OnSelectedLinkCandidateChanged(LinkCandidate? value)
+    {
+        // Moving to another candidate (or none at all) abandons a pending tap-to-confirm.
+        if (_armedLinkCandidateId != null && value?.PersonId != _armedLinkCandidateId)
+        {
+            DisarmLink();
+        }
+
+        OnPropertyChanged(nameof(HasSelectedLinkCandidate));
+    }
+
+    partial void OnSelectedLinkedAccountChanged(ViewerPlatformIdentity? value)
+    {
+        // Same shape as the candidate guard above: a click on a *different*
+        // account row (or no account at all) abandons a pending unlink.
+        if (_armedUnlinkIdentityId != null && value?.Id != _armedUnlinkIdentityId)
+        {
+            DisarmUnlink();
+        }
+
+        OnPropertyChanged(nameof(HasSelectedLinkedAccount));
+    }
+
+    partial void OnFollowUpCountChanged(int value) => OnPropertyChanged(nameof(HasFollowUps));
+    partial void OnBirthdayCountChanged(int value) => OnPropertyChanged(nameof(HasBirthdays));
+    partial void OnReturningCountChanged(int value) => OnPropertyChanged(nameof(HasReturningViewers));
+    partial void OnActiveFilterChanged(string value)
+    {
+        OnPropertyChanged(nameof(HasActiveFilter));
+        // The equality check stops the two filter properties from setting each other in a loop,
+        // since ActiveFilter and SelectedActivityFilter mirror one another.
+        if (SelectedActivityFilter != value) SelectedActivityFilter = value;
+    }
+
+    partial void OnSelectedActivityFilterChanged(string value)
+    {
+        // Skips the reload when the change only echoes ActiveFilter, so syncing the picker from
+        // ActiveFilter does not apply the same filter twice.
+        if (value != ActiveFilter) _ = ApplyFilterAsync(value);
+    }
+    partial void OnSelectedPlatformFilterChanged(string value) => QueueNewUiFilterReload();
+    partial void OnSelectedTimeFilterChanged(string value) => QueueNewUiFilterReload();
+    /// <summary>
+    /// While tag filters are being loaded, selection changes come from filling the list rather than
+    /// from the user, so no reload is queued.
+    /// </summary>
+    partial void OnSelectedTagFilterChanged(string value) { if (!_loadingTagFilters) QueueNewUiFilterReload(); }
+
+    partial void OnSelectedMemoryHiddenFromLiveChanged(bool value)
+    {
+        // Only act on a real user toggle of the checkbox.
+        if (_applyingSelection || SelectedMemory == null) return;
+        // The checkbox means "hidden", while the call takes "visible", hence the negation.
+        _ = SetMemoryLiveVisibilityAsync(SelectedMemory, !value);
+    }
+
+    partial void OnShowAllMemoryColorsChanged(bool value)
+    {
+        ShowAllMemoryColorsLabel = value ? "Show fewer" : "Show all subjects";
+        FillMemoryColors(_storedSubjectColors);
+    }
+
+    [RelayCommand] private void ToggleMemoryColors()
+    {
+        // When every row is shown, the last shown row is picked instead, but only while the full
+        // list is off; with ShowAllMemoryColors on and nothing hidden there is nothing to toggle.
+        var pick = Colors.FirstOrDefault(row => !row.IsShown)
+                   ?? (ShowAllMemoryColors ? null : Colors.LastOrDefault(row => row.IsShown));
+        if (pick == null) return;
+        // The expanded view is collapsed before refilling so the rows are rebuilt from the stored
+        // colours in the shorter form.
+        ShowAllMemoryColors = false;
+        FillMemoryColors(_storedSubjectColors);
+        MarkMemorySubjectColorsDirty();
+        ScheduleSaveMemoryPreferences();
+    }
+    [RelayCommand] private Task PickSubjectColorAsync(MemorySubjectColorRow? row) => SaveSubjectColorAsync(row);
+    [RelayCommand] private Task ResetSubjectColorsAsync() => ResetSubjectColorsToDefaultAsync();
+    [RelayCommand] private Task SaveMemoryPreferencesAsync() => SaveMemoryPreferencesCoreAsync();
+    [RelayCommand] private Task ApplyFilterAsync(string? filter) => ApplyFilterCoreAsync(filter);
+
+    [RelayCommand] private Task CreateViewerAsync() => CreateViewerCoreAsync();
+    [RelayCommand] private Task SaveViewerAsync() => SaveViewerCoreAsync();
+    [RelayCommand] private Task DeleteViewerAsync() => DeleteViewerCoreAsync();
+    [RelayCommand] private Task AddMemoryAsync() => AddMemoryCoreAsync();
+    [RelayCommand] private Task UpdateMemoryAsync() => UpdateMemoryCoreAsync();
+    [RelayCommand] private void OpenMemoryInCalendar()
+    {
+        if (SelectedMemory is not { } memory) return;
+        // MemoriesCreatedAt wins when present; FirstSharedAt is the fallback.
+        var createdAt = memory.MemoriesCreatedAt ?? memory.FirstSharedAt;
+        // A default DateTime means neither date was ever set, so the calendar is not opened on an
+        // empty date.
+        if (createdAt == default) { Status = "This memory has no date to open."; return; }
+        // The stored time is converted to local before taking the date, so a memory shared late in
+        // the evening lands on the local day rather than the UTC day.
+        _mediator.Publish(new OpenCalendarDateMessage(createdAt.ToLocalTime().Date));
+    }
+    [RelayCommand] private Task ToggleMemoryEmphasisAsync() => ToggleMemoryEmphasisCoreAsync();
+    [RelayCommand] private Task DeleteMemoryAsync() => DeleteMemoryCoreAsync();
+    [RelayCommand] private void UndoDeleteMemory() => StartUndoDelete();
+    [RelayCommand] private Task AddReminderAsync() => AddReminderCoreAsync();
+    [RelayCommand] private Task UpdateReminderAsync() => UpdateReminderCoreAsync();
+    [RelayCommand] private Task ToggleReminderResolvedAsync() => ToggleReminderResolvedCoreAsync();
+    [RelayCommand] private Task DeleteReminderAsync() => DeleteReminderCoreAsync();
+    [RelayCommand] private Task AddNoteAsync() => AddNoteCoreAsync();
+    [RelayCommand] private Task UpdateNoteAsync() => UpdateNoteCoreAsync();
+    [RelayCommand] private Task DeleteNoteAsync() => DeleteNoteCoreAsync();
+    [RelayCommand] private Task AddTagAsync() => AddTagCoreAsync();
+    [RelayCommand] private Task UpdateTagAsync() => UpdateTagCoreAsync();
+    [RelayCommand] private Task DeleteTagAsync() => DeleteTagCoreAsync();
+    [RelayCommand] private Task AcceptSelectedAsync() => AcceptSelectedCoreAsync();
+    [RelayCommand] private Task EditAndAcceptAsync() => EditAndAcceptCoreAsync();
+    [RelayCommand] private Task DenySelectedAsync() => DenySelectedCoreAsync();
+    [RelayCommand] private Task SnoozeSelectedAsync() => SnoozeSelectedCoreAsync();
+    [RelayCommand] private Task SuppressSelectedCategoryAsync() => SuppressSelectedCategoryCoreAsync();
+    [RelayCommand] private Task ExportViewerAsync() => ExportViewerCoreAsync();
+    [RelayCommand] private void OpenReview() => ReviewOpen = true;
+    [RelayCommand] private void CloseReview() => ReviewOpen = false;
+
+    [RelayCommand] private Task SaveNicknameAsync() => SaveNicknameCoreAsync();
+    [RelayCommand] private Task RemoveNicknameAsync() => RemoveNicknameCoreAsync();
+    [RelayCommand] private Task OpenLinkPickerAsync() => OpenLinkPickerCoreAsync();
+    [RelayCommand] private void CloseLinkPicker() => CloseLinkPickerCore();
+    [RelayCommand] private Task ConfirmLinkAsync() => ConfirmLinkCoreAsync();
+    [RelayCommand] private Task UnlinkAccountAsync() => UnlinkAccountCoreAsync();
+
+    /// <summary>
+    /// Filter form of IsCreatorSelf, so the creator's own account can be left out of link
+    /// candidates.
+    /// </summary>
+    private bool IsNotCreatorSelf(LinkCandidate candidate) => !IsCreatorSelf(candidate);
+}

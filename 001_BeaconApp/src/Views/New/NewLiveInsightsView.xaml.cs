@@ -1,0 +1,13 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Beacon.App.Views.New;
+
+public partial class NewLiveInsightsView : UserControl
+{
+    public NewLiveInsightsView()
+    {
+        // Builds the elements declared in the matching XAML file.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Beacon.App.Views;
+
+public partial class PerformanceView : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; all content comes from markup.
+    /// </summary>
+    public PerformanceView() => InitializeComponent();
+}

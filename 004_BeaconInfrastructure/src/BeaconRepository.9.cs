@@ -1,0 +1,7 @@
+using Beacon.Core;
+
+namespace Beacon.Infrastructure;
+
+public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionStore, ICommunityHistorySource
+{
+}
