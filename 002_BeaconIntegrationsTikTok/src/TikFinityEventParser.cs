@@ -43,7 +43,7 @@ public static class TikFinityEventParser
         {
             "chat" => ChatEventType.Chat,
             "member" => ChatEventType.JoinGalaxy,
-            "follow" => ChatEventType.JoinLikeTrail,
+            "follow" => ChatEventType.Follow,
             "share" => ChatEventType.JoinStarrySky,
             "gift" => ChatEventType.Gift,
             "subscribe" => ChatEventType.Subscription,
