@@ -503,15 +503,15 @@ public sealed partial class LiveRoomViewModel(
         IsConnected = true;
     }
 
-    [RelayCommand] private void SimulateFirstViewer() => EmitSimulation(SimulationScenario.FirstComment);
+    [RelayCommand] private void SimulateFirstViewer() => EmitSimulation(SimulationScenario.FirstTimeViewer);
 
-    [RelayCommand] private void SimulateSarah() => EmitSimulation(SimulationScenario.ReturningViewer);
+    [RelayCommand] private void SimulateSarah() => EmitSimulation(SimulationScenario.SarahReturns);
 
-    [RelayCommand] private void SimulateNursing() => EmitSimulation(SimulationScenario.SensitiveContext);
+    [RelayCommand] private void SimulateNursing() => EmitSimulation(SimulationScenario.NursingJourneyReturns);
 
-    [RelayCommand] private void SimulateRepeat() => EmitSimulation(SimulationScenario.RepeatedComment);
+    [RelayCommand] private void SimulateRepeat() => EmitSimulation(SimulationScenario.RepeatNormalMessage);
 
-    [RelayCommand] private void SimulateReminder() => EmitSimulation(SimulationScenario.FollowUpRequest);
+    [RelayCommand] private void SimulateReminder() => EmitSimulation(SimulationScenario.ViewerWithReminder);
 
     [RelayCommand]
     private async Task RunHighTrafficSimulationAsync()
