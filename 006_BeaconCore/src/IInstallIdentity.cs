@@ -1,0 +1,6 @@
+namespace Beacon.Core;
+
+public interface IInstallIdentity
+{
+    Task<string> GetFingerprintAsync(CancellationToken cancellationToken = default);
+}
