@@ -98,6 +98,13 @@ public sealed class TikFinityProfileStore : ITikFinityProfileStore
         return collection.Profiles.FirstOrDefault(x => x.Id == collection.ActiveProfileId);
     }
 
+    // The id of the profile whose TikFinity source belongs to the given owner, or null.
+    public async Task<string?> GetSynchronizationTokenAsync(string ownerUserId, CancellationToken cancellationToken = default)
+    {
+        var collection = await LoadAsync(cancellationToken);
+        return collection.Profiles.FirstOrDefault(x => string.Equals(x.SourceCustomerId, ownerUserId, StringComparison.OrdinalIgnoreCase))?.Id.ToString("N");
+    }
+
     public async Task RemoveSourceAsync(Guid profileId, CancellationToken cancellationToken = default)
     {
         // Reloads from storage; unknown ids are ignored silently.
