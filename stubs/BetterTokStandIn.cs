@@ -21,18 +21,22 @@ public sealed class BetterTokStandIn : IStandIn
         var file = TikFinityStandIn.Option(args, "--file");
         using var reader = file is null ? Console.In : new StreamReader(file);
         Console.WriteLine($"Posting chat lines to {url.Split('?')[0]}; Ctrl+C stops.");
-        while (!cancellationToken.IsCancellationRequested && await reader.ReadLineAsync(cancellationToken) is { } line)
+        try
         {
-            if (string.IsNullOrWhiteSpace(line)) continue;
-            var colon = line.IndexOf(':');
-            var user = colon > 0 && !line[..colon].Contains(' ') ? line[..colon].Trim() : "viewer";
-            var message = colon > 0 && user != "viewer" ? line[(colon + 1)..].Trim() : line.Trim();
-            try
+            while (await reader.ReadLineAsync(cancellationToken).AsTask().WaitAsync(cancellationToken) is { } line)
             {
-                using var response = await http.PostAsJsonAsync(url, new { username = user, nickname = user, comment = message }, cancellationToken);
-                Console.WriteLine($"{(int)response.StatusCode} {response.StatusCode}");
+                if (string.IsNullOrWhiteSpace(line)) continue;
+                var colon = line.IndexOf(':');
+                var user = colon > 0 && !line[..colon].Contains(' ') ? line[..colon].Trim() : "viewer";
+                var message = colon > 0 && user != "viewer" ? line[(colon + 1)..].Trim() : line.Trim();
+                try
+                {
+                    using var response = await http.PostAsJsonAsync(url, new { username = user, nickname = user, comment = message }, cancellationToken);
+                    Console.WriteLine($"{(int)response.StatusCode} {response.StatusCode}");
+                }
+                catch (HttpRequestException ex) { Console.WriteLine($"Could not reach WelriTia: {ex.Message}"); }
             }
-            catch (HttpRequestException ex) { Console.WriteLine($"Could not reach WelriTia: {ex.Message}"); }
         }
+        catch (OperationCanceledException) { }
     }
 }

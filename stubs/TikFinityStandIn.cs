@@ -28,9 +28,21 @@ public sealed class TikFinityStandIn : IStandIn, IAsyncDisposable
         Console.WriteLine($"TikFinity stand-in on {endpoint}. Type lines (a plain line is a chat from 'viewer'); Ctrl+C stops.");
         var file = Option(args, "--file");
         using var reader = file is null ? Console.In : new StreamReader(file);
-        while (!cancellationToken.IsCancellationRequested && await reader.ReadLineAsync(cancellationToken) is { } line)
-            Console.WriteLine($"{await SendLineAsync(line)} -> {_clients.Count} client(s)");
-        if (file is not null) await Task.Delay(Timeout.Infinite, cancellationToken).ContinueWith(_ => { });
+        try
+        {
+            while (await reader.ReadLineAsync(cancellationToken).AsTask().WaitAsync(cancellationToken) is { } line)
+            {
+                // File lines wait for a connected app and go out one a second.
+                if (file is not null)
+                {
+                    while (_clients.IsEmpty) await Task.Delay(200, cancellationToken);
+                    await Task.Delay(1000, cancellationToken);
+                }
+                Console.WriteLine($"{await SendLineAsync(line)} -> {_clients.Count} client(s)");
+            }
+            if (file is not null) await Task.Delay(Timeout.Infinite, cancellationToken);
+        }
+        catch (OperationCanceledException) { }
         await DisposeAsync();
     }
 
