@@ -25,6 +25,9 @@ public sealed class TikFinityStandIn : IStandIn, IAsyncDisposable
     {
         var port = int.TryParse(Option(args, "--port"), out var p) ? p : 21213;
         var endpoint = await StartAsync(port, cancellationToken);
+        // The web host takes SIGTERM and Ctrl+C for itself, so its stopping ends the run too.
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _app!.Lifetime.ApplicationStopping);
+        cancellationToken = stop.Token;
         Console.WriteLine($"TikFinity stand-in on {endpoint}. Type lines (a plain line is a chat from 'viewer'); Ctrl+C stops.");
         var file = Option(args, "--file");
         using var reader = file is null ? Console.In : new StreamReader(file);

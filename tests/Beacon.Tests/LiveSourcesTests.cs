@@ -25,25 +25,25 @@ public class TikFinityConnectorTests
 
         var session = await connector.ConnectAsync(Guid.NewGuid());
         await session.StartAsync();
-        await Live.Until(() => standIn.ClientCount == 1 && connector.Status.State == ConnectorState.Connected);
+        await LiveWait.Until(() => standIn.ClientCount == 1 && connector.Status.State == ConnectorState.Connected);
         Assert.Equal([ConnectorState.Connecting, ConnectorState.Connected], statuses.Select(s => s.State));
 
         await standIn.SendLineAsync("chat sarah_k hi again!");
         await standIn.SendLineAsync("again");
         await standIn.SendLineAsync("gift tom Rose 3");
-        await Live.Until(() => events.Count == 2);
+        await LiveWait.Until(() => events.Count == 2);
         await Task.Delay(100);
         Assert.Equal([ChatEventType.Chat, ChatEventType.Gift], events.Select(e => e.Type));
         Assert.Equal("hi again!", events.First().Message);
 
         await standIn.SendLineAsync("end");
-        await Live.Until(() => statuses.Any(s => s.LiveEndedAt is not null));
+        await LiveWait.Until(() => statuses.Any(s => s.LiveEndedAt is not null));
         Assert.Equal(ConnectorState.Connected, statuses.Last(s => s.LiveEndedAt is not null).State);
 
         statuses.Clear();
         await standIn.SendLineAsync("drop");
-        await Live.Until(() => statuses.Any(s => s.State == ConnectorState.Degraded));
-        await Live.Until(() => standIn.ClientCount == 1 && connector.Status.State == ConnectorState.Connected);
+        await LiveWait.Until(() => statuses.Any(s => s.State == ConnectorState.Degraded));
+        await LiveWait.Until(() => standIn.ClientCount == 1 && connector.Status.State == ConnectorState.Connected);
         var states = statuses.Select(s => s.State).ToArray();
         Assert.Equal([ConnectorState.Degraded, ConnectorState.Reconnecting, ConnectorState.Connected], states);
         Assert.Equal(1, statuses.First().AttemptCount);
@@ -61,9 +61,9 @@ public class TikFinityConnectorTests
         var endpoint = await standIn.StartAsync(0);
         var quiet = new TikFinityConnector(new ProfileStore(endpoint.AbsoluteUri), new ClientWebSocketFactory(), TimeSpan.FromMilliseconds(200));
         await (await quiet.ConnectAsync(Guid.NewGuid())).StartAsync();
-        await Live.Until(() => quiet.Status.State == ConnectorState.Stale);
+        await LiveWait.Until(() => quiet.Status.State == ConnectorState.Stale);
         await standIn.SendLineAsync("hello");
-        await Live.Until(() => quiet.Status is { State: ConnectorState.Connected, LastEventAt: not null });
+        await LiveWait.Until(() => quiet.Status is { State: ConnectorState.Connected, LastEventAt: not null });
         await quiet.DisconnectAsync();
 
         var closed = new TcpListener(IPAddress.Loopback, 0);
@@ -72,7 +72,7 @@ public class TikFinityConnectorTests
         closed.Stop();
         var missing = new TikFinityConnector(new ProfileStore($"ws://127.0.0.1:{port}/"), new ClientWebSocketFactory());
         await (await missing.ConnectAsync(Guid.NewGuid())).StartAsync();
-        await Live.Until(() => missing.Status.State == ConnectorState.Degraded);
+        await LiveWait.Until(() => missing.Status.State == ConnectorState.Degraded);
         Assert.Equal(1, missing.Status.AttemptCount);
         await missing.DisconnectAsync();
     }
@@ -94,13 +94,37 @@ public class TikFinityConnectorTests
         Assert.False(endpoints.Validate("http://localhost:21213/", true).IsValid);
     }
 
-    private sealed class ProfileStore(string endpoint) : ITikFinityProfileStore
+    [Fact]
+    public async Task ProfileSwitchAsksFirstThenReconnects()
     {
-        private readonly TikFinityConnectionProfile _profile = new() { Name = "Main", EventEndpoint = endpoint };
-        public Task<TikFinityProfileCollection> LoadAsync(CancellationToken cancellationToken = default)
-            => Task.FromResult(new TikFinityProfileCollection { Profiles = [_profile], ActiveProfileId = _profile.Id });
-        public Task SaveAsync(TikFinityProfileCollection profiles, CancellationToken cancellationToken = default) => Task.CompletedTask;
-        public Task<TikFinityConnectionProfile?> GetActiveAsync(CancellationToken cancellationToken = default) => Task.FromResult<TikFinityConnectionProfile?>(_profile);
+        var profiles = new ProfileStore("ws://127.0.0.1:1/");
+        var backup = new TikFinityConnectionProfile { Name = "Backup" };
+        profiles.Collection.Profiles.Add(backup);
+        var fake = new StubLiveConnector("TikFinity");
+        await using var connector = new ActiveLiveConnector(new LiveSettingsStore(), [("tikfinity", fake)]);
+        await connector.ConnectAsync(Guid.NewGuid());
+        var switcher = new TikFinityProfileSwitcher(profiles, connector);
+
+        Assert.Equal(TikFinityProfileSwitchResult.Cancelled, await switcher.SwitchAsync(Guid.NewGuid(), backup.Id, true, () => Task.FromResult(false)));
+        Assert.NotEqual(backup.Id, profiles.Collection.ActiveProfileId);
+        Assert.Equal(TikFinityProfileSwitchResult.Switched, await switcher.SwitchAsync(Guid.NewGuid(), backup.Id, true, () => Task.FromResult(true)));
+        Assert.Equal(backup.Id, profiles.Collection.ActiveProfileId);
+        Assert.Equal((1, 2), (fake.Disconnects, fake.Connects));
+        Assert.Equal(TikFinityProfileSwitchResult.Failed, await switcher.SwitchAsync(Guid.NewGuid(), Guid.NewGuid(), false, () => Task.FromResult(true)));
+    }
+
+    private sealed class ProfileStore : ITikFinityProfileStore
+    {
+        public TikFinityProfileCollection Collection { get; private set; }
+        public ProfileStore(string endpoint)
+        {
+            var profile = new TikFinityConnectionProfile { Name = "Main", EventEndpoint = endpoint };
+            Collection = new TikFinityProfileCollection { Profiles = [profile], ActiveProfileId = profile.Id };
+        }
+        public Task<TikFinityProfileCollection> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(Collection);
+        public Task SaveAsync(TikFinityProfileCollection profiles, CancellationToken cancellationToken = default) { Collection = profiles; return Task.CompletedTask; }
+        public Task<TikFinityConnectionProfile?> GetActiveAsync(CancellationToken cancellationToken = default)
+            => Task.FromResult(Collection.Profiles.FirstOrDefault(x => x.Id == Collection.ActiveProfileId));
         public Task RemoveSourceAsync(Guid profileId, CancellationToken cancellationToken = default) => Task.CompletedTask;
         public Task<string?> GetSynchronizationTokenAsync(string ownerUserId, CancellationToken cancellationToken = default) => Task.FromResult<string?>(null);
     }
@@ -151,9 +175,9 @@ public class ProviderRoutingTests
     [Fact]
     public async Task ActiveConnectorFollowsTheSettingFallsBackAndDisconnectsThePrevious()
     {
-        var tikFinity = new FakeConnector("TikFinity");
-        var betterTok = new FakeConnector("BetterTok Desktop");
-        var settings = new Settings { Value = { ProviderId = "bettertok" } };
+        var tikFinity = new StubLiveConnector("TikFinity");
+        var betterTok = new StubLiveConnector("BetterTok Desktop");
+        var settings = new LiveSettingsStore { Value = { ProviderId = "bettertok" } };
         await using var active = new ActiveLiveConnector(settings, [("tikfinity", tikFinity), ("bettertok", betterTok)]);
         var events = new List<ChatEvent>();
         active.EventReceived += events.Add;
@@ -173,22 +197,15 @@ public class ProviderRoutingTests
     [Fact]
     public void AggregateReportsTheBestSlot()
     {
-        var tikTok = new FakeConnector("t") { Status = new(ConnectorState.Stale, "quiet") };
-        var twitch = new FakeConnector("w") { Status = new(ConnectorState.Connected, "on") };
-        var live = new FakeConnector("l") { Status = new(ConnectorState.Reconnecting, "retry") };
+        var tikTok = new StubLiveConnector("t") { Status = new(ConnectorState.Stale, "quiet") };
+        var twitch = new StubLiveConnector("w") { Status = new(ConnectorState.Connected, "on") };
+        var live = new StubLiveConnector("l") { Status = new(ConnectorState.Reconnecting, "retry") };
         var aggregate = new AggregateLiveConnector([(Platform.TikTok, tikTok), (Platform.Twitch, twitch), (Platform.WelriTiaLive, live)]);
 
         Assert.Equal((ConnectorState.Connected, Platform.Twitch), (aggregate.OverallStatus.State, aggregate.OverallStatus.Platform));
         Assert.Equal(ConnectorState.Reconnecting, aggregate.Status.State);
         Assert.Equal(ConnectorState.Offline, aggregate.StatusFor(Platform.YouTube).State);
         Assert.Equal(ConnectorState.Offline, new AggregateLiveConnector([]).OverallStatus.State);
-    }
-
-    private sealed class Settings : ITikFinitySettingsStore
-    {
-        public TikFinitySettings Value { get; } = new();
-        public Task<TikFinitySettings> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(Value);
-        public Task SaveAsync(TikFinitySettings settings, CancellationToken cancellationToken = default) => Task.CompletedTask;
     }
 }
 
@@ -217,7 +234,7 @@ public class SimulationTests
     }
 }
 
-internal sealed class FakeConnector(string name) : ILiveConnector
+internal sealed class StubLiveConnector(string name) : ILiveConnector
 {
     public int Connects, Disconnects;
     public string Name => name;
@@ -230,12 +247,19 @@ internal sealed class FakeConnector(string name) : ILiveConnector
     {
         Connects++;
         StatusChanged?.Invoke(Status);
-        return Task.FromResult<IChatSession>(null!);
+        return Task.FromResult<IChatSession>(new SimulatedChatSession());
     }
     public Task DisconnectAsync(CancellationToken cancellationToken = default) { Disconnects++; return Task.CompletedTask; }
 }
 
-internal static class Live
+internal sealed class LiveSettingsStore : ITikFinitySettingsStore
+{
+    public TikFinitySettings Value { get; } = new();
+    public Task<TikFinitySettings> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(Value);
+    public Task SaveAsync(TikFinitySettings settings, CancellationToken cancellationToken = default) => Task.CompletedTask;
+}
+
+internal static class LiveWait
 {
     public static async Task Until(Func<bool> condition, int milliseconds = 5000)
     {
