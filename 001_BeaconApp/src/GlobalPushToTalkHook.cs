@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Beacon.Overlay;
 
 namespace Beacon.App;
 

@@ -167,7 +167,7 @@ public partial class ViewerCardWindow : Window
         _viewModel.Show(request.Viewer, request.Settings.CardMode);
         ApplySettings(request.Settings); ShowActivated = false;
         if (!IsVisible) Show(); UpdateExtendedStyle();
-        CardOutcome?.Invoke(new OverlayCardOutcome(request.Viewer.Id, request.ActivityId, request.Reason, OverlayCardStatus.Shown, "Displayed by the single overlay window."));
+        CardOutcome?.Invoke(new OverlayCardOutcome(request.Viewer.Id, request.ActivityId, request.Reason, OverlayCardStatus.Displayed, "Displayed by the single overlay window."));
         _rateLimiter.RecordDisplay(DateTimeOffset.UtcNow);
         // The fade-in restarts from 0 even when the window was already visible. HideWithoutFocus
         // clears the animation so a later direct Opacity assignment takes effect again.

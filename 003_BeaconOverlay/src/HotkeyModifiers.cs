@@ -1,6 +1,6 @@
 using System;
 
-namespace Beacon.App;
+namespace Beacon.Overlay;
 
 /// <summary>
 /// Modifier bits for a hotkey.
