@@ -28,6 +28,24 @@ public sealed class BeaconDbContext : DbContext
     {
     }
 
+    /// <summary>The id of the newest migration in Migrations/, which a current database has applied last.</summary>
+    public const string LatestMigrationId = "20261213112036_InitialCreate";
+
+    /// <summary>
+    /// True when the database file exists and holds the settings table and the creator accounts'
+    /// stable platform identity column, which the creator identity repair reads and writes.
+    /// </summary>
+    public static async Task<bool> HasOptionalCreatorIdentitySchemaAsync(string databasePath, CancellationToken cancellationToken = default)
+    {
+        if (!File.Exists(databasePath)) return false;
+        await using var connection = new Microsoft.Data.Sqlite.SqliteConnection(
+            new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder { DataSource = databasePath, Mode = Microsoft.Data.Sqlite.SqliteOpenMode.ReadOnly, Pooling = false }.ToString());
+        await connection.OpenAsync(cancellationToken);
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT (SELECT COUNT(*) FROM sqlite_master WHERE type = 'table' AND name = 'AppSettings') + (SELECT COUNT(*) FROM pragma_table_info('CreatorAccounts') WHERE name = 'StablePlatformAccountId')";
+        return Convert.ToInt64(await command.ExecuteScalarAsync(cancellationToken)) == 2;
+    }
+
     public DbSet<CreatorAccount> CreatorAccounts => Set<CreatorAccount>();
     public DbSet<ViewerProfile> ViewerProfiles => Set<ViewerProfile>();
     public DbSet<ViewerPlatformIdentity> ViewerPlatformIdentities => Set<ViewerPlatformIdentity>();

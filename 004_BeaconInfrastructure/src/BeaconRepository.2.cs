@@ -97,14 +97,19 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
         // no rows are left pointing at a deleted profile and the source is not half merged.
         await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
 
-        // Each table is moved by its CreatorAccountId and ViewerProfileId shadow columns. moved
-        // sums the rows across all six tables, so two identities and three memories give 5.
-        var moved = await ReparentAsync(db, db.PlatformAccountLinks, creatorId, sourcePersonId, targetPersonId, cancellationToken);
-        moved += await ReparentAsync(db, db.ViewerPlatformIdentities, creatorId, sourcePersonId, targetPersonId, cancellationToken);
+        // Each table is moved by its CreatorAccountId and ViewerProfileId columns. moved sums the
+        // rows across all seven tables, so two identities and three memories give 5. Source tags
+        // the target already has are dropped first, so the move cannot duplicate a tag.
+        var targetTags = await db.ViewerTags.Where(x => x.ViewerProfileId == targetPersonId).Select(x => x.NormalizedName).ToListAsync(cancellationToken);
+        db.ViewerTags.RemoveRange(await db.ViewerTags.Where(x => x.ViewerProfileId == sourcePersonId && targetTags.Contains(x.NormalizedName)).ToListAsync(cancellationToken));
+        await db.SaveChangesAsync(cancellationToken);
+        var moved = await ReparentAsync(db, db.ViewerPlatformIdentities, creatorId, sourcePersonId, targetPersonId, cancellationToken);
         moved += await ReparentAsync(db, db.MemorySuggestions, creatorId, sourcePersonId, targetPersonId, cancellationToken);
         moved += await ReparentAsync(db, db.ViewerMemories, creatorId, sourcePersonId, targetPersonId, cancellationToken);
-        moved += await ReparentAsync(db, db.PlatformAccountSessions, creatorId, sourcePersonId, targetPersonId, cancellationToken);
-        moved += await ReparentAsync(db, db.PlatformAccountSessionRaids, creatorId, sourcePersonId, targetPersonId, cancellationToken);
+        moved += await ReparentAsync(db, db.ViewerReminders, creatorId, sourcePersonId, targetPersonId, cancellationToken);
+        moved += await ReparentAsync(db, db.ViewerNotes, creatorId, sourcePersonId, targetPersonId, cancellationToken);
+        moved += await ReparentAsync(db, db.ViewerTags, creatorId, sourcePersonId, targetPersonId, cancellationToken);
+        moved += await ReparentAsync(db, db.ViewerSessionActivities, creatorId, sourcePersonId, targetPersonId, cancellationToken);
 
         // The source profile is removed only after all child rows point at the target. The save
         // below writes the reparented rows and the delete in one batch.
@@ -135,9 +140,32 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
         var sourcePersonId = identity.ViewerProfileId;
         await using var transaction = await db.Database.BeginTransactionAsync(cancellationToken);
 
-        // The identity is split off by moving it under a profile whose id equals its own id, so it
-        // stands alone without a new id being made. This assumes such a profile exists or is
-        // created elsewhere; only the shown save follows.
+        // A source profile that carries this account's own id takes the id of an account it keeps
+        // (a placeholder when it keeps none and is retired below), so two people never share one.
+        var source = await db.ViewerProfiles.FirstAsync(x => x.Id == sourcePersonId, cancellationToken);
+        if (source.Platform == identity.Platform && source.StablePlatformViewerId == identity.StablePlatformViewerId)
+        {
+            var kept = await db.ViewerPlatformIdentities.FirstOrDefaultAsync(
+                x => x.ViewerProfileId == sourcePersonId && x.Id != identity.Id, cancellationToken);
+            source.Platform = kept?.Platform ?? source.Platform;
+            source.StablePlatformViewerId = kept?.StablePlatformViewerId ?? $"local:{Guid.NewGuid():N}";
+            await db.SaveChangesAsync(cancellationToken);
+        }
+
+        // The identity is split off by moving it under a new profile whose id equals its own id,
+        // made here from the account's own names and seen window.
+        db.ViewerProfiles.Add(new ViewerProfile
+        {
+            Id = identity.Id,
+            CreatorAccountId = creatorId,
+            Platform = identity.Platform,
+            StablePlatformViewerId = identity.StablePlatformViewerId,
+            Username = identity.Username,
+            DisplayName = identity.DisplayName,
+            AvatarUrl = identity.AvatarUrl,
+            FirstSeenAt = identity.FirstSeenAt,
+            LastSeenAt = identity.LastSeenAt
+        });
         identity.ViewerProfileId = identity.Id;
         await db.SaveChangesAsync(cancellationToken);
 

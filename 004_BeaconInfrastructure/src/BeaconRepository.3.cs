@@ -285,7 +285,7 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
             // Recurring rows whose first occurrence falls before the window
             // still need to be read; MemoryCalendar.Entries expands them itself.
             .Where(x => x.CreatorAccountId == creatorId
-                && (x.Recurrence == OccurrenceRecurrence.Yearly || x.StartsOn <= to && x.EndsOn >= from))
+                && (x.Recurrence == OccurrenceRecurrence.Annual || x.StartsOn <= to && x.EndsOn >= from))
             .ToListAsync(cancellationToken);
         foreach (var row in occurrences)
         {

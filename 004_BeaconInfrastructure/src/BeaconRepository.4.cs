@@ -184,7 +184,7 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
     {
         await using var lease = await OpenAsync(cancellationToken);
         var sessions = await lease.Db.StreamSessions.AsNoTracking()
-            .Where(x => x.CreatorAccountId == creatorId && x.EndState == StreamEndState.Interrupted && x.EndedAt == null)
+            .Where(x => x.CreatorAccountId == creatorId && x.EndState == SessionEndState.Unclean && x.EndedAt == null)
             .ToListAsync(cancellationToken);
         return sessions
             .OrderByDescending(x => x.StartedAt)

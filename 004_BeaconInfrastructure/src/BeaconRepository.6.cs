@@ -76,6 +76,26 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
             .AsSplitQuery();
     }
 
+    /// <summary>Removes one row of the creator's; a missing row, or another creator's, is left alone.</summary>
+    private async Task DeleteOwnedAsync<TEntity>(Guid creatorId, Guid id, CancellationToken cancellationToken) where TEntity : class
+    {
+        await using var lease = await OpenAsync(cancellationToken);
+        var row = await lease.Db.Set<TEntity>().FirstOrDefaultAsync(
+            x => EF.Property<Guid>(x, "CreatorAccountId") == creatorId && EF.Property<Guid>(x, "Id") == id, cancellationToken);
+        if (row is null) return;
+        lease.Db.Remove(row);
+        await SaveAsync(lease.Db, cancellationToken);
+    }
+
+    /// <summary>Ordinal case-insensitive Contains across profile fields and linked identity names.</summary>
+    private static bool MatchesViewerSearch(ViewerProfile viewer, string term) =>
+        viewer.Username.Contains(term, StringComparison.OrdinalIgnoreCase) ||
+        viewer.DisplayName.Contains(term, StringComparison.OrdinalIgnoreCase) ||
+        (viewer.Nickname?.Contains(term, StringComparison.OrdinalIgnoreCase) ?? false) ||
+        viewer.Identities.Any(p =>
+            p.Username.Contains(term, StringComparison.OrdinalIgnoreCase) ||
+            p.DisplayName.Contains(term, StringComparison.OrdinalIgnoreCase));
+
     private static async Task EnsureCreatorAsync(BeaconDbContext db, Guid creatorId, CancellationToken cancellationToken)
     {
         if (!await db.CreatorAccounts.AnyAsync(x => x.Id == creatorId, cancellationToken))

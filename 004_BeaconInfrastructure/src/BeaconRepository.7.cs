@@ -8,26 +8,7 @@ namespace Beacon.Infrastructure;
 
 public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionStore, ICommunityHistorySource
 {
-    private async Task<IReadOnlyList<ViewerPlatformIdentity>> GetViewerPlatformIdentitiesAsync(Guid creatorId, Guid viewerId, CancellationToken cancellationToken)
-    {
-        await using var db = await OpenAsync(cancellationToken);
-        var identities = await db.Db.PlatformIdentities
-            .AsNoTracking()
-            .Where(x => x.CreatorAccountId == creatorId && x.ViewerProfileId == viewerId)
-            .OrderBy(x => x.Platform)
-            .ThenBy(x => x.PlatformUserId)
-            .ToListAsync(cancellationToken);
-
-        // A stored profile URL that is not a valid absolute URI becomes null instead of failing
-        // the whole list.
-        return identities.Select(x => new ViewerPlatformIdentity(
-            x.Platform,
-            x.PlatformUserId,
-            Uri.TryCreate(x.ProfileUrl, UriKind.Absolute, out var uri) ? uri : null,
-            x.LastSeenAt)).ToArray();
-    }
-
-    public async Task<int> GetPendingSuggestionCountAsync(Guid creatorId, CancellationToken cancellationToken)
+    public async Task<int> CountPendingSuggestionsAsync(Guid creatorId, CancellationToken cancellationToken = default)
     {
         await using var db = await OpenAsync(cancellationToken);
         var suggestions = await db.Db.MemorySuggestions
@@ -49,7 +30,7 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
     /// Viewers with no open suggestions get no entry, so callers should treat a missing key as
     /// zero.
     /// </summary>
-    public async Task<IReadOnlyDictionary<Guid, int>> GetPendingSuggestionCountsByViewerAsync(Guid creatorId, CancellationToken cancellationToken)
+    public async Task<IReadOnlyDictionary<Guid, int>> CountPendingSuggestionsByViewerAsync(Guid creatorId, CancellationToken cancellationToken = default)
     {
         await using var db = await OpenAsync(cancellationToken);
         var suggestions = await db.Db.MemorySuggestions

@@ -63,6 +63,13 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
         _zone = zone ?? TimeZoneInfo.Local;
     }
 
+    /// <summary>Creates the database, or brings an older one up to the latest migration.</summary>
+    public async Task InitializeAsync(CancellationToken cancellationToken = default)
+    {
+        await using var lease = await OpenAsync(cancellationToken);
+        await lease.Db.Database.MigrateAsync(cancellationToken);
+    }
+
 
     public async Task<CreatorAccount> GetOrCreateCreatorAsync(CancellationToken cancellationToken = default)
     {
@@ -172,14 +179,7 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
         if (!string.IsNullOrWhiteSpace(search))
         {
             var term = search.Trim();
-            viewers = viewers.Where(x =>
-                x.Username.Contains(term, StringComparison.OrdinalIgnoreCase) ||
-                x.DisplayName.Contains(term, StringComparison.OrdinalIgnoreCase) ||
-                (x.Nickname?.Contains(term, StringComparison.OrdinalIgnoreCase) ?? false) ||
-                x.PlatformIdentities.Any(p =>
-                    p.Username.Contains(term, StringComparison.OrdinalIgnoreCase) ||
-                    p.DisplayName.Contains(term, StringComparison.OrdinalIgnoreCase)))
-                .ToList();
+            viewers = viewers.Where(x => MatchesViewerSearch(x, term)).ToList();
         }
 
         // Most recently seen viewers come first.

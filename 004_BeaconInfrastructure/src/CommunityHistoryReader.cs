@@ -17,7 +17,7 @@ public static class CommunityHistoryReader
             .AsNoTracking()
             .Where(x => x.CreatorAccountId == creatorId
                 && !x.IsSimulated
-                && x.EndState == LiveEndState.Completed
+                && x.EndState == SessionEndState.Normal
                 && x.EndedAt != null)
             .ToListAsync(ct))
             .OrderBy(x => x.StartedAt)

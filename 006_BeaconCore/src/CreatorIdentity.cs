@@ -1,0 +1,39 @@
+namespace Beacon.Core;
+
+/// <summary>The creator's own platform account, so the creator is never listed as a viewer; other platforms' accounts sit in OtherAccounts.</summary>
+public sealed class CreatorIdentity
+{
+    public Platform Platform { get; set; }
+    public string StablePlatformUserId { get; set; } = string.Empty;
+    public string Username { get; set; } = string.Empty;
+    public DateTimeOffset? ConfirmedAt { get; set; }
+    public List<CreatorIdentity> OtherAccounts { get; set; } = [];
+
+    public bool IsConfirmed => ConfirmedAt is not null
+        && (CreatorOwnershipRules.IsRealStableId(StablePlatformUserId) || !string.IsNullOrWhiteSpace(Username));
+
+    public CreatorIdentity? AccountFor(Platform platform) =>
+        Platform == platform && IsConfirmed ? this : OtherAccounts.FirstOrDefault(x => x.Platform == platform);
+
+    public void SetAccount(Platform platform, string stableUserId, string username, DateTimeOffset confirmedAt)
+    {
+        var account = Platform == platform || !IsConfirmed ? this : AccountFor(platform);
+        if (account is null) OtherAccounts.Add(account = new CreatorIdentity());
+        account.Platform = platform;
+        account.StablePlatformUserId = stableUserId.Trim();
+        account.Username = username.Trim().TrimStart('@');
+        account.ConfirmedAt = confirmedAt;
+    }
+
+    /// <summary>True when a confirmed account of this platform has the same real stable id, or the same username ignoring case and '@'.</summary>
+    public bool Matches(Platform platform, string? stableId, string? username)
+    {
+        var account = AccountFor(platform);
+        if (account is not { IsConfirmed: true }) return false;
+        if (CreatorOwnershipRules.IsRealStableId(account.StablePlatformUserId) && CreatorOwnershipRules.IsRealStableId(stableId))
+            return string.Equals(account.StablePlatformUserId, stableId!.Trim(), StringComparison.Ordinal);
+        var name = username?.Trim().TrimStart('@');
+        return !string.IsNullOrWhiteSpace(account.Username) && !string.IsNullOrEmpty(name)
+            && string.Equals(account.Username.TrimStart('@'), name, StringComparison.OrdinalIgnoreCase);
+    }
+}

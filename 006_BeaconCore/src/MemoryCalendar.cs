@@ -1,0 +1,87 @@
+namespace Beacon.Core;
+
+/// <summary>A memory placed on the calendar; a yearly memory gives one entry per year in the window.</summary>
+public sealed class CalendarEntry
+{
+    public Guid MemoryId { get; init; }
+    public Guid ViewerProfileId { get; init; }
+    public string? ViewerName { get; init; }
+    public string? Title { get; init; }
+    public string? Summary { get; init; }
+    public DateOnly StartsOn { get; init; }
+    public DateOnly EndsOn { get; init; }
+    public OccurrencePrecision Precision { get; init; }
+    public OccurrenceRecurrence? Recurrence { get; init; }
+    public string? SourceNote { get; init; }
+    public bool IsRange => EndsOn > StartsOn;
+    public bool IsRecurring => Recurrence == OccurrenceRecurrence.Annual;
+    public string DateLabel => IsRange ? $"{StartsOn:MMM d} – {EndsOn:MMM d}" : $"{StartsOn:MMM d}";
+    public string PrecisionNote => IsRecurring ? "Every year" : Precision == OccurrencePrecision.Range ? "Date range" : string.Empty;
+}
+
+/// <summary>A remembered item that has no date yet.</summary>
+public sealed class UnplacedMemory
+{
+    public Guid? MemoryId { get; init; }
+    public Guid ViewerProfileId { get; init; }
+    public string? ViewerName { get; init; }
+    public string? Title { get; init; }
+    public string? Summary { get; init; }
+    public string? SourceExpression { get; init; }
+    public bool IsDated { get; set; }
+    public bool HasSourceExpression => !string.IsNullOrWhiteSpace(SourceExpression);
+    public string Label => $"{ViewerName}: {Summary}";
+    public string? When => SourceExpression;
+}
+
+public static class MemoryCalendar
+{
+    /// <summary>Entries overlapping the window, ordered by start day then viewer name.</summary>
+    public static IReadOnlyList<CalendarEntry> Entries(IEnumerable<(ViewerProfile viewer, ViewerMemory memory)> memories, DateOnly from, DateOnly to)
+    {
+        var entries = new List<CalendarEntry>();
+        foreach (var (viewer, memory) in memories)
+        {
+            if (memory.Occurrence is not { } occurrence) continue;
+            var spans = occurrence.Recurrence == OccurrenceRecurrence.Annual
+                ? Enumerable.Range(from.Year - 1, to.Year - from.Year + 2).Select(year => Shift(occurrence, year))
+                : [(occurrence.StartsOn, occurrence.EndsOn)];
+            foreach (var (start, end) in spans.Where(x => x.Item1 <= to && x.Item2 >= from))
+                entries.Add(new CalendarEntry
+                {
+                    MemoryId = memory.Id,
+                    ViewerProfileId = viewer.Id,
+                    ViewerName = ViewerDisplayText.NameOf(viewer),
+                    Title = memory.Summary,
+                    Summary = memory.Summary,
+                    StartsOn = start,
+                    EndsOn = end,
+                    Precision = occurrence.Precision,
+                    Recurrence = occurrence.Recurrence,
+                    SourceNote = string.IsNullOrWhiteSpace(occurrence.SourceExpression) ? null : $"From “{occurrence.SourceExpression}”"
+                });
+        }
+        return entries.OrderBy(x => x.StartsOn).ThenBy(x => x.ViewerName, StringComparer.OrdinalIgnoreCase).ToList();
+    }
+
+    /// <summary>Memories with no occurrence, newest first; alsoInclude is listed even when it has one.</summary>
+    public static IReadOnlyList<UnplacedMemory> NeedingADate(IEnumerable<(ViewerProfile viewer, ViewerMemory memory)> memories, Guid? alsoInclude) =>
+        memories.Where(x => x.memory.Occurrence is null || x.memory.Id == alsoInclude)
+            .OrderByDescending(x => x.memory.ApprovedAt)
+            .Select(x => new UnplacedMemory
+            {
+                MemoryId = x.memory.Id,
+                ViewerProfileId = x.viewer.Id,
+                ViewerName = ViewerDisplayText.NameOf(x.viewer),
+                Title = x.memory.Summary,
+                Summary = x.memory.Summary,
+                SourceExpression = x.memory.UnresolvedTemporalExpression,
+                IsDated = x.memory.Occurrence is not null
+            }).ToList();
+
+    private static (DateOnly, DateOnly) Shift(MemoryOccurrence occurrence, int year)
+    {
+        var start = new DateOnly(year, occurrence.StartsOn.Month, Math.Min(occurrence.StartsOn.Day, DateTime.DaysInMonth(year, occurrence.StartsOn.Month)));
+        return (start, start.AddDays(occurrence.EndsOn.DayNumber - occurrence.StartsOn.DayNumber));
+    }
+}
