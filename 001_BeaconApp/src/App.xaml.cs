@@ -42,7 +42,8 @@ public partial class App : Application
         {
             // Migration runs before the database plan so the planner inspects files already moved
             // forward; a failure stops startup rather than continuing on half-migrated settings.
-            migration = LegacyDataMigrator.MigrateForward(paths);
+            migration = LegacyDataMigration.Run(WelriTiaPaths.LegacyWindowsRoot, paths);
+            paths = LegacyDataMigration.Resolve(migration, WelriTiaPaths.LegacyWindowsRoot, paths);
         }
         catch (Exception exception)
         {
@@ -119,8 +120,8 @@ public partial class App : Application
         try
         {
             await _logger.WriteAsync("info", "application startup");
-            await _logger.WriteAsync("info", migration.Applied
-                ? $"migrated {migration.MigratedFiles.Length} local setup files forward"
+            await _logger.WriteAsync("info", migration.Outcome == LegacyDataMigrationOutcome.Migrated
+                ? $"migrated {migration.FilesCopied} local setup files forward"
                 : "setup did not require migration");
             var services = new ServiceCollection();
             services.AddSingleton(_ =>

@@ -1,0 +1,9 @@
+namespace Beacon.Infrastructure;
+
+public enum LegacyDataMigrationOutcome
+{
+    Migrated,
+    NothingToDo,
+    DestinationAlreadyInUse,
+    Failed
+}
