@@ -116,9 +116,7 @@ public static class OccurrenceRepair
                     if (occurrence.Memory?.FollowUpAt is { } anchoredAt)
                     {
                         var anchored = StructuredMemoryBackfill.DayOfMarker(anchoredAt, calendar);
-                        // Example: anchor on the 10th and row on the 11th gives a difference of
-                        // -1, and a row on the 9th gives 1; the code moves only the second.
-                        if (anchored.DayNumber - occurrence.StartsOn.DayNumber == 1)
+                        if (occurrence.StartsOn.DayNumber - anchored.DayNumber == 1)
                         {
                             occurrence.StartsOn = anchored;
                             occurrence.EndsOn = anchored;
