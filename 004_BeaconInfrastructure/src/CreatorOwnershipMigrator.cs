@@ -72,7 +72,7 @@ public static class CreatorOwnershipMigrator
             {
                 DisplayName = workspace.DisplayName,
                 Platform = strayViewers[0].Platform,
-                Kind = CreatorAccountKind.Community
+                Kind = CreatorAccountKind.ChannelCommunity
             };
             createdCommunity = true;
             // In a dry run the account is never added to the context, so nothing is written. Its
@@ -80,7 +80,7 @@ public static class CreatorOwnershipMigrator
             if (apply) db.CreatorAccounts.Add(community);
             // A newly created account is listed as Community both before and after, because it had
             // no earlier kind.
-            classifications.Add((community.Id, community.DisplayName, CreatorAccountKind.Community, CreatorAccountKind.Community));
+            classifications.Add((community.Id, community.DisplayName, CreatorAccountKind.ChannelCommunity, CreatorAccountKind.ChannelCommunity));
         }
 
         foreach (var account in accounts)

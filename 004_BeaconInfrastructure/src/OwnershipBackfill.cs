@@ -33,12 +33,12 @@ public static class OwnershipBackfillRunner
         string databasePath,
         CancellationToken cancellationToken = default)
     {
-        var plan = await CreatorOwnershipMigrator.InspectAsync(db, ct: cancellationToken);
+        var plan = await CreatorOwnershipMigrator.InspectAsync(db, cancellationToken: cancellationToken);
         if (!plan.RequiresChanges)
             return new OwnershipBackfillResult(plan, Applied: false, BackupPath: null);
 
         var backupPath = await TryBackUpAsync(db, databasePath, cancellationToken);
-        var applied = await CreatorOwnershipMigrator.ApplyAsync(db, ct: cancellationToken);
+        var applied = await CreatorOwnershipMigrator.ApplyAsync(db, cancellationToken: cancellationToken);
         // The result carries the plan returned by ApplyAsync, not the inspected one.
         return new OwnershipBackfillResult(applied, Applied: true, backupPath);
     }
