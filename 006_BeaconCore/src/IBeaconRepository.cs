@@ -4,6 +4,7 @@ namespace Beacon.Core;
 public interface IBeaconRepository
 {
     Task InitializeAsync(CancellationToken cancellationToken = default);
+    IReadOnlyList<string> OwnershipIgnoredReasons { get; }
     Task<string?> GetSettingAsync(string key, CancellationToken cancellationToken = default);
     Task SetSettingAsync(string key, string value, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<CreatorAccount>> GetCommunitiesAsync(CancellationToken cancellationToken = default);
