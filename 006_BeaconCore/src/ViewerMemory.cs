@@ -73,7 +73,7 @@ public sealed class ViewerMemory
     public string? CustomColor { get; set; }
     public string? Facets { get; set; }
     public string? UnresolvedTemporalExpression { get; set; }
-    public MemoryTemporalSource TemporalSource { get; set; }
+    public MemoryTemporalSource TemporalSource { get; set; } = MemoryTemporalSource.Resolved;
     public MemoryOccurrence? Occurrence { get; set; }
 }
 

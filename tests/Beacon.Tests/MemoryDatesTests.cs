@@ -20,18 +20,20 @@ public sealed class MemoryDatesTests : IDisposable
     [InlineData("2025年下半年搬家", null, "2025-07-01", "2025-12-31", OccurrencePrecision.Range, OccurrenceRecurrence.None, 0.7)]
     [InlineData("Mom's surgery tomorrow", null, "2025-03-06", "2025-03-06", OccurrencePrecision.Exact, OccurrenceRecurrence.None, 0.9)]
     [InlineData("Going on a trip next week", null, "2025-03-10", "2025-03-16", OccurrencePrecision.Range, OccurrenceRecurrence.None, 0.7)]
-    public void SavedMemoryIsDatedByTheReadingRules(string summary, string? details, string starts, string ends,
+    public async Task SavedMemoryIsDatedByTheReadingRules(string summary, string? details, string starts, string ends,
         OccurrencePrecision precision, OccurrenceRecurrence recurrence, double confidence)
     {
-        var (facets, reading, unresolved) = MemoryStructuring.Structure(summary, details, MemoryCategory.Event, Said, Zone);
-        var memoryId = Guid.NewGuid();
-        var occurrence = MemoryStructuring.Apply(null, reading, Guid.Empty, memoryId, Said, Zone)!;
+        await using var db = await SeedAsync();
+        var memory = new ViewerMemory { CreatorAccountId = _creator, ViewerProfileId = _viewer, Summary = summary, Details = details, ApprovedAt = Said };
+        await new BeaconRepository(db, Zone).AddMemoryAsync(memory);
 
-        Assert.NotNull(facets);
-        Assert.Null(unresolved);
+        var occurrence = await db.MemoryOccurrences.AsNoTracking().SingleAsync();
+        var saved = await db.ViewerMemories.AsNoTracking().SingleAsync();
+        Assert.NotNull(saved.Facets);
+        Assert.Null(saved.UnresolvedTemporalExpression);
         Assert.Equal((DateOnly.Parse(starts), DateOnly.Parse(ends)), (occurrence.StartsOn, occurrence.EndsOn));
         Assert.Equal((precision, recurrence, confidence), (occurrence.Precision, occurrence.Recurrence, occurrence.Confidence));
-        Assert.Equal((memoryId, Said, "UTC-5"), (occurrence.ViewerMemoryId, occurrence.ResolvedFrom, occurrence.ResolvedInTimeZone));
+        Assert.Equal((memory.Id, Said, "UTC-5"), (occurrence.ViewerMemoryId, occurrence.ResolvedFrom, occurrence.ResolvedInTimeZone));
     }
 
     [Fact]
