@@ -67,7 +67,7 @@ public sealed class SyncCommunityStore
         if (platformScope == SyncPlatformScope.Both) return rows;
         // Values that are not a known Platform are kept in scope, so only rows clearly tied to the
         // other platform are filtered out.
-        bool InScope(JsonElement value) => value.TryGetInt32(out var n) && Enum.IsDefined(typeof(Platform), n) && (Platform)n switch { Platform.YouTube => platformScope == SyncPlatformScope.YouTube, Platform.Twitch => platformScope == SyncPlatformScope.Twitch, _ => true };
+        bool InScope(JsonElement value) => value.TryGetInt32(out var n) && Enum.IsDefined(typeof(Platform), n) && (Platform)n switch { Platform.TikTok => platformScope == SyncPlatformScope.TikTok, Platform.Twitch => platformScope == SyncPlatformScope.Twitch, _ => true };
         var viewers = rows.Where(x => x.Kind == "ViewerProfiles" && InScope(x.Fields["Platform"])).Select(x => x.LocalId).ToHashSet();
         // A profile is also in scope when any of its identities is, so a profile from one platform
         // linked to the other is still exported.
@@ -118,7 +118,7 @@ public sealed class SyncCommunityStore
         merge.CommandText += "UPDATE ViewerProfiles SET\r\n  TotalCommentsObserved=TotalCommentsObserved+(SELECT TotalCommentsObserved FROM ViewerProfiles WHERE Id=$source),\r\n  TotalSessionsSeen=TotalSessionsSeen+(SELECT TotalSessionsSeen FROM ViewerProfiles WHERE Id=$source),\r\n  FirstSeenAt=min(FirstSeenAt,(SELECT FirstSeenAt FROM ViewerProfiles WHERE Id=$source)),\r\n  LastSeenAt=max(LastSeenAt,(SELECT LastSeenAt FROM ViewerProfiles WHERE Id=$source)),\r\n  Nickname=coalesce(nullif(trim(Nickname),''),(SELECT Nickname FROM ViewerProfiles WHERE Id=$source)),\r\n  ManualNotes=CASE\r\n    WHEN coalesce(trim(ManualNotes),'')='' THEN (SELECT ManualNotes FROM ViewerProfiles WHERE Id=$source)\r\n    WHEN coalesce(trim((SELECT ManualNotes FROM ViewerProfiles WHERE Id=$source)),'')='' THEN ManualNotes\r\n    WHEN instr(ManualNotes,(SELECT ManualNotes FROM ViewerProfiles WHERE Id=$source))>0 THEN ManualNotes\r\n    ELSE ManualNotes||char(10)||char(10)||(SELECT ManualNotes FROM ViewerProfiles WHERE Id=$source) END,\r\n  IsFavorite=max(IsFavorite,(SELECT IsFavorite FROM ViewerProfiles WHERE Id=$source)),\r\n  MemoryOptOut=max(MemoryOptOut,(SELECT MemoryOptOut FROM ViewerProfiles WHERE Id=$source)),\r\n  SuppressedMemoryCategories=$suppressed,\r\n  UpdatedAt=max(UpdatedAt,(SELECT UpdatedAt FROM ViewerProfiles WHERE Id=$source))\r\nWHERE Id=$target;\r\nDELETE FROM ViewerProfiles WHERE Id=$source;";
         await merge.ExecuteNonQueryAsync(ct);
     }
-    public async Task<bool> ApplyAsync(SyncDocument document, string expectedHash, CancellationToken ct)
+    public async Task<bool> ApplyAsync(SyncDocument document, string? expectedHash, CancellationToken ct)
     {
         if (!Kinds.Contains(document.Kind)) throw new InvalidDataException("Unsupported sync data.");
         await using var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = dbPath, Pooling = false, ForeignKeys = true, DefaultTimeout = 5 }.ToString()); await db.OpenAsync(ct); using var tx = db.BeginTransaction();
