@@ -17,7 +17,7 @@ public sealed record SyncStatus(
     int Pending = 0);
 
 internal sealed record SyncConfiguration(
-    string? Group,
+    string Group,
     string Device,
     string Name,
     string Credential,
@@ -37,6 +37,6 @@ internal sealed record SyncConfiguration(
 
 public sealed record SyncPairingFile(
     int Version,
-    string? Group,
+    string Group,
     string Key,
     string Code);
