@@ -1,0 +1,156 @@
+using Beacon.Core;
+using Beacon.Infrastructure;
+using Beacon.Stubs;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.EntityFrameworkCore;
+
+namespace Beacon.Tests;
+
+public sealed class SyncTests : IAsyncLifetime
+{
+    private sealed class MemorySecrets : ISecretStore
+    {
+        public readonly Dictionary<string, string> Values = [];
+        public Task<string?> GetAsync(string key, CancellationToken cancellationToken = default) => Task.FromResult(Values.GetValueOrDefault(key));
+        public Task SaveAsync(string key, string value, CancellationToken cancellationToken = default) { Values[key] = value; return Task.CompletedTask; }
+        public Task DeleteAsync(string key, CancellationToken cancellationToken = default) { Values.Remove(key); return Task.CompletedTask; }
+    }
+
+    private sealed record Pc(string Path, Guid Community, MemorySecrets Secrets, CommunitySyncService Sync)
+    {
+        public BeaconDbContext Db() => new(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={Path};Pooling=False").Options);
+    }
+
+    // TEMP until the repository lands.
+    private sealed class Settings(string path) : IBeaconRepository
+    {
+        BeaconDbContext Db() => new(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={path};Pooling=False").Options);
+        public async Task<string?> GetSettingAsync(string key, CancellationToken cancellationToken = default) { await using var db = Db(); return (await db.AppSettings.FindAsync([key], cancellationToken))?.Value; }
+        public async Task SetSettingAsync(string key, string value, CancellationToken cancellationToken = default) { await using var db = Db(); db.AppSettings.Add(new AppSetting { Key = key, Value = value }); await db.SaveChangesAsync(cancellationToken); }
+        public Task<IReadOnlyList<CreatorAccount>> GetCommunitiesAsync(CancellationToken cancellationToken = default) => throw new NotImplementedException();
+    }
+
+    private readonly string _dir = Directory.CreateTempSubdirectory("beacon-sync-").FullName;
+    private readonly HttpClient _http = new();
+    private readonly List<Pc> _pcs = [];
+    private WebApplication _relay = null!;
+
+    public async Task InitializeAsync() => _relay = await new SyncRelayStandIn().StartAsync(0);
+
+    public async Task DisposeAsync()
+    {
+        foreach (var pc in _pcs) pc.Sync.Dispose();
+        await _relay.DisposeAsync();
+        _http.Dispose();
+        Directory.Delete(_dir, true);
+    }
+
+    private async Task<Pc> NewPcAsync()
+    {
+        var path = Path.Combine(_dir, $"{Guid.NewGuid():N}.db");
+        var community = new CreatorAccount { DisplayName = "My community", Platform = Platform.TikTok };
+        var repository = new Settings(path);
+        await using (var db = new Pc(path, default, null!, null!).Db()) { await db.Database.EnsureCreatedAsync(); db.CreatorAccounts.Add(community); await db.SaveChangesAsync(); }
+        await repository.SetSettingAsync(HttpSyncTransport.RelaySettingKey, _relay.Urls.First() + "/");
+        var secrets = new MemorySecrets();
+        var pc = new Pc(path, community.Id, secrets, new CommunitySyncService(path, secrets, new HttpSyncTransport(_http, repository)));
+        await pc.Sync.InitializeAsync();
+        _pcs.Add(pc);
+        return pc;
+    }
+
+    private static async Task<ViewerProfile> AddViewerAsync(Pc pc, Platform platform, string stableId, string? memory = null, string? tag = null)
+    {
+        var viewer = new ViewerProfile { CreatorAccountId = pc.Community, Platform = platform, StablePlatformViewerId = stableId, Username = stableId, DisplayName = stableId, FirstSeenAt = DateTimeOffset.UtcNow.AddDays(-1), LastSeenAt = DateTimeOffset.UtcNow };
+        if (memory is not null) viewer.Memories.Add(new ViewerMemory { CreatorAccountId = pc.Community, Category = MemoryCategory.Pet, Summary = memory });
+        if (tag is not null) viewer.Tags.Add(new ViewerTag { CreatorAccountId = pc.Community, Name = tag, NormalizedName = tag.ToLowerInvariant() });
+        await using var db = pc.Db();
+        db.ViewerProfiles.Add(viewer);
+        await db.SaveChangesAsync();
+        return viewer;
+    }
+
+    private static async Task<List<ViewerProfile>> ViewersAsync(Pc pc)
+    {
+        await using var db = pc.Db();
+        return await db.ViewerProfiles.AsNoTracking().Include(x => x.Memories).Include(x => x.Tags).Where(x => x.CreatorAccountId == pc.Community).ToListAsync();
+    }
+
+    private async Task<(Pc First, Pc Second)> PairAsync(SyncPlatformScope firstScope = SyncPlatformScope.Both)
+    {
+        var first = await NewPcAsync();
+        var second = await NewPcAsync();
+        await first.Sync.SetupAsync(first.Community, "First PC", platformScope: firstScope);
+        await second.Sync.SetupAsync(second.Community, "Second PC", await first.Sync.CreatePairingAsync());
+        return (first, second);
+    }
+
+    [Fact]
+    public async Task PairedPcsExchangeViewersMemoriesTagsAndEdits()
+    {
+        var (first, second) = await PairAsync();
+        await AddViewerAsync(first, Platform.TikTok, "sarah_k", "Has a cat called Miso", "regular");
+        await first.Sync.SyncNowAsync();
+        await second.Sync.SyncNowAsync();
+
+        var viewer = Assert.Single(await ViewersAsync(second));
+        Assert.Equal("sarah_k", viewer.StablePlatformViewerId);
+        Assert.Equal("Has a cat called Miso", Assert.Single(viewer.Memories).Summary);
+        Assert.Equal("regular", Assert.Single(viewer.Tags).Name);
+        Assert.Equal("Synced", second.Sync.Status.State);
+        Assert.Equal(2, first.Sync.Status.Devices.Length);
+
+        await using (var db = second.Db())
+        {
+            var memory = await db.ViewerMemories.SingleAsync();
+            (memory.Summary, memory.LastUpdatedAt) = ("Has two cats, Miso and Yuzu", DateTimeOffset.UtcNow);
+            await db.SaveChangesAsync();
+        }
+        await second.Sync.SyncNowAsync();
+        await first.Sync.SyncNowAsync();
+        Assert.Equal("Has two cats, Miso and Yuzu", Assert.Single(Assert.Single(await ViewersAsync(first)).Memories).Summary);
+    }
+
+    [Fact]
+    public async Task MoreRecordsThanOnePageArriveOverSeveralPages()
+    {
+        var (first, second) = await PairAsync();
+        for (var i = 0; i < 45; i++) await AddViewerAsync(first, Platform.Twitch, $"viewer{i}");
+        await first.Sync.SyncNowAsync();
+        await second.Sync.SyncNowAsync();
+        Assert.Equal(45, (await ViewersAsync(second)).Count);
+    }
+
+    [Fact]
+    public async Task TwitchScopeDoesNotSendTikTokOnlyViewers()
+    {
+        var (first, second) = await PairAsync(SyncPlatformScope.Twitch);
+        await AddViewerAsync(first, Platform.TikTok, "tiktok_only", "Only on TikTok");
+        await AddViewerAsync(first, Platform.Twitch, "twitch_fan", "Watches on Twitch");
+        await first.Sync.SyncNowAsync();
+        await second.Sync.SyncNowAsync();
+        var viewer = Assert.Single(await ViewersAsync(second));
+        Assert.Equal("twitch_fan", viewer.StablePlatformViewerId);
+        Assert.Single(viewer.Memories);
+    }
+
+    [Fact]
+    public async Task RemovedDeviceStopsExchangingAndUnlinkClearsTheSecret()
+    {
+        var (first, second) = await PairAsync();
+        await first.Sync.SyncNowAsync();
+        var secondId = first.Sync.Status.Devices.Single(d => d.Name == "Second PC").Id;
+        await first.Sync.RemoveDeviceAsync(secondId);
+        Assert.DoesNotContain(first.Sync.Status.Devices, d => d.Id == secondId);
+
+        await AddViewerAsync(second, Platform.TikTok, "late_viewer");
+        await second.Sync.SyncNowAsync();
+        Assert.StartsWith("Offline", second.Sync.Status.State);
+        await first.Sync.SyncNowAsync();
+        Assert.Empty(await ViewersAsync(first));
+
+        await second.Sync.UnlinkAsync();
+        Assert.Empty(second.Secrets.Values);
+        Assert.Null(second.Sync.Status.Group);
+    }
+}
