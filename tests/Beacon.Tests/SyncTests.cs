@@ -3,6 +3,7 @@ using Beacon.Infrastructure;
 using Beacon.Stubs;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
@@ -16,19 +17,7 @@ public sealed class SyncTests : IAsyncLifetime
         public Task DeleteAsync(string key, CancellationToken cancellationToken = default) { Values.Remove(key); return Task.CompletedTask; }
     }
 
-    private sealed record Pc(string Path, Guid Community, MemorySecrets Secrets, CommunitySyncService Sync)
-    {
-        public BeaconDbContext Db() => new(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={Path};Pooling=False").Options);
-    }
-
-    // TEMP until the repository lands.
-    private sealed class Settings(string path) : IBeaconRepository
-    {
-        BeaconDbContext Db() => new(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={path};Pooling=False").Options);
-        public async Task<string?> GetSettingAsync(string key, CancellationToken cancellationToken = default) { await using var db = Db(); return (await db.AppSettings.FindAsync([key], cancellationToken))?.Value; }
-        public async Task SetSettingAsync(string key, string value, CancellationToken cancellationToken = default) { await using var db = Db(); db.AppSettings.Add(new AppSetting { Key = key, Value = value }); await db.SaveChangesAsync(cancellationToken); }
-        public Task<IReadOnlyList<CreatorAccount>> GetCommunitiesAsync(CancellationToken cancellationToken = default) => throw new NotImplementedException();
-    }
+    private sealed record Pc(BeaconRepository Repository, Guid Community, MemorySecrets Secrets, CommunitySyncService Sync);
 
     private readonly string _dir = Directory.CreateTempSubdirectory("beacon-sync-").FullName;
     private readonly HttpClient _http = new();
@@ -48,33 +37,26 @@ public sealed class SyncTests : IAsyncLifetime
     private async Task<Pc> NewPcAsync()
     {
         var path = Path.Combine(_dir, $"{Guid.NewGuid():N}.db");
-        var community = new CreatorAccount { DisplayName = "My community", Platform = Platform.TikTok };
-        var repository = new Settings(path);
-        await using (var db = new Pc(path, default, null!, null!).Db()) { await db.Database.EnsureCreatedAsync(); db.CreatorAccounts.Add(community); await db.SaveChangesAsync(); }
+        var repository = new BeaconRepository(new PooledDbContextFactory<BeaconDbContext>(
+            new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={path};Pooling=False").Options));
+        await repository.InitializeAsync();
         await repository.SetSettingAsync(HttpSyncTransport.RelaySettingKey, _relay.Urls.First() + "/");
         var secrets = new MemorySecrets();
-        var pc = new Pc(path, community.Id, secrets, new CommunitySyncService(path, secrets, new HttpSyncTransport(_http, repository)));
+        var pc = new Pc(repository, (await repository.GetOrCreateCreatorAsync()).Id, secrets,
+            new CommunitySyncService(path, secrets, new HttpSyncTransport(_http, repository)));
         await pc.Sync.InitializeAsync();
         _pcs.Add(pc);
         return pc;
     }
 
-    private static async Task<ViewerProfile> AddViewerAsync(Pc pc, Platform platform, string stableId, string? memory = null, string? tag = null)
+    private static async Task AddViewerAsync(Pc pc, Platform platform, string stableId, string? memory = null, string? tag = null)
     {
-        var viewer = new ViewerProfile { CreatorAccountId = pc.Community, Platform = platform, StablePlatformViewerId = stableId, Username = stableId, DisplayName = stableId, FirstSeenAt = DateTimeOffset.UtcNow.AddDays(-1), LastSeenAt = DateTimeOffset.UtcNow };
-        if (memory is not null) viewer.Memories.Add(new ViewerMemory { CreatorAccountId = pc.Community, Category = MemoryCategory.Pet, Summary = memory });
-        if (tag is not null) viewer.Tags.Add(new ViewerTag { CreatorAccountId = pc.Community, Name = tag, NormalizedName = tag.ToLowerInvariant() });
-        await using var db = pc.Db();
-        db.ViewerProfiles.Add(viewer);
-        await db.SaveChangesAsync();
-        return viewer;
+        var viewer = await pc.Repository.CreateViewerAsync(new ViewerProfile { CreatorAccountId = pc.Community, Platform = platform, StablePlatformViewerId = stableId, Username = stableId, DisplayName = stableId, FirstSeenAt = DateTimeOffset.UtcNow.AddDays(-1), LastSeenAt = DateTimeOffset.UtcNow });
+        if (memory is not null) await pc.Repository.AddMemoryAsync(new ViewerMemory { CreatorAccountId = pc.Community, ViewerProfileId = viewer.Id, Category = MemoryCategory.Pet, Summary = memory });
+        if (tag is not null) await pc.Repository.AddTagAsync(new ViewerTag { CreatorAccountId = pc.Community, ViewerProfileId = viewer.Id, Name = tag });
     }
 
-    private static async Task<List<ViewerProfile>> ViewersAsync(Pc pc)
-    {
-        await using var db = pc.Db();
-        return await db.ViewerProfiles.AsNoTracking().Include(x => x.Memories).Include(x => x.Tags).Where(x => x.CreatorAccountId == pc.Community).ToListAsync();
-    }
+    private static Task<IReadOnlyList<ViewerProfile>> ViewersAsync(Pc pc) => pc.Repository.GetViewersAsync(pc.Community);
 
     private async Task<(Pc First, Pc Second)> PairAsync(SyncPlatformScope firstScope = SyncPlatformScope.Both)
     {
@@ -100,12 +82,9 @@ public sealed class SyncTests : IAsyncLifetime
         Assert.Equal("Synced", second.Sync.Status.State);
         Assert.Equal(2, first.Sync.Status.Devices.Length);
 
-        await using (var db = second.Db())
-        {
-            var memory = await db.ViewerMemories.SingleAsync();
-            (memory.Summary, memory.LastUpdatedAt) = ("Has two cats, Miso and Yuzu", DateTimeOffset.UtcNow);
-            await db.SaveChangesAsync();
-        }
+        var memory = viewer.Memories[0];
+        memory.Summary = "Has two cats, Miso and Yuzu";
+        await second.Repository.UpdateMemoryAsync(memory);
         await second.Sync.SyncNowAsync();
         await first.Sync.SyncNowAsync();
         Assert.Equal("Has two cats, Miso and Yuzu", Assert.Single(Assert.Single(await ViewersAsync(first)).Memories).Summary);
