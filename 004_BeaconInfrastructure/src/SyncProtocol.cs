@@ -6,7 +6,7 @@ namespace Beacon.Infrastructure;
 
 /// <summary>One versioned sync record.</summary>
 public sealed record SyncDocument(string Kind, Guid Id,
-                                  Dictionary<string, JsonElement> Fields, Guid? RedirectTo = null);
+                                  Dictionary<string, JsonElement>? Fields, Guid? RedirectTo = null);
 
 /// <param name="Id">Keyed HMAC of the record kind and id. Group key and record names are never sent as routing metadata.</param>
 public sealed record SyncEnvelope(string Id, string Version, string Ciphertext, long Cursor = 0);
