@@ -17,7 +17,7 @@ public sealed class SyncTests : IAsyncLifetime
         public Task DeleteAsync(string key, CancellationToken cancellationToken = default) { Values.Remove(key); return Task.CompletedTask; }
     }
 
-    private sealed record Pc(BeaconRepository Repository, Guid Community, MemorySecrets Secrets, CommunitySyncService Sync);
+    private sealed record Pc(string Path, BeaconRepository Repository, Guid Community, MemorySecrets Secrets, CommunitySyncService Sync);
 
     private readonly string _dir = Directory.CreateTempSubdirectory("beacon-sync-").FullName;
     private readonly HttpClient _http = new();
@@ -42,7 +42,7 @@ public sealed class SyncTests : IAsyncLifetime
         await repository.InitializeAsync();
         await repository.SetSettingAsync(HttpSyncTransport.RelaySettingKey, _relay.Urls.First() + "/");
         var secrets = new MemorySecrets();
-        var pc = new Pc(repository, (await repository.GetOrCreateCreatorAsync()).Id, secrets,
+        var pc = new Pc(path, repository, (await repository.GetOrCreateCreatorAsync()).Id, secrets,
             new CommunitySyncService(path, secrets, new HttpSyncTransport(_http, repository)));
         await pc.Sync.InitializeAsync();
         _pcs.Add(pc);
@@ -104,9 +104,13 @@ public sealed class SyncTests : IAsyncLifetime
     public async Task TwitchScopeDoesNotSendTikTokOnlyViewers()
     {
         var (first, second) = await PairAsync(SyncPlatformScope.Twitch);
+        // After a restart the saved configuration keeps its scope.
+        using var restarted = new CommunitySyncService(first.Path, first.Secrets, new HttpSyncTransport(_http, first.Repository));
+        await restarted.InitializeAsync();
+        Assert.Equal(SyncPlatformScope.Twitch, restarted.Status.PlatformScope);
         await AddViewerAsync(first, Platform.TikTok, "tiktok_only", "Only on TikTok");
         await AddViewerAsync(first, Platform.Twitch, "twitch_fan", "Watches on Twitch");
-        await first.Sync.SyncNowAsync();
+        await restarted.SyncNowAsync();
         await second.Sync.SyncNowAsync();
         var viewer = Assert.Single(await ViewersAsync(second));
         Assert.Equal("twitch_fan", viewer.StablePlatformViewerId);
