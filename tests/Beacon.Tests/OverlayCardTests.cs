@@ -105,3 +105,31 @@ public class OverlayPlacementTests
         Assert.Equal((1920 - 380 - 24d, 1040 - 300 - 24d, "\\\\.\\DISPLAY1"), (placement.Left, placement.Top, placement.MonitorId));
     }
 }
+
+public class ViewerCardRelevanceTests
+{
+    [Fact]
+    public void RankerBuildsTheCardFromLiveSafeMemoriesNoteAndOpenReminder()
+    {
+        var now = new DateTimeOffset(2025, 3, 1, 20, 0, 0, TimeSpan.Zero);
+        var viewer = new ViewerProfile { DisplayName = "Sarah", Username = "sarah_k", LastSeenAt = now.AddHours(-2), TotalSessionsSeen = 10, SuppressedMemoryCategories = "Family" };
+        viewer.Memories.AddRange([
+            new ViewerMemory { Summary = "Plays guitar", Category = MemoryCategory.Hobby, LastUpdatedAt = now.AddDays(-30) },
+            new ViewerMemory { Summary = "Started nursing school", Category = MemoryCategory.Important, LastUpdatedAt = now.AddDays(-60) },
+            new ViewerMemory { Summary = "Dog Cooper had surgery", Category = MemoryCategory.Pet, LastUpdatedAt = now.AddDays(-90), FollowUpAt = now.AddDays(1) },
+            new ViewerMemory { Summary = "Private health detail", Category = MemoryCategory.Other, SurfaceLive = false },
+            new ViewerMemory { Summary = "Sister's wedding", Category = MemoryCategory.Family },
+            new ViewerMemory { Summary = "Old archived story", Category = MemoryCategory.Story, IsArchived = true }]);
+        viewer.Notes.Add(new ViewerNote { Text = "Prefers English" });
+        viewer.Reminders.AddRange([new ViewerReminder { Text = "Done already", IsResolved = true }, new ViewerReminder { Text = "Ask how Cooper is recovering" }]);
+
+        var card = new ViewerCardRelevanceRanker().Build(viewer, now);
+
+        Assert.Equal(("Sarah", "@sarah_k", "2 h ago"), (card.DisplayName, card.Username, card.LastSeen));
+        Assert.Equal("Dog Cooper had surgery", card.BestContext);
+        Assert.Equal(["Started nursing school", "Plays guitar"], card.RelevantMemories);
+        Assert.Equal("Ask how Cooper is recovering", card.Reminder);
+        Assert.Equal(["Prefers English"], card.Notes);
+        Assert.Equal(["10th session"], card.Milestones);
+    }
+}
