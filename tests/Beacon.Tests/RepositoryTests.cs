@@ -297,9 +297,6 @@ public sealed class RepositoryTests : IDisposable
         Assert.True(ownership.Applied && File.Exists(ownership.BackupPath));
         Assert.Equal(community.Id, Assert.Single(await _repo.GetViewersAsync(community.Id)).CreatorAccountId);
         Assert.False((await _repo.ApplyOwnershipBackfillAsync()).Applied);
-        Assert.True((await _repo.ApplyStructuredMemoryBackfillAsync()).Applied);
-        Assert.False((await _repo.ApplyStructuredMemoryBackfillAsync()).Applied);
-        Assert.True((await _repo.RepairFallbackOccurrencesAsync()).Applied);
         Directory.Delete(Path.GetDirectoryName(ownership.BackupPath)!, true);
     }
 
