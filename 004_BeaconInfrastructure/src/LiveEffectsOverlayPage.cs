@@ -4,6 +4,12 @@ internal static class LiveEffectsOverlayPage
     /// <summary>
     /// The string is a raw literal, so the braces and quotes in the script need no escaping. A line
     /// holding three double quotes in a row would end it early.
+    /// The page copies its own query string, including the token, onto the WebSocket URL and
+    /// reconnects 1 second after any close. Each snapshot adds or refreshes effects by instanceId,
+    /// and an empty active list clears every effect. Effects are drawn by numeric effectId from 0
+    /// to 21, and each one is removed locally once its endsAt has passed. Particle layouts are
+    /// seeded from a hash of instanceId, so redraws of the same instance stay stable. Adding
+    /// ?debug=1 to the page URL shows a status box.
     /// </summary>
     public const string Html = """
 <!doctype html>
