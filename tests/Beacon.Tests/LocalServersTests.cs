@@ -7,6 +7,8 @@ using System.Text.Json;
 using Beacon.Core;
 using Beacon.Infrastructure;
 using Beacon.Stubs;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
@@ -142,6 +144,30 @@ public class LiveEffectsServerTests
     }
 
     [Fact]
+    public async Task ConfigurationStoreKeepsMyEffectsNormalized()
+    {
+        var root = Path.Combine(Path.GetTempPath(), "beacon-effects-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            var store = new LiveEffectsConfigurationStore(new WelriTiaPaths(root));
+            Assert.Empty((await store.LoadAsync()).MyEffects);
+            await store.SaveAsync(new LiveEffectsConfiguration
+            {
+                MasterVolume = double.NaN,
+                SoundsEnabled = false,
+                MyEffects = [new(LiveEffectId.HeartRain, false, 2, .5, 450, true, "  " + new string('x', 130)), new(LiveEffectId.HeartRain, true, 1, 1, 3, true, null), new(LiveEffectId.CoinShower, true, 1, .8, 3, true, " ")],
+            });
+            var loaded = await new LiveEffectsConfigurationStore(new WelriTiaPaths(root)).LoadAsync();
+            Assert.Equal((0.8, false), (loaded.MasterVolume, loaded.SoundsEnabled));
+            Assert.Equal([new(LiveEffectId.HeartRain, false, 1, .5, 300, true, new string('x', 120)), new LiveEffectChoiceSettings(LiveEffectId.CoinShower, true, 1, .8, 3, true, null)], loaded.MyEffects);
+
+            await File.WriteAllTextAsync(Path.Combine(root, "live-effects.json"), "{ not json");
+            Assert.Empty((await store.LoadAsync()).MyEffects);
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
     public void EngineTickDropsOnlyExpiredEffects()
     {
         var now = DateTimeOffset.UnixEpoch;
@@ -160,12 +186,6 @@ public class LiveEffectsServerTests
 
 public class LiveActionTests
 {
-    private sealed class RuleList(params LiveActionRule[] rules) : ILiveActionRuleStore
-    {
-        public Task<IReadOnlyList<LiveActionRule>> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult<IReadOnlyList<LiveActionRule>>(rules);
-        public Task SaveAsync(IReadOnlyList<LiveActionRule> rules, CancellationToken cancellationToken = default) => Task.CompletedTask;
-    }
-
     private static ChatEvent Gift(string name, Platform platform = Platform.TikTok) => new("42", "tom", "Tom", ChatEventType.Gift, null, DateTimeOffset.UtcNow,
         Metadata: new ChatEventMetadata(null, name, 1, 3, true, null, null, null, null, "{}", 3, null, 1), Platform: platform);
 
@@ -177,11 +197,16 @@ public class LiveActionTests
         var running = bot.RunAsync(["--port", "0"], stop.Token);
         var port = await bot.Started.Task.WaitAsync(TimeSpan.FromSeconds(10));
         var executor = new StreamerBotActionExecutor(endpoint: new Uri($"http://127.0.0.1:{port}/DoAction"));
-        var dispatcher = new LiveActionDispatcher(new RuleList(
+        var path = Path.Combine(Path.GetTempPath(), $"beacon-actions-{Guid.NewGuid():N}.db");
+        var repository = new BeaconRepository(new PooledDbContextFactory<BeaconDbContext>(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={path};Pooling=False").Options), TimeZoneInfo.Utc);
+        await repository.InitializeAsync();
+        await new LiveActionRuleStore(repository).SaveAsync([
             new LiveActionRule(Guid.NewGuid(), "Rose confetti", true, new LiveActionTrigger(ChatEventType.Gift, Platform.TikTok, "rose"), new LiveActionConfiguration(" Confetti ")),
             new LiveActionRule(Guid.NewGuid(), "Off", false, new LiveActionTrigger(ChatEventType.Gift), new LiveActionConfiguration("Disabled")),
-            new LiveActionRule(Guid.NewGuid(), "Blank", true, new LiveActionTrigger(ChatEventType.Gift, GiftName: "Rose"), new LiveActionConfiguration(" "))), executor);
+            new LiveActionRule(Guid.NewGuid(), "Blank", true, new LiveActionTrigger(ChatEventType.Gift, GiftName: "Rose"), new LiveActionConfiguration(" "))]);
+        var dispatcher = new LiveActionDispatcher(new LiveActionRuleStore(repository), executor);
         await dispatcher.InitializeAsync();
+        File.Delete(path);
 
         await dispatcher.DispatchAsync(Gift("Rose"));
         await dispatcher.DispatchAsync(Gift("Lion"));
