@@ -61,10 +61,11 @@ public class HudDockServerTests
         using var http = new HttpClient { BaseAddress = new Uri(await server.StartAsync(0)) };
         var token = (await http.GetFromJsonAsync<JsonElement>("/hud/session")).GetProperty("token").GetString()!;
 
-        Task<HttpResponseMessage> Post(string body, string? withToken, string type = "application/json")
+        Task<HttpResponseMessage> Post(string body, string? withToken, string type = "application/json", string? origin = null)
         {
             var request = new HttpRequestMessage(HttpMethod.Post, "/hud/command") { Content = new StringContent(body, Encoding.UTF8, type) };
             if (withToken is not null) request.Headers.Add("X-Hud-Token", withToken);
+            if (origin is not null) request.Headers.Add("Origin", origin);
             return http.SendAsync(request);
         }
 
@@ -80,6 +81,10 @@ public class HudDockServerTests
         Assert.Equal(HttpStatusCode.Conflict, (await Post("""{"action":"deny"}""", token)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await Post("""{"action":"accept"}""", null)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await Post("""{"action":"accept"}""", new string('0', token.Length))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await Post("""{"action":"accept"}""", token, origin: "http://evil.example")).StatusCode);
+        var rebound = new HttpRequestMessage(HttpMethod.Get, "/hud/session");
+        rebound.Headers.Host = "evil.example";
+        Assert.Equal(HttpStatusCode.Forbidden, (await http.SendAsync(rebound)).StatusCode);
         Assert.Equal(HttpStatusCode.UnsupportedMediaType, (await Post("accept", token, "text/plain")).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Post("{not json", token)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await Post($$"""{"action":"edit-accept","text":"{{new string('a', 2001)}}"}""", token)).StatusCode);
