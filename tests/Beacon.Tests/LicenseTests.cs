@@ -1,0 +1,81 @@
+using System.Net;
+using Beacon.Core;
+using Beacon.Infrastructure;
+using Beacon.Stubs;
+using Microsoft.AspNetCore.Hosting.Server;
+using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace Beacon.Tests;
+
+public class LicenseTests
+{
+    private sealed class Answer(Func<HttpResponseMessage> reply) : HttpMessageHandler
+    {
+        public string? Body;
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            Body = await request.Content!.ReadAsStringAsync(cancellationToken);
+            return reply();
+        }
+    }
+
+    private static Task<ActivationResult> Activate(HttpStatusCode status, string body) =>
+        new VeldetiaLicenseApi(new HttpClient(new Answer(() => new HttpResponseMessage(status) { Content = new StringContent(body) })), "http://127.0.0.1:1/api/license/activate")
+            .ActivateAsync("KEY", "device");
+
+    [Theory]
+    [InlineData(HttpStatusCode.OK, """{"token":"t"}""", ActivationOutcome.Activated)]
+    [InlineData(HttpStatusCode.OK, """{"token":" "}""", ActivationOutcome.ProtocolError)]
+    [InlineData(HttpStatusCode.OK, "not json", ActivationOutcome.ProtocolError)]
+    [InlineData(HttpStatusCode.NotFound, """{"code":"invalid_license"}""", ActivationOutcome.LicenseNotFound)]
+    [InlineData(HttpStatusCode.BadRequest, """{"code":"wrong_product"}""", ActivationOutcome.WrongProduct)]
+    [InlineData(HttpStatusCode.BadRequest, """{"code":"product_required"}""", ActivationOutcome.WrongProduct)]
+    [InlineData(HttpStatusCode.BadRequest, """{"code":"unknown_product"}""", ActivationOutcome.UnknownProduct)]
+    [InlineData(HttpStatusCode.Forbidden, """{"code":"revoked"}""", ActivationOutcome.Revoked)]
+    [InlineData(HttpStatusCode.Conflict, """{"code":"device_mismatch"}""", ActivationOutcome.PcReplaced)]
+    [InlineData(HttpStatusCode.Conflict, """{"code":"device_limit"}""", ActivationOutcome.TooManyPcs)]
+    [InlineData(HttpStatusCode.PaymentRequired, """{"code":"trial_expired"}""", ActivationOutcome.TrialExpired)]
+    [InlineData(HttpStatusCode.PaymentRequired, """{"code":"subscription_expired"}""", ActivationOutcome.SubscriptionExpired)]
+    [InlineData(HttpStatusCode.BadRequest, """{"code":"rate_limited"}""", ActivationOutcome.RateLimited)]
+    [InlineData(HttpStatusCode.BadGateway, """{"code":"not_connected"}""", ActivationOutcome.ServiceUnavailable)]
+    [InlineData(HttpStatusCode.BadRequest, """{"code":"invalid_request"}""", ActivationOutcome.ProtocolError)]
+    [InlineData(HttpStatusCode.InternalServerError, """{"code":"server_error"}""", ActivationOutcome.ServiceUnavailable)]
+    [InlineData(HttpStatusCode.TooManyRequests, "", ActivationOutcome.RateLimited)]
+    [InlineData(HttpStatusCode.BadRequest, """{"code":"something_new","token":"t"}""", ActivationOutcome.ServiceUnavailable)]
+    public async Task EachServerAnswerMapsToItsOutcome(HttpStatusCode status, string body, ActivationOutcome expected)
+    {
+        var result = await Activate(status, body);
+        Assert.Equal(expected, result.Outcome);
+        Assert.Equal(expected == ActivationOutcome.Activated ? "t" : null, result.Token);
+    }
+
+    [Fact]
+    public async Task TimeoutAndNetworkFailureAreUnreachable()
+    {
+        var slow = new HttpClient(new Answer(() => { Thread.Sleep(300); return new HttpResponseMessage(HttpStatusCode.OK); })) { Timeout = TimeSpan.FromMilliseconds(50) };
+        Assert.Equal(ActivationOutcome.Unreachable, (await new VeldetiaLicenseApi(slow, "http://127.0.0.1:1/a").ActivateAsync("k", "d")).Outcome);
+        var down = new HttpClient(new Answer(() => throw new HttpRequestException("refused")));
+        Assert.Equal(ActivationOutcome.Unreachable, (await new VeldetiaLicenseApi(down, "http://127.0.0.1:1/a").ActivateAsync("k", "d")).Outcome);
+    }
+
+    [Fact]
+    public async Task RequestCarriesKeyDeviceAndProduct()
+    {
+        var handler = new Answer(() => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("""{"token":"t"}""") });
+        await new VeldetiaLicenseApi(new HttpClient(handler), "http://127.0.0.1:1/a").ActivateAsync("ABC-123", "fp");
+        Assert.Equal("""{"licenseKey":"ABC-123","deviceFingerprint":"fp","productId":"welritia"}""", handler.Body);
+    }
+
+    [Fact]
+    public async Task ActivationAgainstTheStandInIsRefused()
+    {
+        await using var server = new LicenseServerStandIn().Build(0);
+        await server.StartAsync();
+        var address = server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        var result = await new VeldetiaLicenseApi(new HttpClient(), address + "/api/license/activate").ActivateAsync("ANY-KEY", "fp");
+        Assert.Equal(ActivationOutcome.LicenseNotFound, result.Outcome);
+        Assert.Null(result.Token);
+        await server.StopAsync();
+    }
+}
