@@ -1,5 +1,7 @@
+using System.Text.Json;
 using Beacon.Core;
 using Beacon.Infrastructure;
+using Microsoft.EntityFrameworkCore;
 
 namespace Beacon.Tests;
 
@@ -54,5 +56,150 @@ public class TwitchTokenStoreTests
         Assert.Null(await store.LoadAsync());
         await store.ClearAsync();
         Assert.Empty(secrets.Values);
+    }
+}
+
+public sealed class SettingsStoreTests : IDisposable
+{
+    private sealed class Factory(string path) : IDbContextFactory<BeaconDbContext>
+    {
+        public BeaconDbContext CreateDbContext() =>
+            new(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite(PortableBackupService.Connection(path)).Options);
+    }
+
+    private readonly string _path = Path.Combine(Path.GetTempPath(), $"beacon-stores-{Guid.NewGuid():N}.db");
+    private readonly MemorySecretStore _secrets = new();
+
+    public void Dispose() => File.Delete(_path);
+
+    // Each call is a fresh start of the app over the same database file.
+    private async Task<BeaconRepository> StartAsync()
+    {
+        var repository = new BeaconRepository(new Factory(_path));
+        await repository.InitializeAsync();
+        return repository;
+    }
+
+    [Fact]
+    public async Task SettingsSurviveARestart()
+    {
+        var repository = await StartAsync();
+        await new EulerSettingsStore(repository).SaveAsync(new EulerSettings { Username = "sarah_k" });
+        await new OnboardingStateStore(repository).SaveAsync(new OnboardingState { IsCompleted = true, LastCompletedStep = 3 });
+        await new TikFinitySettingsStore(repository).SaveAsync(new TikFinitySettings { TrackJoins = false, JoinTrackingPolicyVersion = 1, ProcessGifts = false });
+        await new ViewerHudSettingsStore(repository).SaveAsync(new ViewerHudSettings { Width = 500, VisibleFactOrder = ["pets"], Hotkeys = new() { ["ApprovalQueue"] = "F8" } });
+        await new CreatorIdentityStore(repository).SaveAsync(new CreatorIdentity { Platform = Platform.TikTok, Username = "me", StablePlatformUserId = "123" });
+
+        repository = await StartAsync();
+        Assert.Equal("sarah_k", (await new EulerSettingsStore(repository).LoadAsync()).Username);
+        var onboarding = await new OnboardingStateStore(repository).LoadAsync();
+        Assert.True(onboarding.IsCompleted);
+        Assert.Equal(3, onboarding.LastCompletedStep);
+        var tikfinity = await new TikFinitySettingsStore(repository).LoadAsync();
+        Assert.False(tikfinity.TrackJoins);
+        Assert.False(tikfinity.ProcessGifts);
+        var hud = await new ViewerHudSettingsStore(repository).LoadAsync();
+        Assert.Equal(500, hud.Width);
+        Assert.Equal(["pets"], hud.VisibleFactOrder!);
+        Assert.Equal("F8", hud.Hotkeys!["ApprovalQueue"]);
+        Assert.Equal("123", (await new CreatorIdentityStore(repository).LoadAsync()).StablePlatformUserId);
+    }
+
+    [Fact]
+    public async Task BlankOrMissingRowsGiveTheDefaults()
+    {
+        var repository = await StartAsync();
+        await repository.SetSettingAsync("euler.settings", " ");
+        await repository.SetSettingAsync("viewer.hud.settings", "{broken");
+        await repository.SetSettingAsync("creator.identity", "{broken");
+        Assert.Null((await new EulerSettingsStore(repository).LoadAsync()).Username);
+        Assert.False((await new OnboardingStateStore(repository).LoadAsync()).IsCompleted);
+        Assert.Equal("tikfinity", (await new TikFinitySettingsStore(repository).LoadAsync()).ProviderId);
+        Assert.Equal("", (await new CreatorIdentityStore(repository).LoadAsync()).Username);
+        var hud = await new ViewerHudSettingsStore(repository).LoadAsync();
+        Assert.Equal(new ViewerHudSettings().Width, hud.Width);
+        Assert.Equal("Ctrl+Shift+A", hud.Hotkeys!["ApprovalQueue"]);
+    }
+
+    [Fact]
+    public async Task LoadingMigratesOldTikFinityAndHudSettingsOnce()
+    {
+        var repository = await StartAsync();
+        await repository.SetSettingAsync("tikfinity.settings", """{"TrackJoins":false,"JoinTrackingPolicyVersion":0}""");
+        await repository.SetSettingAsync("viewer.hud.settings", """{"Hotkeys":{"Accept":"ctrl+shift+a"},"Width":99999,"NewViewerComment":false,"ReturningViewerComment":false}""");
+        var tikfinity = await new TikFinitySettingsStore(repository).LoadAsync();
+        Assert.True(tikfinity.TrackJoins);
+        Assert.Contains("\"JoinTrackingPolicyVersion\":1", await repository.GetSettingAsync("tikfinity.settings"));
+
+        var hud = await new ViewerHudSettingsStore(repository).LoadAsync();
+        Assert.Equal("Ctrl+Alt+A", hud.Hotkeys!["Accept"]);
+        Assert.Equal("Ctrl+Shift+A", hud.Hotkeys["ApprovalQueue"]);
+        Assert.True(hud.NewViewerComment);
+        Assert.True(hud.Width < 99999);
+        Assert.Equal("Ctrl+Alt+A", (await new ViewerHudSettingsStore(await StartAsync()).LoadAsync()).Hotkeys!["Accept"]);
+    }
+
+    [Fact]
+    public async Task MemoryIntelligenceIgnoresStoredValuesAndKeepsTheBuiltInPolicy()
+    {
+        var repository = await StartAsync();
+        await new MemoryIntelligenceSettingsStore(repository).SaveAsync(new MemoryIntelligenceSettings { LocalOnlyMode = false, AllowedCategories = [] });
+        Assert.Equal(JsonSerializer.Serialize(new MemoryIntelligenceSettings()), await repository.GetSettingAsync("memory.intelligence.settings"));
+        await repository.SetSettingAsync("memory.intelligence.settings", """{"LocalOnlyMode":false}""");
+        var loaded = await new MemoryIntelligenceSettingsStore(await StartAsync()).LoadAsync();
+        Assert.True(loaded.LocalOnlyMode);
+        Assert.True(loaded.IsAllowed(MemoryCategory.Other));
+    }
+
+    [Fact]
+    public async Task ProfileSourceUrlLivesInTheSecretStoreAndIsDeletedWithItsSource()
+    {
+        var repository = await StartAsync();
+        var store = new TikFinityProfileStore(repository, _secrets);
+        var profiles = await store.LoadAsync();
+        var main = Assert.Single(profiles.Profiles);
+        Assert.Equal("Main TikTok", main.Name);
+        main.PersonalSourceUrl = "https://tikfinity.zerody.one/widget/activity-feed?cid=c1&did=d1";
+        main.SourceCustomerId = "c1";
+        main.DockId = "d1";
+        await store.SaveAsync(profiles);
+
+        Assert.Equal(main.PersonalSourceUrl, _secrets.Values[$"tikfinity.source.{main.Id:N}"]);
+        Assert.DoesNotContain("widget", await repository.GetSettingAsync("tikfinity.connection.profiles"));
+        store = new TikFinityProfileStore(await StartAsync(), _secrets);
+        var active = await store.GetActiveAsync();
+        Assert.Equal(main.PersonalSourceUrl, active!.PersonalSourceUrl);
+
+        await store.RemoveSourceAsync(main.Id);
+        Assert.Empty(_secrets.Values);
+        active = await store.GetActiveAsync();
+        Assert.Null(active!.PersonalSourceUrl);
+        Assert.Null(active.SourceCustomerId);
+    }
+
+    [Fact]
+    public async Task ProfileSaveRefusesDuplicateNamesOrSourcesBeforeWritingAnything()
+    {
+        var store = new TikFinityProfileStore(await StartAsync(), _secrets);
+        var clash = new TikFinityProfileCollection { Profiles = [new() { Name = "Main", PersonalSourceUrl = "u1" }, new() { Name = " main ", PersonalSourceUrl = "u2" }] };
+        Assert.Equal("Connection profile names must be unique.", (await Assert.ThrowsAsync<InvalidOperationException>(() => store.SaveAsync(clash))).Message);
+        var sameSource = new TikFinityProfileCollection { Profiles = [new() { Name = "A", SourceCustomerId = "c", DockId = "d" }, new() { Name = "B", SourceCustomerId = "C", DockId = "D" }] };
+        await Assert.ThrowsAsync<InvalidOperationException>(() => store.SaveAsync(sameSource));
+        Assert.Empty(_secrets.Values);
+    }
+
+    [Fact]
+    public async Task ProfilesWithoutCommunityJoinTheOnlyCommunity()
+    {
+        var repository = await StartAsync();
+        await using (var db = new Factory(_path).CreateDbContext())
+        {
+            db.CreatorAccounts.Add(new CreatorAccount { DisplayName = "Channel", Kind = CreatorAccountKind.ChannelCommunity });
+            await db.SaveChangesAsync();
+        }
+        var community = Assert.Single(await repository.GetCommunitiesAsync());
+        await new TikFinityProfileStore(repository, _secrets).LoadAsync();
+        var stored = JsonSerializer.Deserialize<TikFinityProfileCollection>((await repository.GetSettingAsync("tikfinity.connection.profiles"))!)!;
+        Assert.Equal(community.Id, Assert.Single(stored.Profiles).CommunityId);
     }
 }
