@@ -202,4 +202,40 @@ public sealed class SettingsStoreTests : IDisposable
         var stored = JsonSerializer.Deserialize<TikFinityProfileCollection>((await repository.GetSettingAsync("tikfinity.connection.profiles"))!)!;
         Assert.Equal(community.Id, Assert.Single(stored.Profiles).CommunityId);
     }
+
+    [Fact]
+    public async Task CreatorFeaturesClampPreferencesAndCountTopicSessionsOnce()
+    {
+        await StartAsync();
+        var store = new CreatorFeatureStore(new Factory(_path));
+        var creator = Guid.NewGuid();
+        await store.SavePreferencesAsync(new CreatorFeaturePreferences { CreatorAccountId = creator, DeadAirSeconds = 5, CueDurationSeconds = 900, HandsFreeHotkey = " " });
+        var preferences = await store.LoadPreferencesAsync(creator);
+        Assert.Equal((15, 30, "F9"), (preferences.DeadAirSeconds, preferences.CueDurationSeconds, preferences.HandsFreeHotkey));
+
+        Guid first = Guid.NewGuid(), second = Guid.NewGuid();
+        var label = LocalTopicExtractor.Normalize("  Dog   Training ");
+        ExtractedTopic[] topics = [new("Dog training", label, 2), new("dog training", label, 5)];
+        await store.UpsertTopicsAsync(creator, first, topics, DateTimeOffset.UtcNow);
+        await store.UpsertTopicsAsync(creator, first, [new("Dog training", label, 0)], DateTimeOffset.UtcNow);
+        await store.UpsertTopicsAsync(creator, second, [new("Dog training", label, 1)], DateTimeOffset.UtcNow);
+        var topic = Assert.Single(await store.LoadTopicsAsync(creator));
+        Assert.Equal(("dog training", 4, 2), (topic.NormalizedLabel, topic.MentionCount, topic.SessionsDiscussed));
+    }
+
+    [Fact]
+    public async Task InstallFingerprintIsKeptAcrossStartsAndAShortOneIsReplaced()
+    {
+        var root = Directory.CreateTempSubdirectory("beacon-install-").FullName;
+        try
+        {
+            var paths = new WelriTiaPaths(root);
+            var fingerprint = await new InstallIdentityStore(paths).GetFingerprintAsync();
+            Assert.Matches("^[0-9a-f]{64}$", fingerprint);
+            Assert.Equal(fingerprint, await new InstallIdentityStore(paths).GetFingerprintAsync());
+            await File.WriteAllTextAsync(Path.Combine(root, "install-id"), "short");
+            Assert.NotEqual("short", await new InstallIdentityStore(paths).GetFingerprintAsync());
+        }
+        finally { Directory.Delete(root, true); }
+    }
 }
