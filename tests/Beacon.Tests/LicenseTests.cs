@@ -13,9 +13,11 @@ public class LicenseTests
     private sealed class Answer(Func<HttpResponseMessage> reply) : HttpMessageHandler
     {
         public string? Body;
+        public bool Hang;
         protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             Body = await request.Content!.ReadAsStringAsync(cancellationToken);
+            if (Hang) await Task.Delay(Timeout.Infinite, cancellationToken);
             return reply();
         }
     }
@@ -53,7 +55,7 @@ public class LicenseTests
     [Fact]
     public async Task TimeoutAndNetworkFailureAreUnreachable()
     {
-        var slow = new HttpClient(new Answer(() => { Thread.Sleep(300); return new HttpResponseMessage(HttpStatusCode.OK); })) { Timeout = TimeSpan.FromMilliseconds(50) };
+        var slow = new HttpClient(new Answer(() => new HttpResponseMessage(HttpStatusCode.OK)) { Hang = true }) { Timeout = TimeSpan.FromMilliseconds(50) };
         Assert.Equal(ActivationOutcome.Unreachable, (await new VeldetiaLicenseApi(slow, "http://127.0.0.1:1/a").ActivateAsync("k", "d")).Outcome);
         var down = new HttpClient(new Answer(() => throw new HttpRequestException("refused")));
         Assert.Equal(ActivationOutcome.Unreachable, (await new VeldetiaLicenseApi(down, "http://127.0.0.1:1/a").ActivateAsync("k", "d")).Outcome);
