@@ -10,7 +10,7 @@ public sealed record SyncStatus(
     bool Enabled,
     string State,
     string DeviceName,
-    string Group,
+    string? Group,
     Guid Community,
     SyncPlatformScope PlatformScope,
     SyncDevice[] Devices,
