@@ -297,8 +297,8 @@ public sealed class RepositoryTests : IDisposable
         Assert.True(ownership.Applied && File.Exists(ownership.BackupPath));
         Assert.Equal(community.Id, Assert.Single(await _repo.GetViewersAsync(community.Id)).CreatorAccountId);
         Assert.False((await _repo.ApplyOwnershipBackfillAsync()).Applied);
-        Assert.True((await _repo.ApplyStructuredMemoryBackfillAsync()).Applied);
-        Assert.False((await _repo.ApplyStructuredMemoryBackfillAsync()).Applied);
+        // Memories are structured when saved, so the backfill finds nothing to do.
+        Assert.Equal(StructuredMemoryBackfillResult.None, await _repo.ApplyStructuredMemoryBackfillAsync());
         Assert.True((await _repo.RepairFallbackOccurrencesAsync()).Applied);
         Directory.Delete(Path.GetDirectoryName(ownership.BackupPath)!, true);
     }
