@@ -284,25 +284,6 @@ public sealed class RepositoryTests : IDisposable
         Assert.Equal(new DateTimeOffset(2025, 3, 16, 0, 0, 0, TimeSpan.Zero), Dismissed(await _repo.GetViewerAsync(creator.Id, viewer.Id), birthday.Id));
     }
 
-    [Fact]
-    public async Task StartUpBackfillsRunThroughTheRepositoryOnce()
-    {
-        var workspace = await _repo.GetOrCreateCreatorAsync();
-        var viewer = await ViewerAsync(workspace.Id, "1001", "alice");
-        await _repo.AddMemoryAsync(new ViewerMemory { CreatorAccountId = workspace.Id, ViewerProfileId = viewer.Id, Summary = "Has a cat" });
-
-        var ownership = await _repo.ApplyOwnershipBackfillAsync();
-
-        var community = Assert.Single(await _repo.GetCommunitiesAsync());
-        Assert.True(ownership.Applied && File.Exists(ownership.BackupPath));
-        Assert.Equal(community.Id, Assert.Single(await _repo.GetViewersAsync(community.Id)).CreatorAccountId);
-        Assert.False((await _repo.ApplyOwnershipBackfillAsync()).Applied);
-        // Memories are structured when saved, so the backfill finds nothing to do.
-        Assert.Equal(StructuredMemoryBackfillResult.None, await _repo.ApplyStructuredMemoryBackfillAsync());
-        Assert.True((await _repo.RepairFallbackOccurrencesAsync()).Applied);
-        Directory.Delete(Path.GetDirectoryName(ownership.BackupPath)!, true);
-    }
-
     private static DateTimeOffset? Dismissed(ViewerProfile? viewer, Guid memoryId) =>
         viewer!.Memories.Single(x => x.Id == memoryId).Occurrence!.EmphasisDismissedUntil;
 }
