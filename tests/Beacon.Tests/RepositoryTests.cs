@@ -49,6 +49,7 @@ public sealed class RepositoryTests : IDisposable
         await using var db = new BeaconDbContext(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={_path}").Options);
         Assert.Equal(BeaconDbContext.LatestMigrationId, (await db.Database.GetAppliedMigrationsAsync()).Last());
         Assert.Empty(await db.Database.GetPendingMigrationsAsync());
+        Assert.False(db.Database.HasPendingModelChanges());
         Assert.True(await BeaconDbContext.HasOptionalCreatorIdentitySchemaAsync(_path));
         Assert.False(await BeaconDbContext.HasOptionalCreatorIdentitySchemaAsync(_path + ".missing"));
     }
