@@ -70,6 +70,36 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
         await lease.Db.Database.MigrateAsync(cancellationToken);
     }
 
+    /// <summary>The warnings of the last ownership backfill: rows it left alone and why.</summary>
+    public IReadOnlyList<string> OwnershipIgnoredReasons { get; private set; } = [];
+
+    /// <summary>Sorts creator accounts into workspace and community, backing the database file up first when it writes.</summary>
+    public async Task<OwnershipBackfillResult> ApplyOwnershipBackfillAsync(CancellationToken cancellationToken = default)
+    {
+        await using var lease = await OpenAsync(cancellationToken);
+        var result = await OwnershipBackfillRunner.RunAsync(
+            lease.Db, lease.Db.Database.GetDbConnection().DataSource, cancellationToken);
+        lease.Db.ChangeTracker.Clear();
+        OwnershipIgnoredReasons = result.Plan.Warnings;
+        return result;
+    }
+
+    public async Task<StructuredMemoryBackfillResult> ApplyStructuredMemoryBackfillAsync(CancellationToken cancellationToken = default)
+    {
+        await using var lease = await OpenAsync(cancellationToken);
+        var result = await StructuredMemoryBackfill.RunAsync(lease.Db, _zone, cancellationToken);
+        lease.Db.ChangeTracker.Clear();
+        return result;
+    }
+
+    public async Task<OccurrenceRepairResult> RepairFallbackOccurrencesAsync(CancellationToken cancellationToken = default)
+    {
+        await using var lease = await OpenAsync(cancellationToken);
+        var result = await OccurrenceRepair.RunAsync(lease.Db, _zone, cancellationToken);
+        lease.Db.ChangeTracker.Clear();
+        return result;
+    }
+
 
     public async Task<CreatorAccount> GetOrCreateCreatorAsync(CancellationToken cancellationToken = default)
     {

@@ -285,11 +285,6 @@ public sealed class RepositoryTests : IDisposable
         Assert.Equal(new DateTimeOffset(2025, 3, 16, 0, 0, 0, TimeSpan.Zero), Dismissed(await _repo.GetViewerAsync(creator.Id, viewer.Id), birthday.Id));
     }
 
-    [Fact]
-    {
-
-
-    }
 
     private static DateTimeOffset? Dismissed(ViewerProfile? viewer, Guid memoryId) =>
         viewer!.Memories.Single(x => x.Id == memoryId).Occurrence!.EmphasisDismissedUntil;
