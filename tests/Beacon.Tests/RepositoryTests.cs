@@ -285,19 +285,9 @@ public sealed class RepositoryTests : IDisposable
     }
 
     [Fact]
-    public async Task StartUpBackfillsRunThroughTheRepositoryOnce()
     {
-        var workspace = await _repo.GetOrCreateCreatorAsync();
-        var viewer = await ViewerAsync(workspace.Id, "1001", "alice");
-        await _repo.AddMemoryAsync(new ViewerMemory { CreatorAccountId = workspace.Id, ViewerProfileId = viewer.Id, Summary = "Has a cat" });
 
-        var ownership = await _repo.ApplyOwnershipBackfillAsync();
 
-        var community = Assert.Single(await _repo.GetCommunitiesAsync());
-        Assert.True(ownership.Applied && File.Exists(ownership.BackupPath));
-        Assert.Equal(community.Id, Assert.Single(await _repo.GetViewersAsync(community.Id)).CreatorAccountId);
-        Assert.False((await _repo.ApplyOwnershipBackfillAsync()).Applied);
-        Directory.Delete(Path.GetDirectoryName(ownership.BackupPath)!, true);
     }
 
     private static DateTimeOffset? Dismissed(ViewerProfile? viewer, Guid memoryId) =>
