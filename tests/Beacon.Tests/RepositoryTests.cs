@@ -49,6 +49,7 @@ public sealed class RepositoryTests : IDisposable
         await using var db = new BeaconDbContext(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={_path}").Options);
         Assert.Equal(BeaconDbContext.LatestMigrationId, (await db.Database.GetAppliedMigrationsAsync()).Last());
         Assert.Empty(await db.Database.GetPendingMigrationsAsync());
+        Assert.False(db.Database.HasPendingModelChanges());
         Assert.True(await BeaconDbContext.HasOptionalCreatorIdentitySchemaAsync(_path));
         Assert.False(await BeaconDbContext.HasOptionalCreatorIdentitySchemaAsync(_path + ".missing"));
     }
@@ -282,12 +283,6 @@ public sealed class RepositoryTests : IDisposable
         Assert.Equal(new DateTimeOffset(2025, 3, 10, 0, 0, 0, TimeSpan.Zero), Dismissed(await _repo.GetViewerAsync(creator.Id, viewer.Id), exam.Id));
         await _repo.ResolveFollowUpAsync(creator.Id, birthday.Id, FollowUpDecision.Done, now, TimeZoneInfo.Utc);
         Assert.Equal(new DateTimeOffset(2025, 3, 16, 0, 0, 0, TimeSpan.Zero), Dismissed(await _repo.GetViewerAsync(creator.Id, viewer.Id), birthday.Id));
-    }
-
-    [Fact]
-    {
-
-
     }
 
     private static DateTimeOffset? Dismissed(ViewerProfile? viewer, Guid memoryId) =>
