@@ -10,7 +10,7 @@ namespace Beacon.Stubs;
 public sealed class LicenseServerStandIn : IStandIn
 {
     public string Name => "license";
-    public string Usage => "[--port N]  licence server on 127.0.0.1 that refuses every key (default port 5380)";
+    public string Usage => "[--port N]  licence server on 127.0.0.1 that refuses every key (default port 5381)";
 
     public WebApplication Build(int port)
     {
@@ -25,7 +25,7 @@ public sealed class LicenseServerStandIn : IStandIn
     public async Task RunAsync(string[] args, CancellationToken cancellationToken)
     {
         var index = Array.IndexOf(args, "--port");
-        var port = index >= 0 && index + 1 < args.Length ? int.Parse(args[index + 1]) : 5380;
+        var port = index >= 0 && index + 1 < args.Length ? int.Parse(args[index + 1]) : 5381;
         await using var app = Build(port);
         await app.StartAsync(cancellationToken);
         Console.WriteLine($"Licence stand-in: {app.Urls.First()}/api/license/activate (refuses every key)");

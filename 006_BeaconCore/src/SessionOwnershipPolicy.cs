@@ -11,6 +11,13 @@ public static class SessionOwnershipPolicy
             ? new VerifiedSessionOwner(account.StablePlatformUserId.Trim(), "creator")
             : null;
 
+    /// <summary>The TikFinity source's owner; with validateSelection the profile must be the selected one.</summary>
+    public static VerifiedSessionOwner? VerifiedTikFinityFromProfile(
+        TikFinityConnectionProfile profile, Guid fallbackProfileId, bool validateSelection) =>
+        (!validateSelection || profile.Id == fallbackProfileId) && CreatorOwnershipRules.IsRealStableId(profile.SourceCustomerId)
+            ? new VerifiedSessionOwner(profile.SourceCustomerId!.Trim(), "tikfinity")
+            : null;
+
     /// <summary>The creator's confirmed account wins; a TikFinity owner counts only when it has a synchronization token.</summary>
     public static async Task<VerifiedSessionOwner?> SelectLegacySessionOwnerAsync(
         VerifiedSessionOwner? creator,
