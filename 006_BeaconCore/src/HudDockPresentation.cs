@@ -38,6 +38,7 @@ public sealed class HudDockAppearance
     public double TopBarOpacity { get; set; } = 1;
     public double BottomBarOpacity { get; set; } = 1;
     public double FontScale { get; set; } = 1;
+    public ViewerHudContentSize ContentSize { get; set; } = ViewerHudContentSize.Medium;
     public ViewerHudDensity Density { get; set; } = ViewerHudDensity.Compact;
     public bool ShowBorder { get; set; } = true;
     public bool ShowShadow { get; set; } = true;
@@ -49,4 +50,13 @@ public enum ViewerHudDensity
     Compact,
     Standard,
     Relaxed
+}
+
+/// <summary>The dock offers Small, Medium and Large (0–2).</summary>
+public enum ViewerHudContentSize
+{
+    Small,
+    Medium,
+    Large,
+    ExtraLarge
 }
