@@ -1,6 +1,6 @@
 // Stands in for Streamer.bot's HTTP server: POST /DoAction {action:{name}, args:{...}} runs nothing
 // and logs the action it was asked to run. Serves on 127.0.0.1; the port comes from --port (7474 by
-// default, Streamer.bot's own). Point the app at it with WELRITIA_STREAMERBOT_ENDPOINT.
+// default, Streamer.bot's own). The app's default endpoint is that port.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Text.Json.Nodes;

@@ -111,14 +111,13 @@ pair().then(card);setInterval(card,3000)})();
 """;
 }
 
-/// <summary>The pairing code and the paired devices. A code works once, for two minutes, and five wrong tries void it.</summary>
+/// <summary>The pairing code and the paired devices. A code works once, for two minutes.</summary>
 public sealed class CompanionAccess
 {
     private readonly object _gate = new();
     private readonly Dictionary<string, CompanionDevice> _devices = new(StringComparer.Ordinal);
     private string? _code;
     private DateTimeOffset _codeExpiresAt;
-    private int _failures;
 
     public IReadOnlyList<CompanionDevice> Devices { get { lock (_gate) return _devices.Values.OrderBy(d => d.PairedAt).ToArray(); } }
 
@@ -128,7 +127,6 @@ public sealed class CompanionAccess
         {
             _code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
             _codeExpiresAt = DateTimeOffset.UtcNow.AddMinutes(2);
-            _failures = 0;
             return _code;
         }
     }
@@ -140,10 +138,7 @@ public sealed class CompanionAccess
         {
             if (_code is null || DateTimeOffset.UtcNow > _codeExpiresAt) return null;
             if (!CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(code ?? ""), Encoding.UTF8.GetBytes(_code)))
-            {
-                if (++_failures >= 5) _code = null;
                 return null;
-            }
             _code = null;
             var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
             var now = DateTimeOffset.UtcNow;

@@ -56,8 +56,7 @@ public sealed class StreamerBotActionExecutor : ILiveActionExecutor
     {
         // A client created here gets a 2-second timeout. A supplied client keeps its own settings.
         _http = http ?? new HttpClient { Timeout = TimeSpan.FromSeconds(2) };
-        // WELRITIA_STREAMERBOT_ENDPOINT (for example the stand-in's address) replaces the default.
-        _endpoint = endpoint ?? new Uri(Environment.GetEnvironmentVariable("WELRITIA_STREAMERBOT_ENDPOINT") ?? "http://127.0.0.1:7474/DoAction");
+        _endpoint = endpoint ?? new Uri("http://127.0.0.1:7474/DoAction");
         // Only loopback http endpoints are accepted, and this applies to a supplied endpoint as
         // well as the default.
         if (!_endpoint.IsLoopback || _endpoint.Scheme is not "http")

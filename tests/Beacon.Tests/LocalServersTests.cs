@@ -306,14 +306,4 @@ public class CompanionServerTests
         Assert.Empty(server.Access.Devices);
         Assert.Null(server.Access.Pair(code, null));
     }
-
-    [Fact]
-    public void FiveWrongCodesVoidThePairingCode()
-    {
-        var access = new CompanionAccess();
-        var code = access.RenewPairing();
-        for (var i = 0; i < 5; i++) Assert.Null(access.Pair("x", null));
-        Assert.Null(access.Pair(code, null));
-        Assert.NotNull(access.Pair(access.RenewPairing(), null));
-    }
 }
