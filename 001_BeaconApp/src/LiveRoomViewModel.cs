@@ -540,7 +540,7 @@ public sealed partial class LiveRoomViewModel(
                 $"traffic-{viewerIndex}",
                 $"traffic{viewerIndex}",
                 $"Traffic Viewer {viewerIndex + 1}",
-                ChatEventType.Comment,
+                ChatEventType.Chat,
                 text,
                 DateTimeOffset.UtcNow,
                 $"traffic-event-{Guid.NewGuid():N}"));
@@ -794,7 +794,7 @@ public sealed partial class LiveRoomViewModel(
 
     private async Task<ReferencedViewerFocus> FindReferencedViewerAsync(ChatEvent chatEvent, ViewerProfile sender)
     {
-        if (chatEvent.Type != ChatEventType.Comment) return ReferencedViewerFocus.None;
+        if (chatEvent.Type != ChatEventType.Chat) return ReferencedViewerFocus.None;
         var viewers = await _repository.GetViewersAsync(_creatorId);
         return ReferencedViewerFlow.Resolve(chatEvent, sender, viewers, _recall);
     }
@@ -1222,7 +1222,7 @@ public sealed partial class LiveRoomViewModel(
                 // only moves on a first appearance.
                 if (result.Viewer is not null && _uniqueViewers.Add(result.Viewer.Id))
                     UniqueViewerCount = _uniqueViewers.Count;
-                if (chatEvent.Type == ChatEventType.Comment)
+                if (chatEvent.Type == ChatEventType.Chat)
                 {
                     MessageCount++;
                     // While chat is paused, comments still count toward MessageCount but are not

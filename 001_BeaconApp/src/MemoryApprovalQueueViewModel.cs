@@ -213,7 +213,7 @@ public sealed class MemoryApprovalQueueViewModel : ObservableObject
         // Any reading with an event context records a one-time occurrence with no dates on the new
         // memory.
         if (reading is not null && reading.EventContext != MemoryEventContext.None)
-            await _repository.SetMemoryOccurrenceAsync(_creatorId, memory.Id, null, null, OccurrenceRecurrence.OneTime);
+            await _repository.SetMemoryOccurrenceAsync(_creatorId, memory.Id, null, null, OccurrenceRecurrence.None);
         return true;
     }
 

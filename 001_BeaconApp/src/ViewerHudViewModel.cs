@@ -420,14 +420,14 @@ public sealed partial class ViewerHudViewModel : ObservableObject
         if (result.Viewer is null) return false;
         PendingSuggestions = await _repository.CountPendingSuggestionsAsync(_viewerCreatorId);
         var card = result.CardDiagnostics;
-        var isGreeting = result.Event.Type == ChatEventType.Message && !result.WasIgnored && !result.IsCreatorAccount;
+        var isGreeting = result.Event.Type == ChatEventType.Chat && !result.WasIgnored && !result.IsCreatorAccount;
         var context = new ViewerHudEventContext(
             result.Viewer, result.Event.Type,
             card?.IsFirstComment ?? false,
             card?.ViewerCreated ?? false,
             card?.HasApprovedMemories == true || (result.Event.Type == ChatEventType.Gift && result.ViewerCardShown),
             card?.HasUnresolvedReminder ?? false,
-            result.Event.Type == ChatEventType.Message && card?.IsFirstComment != true,
+            result.Event.Type == ChatEventType.Chat && card?.IsFirstComment != true,
             result.Event.OccurredAt, result.Recall, isReferencedViewer,
             result.ViewerCardShown || isGreeting);
         var presentation = _controller.Handle(context, _settings);

@@ -439,7 +439,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         return viewer.Memories
             .Where(m => !m.IsArchived && m.Summary.Contains("birthday", StringComparison.OrdinalIgnoreCase))
             .Select(m => m.Occurrence is { } occurrence
-                ? new DateTimeOffset((occurrence.Recurrence == OccurrenceRecurrence.Annually
+                ? new DateTimeOffset((occurrence.Recurrence == OccurrenceRecurrence.Annual
                     ? TemporalResolver.NextAnnual(occurrence.StartsOn, today)
                     : occurrence.StartsOn).ToDateTime(TimeOnly.MinValue), TimeSpan.Zero)
                 : m.ExpiresAt)

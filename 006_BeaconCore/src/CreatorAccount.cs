@@ -4,7 +4,6 @@ public enum CreatorAccountKind
 {
     CompatibilityLocalCreator,
     Workspace,
-    Community,
     ChannelCommunity,
     Legacy,
     MyProfile

@@ -33,8 +33,8 @@ public static class CreatorOwnershipRules
         var others = accounts.Where(x => x.Id != workspaceId).ToList();
         if (activeCommunityId is { } active && others.FirstOrDefault(x => x.Id == active) is { } chosen) return chosen;
         return others
-            .Where(x => x.Kind is CreatorAccountKind.Community or CreatorAccountKind.ChannelCommunity || viewerCount(x.Id) > 0)
-            .OrderByDescending(x => x.Kind is CreatorAccountKind.Community or CreatorAccountKind.ChannelCommunity)
+            .Where(x => x.Kind == CreatorAccountKind.ChannelCommunity || viewerCount(x.Id) > 0)
+            .OrderByDescending(x => x.Kind == CreatorAccountKind.ChannelCommunity)
             .ThenByDescending(x => viewerCount(x.Id)).ThenBy(x => x.CreatedAt).ThenBy(x => x.Id)
             .FirstOrDefault();
     }

@@ -48,7 +48,6 @@ public enum OccurrencePrecision
 public enum OccurrenceRecurrence
 {
     None,
-    OneTime,
     Annual
 }
 
