@@ -596,7 +596,7 @@ public sealed partial class TikFinitySetupViewModel : ObservableObject
         LastEventTime = status.LastEventAt?.ToLocalTime().ToString("g") ?? "No events received";
         // Math.Max keeps the displayed count from going down. For example, with 3 shown and a
         // status attempt of 1, the count stays 3. With 3 shown and an attempt of 5, it becomes 5.
-        ReconnectCount = Math.Max(ReconnectCount, status.ReconnectAttempt);
+        ReconnectCount = Math.Max(ReconnectCount, status.AttemptCount);
         if (SelectedProfile != null)
         {
             SelectedProfile.ReconnectCount = ReconnectCount;

@@ -16,6 +16,7 @@ public sealed class EulerConnector : ILiveConnector, IChatConnector
     private EulerGrantClient _grantClient;
     private IEulerSocketFactory _socketFactory;
     private IEulerSettingsStore _settings;
+    private readonly Uri _socketEndpoint;
     private readonly object _gate = new();
     private EulerChatSession? _activeSession;
 
@@ -23,12 +24,14 @@ public sealed class EulerConnector : ILiveConnector, IChatConnector
         ILogger<EulerConnector> logger,
         EulerGrantClient grantClient,
         IEulerSocketFactory socketFactory,
-        IEulerSettingsStore settingsStore)
+        IEulerSettingsStore settingsStore,
+        EulerEndpoints? endpoints = null)
     {
         _logger = logger;
         _grantClient = grantClient;
         _socketFactory = socketFactory;
         _settings = settingsStore;
+        _socketEndpoint = endpoints?.Socket ?? new Uri("wss://ws.eulerstream.com");
         Status = new ConnectorStatus(ConnectorState.Stopped, "TikTok Direct is not connected.");
     }
 
@@ -61,7 +64,7 @@ public sealed class EulerConnector : ILiveConnector, IChatConnector
             // The session is created but not started. The caller owns StartAsync, and an empty or
             // invalid normalized username is reported by the session as NeedsAttention rather than
             // rejected here.
-            _activeSession = new EulerChatSession(username, _grantClient, _socketFactory, _logger);
+            _activeSession = new EulerChatSession(username, _grantClient, _socketFactory, _logger, _socketEndpoint);
             _activeSession.StatusChanged += OnStatusChanged;
             _activeSession.EventReceived += OnEventReceived;
             return _activeSession;
@@ -123,6 +126,7 @@ public sealed class EulerChatSession : IChatSession
     private readonly EulerGrantClient _grantClient;
     private readonly IEulerSocketFactory _socketFactory;
     private readonly ILogger _logger;
+    private readonly Uri _socketEndpoint;
 
     private CancellationTokenSource? _lifetime;
     private Task? _runTask;
@@ -134,12 +138,13 @@ public sealed class EulerChatSession : IChatSession
 
     public Guid SessionId { get; } = Guid.NewGuid();
 
-    public EulerChatSession(string username, EulerGrantClient grantClient, IEulerSocketFactory socketFactory, ILogger logger)
+    public EulerChatSession(string username, EulerGrantClient grantClient, IEulerSocketFactory socketFactory, ILogger logger, Uri socketEndpoint)
     {
         _username = username;
         _grantClient = grantClient;
         _socketFactory = socketFactory;
         _logger = logger;
+        _socketEndpoint = socketEndpoint;
     }
 
     public event Action<Beacon.Core.ChatEvent>? EventReceived;
@@ -237,7 +242,7 @@ public sealed class EulerChatSession : IChatSession
                 var wasNotLive = false;
                 try
                 {
-                    var endpoint = BuildEndpoint(_username, grant.Grant!.Credential);
+                    var endpoint = BuildEndpoint(_socketEndpoint, _username, grant.Grant!.Credential);
                     await socket.ConnectAsync(endpoint, cancellationToken);
                     // The backoff resets only after the socket actually opens. A grant that
                     // succeeds but is followed by a failed connect keeps climbing the retry
@@ -345,8 +350,8 @@ public sealed class EulerChatSession : IChatSession
                 RetryDelays[Math.Min(attempt, RetryDelays.Length - 1)]),
     };
 
-    private static Uri BuildEndpoint(string username, string jwt) =>
-        new Uri("wss://ws.eulerstream.com?uniqueId=" + Uri.EscapeDataString(username)
+    private static Uri BuildEndpoint(Uri socketEndpoint, string username, string jwt) =>
+        new Uri(socketEndpoint.GetLeftPart(UriPartial.Path) + "?uniqueId=" + Uri.EscapeDataString(username)
             + "&jwtKey=" + Uri.EscapeDataString(jwt));
 
     private async Task ReceiveLoopAsync(IEulerSocket socket, CancellationToken cancellationToken)

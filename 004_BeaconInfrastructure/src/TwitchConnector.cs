@@ -22,6 +22,24 @@ public sealed class TwitchConnector : ILiveConnector, IChatConnector, IAsyncDisp
     private ChatSession? _chatSession;
     private CancellationTokenSource? _validation;
 
+    public TwitchConnector(
+        TwitchAuthenticationService authentication,
+        ITwitchSocketFactory sockets,
+        ITwitchSubscriptionClient subscriptions,
+        TwitchApplication application,
+        ILogger<TwitchConnector> logger,
+        TimeProvider? clock = null)
+    {
+        _authentication = authentication;
+        _clock = clock ?? TimeProvider.System;
+        _logger = logger;
+        IsAvailable = !string.IsNullOrWhiteSpace(application.ClientId);
+        Status = new ConnectorStatus(ConnectorState.Off, "Twitch is not connected.", Platform: Platform.Twitch);
+        _session = new TwitchEventSubSession(sockets, subscriptions, SubscriptionsForCreator, logger, _clock, endpoint: application.EventSubUri);
+        _session.NotificationReceived += OnNotification;
+        _session.StatusChanged += OnSessionStatus;
+    }
+
     /// <inheritdoc />
     public string Name => "Twitch";
 

@@ -27,6 +27,7 @@ public sealed class TwitchEventSubSession : IAsyncDisposable
     private readonly object _gate = new();
     private Func<IReadOnlyList<TwitchSubscription>> _subscriptionPlan;
     private ILogger _log;
+    private readonly Uri _endpoint;
     private CancellationTokenSource? _lifetime;
     private Task? _runTask;
     private ITwitchSocket? _socket;
@@ -39,7 +40,7 @@ public sealed class TwitchEventSubSession : IAsyncDisposable
     /// <param name="sockets">Injected so the reconnection, reply deadline and reconnect-address handling are covered without opening a real socket.</param>
     public TwitchEventSubSession(ITwitchSocketFactory sockets, ITwitchSubscriptionClient subscriptions,
         Func<IReadOnlyList<TwitchSubscription>> subscriptionPlan, ILogger log,
-        TimeProvider? clock = null, TwitchMessageDeduplicator? deduplicator = null)
+        TimeProvider? clock = null, TwitchMessageDeduplicator? deduplicator = null, Uri? endpoint = null)
     {
         ArgumentNullException.ThrowIfNull(sockets);
         ArgumentNullException.ThrowIfNull(subscriptions);
@@ -51,6 +52,7 @@ public sealed class TwitchEventSubSession : IAsyncDisposable
         _subscriptionPlan = subscriptionPlan;
         _clock = clock ?? TimeProvider.System;
         _deduplicator = deduplicator ?? new TwitchMessageDeduplicator(_clock);
+        _endpoint = endpoint ?? TwitchEventSubProtocol.EndpointUri;
     }
 
     /// <summary>Receives every event the channel's subscriptions deliver, after duplicate message ids are dropped.</summary>
@@ -114,7 +116,7 @@ public sealed class TwitchEventSubSession : IAsyncDisposable
     private async Task RunAsync(CancellationToken cancellationToken)
     {
         var attempt = 0;
-        var endpoint = TwitchEventSubProtocol.EndpointUri;
+        var endpoint = _endpoint;
         var carriesSubscriptions = false;
         while (!cancellationToken.IsCancellationRequested)
         {
@@ -123,7 +125,7 @@ public sealed class TwitchEventSubSession : IAsyncDisposable
             try
             {
                 SetStatus(new ConnectorStatus(attempt == 0 ? ConnectorState.Connecting : ConnectorState.Reconnecting,
-                    attempt == 0 ? "Connecting to Twitch." : "Reconnecting to Twitch.", Attempt: attempt, Platform: Platform.Twitch));
+                    attempt == 0 ? "Connecting to Twitch." : "Reconnecting to Twitch.", AttemptCount: attempt, Platform: Platform.Twitch));
                 socket = _sockets.Create();
                 _socket = socket;
                 _log?.LogInformation(TwitchDiagnostics.SocketConnecting, "Opening the Twitch event socket to {TwitchHost} (attempt {Attempt}, reconnect address {IsReconnectAddress}).",
@@ -136,7 +138,7 @@ public sealed class TwitchEventSubSession : IAsyncDisposable
                 // address inherits them, and subscribing there too would stack a second set for this channel.
                 // Returning to the default address after one carried the old subscriptions over is a fresh session.
                 (endpoint, carriesSubscriptions) = outcome.ReconnectTo is null
-                    ? (TwitchEventSubProtocol.EndpointUri, false)
+                    ? (_endpoint, false)
                     : (new Uri(outcome.ReconnectTo), true);
                 // A replacement address or a welcome resets the backoff to zero. Only failures
                 // before any welcome make it grow. For example, three failed opens in a row give
@@ -155,10 +157,10 @@ public sealed class TwitchEventSubSession : IAsyncDisposable
             catch (Exception ex)
             {
                 _log?.LogWarning(TwitchDiagnostics.SocketConnectFailed, ex, "The Twitch event socket could not be opened (attempt {Attempt}).", attempt + 1);
-                SetStatus(new ConnectorStatus(ConnectorState.Reconnecting, "WelriTia lost its connection to Twitch and is trying again.", Attempt: ++attempt, Platform: Platform.Twitch));
+                SetStatus(new ConnectorStatus(ConnectorState.Reconnecting, "WelriTia lost its connection to Twitch and is trying again.", AttemptCount: ++attempt, Platform: Platform.Twitch));
                 // Any failure goes back to the default address with no inherited subscriptions.
                 // The next welcome then subscribes again.
-                endpoint = TwitchEventSubProtocol.EndpointUri;
+                endpoint = _endpoint;
                 carriesSubscriptions = false;
             }
             finally

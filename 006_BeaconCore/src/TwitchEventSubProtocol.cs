@@ -6,10 +6,8 @@ namespace Beacon.Core;
 /// <summary>Twitch's EventSub WebSocket: its address, close codes and message envelope.</summary>
 public static class TwitchEventSubProtocol
 {
-    /// <summary>Twitch's address, unless the WELRITIA_TWITCH_EVENTSUB_URL setting points elsewhere (a stand-in).</summary>
-    public static Uri EndpointUri => new(Environment.GetEnvironmentVariable("WELRITIA_TWITCH_EVENTSUB_URL") is { Length: > 0 } url
-        ? url
-        : "wss://eventsub.wss.twitch.tv/ws");
+    /// <summary>Twitch's own address; a session may be given another (a stand-in) from settings.</summary>
+    public static Uri EndpointUri { get; } = new("wss://eventsub.wss.twitch.tv/ws");
 
     /// <summary>4001 (the client sent a message) and 4003 (no subscription in time) would only repeat on a new socket.</summary>
     public static bool ShouldReconnect(int? closeCode) => closeCode is not (4001 or 4003);
