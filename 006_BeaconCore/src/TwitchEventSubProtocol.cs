@@ -47,8 +47,9 @@ public static class TwitchEventSubProtocol
             var payload = GetObject(root, "payload");
             var session = GetObject(payload, "session");
             var subscription = GetObject(payload, "subscription");
+            var data = GetObject(payload, "event");
             var keepalive = session.ValueKind == JsonValueKind.Object && session.TryGetProperty("keepalive_timeout_seconds", out var seconds)
-                            && seconds.TryGetInt32(out var s) ? TimeSpan.FromSeconds(s) : (TimeSpan?)null;
+                            && seconds.ValueKind == JsonValueKind.Number && seconds.TryGetInt32(out var s) ? TimeSpan.FromSeconds(s) : (TimeSpan?)null;
             return new TwitchEventSubMessage(
                 type.Value,
                 GetString(metadata, "message_id"),
@@ -58,7 +59,7 @@ public static class TwitchEventSubProtocol
                 GetString(session, "reconnect_url"),
                 GetString(subscription, "type") ?? GetString(metadata, "subscription_type") ?? string.Empty,
                 GetString(subscription, "status"),
-                GetObject(payload, "event").Clone());
+                data.ValueKind == JsonValueKind.Object ? data.Clone() : default);
         }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {
