@@ -27,7 +27,7 @@ public sealed partial class SyncViewModel : ObservableObject
     public SyncPlatformScope[] PlatformScopes { get; }
     public bool CanEditPlatformScope => !IsBusy;
 
-    public SyncViewModel(CommunitySyncService sync, IDbContextFactory<BeaconDbContext> factory) { this.sync = sync; this.factory = factory; _deviceName = Environment.MachineName; _status = "Disabled"; _canSetUp = true; _platformScope = SyncPlatformScope.XboxExpansion; PlatformScopes = Enum.GetValues<SyncPlatformScope>(); }
+    public SyncViewModel(CommunitySyncService sync, IDbContextFactory<BeaconDbContext> factory) { this.sync = sync; this.factory = factory; _deviceName = Environment.MachineName; _status = "Disabled"; _canSetUp = true; _platformScope = SyncPlatformScope.Both; PlatformScopes = Enum.GetValues<SyncPlatformScope>(); }
 
     partial void OnIsBusyChanged(bool value) => OnPropertyChanged(nameof(CanEditPlatformScope));
 
@@ -40,10 +40,10 @@ public sealed partial class SyncViewModel : ObservableObject
             var savedPlatformScope = await db.AppSettings.AsNoTracking().FirstOrDefaultAsync(x => x.Key==PlatformScopePreferenceKey);
             // A configured group's scope wins over the locally saved preference; the preference
             // only applies before setup, and an unknown or undefined stored value falls back to
-            // XboxExpansion.
+            // Both.
             PlatformScope = sync.Status.Group != null
                 ? sync.Status.PlatformScope
-                : Enum.TryParse<SyncPlatformScope>(savedPlatformScope?.Value, out var saved) && Enum.IsDefined(saved) ? saved : SyncPlatformScope.XboxExpansion;
+                : Enum.TryParse<SyncPlatformScope>(savedPlatformScope?.Value, out var saved) && Enum.IsDefined(saved) ? saved : SyncPlatformScope.Both;
             Refresh(true); } }
     /// <summary>
     /// Status is rewritten only when the service state changes or when forced, so a message set by
