@@ -52,7 +52,8 @@ public sealed class TwitchStandIn : IStandIn
             var type = body["type"]?.GetValue<string>() ?? string.Empty;
             if (!_sessions.ContainsKey(sessionId))
                 return Results.Json(new { error = "Bad Request", status = 400, message = "websocket transport session does not exist or has already disconnected" }, statusCode: 400);
-            Subscriptions[(sessionId, type)] = body["condition"]?["broadcaster_user_id"]?.GetValue<string>() ?? string.Empty;
+            if (!Subscriptions.TryAdd((sessionId, type), body["condition"]?["broadcaster_user_id"]?.GetValue<string>() ?? string.Empty))
+                return Results.Json(new { error = "Conflict", status = 409, message = "subscription already exists" }, statusCode: 409);
             return Results.Json(new { data = new[] { Subscription(sessionId, type, "enabled") }, total = Subscriptions.Count, total_cost = 0, max_total_cost = 10 }, statusCode: 202);
         });
         app.Map("/ws", async context =>

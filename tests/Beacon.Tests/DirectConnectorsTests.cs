@@ -120,14 +120,6 @@ public class EulerConnectorTests
 
 public class TwitchConnectorTests
 {
-    private sealed class MemorySecrets : ISecretStore
-    {
-        private readonly ConcurrentDictionary<string, string> _values = new();
-        public Task<string?> GetAsync(string key, CancellationToken cancellationToken = default) => Task.FromResult(_values.TryGetValue(key, out var v) ? v : null);
-        public Task SaveAsync(string key, string value, CancellationToken cancellationToken = default) { _values[key] = value; return Task.CompletedTask; }
-        public Task DeleteAsync(string key, CancellationToken cancellationToken = default) { _values.TryRemove(key, out _); return Task.CompletedTask; }
-    }
-
     private sealed record Setup(TwitchStandIn StandIn, WebApplication App, TwitchConnector Connector, TwitchAuthenticationService Authentication,
         TwitchRuntimeConnection Runtime, ConcurrentQueue<ChatEvent> Events) : IAsyncDisposable
     {
@@ -145,7 +137,7 @@ public class TwitchConnectorTests
         await app.StartAsync();
         var address = app.Urls.First();
         var application = new TwitchApplication(clientId, new Uri(address + "/oauth2/validate"), new Uri(address + "/helix/"), new Uri(address.Replace("http", "ws") + "/ws"));
-        var tokens = new TwitchTokenStore(new MemorySecrets());
+        var tokens = new TwitchTokenStore(new MemorySecretStore());
         if (token is not null) await tokens.SaveAsync(new TwitchTokens(token, null, DateTimeOffset.UtcNow.AddHours(4), ["user:read:chat"], null, null));
         var http = new HttpClient();
         var authentication = new TwitchAuthenticationService(tokens, http, application);
@@ -196,8 +188,8 @@ public class TwitchConnectorTests
         await Eventually.Until(() => standIn.ReconnectConnections == 1 && setup.Connector.Status.Message == "Connected to Twitch.");
         await standIn.HandleLineAsync("chat tom still here");
         await Eventually.Until(() => setup.Events.Count == 1);
-        // The new socket carries the old subscriptions, so none were created again.
-        Assert.Equal(5, standIn.Subscriptions.Count);
+        // The new socket carries the old subscriptions; creating them again would be refused as a conflict.
+        Assert.Equal("Connected to Twitch.", setup.Connector.Status.Message);
 
         await standIn.HandleLineAsync("revoke channel.chat.message");
         await Eventually.Until(() => setup.Connector.Status.Message == "Twitch withdrew part of WelriTia's access. Reconnect Twitch to restore it.");

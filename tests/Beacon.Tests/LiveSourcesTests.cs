@@ -25,25 +25,24 @@ public class TikFinityConnectorTests
 
         var session = await connector.ConnectAsync(Guid.NewGuid());
         await session.StartAsync();
-        await LiveWait.Until(() => standIn.ClientCount == 1 && connector.Status.State == ConnectorState.Connected);
+        await Eventually.Until(() => standIn.ClientCount == 1 && connector.Status.State == ConnectorState.Connected);
         Assert.Equal([ConnectorState.Connecting, ConnectorState.Connected], statuses.Select(s => s.State));
 
         await standIn.SendLineAsync("chat sarah_k hi again!");
         await standIn.SendLineAsync("again");
         await standIn.SendLineAsync("gift tom Rose 3");
-        await LiveWait.Until(() => events.Count == 2);
-        await Task.Delay(100);
+        await Eventually.Until(() => events.Count == 2);
         Assert.Equal([ChatEventType.Chat, ChatEventType.Gift], events.Select(e => e.Type));
         Assert.Equal("hi again!", events.First().Message);
 
         await standIn.SendLineAsync("end");
-        await LiveWait.Until(() => statuses.Any(s => s.LiveEndedAt is not null));
+        await Eventually.Until(() => statuses.Any(s => s.LiveEndedAt is not null));
         Assert.Equal(ConnectorState.Connected, statuses.Last(s => s.LiveEndedAt is not null).State);
 
         statuses.Clear();
         await standIn.SendLineAsync("drop");
-        await LiveWait.Until(() => statuses.Any(s => s.State == ConnectorState.Degraded));
-        await LiveWait.Until(() => standIn.ClientCount == 1 && connector.Status.State == ConnectorState.Connected);
+        await Eventually.Until(() => statuses.Any(s => s.State == ConnectorState.Degraded));
+        await Eventually.Until(() => standIn.ClientCount == 1 && connector.Status.State == ConnectorState.Connected);
         var states = statuses.Select(s => s.State).ToArray();
         Assert.Equal([ConnectorState.Degraded, ConnectorState.Reconnecting, ConnectorState.Connected], states);
         Assert.Equal(1, statuses.First().AttemptCount);
@@ -61,9 +60,9 @@ public class TikFinityConnectorTests
         var endpoint = await standIn.StartAsync(0);
         var quiet = new TikFinityConnector(new ProfileStore(endpoint.AbsoluteUri), new ClientWebSocketFactory(), TimeSpan.FromMilliseconds(200));
         await (await quiet.ConnectAsync(Guid.NewGuid())).StartAsync();
-        await LiveWait.Until(() => quiet.Status.State == ConnectorState.Stale);
+        await Eventually.Until(() => standIn.ClientCount == 1 && quiet.Status.State == ConnectorState.Stale);
         await standIn.SendLineAsync("hello");
-        await LiveWait.Until(() => quiet.Status is { State: ConnectorState.Connected, LastEventAt: not null });
+        await Eventually.Until(() => quiet.Status is { State: ConnectorState.Connected, LastEventAt: not null });
         await quiet.DisconnectAsync();
 
         var closed = new TcpListener(IPAddress.Loopback, 0);
@@ -72,7 +71,7 @@ public class TikFinityConnectorTests
         closed.Stop();
         var missing = new TikFinityConnector(new ProfileStore($"ws://127.0.0.1:{port}/"), new ClientWebSocketFactory());
         await (await missing.ConnectAsync(Guid.NewGuid())).StartAsync();
-        await LiveWait.Until(() => missing.Status.State == ConnectorState.Degraded);
+        await Eventually.Until(() => missing.Status.State == ConnectorState.Degraded);
         Assert.Equal(1, missing.Status.AttemptCount);
         await missing.DisconnectAsync();
     }
@@ -135,7 +134,7 @@ public class BetterTokTests
     [Fact]
     public async Task TokenedPostBecomesChatEventOthersAreRefused()
     {
-        var tokens = new BetterTokTokenStore(new Secrets());
+        var tokens = new BetterTokTokenStore(new MemorySecretStore());
         var token = await tokens.GetOrCreateAsync();
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -159,14 +158,6 @@ public class BetterTokTests
 
         await tokens.RegenerateAsync();
         Assert.Equal(HttpStatusCode.Unauthorized, (await Post(token, """{"username":"x","comment":"y"}""")).StatusCode);
-    }
-
-    private sealed class Secrets : ISecretStore
-    {
-        private readonly ConcurrentDictionary<string, string> _values = new();
-        public Task<string?> GetAsync(string key, CancellationToken cancellationToken = default) => Task.FromResult(_values.GetValueOrDefault(key));
-        public Task SaveAsync(string key, string value, CancellationToken cancellationToken = default) { _values[key] = value; return Task.CompletedTask; }
-        public Task DeleteAsync(string key, CancellationToken cancellationToken = default) { _values.TryRemove(key, out _); return Task.CompletedTask; }
     }
 }
 
@@ -257,17 +248,4 @@ internal sealed class LiveSettingsStore : ITikFinitySettingsStore
     public TikFinitySettings Value { get; } = new();
     public Task<TikFinitySettings> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(Value);
     public Task SaveAsync(TikFinitySettings settings, CancellationToken cancellationToken = default) => Task.CompletedTask;
-}
-
-internal static class LiveWait
-{
-    public static async Task Until(Func<bool> condition, int milliseconds = 5000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(milliseconds);
-        while (!condition())
-        {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("The condition was not met in time.");
-            await Task.Delay(20);
-        }
-    }
 }
