@@ -13,18 +13,17 @@ public sealed class VeldetiaLicenseApi(HttpClient http, string endpoint) : ILice
     /// Uses the fixed default activation endpoint.
     /// </summary>
     public VeldetiaLicenseApi(HttpClient http)
-        : this(http, DefaultEndpoint)
+        : this(http, "https://veldetia.gg/api/license/activate")
     {
     }
 
-    public const string DefaultEndpoint = "https://veldetia.gg/api/license/activate";
     public const string EndpointSettingKey = "license.endpoint";
 
     /// <summary>
     /// Uses the endpoint stored in the <c>license.endpoint</c> setting when one is set, else the default.
     /// </summary>
     public static async Task<VeldetiaLicenseApi> FromSettingsAsync(HttpClient http, IBeaconRepository settings, CancellationToken cancellationToken = default) =>
-        new(http, await settings.GetSettingAsync(EndpointSettingKey, cancellationToken) is { Length: > 0 } endpoint ? endpoint : DefaultEndpoint);
+        await settings.GetSettingAsync(EndpointSettingKey, cancellationToken) is { Length: > 0 } endpoint ? new(http, endpoint) : new(http);
 
     public async Task<ActivationResult> ActivateAsync(string licenseKey, string deviceFingerprint, CancellationToken cancellationToken = default)
     {

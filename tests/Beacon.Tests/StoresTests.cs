@@ -2,6 +2,7 @@ using System.Text.Json;
 using Beacon.Core;
 using Beacon.Infrastructure;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
@@ -61,13 +62,8 @@ public class TwitchTokenStoreTests
 
 public sealed class SettingsStoreTests : IDisposable
 {
-    private sealed class Factory(string path) : IDbContextFactory<BeaconDbContext>
-    {
-        public BeaconDbContext CreateDbContext() =>
-            new(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite(PortableBackupService.Connection(path)).Options);
-    }
-
     private readonly string _path = Path.Combine(Path.GetTempPath(), $"beacon-stores-{Guid.NewGuid():N}.db");
+    private PooledDbContextFactory<BeaconDbContext> Factory => new(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite(PortableBackupService.Connection(_path)).Options);
     private readonly MemorySecretStore _secrets = new();
 
     public void Dispose() => File.Delete(_path);
@@ -75,7 +71,7 @@ public sealed class SettingsStoreTests : IDisposable
     // Each call is a fresh start of the app over the same database file.
     private async Task<BeaconRepository> StartAsync()
     {
-        var repository = new BeaconRepository(new Factory(_path));
+        var repository = new BeaconRepository(Factory);
         await repository.InitializeAsync();
         return repository;
     }
@@ -192,7 +188,7 @@ public sealed class SettingsStoreTests : IDisposable
     public async Task ProfilesWithoutCommunityJoinTheOnlyCommunity()
     {
         var repository = await StartAsync();
-        await using (var db = new Factory(_path).CreateDbContext())
+        await using (var db = Factory.CreateDbContext())
         {
             db.CreatorAccounts.Add(new CreatorAccount { DisplayName = "Channel", Kind = CreatorAccountKind.ChannelCommunity });
             await db.SaveChangesAsync();
@@ -207,7 +203,7 @@ public sealed class SettingsStoreTests : IDisposable
     public async Task CreatorFeaturesClampPreferencesAndCountTopicSessionsOnce()
     {
         await StartAsync();
-        var store = new CreatorFeatureStore(new Factory(_path));
+        var store = new CreatorFeatureStore(Factory);
         var creator = Guid.NewGuid();
         await store.SavePreferencesAsync(new CreatorFeaturePreferences { CreatorAccountId = creator, DeadAirSeconds = 5, CueDurationSeconds = 900, HandsFreeHotkey = " " });
         var preferences = await store.LoadPreferencesAsync(creator);

@@ -9,15 +9,7 @@ namespace Beacon.Tests;
 
 public sealed class SyncTests : IAsyncLifetime
 {
-    private sealed class MemorySecrets : ISecretStore
-    {
-        public readonly Dictionary<string, string> Values = [];
-        public Task<string?> GetAsync(string key, CancellationToken cancellationToken = default) => Task.FromResult(Values.GetValueOrDefault(key));
-        public Task SaveAsync(string key, string value, CancellationToken cancellationToken = default) { Values[key] = value; return Task.CompletedTask; }
-        public Task DeleteAsync(string key, CancellationToken cancellationToken = default) { Values.Remove(key); return Task.CompletedTask; }
-    }
-
-    private sealed record Pc(string Path, BeaconRepository Repository, Guid Community, MemorySecrets Secrets, CommunitySyncService Sync);
+    private sealed record Pc(string Path, BeaconRepository Repository, Guid Community, MemorySecretStore Secrets, CommunitySyncService Sync);
 
     private readonly string _dir = Directory.CreateTempSubdirectory("beacon-sync-").FullName;
     private readonly HttpClient _http = new();
@@ -41,7 +33,7 @@ public sealed class SyncTests : IAsyncLifetime
             new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={path};Pooling=False").Options));
         await repository.InitializeAsync();
         await repository.SetSettingAsync(HttpSyncTransport.RelaySettingKey, _relay.Urls.First() + "/");
-        var secrets = new MemorySecrets();
+        var secrets = new MemorySecretStore();
         var pc = new Pc(path, repository, (await repository.GetOrCreateCreatorAsync()).Id, secrets,
             new CommunitySyncService(path, secrets, new HttpSyncTransport(_http, repository)));
         await pc.Sync.InitializeAsync();
