@@ -226,7 +226,7 @@ public sealed partial class ViewerHudViewModel : ObservableObject
                     // block limit returns false even though it exists in the data.
                     var row = Blocks.FirstOrDefault(x => x.IsFollowUp && x.MemoryId == command.ItemId);
                     if (row is null) return false;
-                    await ResolveFollowUpAsync(row, command.Action == "follow-up-done" ? FollowUpDecision.Done : command.Action == "follow-up-snooze" ? FollowUpDecision.Snooze : FollowUpDecision.Dismiss);
+                    await ResolveFollowUpAsync(row, command.Action == "follow-up-done" ? FollowUpDecision.Done : command.Action == "follow-up-snooze" ? FollowUpDecision.Snooze : FollowUpDecision.Dismissed);
                     break;
                 case "preference":
                     // Category and preference arrive from the browser as raw values.
@@ -491,7 +491,7 @@ public sealed partial class ViewerHudViewModel : ObservableObject
 
     [RelayCommand] private Task FollowUpDoneAsync(ViewerHudBlockContent row) => ResolveFollowUpAsync(row, FollowUpDecision.Done);
     [RelayCommand] private Task FollowUpSnoozeAsync(ViewerHudBlockContent row) => ResolveFollowUpAsync(row, FollowUpDecision.Snooze);
-    [RelayCommand] private Task FollowUpDismissAsync(ViewerHudBlockContent row) => ResolveFollowUpAsync(row, FollowUpDecision.Dismiss);
+    [RelayCommand] private Task FollowUpDismissAsync(ViewerHudBlockContent row) => ResolveFollowUpAsync(row, FollowUpDecision.Dismissed);
 
     private async Task ResolveFollowUpAsync(ViewerHudBlockContent row, FollowUpDecision decision)
     {

@@ -111,7 +111,7 @@ public static class OccurrenceRepair
                 //    counted for manual review.
                 if (IsLegacyMarkerRow(occurrence))
                 {
-                    // A marker row whose anchor is not exactly one day later is neither moved nor
+                    // A marker row whose anchor is not exactly one day earlier is neither moved nor
                     // counted; only a missing FollowUpAt counts as manual.
                     if (occurrence.Memory?.FollowUpAt is { } anchoredAt)
                     {

@@ -5,7 +5,6 @@ public enum FollowUpDecision
     Create,
     Done,
     Snooze,
-    Dismiss,
     Dismissed
 }
 

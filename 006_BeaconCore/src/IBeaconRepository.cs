@@ -1,7 +1,7 @@
 namespace Beacon.Core;
 
 /// <summary>The app's local store of creators, viewers, memories and settings.</summary>
-public interface IBeaconRepository
+public interface IBeaconRepository : ILiveSessionStore
 {
     Task InitializeAsync(CancellationToken cancellationToken = default);
     IReadOnlyList<string> OwnershipIgnoredReasons { get; }
@@ -14,14 +14,8 @@ public interface IBeaconRepository
 
     Task<IReadOnlyList<ViewerProfile>> GetViewersAsync(Guid creatorId, string? search = null, CancellationToken cancellationToken = default);
     Task<ViewerProfile?> GetViewerAsync(Guid creatorId, Guid viewerId, CancellationToken cancellationToken = default);
-    Task<ViewerProfile?> FindViewerByPlatformIdAsync(Guid creatorId, Platform platform, string stableId, CancellationToken cancellationToken = default);
-    Task<ViewerProfile?> FindViewerByUsernameAsync(Guid creatorId, Platform platform, string username, CancellationToken cancellationToken = default);
-    Task<ViewerIdentityMatch?> FindIdentityAsync(Guid creatorId, Platform platform, string? stableId, string? username, CancellationToken cancellationToken = default);
-    Task TouchIdentityAsync(Guid creatorId, Guid identityId, string? stableId, string? username, string? displayName, string? avatarUrl, DateTimeOffset seenAt, CancellationToken cancellationToken = default);
-    Task UpdateViewerIdentityAsync(ViewerProfile viewer, CancellationToken cancellationToken = default);
     Task<ViewerProfile> CreateViewerAsync(ViewerProfile viewer, CancellationToken cancellationToken = default);
     Task UpdateViewerAsync(ViewerProfile viewer, CancellationToken cancellationToken = default);
-    Task SaveViewerAsync(ViewerProfile viewer, CancellationToken cancellationToken = default);
     Task DeleteViewerAsync(Guid creatorId, Guid viewerId, CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<LinkCandidate>> SearchLinkCandidatesAsync(Guid creatorId, string search, Guid excludePersonId, int limit = 25, CancellationToken cancellationToken = default);
@@ -33,10 +27,7 @@ public interface IBeaconRepository
     Task<IReadOnlyList<MemorySuggestion>> GetPendingSuggestionsAsync(Guid creatorId, CancellationToken cancellationToken = default);
     Task<int> CountPendingSuggestionsAsync(Guid creatorId, CancellationToken cancellationToken = default);
     Task<IReadOnlyDictionary<Guid, int>> CountPendingSuggestionsByViewerAsync(Guid creatorId, CancellationToken cancellationToken = default);
-    Task AddSuggestionAsync(MemorySuggestion suggestion, CancellationToken cancellationToken = default);
     Task UpdateSuggestionAsync(MemorySuggestion suggestion, CancellationToken cancellationToken = default);
-    Task<ViewerMemory?> AcceptSuggestionAsync(Guid creatorId, Guid suggestionId, string? editedSummary = null, bool retainSourceMessage = true, CancellationToken cancellationToken = default);
-    Task DenySuggestionAsync(Guid creatorId, Guid suggestionId, CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<ViewerMemory>> GetMemoriesAsync(Guid creatorId, Guid viewerId, CancellationToken cancellationToken = default);
     Task AddMemoryAsync(ViewerMemory memory, CancellationToken cancellationToken = default);
@@ -48,7 +39,6 @@ public interface IBeaconRepository
     Task<IReadOnlyList<CalendarEntry>> GetCalendarEntriesAsync(Guid creatorId, DateOnly from, DateOnly to, CreatorIdentity? creatorSelf = null, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<UnplacedMemory>> GetMemoriesNeedingADateAsync(Guid creatorId, CreatorIdentity? creatorSelf = null, Guid? alsoInclude = null, CancellationToken cancellationToken = default);
 
-    Task<IReadOnlyList<ViewerReminder>> GetRemindersAsync(Guid creatorId, Guid viewerId, CancellationToken cancellationToken = default);
     Task AddReminderAsync(ViewerReminder reminder, CancellationToken cancellationToken = default);
     Task UpdateReminderAsync(ViewerReminder reminder, CancellationToken cancellationToken = default);
     Task DeleteReminderAsync(Guid creatorId, Guid reminderId, CancellationToken cancellationToken = default);
