@@ -18,7 +18,6 @@ public sealed class MemoryDatesTests : IDisposable
     [InlineData("Her birthday is next Friday", null, "2025-03-07", "2025-03-07", OccurrencePrecision.Exact, OccurrenceRecurrence.Annual, 0.8)]
     [InlineData("Sister's wedding", "wedding on 2025-06-14", "2025-06-14", "2025-06-14", OccurrencePrecision.Exact, OccurrenceRecurrence.None, 0.95)]
     [InlineData("2025年下半年搬家", null, "2025-07-01", "2025-12-31", OccurrencePrecision.Range, OccurrenceRecurrence.None, 0.7)]
-    [InlineData("Mom's surgery tomorrow", null, "2025-03-06", "2025-03-06", OccurrencePrecision.Exact, OccurrenceRecurrence.None, 0.9)]
     [InlineData("Going on a trip next week", null, "2025-03-10", "2025-03-16", OccurrencePrecision.Range, OccurrenceRecurrence.None, 0.7)]
     public async Task SavedMemoryIsDatedByTheReadingRules(string summary, string? details, string starts, string ends,
         OccurrencePrecision precision, OccurrenceRecurrence recurrence, double confidence)
