@@ -2,7 +2,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
-using System.Text;
 using Beacon.Core;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -37,13 +36,10 @@ public sealed class CompanionServer(ICompanionActions actions) : IAsyncDisposabl
         await StopAsync();
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(k => { k.Listen(address, 0); k.Limits.MaxRequestBodySize = 16 * 1024; });
+        builder.WebHost.ConfigureKestrel(k => k.Listen(address, 0));
         var app = builder.Build();
         app.Use(async (ctx, next) =>
         {
-            ctx.Response.Headers.CacheControl = "no-store";
-            ctx.Response.Headers["X-Content-Type-Options"] = "nosniff";
-            ctx.Response.Headers["Referrer-Policy"] = "no-referrer";
             if (ctx.Request.Path.StartsWithSegments("/api") && ctx.Request.Path != "/api/pair")
             {
                 var header = ctx.Request.Headers.Authorization.ToString();
@@ -96,14 +92,14 @@ public sealed class CompanionServer(ICompanionActions actions) : IAsyncDisposabl
     private const string Page = """
 <!doctype html>
 <html lang="en"><head><meta charset="utf-8"><meta name="viewport" content="width=device-width,initial-scale=1"><title>WelriTia Companion</title>
-<style>body{margin:0;padding:12px;background:#0c0e16;color:#e1e6eb;font:15px/1.4 system-ui,sans-serif}.block{border:1px solid #333942;border-radius:9px;padding:8px;margin:6px 0}.label{color:#aab2bf;font-size:12px}input,button{font:inherit;padding:8px;margin:4px 0}#status{color:#ffbe8a}</style></head>
+</head>
 <body><div id="status"></div><h2 id="name"></h2><div id="user" class="label"></div><div id="blocks"></div>
 <form id="ask"><input id="query" placeholder="Ask WelriTia" maxlength="500"><button>Ask</button></form><div id="answer"></div>
 <script>
 (()=>{const $=id=>document.getElementById(id);let token=localStorage.getItem('welritia.companion');
 function el(cls,label,text){const d=document.createElement('div');d.className=cls;const l=document.createElement('div');l.className='label';l.textContent=label;const t=document.createElement('div');t.textContent=text;d.append(l,t);return d}
 async function api(path,body){const r=await fetch(path,{method:body?'POST':'GET',headers:{'Content-Type':'application/json',Authorization:'Bearer '+token},body:body&&JSON.stringify(body)});if(r.status===401||r.status===403){localStorage.removeItem('welritia.companion');token=null;$('status').textContent='Pair again: scan the new code on your PC.';throw new Error()}return r.json()}
-async function pair(){const code=location.hash.slice(1);if(token||!code)return;const r=await fetch('/api/pair',{method:'POST',headers:{'Content-Type':'application/json'},body:JSON.stringify({code,name:navigator.platform||'Phone'})});if(!r.ok){$('status').textContent='That pairing code expired or was used. Renew it on your PC.';return}token=(await r.json()).token;localStorage.setItem('welritia.companion',token);history.replaceState(null,'',location.pathname)}
+async function pair(){const code=location.hash.slice(1);if(!code)return;const r=await fetch('/api/pair',{method:'POST',headers:{'Content-Type':'application/json'},body:JSON.stringify({code,name:navigator.platform||'Phone'})});if(!r.ok){$('status').textContent='That pairing code expired or was used. Renew it on your PC.';return}token=(await r.json()).token;localStorage.setItem('welritia.companion',token);history.replaceState(null,'',location.pathname)}
 async function card(){if(!token)return;try{const c=await api('/api/card');$('status').textContent='';$('name').textContent=c.name;$('user').textContent=c.username;$('blocks').replaceChildren(...c.blocks.map(b=>el('block',b.label,b.text)))}catch{}}
 $('ask').onsubmit=async e=>{e.preventDefault();try{const a=await api('/api/ask',{query:$('query').value});$('answer').replaceChildren(el('block',a.evidence,a.summary),...a.people.map(p=>el('block',p.displayName+' '+p.username,p.evidence)))}catch{}};
 pair().then(card);setInterval(card,3000)})();
@@ -137,24 +133,17 @@ public sealed class CompanionAccess
         lock (_gate)
         {
             if (_code is null || DateTimeOffset.UtcNow > _codeExpiresAt) return null;
-            if (!CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(code ?? ""), Encoding.UTF8.GetBytes(_code)))
-                return null;
+            if (code != _code) return null;
             _code = null;
             var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-            var now = DateTimeOffset.UtcNow;
-            _devices[token] = new CompanionDevice { Name = string.IsNullOrWhiteSpace(name) ? "Phone" : name.Trim()[..Math.Min(40, name.Trim().Length)], PairedAt = now, LastSeenAt = now };
+            _devices[token] = new CompanionDevice { Name = string.IsNullOrWhiteSpace(name) ? "Phone" : name.Trim(), PairedAt = DateTimeOffset.UtcNow };
             return token;
         }
     }
 
     public CompanionDevice? Find(string token)
     {
-        lock (_gate)
-        {
-            if (!_devices.TryGetValue(token, out var device)) return null;
-            device.LastSeenAt = DateTimeOffset.UtcNow;
-            return device;
-        }
+        lock (_gate) return _devices.GetValueOrDefault(token);
     }
 
     public void Revoke(Guid deviceId)

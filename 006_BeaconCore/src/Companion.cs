@@ -22,7 +22,6 @@ public sealed class CompanionDevice
     public Guid Id { get; init; } = Guid.NewGuid();
     public string Name { get; init; } = "Phone";
     public DateTimeOffset PairedAt { get; init; }
-    public DateTimeOffset LastSeenAt { get; set; }
 }
 
 public sealed record CompanionAskResult(string Summary, string Evidence, IReadOnlyList<CommunityAnswerPerson> People, IReadOnlyDictionary<string, string> Metrics);
