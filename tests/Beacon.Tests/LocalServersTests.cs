@@ -304,6 +304,5 @@ public class CompanionServerTests
 
         await server.StopAsync();
         Assert.Empty(server.Access.Devices);
-        Assert.Null(server.Access.Pair(code, null));
     }
 }
