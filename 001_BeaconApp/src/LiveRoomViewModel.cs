@@ -1195,9 +1195,12 @@ public sealed partial class LiveRoomViewModel(
             var queuedSuggestion = queuedCardViewer?.Memories.FirstOrDefault(x =>
                 x.SourceSuggestionId == result.Suggestion?.Id);
             var item = LiveRoomEventItem.From(result, queuedSuggestion, queuedCardViewer);
-            // The Dock, HUD, and Events feed all read the same activity and outcome.
+            // The Dock, HUD, Events feed and live actions all read the same activity and outcome.
             if (result.Activity is not null)
+            {
                 ActivityProcessed?.Invoke(result.Activity);
+                _ = _liveActions.DispatchAsync(result.Activity.Event);
+            }
             // Overlay settings are read on every event, so a change in settings applies to the
             // next event without a restart.
             var overlaySettings = await _overlaySettingsStore.LoadAsync();
