@@ -1,10 +1,11 @@
 // Stands in for TikTok Direct's two outside servers: the WelriTia server's Euler grant endpoint
 // (here POST /grant, body {"username"}, answering {"credential"}) and Euler Stream's WebSocket
-// (wss://ws.eulerstream.com, here /ws?uniqueId=…&jwtKey=…). Lines typed on the console become
-// Euler-format messages on every open socket:
+// (wss://ws.eulerstream.com, here /ws?uniqueId=…&jwtKey=…). The grant checks the licence, so it
+// answers 401 Unauthorized as the server does without one; no console line changes that, only a
+// test's own in-process call to AnswerGrants. Lines typed on the console become Euler-format
+// messages on every open socket:
 //   chat <user> <text> | gift <user> <gift> [count] | follow <user> | end
 //   notlive (close open sockets with 4404 NOT_LIVE and refuse new ones) | live | drop (close with 1011)
-//   grant ok|invalid|unauthorized|ratelimited|unavailable (how the next grant requests are answered)
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
@@ -20,14 +21,18 @@ public sealed class EulerStandIn : IStandIn
 {
     public const string Credential = "standin-euler-jwt";
     private readonly ConcurrentDictionary<WebSocket, SemaphoreSlim> _sockets = new();
-    private volatile int _grantStatus = 200;
+    private volatile int _grantStatus = 401;
     private volatile bool _notLive;
     private long _messageId;
 
     public int OpenSockets => _sockets.Count;
 
     public string Name => "euler";
-    public string Usage => "[--port N]  Euler grant (POST /grant) and WebSocket (/ws) on 127.0.0.1 (default port 5390); type chat/gift/follow/end/notlive/live/drop/grant lines";
+    public string Usage => "[--port N]  Euler grant (POST /grant, refused: no licence) and WebSocket (/ws) on 127.0.0.1 (default port 5390); type chat/gift/follow/end/notlive/live/drop lines";
+
+    /// <summary>For a test in this process only: how the next grant requests are answered.</summary>
+    public void AnswerGrants(string answer)
+        => _grantStatus = answer switch { "ok" => 200, "invalid" => 400, "ratelimited" => 429, "unavailable" => 503, _ => 401 };
 
     public WebApplication Build(int port)
     {
@@ -71,9 +76,6 @@ public sealed class EulerStandIn : IStandIn
         };
         switch (parts[0].ToLowerInvariant())
         {
-            case "grant":
-                _grantStatus = parts.ElementAtOrDefault(1) switch { "invalid" => 400, "unauthorized" => 401, "ratelimited" => 429, "unavailable" => 503, _ => 200 };
-                break;
             case "notlive":
                 _notLive = true;
                 await CloseAllAsync(4404, "NOT_LIVE");
@@ -145,7 +147,7 @@ public sealed class EulerStandIn : IStandIn
         await app.StartAsync(cancellationToken);
         var address = app.Urls.First();
         Console.WriteLine($"Euler stand-in: grant {address}/grant, WebSocket {address.Replace("http", "ws")}/ws");
-        Console.WriteLine("Type: chat <user> <text> | gift <user> <gift> [count] | follow <user> | end | notlive | live | drop | grant ok|invalid|unauthorized|ratelimited|unavailable");
+        Console.WriteLine("Type: chat <user> <text> | gift <user> <gift> [count] | follow <user> | end | notlive | live | drop");
         try
         {
             while (await Console.In.ReadLineAsync(cancellationToken) is { } line) await HandleLineAsync(line);

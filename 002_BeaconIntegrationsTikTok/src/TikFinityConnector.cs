@@ -163,7 +163,7 @@ public sealed class TikFinityChatSession : IChatSession, IAsyncDisposable
                 lost = "TikFinity closed the connection. WelriTia is reconnecting.";
             }
             catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { break; }
-            catch (Exception ex) when (ex is WebSocketException or IOException or InvalidDataException or HttpRequestException)
+            catch (Exception ex) when (ex is WebSocketException or IOException or HttpRequestException)
             {
                 lost = "Couldn't reach TikFinity. Check that TikFinity is open on this PC; WelriTia will keep retrying.";
             }
@@ -201,7 +201,6 @@ public sealed class TikFinityChatSession : IChatSession, IAsyncDisposable
             if (received.MessageType == WebSocketMessageType.Close) return;
             if (received.MessageType != WebSocketMessageType.Text) continue;
             message.Write(buffer, 0, received.Count);
-            if (message.Length > 1024 * 1024) throw new InvalidDataException("TikFinity sent a frame larger than 1 MB.");
             if (!received.EndOfMessage) continue;
 
             var payload = message.ToArray();

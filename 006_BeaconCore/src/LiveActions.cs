@@ -20,7 +20,9 @@ public sealed record LiveActionEventContext(
     int? GiftDiamondCount)
 {
     public static LiveActionEventContext From(ChatEvent e) => new(e.Platform, e.Type, e.StableViewerId, e.Username, e.DisplayName,
-        e.Type == ChatEventType.Chat ? e.Message : null, e.Metadata?.GiftName, e.Metadata?.RepeatCount, e.Metadata?.DiamondCount);
+        e.Type == ChatEventType.Chat ? e.Message : null, Gift(e)?.GiftName, Gift(e)?.RepeatCount, Gift(e)?.DiamondCount);
+
+    private static ChatEventMetadata? Gift(ChatEvent e) => e.Type == ChatEventType.Gift ? e.Metadata : null;
 }
 
 public interface ILiveActionRuleStore

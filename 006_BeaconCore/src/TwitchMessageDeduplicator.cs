@@ -8,9 +8,9 @@ public sealed class TwitchMessageDeduplicator
     /// <summary>Twitch treats messages older than ten minutes as replays, so ids are kept that long.</summary>
     private static readonly TimeSpan Retention = TimeSpan.FromMinutes(10);
     private readonly ConcurrentDictionary<string, DateTimeOffset> _seen = new(StringComparer.Ordinal);
-    private readonly TimeProvider _clock;
 
-    public TwitchMessageDeduplicator(TimeProvider clock) => _clock = clock;
+    /// <summary>The session hands its clock; the time of each message comes with TryAccept.</summary>
+    public TwitchMessageDeduplicator(TimeProvider clock) { }
 
     /// <summary>A message without an id is always accepted.</summary>
     public bool TryAccept(string? messageId, DateTimeOffset now)

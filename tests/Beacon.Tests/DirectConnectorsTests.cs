@@ -29,9 +29,10 @@ public class EulerConnectorTests
         public Task SaveAsync(EulerSettings settings, CancellationToken cancellationToken = default) => Task.CompletedTask;
     }
 
-    private static async Task<(EulerStandIn StandIn, WebApplication App, EulerConnector Connector, ConcurrentQueue<ConnectorStatus> Statuses, ConcurrentQueue<ChatEvent> Events)> StartAsync(string? username)
+    private static async Task<(EulerStandIn StandIn, WebApplication App, EulerConnector Connector, ConcurrentQueue<ConnectorStatus> Statuses, ConcurrentQueue<ChatEvent> Events)> StartAsync(string? username, string? grant = "ok")
     {
         var standIn = new EulerStandIn();
+        if (grant is not null) standIn.AnswerGrants(grant);
         var app = standIn.Build(0);
         await app.StartAsync();
         var address = app.Urls.First();
@@ -89,15 +90,14 @@ public class EulerConnectorTests
 
     [Theory]
     [InlineData("sarah_k", "invalid", ConnectorState.NeedsAttention, "That doesn't look like a TikTok username. Check it in Settings.")]
-    [InlineData("sarah_k", "unauthorized", ConnectorState.NeedsAttention, "WelriTia couldn't verify your license for TikTok Direct.")]
+    [InlineData("sarah_k", null, ConnectorState.NeedsAttention, "WelriTia couldn't verify your license for TikTok Direct.")]  // the stand-in's own answer: no licence
     [InlineData("sarah_k", "ratelimited", ConnectorState.Reconnecting, "TikTok Direct asked WelriTia to slow down. Trying again shortly.")]
     [InlineData("sarah_k", "unavailable", ConnectorState.NeedsAttention, "TikTok Direct isn't available yet.")]
     [InlineData("not a name!", "ok", ConnectorState.NeedsAttention, "Add your TikTok username in Settings to use TikTok Direct.")]
-    public async Task GrantFailuresAndAMissingUsernameAreReportedWithoutOpeningASocket(string username, string grant, ConnectorState state, string message)
+    public async Task GrantFailuresAndAMissingUsernameAreReportedWithoutOpeningASocket(string username, string? grant, ConnectorState state, string message)
     {
-        var (standIn, app, connector, _, _) = await StartAsync(username);
+        var (standIn, app, connector, _, _) = await StartAsync(username, grant);
         await using var __ = app;
-        await standIn.HandleLineAsync("grant " + grant);
         await (await connector.ConnectAsync(Guid.NewGuid())).StartAsync();
         await Eventually.Until(() => connector.Status.Message == message);
         Assert.Equal(state, connector.Status.State);

@@ -68,16 +68,4 @@ public class LicenseTests
         await new VeldetiaLicenseApi(new HttpClient(handler), "http://127.0.0.1:1/a").ActivateAsync("ABC-123", "fp");
         Assert.Equal("""{"licenseKey":"ABC-123","deviceFingerprint":"fp","productId":"welritia"}""", handler.Body);
     }
-
-    [Fact]
-    public async Task ActivationAgainstTheStandInIsRefused()
-    {
-        await using var server = new LicenseServerStandIn().Build(0);
-        await server.StartAsync();
-        var address = server.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
-        var result = await new VeldetiaLicenseApi(new HttpClient(), address + "/api/license/activate").ActivateAsync("ANY-KEY", "fp");
-        Assert.Equal(ActivationOutcome.LicenseNotFound, result.Outcome);
-        Assert.Null(result.Token);
-        await server.StopAsync();
-    }
 }

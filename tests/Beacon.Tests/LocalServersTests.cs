@@ -229,6 +229,14 @@ public class LiveActionTests
     }
 
     [Fact]
+    public void AFollowRunsItsActionWithoutGiftFields()
+    {
+        var follow = Beacon.Integrations.TikTok.TikFinityEventParser.Parse("{\"event\":\"follow\",\"data\":{\"uniqueId\":\"ann\"}}"u8.ToArray())!;
+        var context = LiveActionEventContext.From(follow);
+        Assert.Equal<(string?, int?, int?)>((null, null, null), (context.GiftName, context.GiftCount, context.GiftDiamondCount));
+    }
+
+    [Fact]
     public void ExecutorRefusesEndpointsThatAreNotLocalHttp()
     {
         Assert.Throws<ArgumentException>(() => new StreamerBotActionExecutor(endpoint: new Uri("http://example.com/DoAction")));

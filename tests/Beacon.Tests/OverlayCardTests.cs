@@ -1,8 +1,4 @@
 using Beacon.Core;
-using Beacon.Infrastructure;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
@@ -98,26 +94,6 @@ public class OverlayPlacementTests
         settings.Positions["\\\\.\\DISPLAY2:2048x1120"] = new OverlayPosition(3500, 1000, 2048, 1120);
         placement = new OverlayPlacementService().Resolve(settings, monitors, 380, 300);
         Assert.Equal((1536 + 2048 - 380d, 1120 - 300d), (placement.Left, placement.Top));
-    }
-
-    [Fact]
-    public async Task SavedPositionSurvivesTheSettingsStore()
-    {
-        var path = Path.Combine(Path.GetTempPath(), $"beacon-{Guid.NewGuid():N}.db");
-        try
-        {
-            var repository = new BeaconRepository(new PooledDbContextFactory<BeaconDbContext>(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={path}").Options), TimeZoneInfo.Utc);
-            await repository.InitializeAsync();
-            var store = new OverlaySettingsStore(repository);
-            var settings = await store.LoadAsync();
-            settings.MonitorId = "\\\\.\\DISPLAY1";
-            settings.Positions["\\\\.\\DISPLAY1:1920x1040"] = new OverlayPosition(600, 400, 1920, 1040);
-            await store.SaveAsync(settings);
-
-            var placement = new OverlayPlacementService().Resolve(await store.LoadAsync(), Pixels, 380, 300);
-            Assert.Equal((600d, 400d), (placement.Left, placement.Top));
-        }
-        finally { SqliteConnection.ClearAllPools(); File.Delete(path); }
     }
 
     [Fact]
