@@ -141,7 +141,7 @@ public sealed class AskWelriTiaResultRow
     public string Username => Result.Username;
     public string MemoryText => Result.MemoryText;
     public bool IsMemory => MemoryId != Guid.Empty;
-    public string Context => IsMemory ? Result.Occurrence is null ? $"{MemorySubjects.Label(Result.Category)}  ·  {Result.MemoryText}" : $"{MemorySubjects.Label(Result.Category)}  ·  {When(Result.Occurrence)}  ·  {Result.MemoryText}" : Result.MemoryText;
+    public string Context => IsMemory ? Result.Occurrence is null ? $"{MemorySubjects.Name(Result.Category)}  ·  {Result.MemoryText}" : $"{MemorySubjects.Name(Result.Category)}  ·  {When(Result.Occurrence)}  ·  {Result.MemoryText}" : Result.MemoryText;
     public string ViewViewerLabel => string.IsNullOrWhiteSpace(DisplayName) ? "View Viewer" : $"View {DisplayName}";
     private static string When(MemoryOccurrence occurrence)
     {

@@ -722,7 +722,7 @@ public sealed partial class LiveRoomViewModel(
         // edit-accept; any other null is treated as already resolved.
         if (await _memoryWorkflow.AcceptAsync(_creatorId, _pendingSuggestion.Id) is null)
         {
-            ViewerActionStatus = _pendingSuggestion.SensitivityLevel == SensitivityLevel.Review
+            ViewerActionStatus = _pendingSuggestion.SensitivityLevel == SensitivityLevel.NeedsReview
                 ? "Review-required suggestions must be edited before acceptance."
                 : "This suggestion was already resolved.";
             return;
@@ -850,7 +850,7 @@ public sealed partial class LiveRoomViewModel(
             SuggestionReason = suggestion?.ExtractionReason ?? string.Empty;
             SuggestionSource = suggestion?.OriginalSourceMessage ?? string.Empty;
             SuggestionConfidence = suggestion is null ? string.Empty : suggestion.Confidence.ToString("P0") + " confidence";
-            SuggestionSensitivityWarning = suggestion?.SensitivityLevel == SensitivityLevel.Review ? "Sensitive context: edit before accepting." : string.Empty;
+            SuggestionSensitivityWarning = suggestion?.SensitivityLevel == SensitivityLevel.NeedsReview ? "Sensitive context: edit before accepting." : string.Empty;
             SuggestionFollowUp = suggestion?.FollowUpAt is { } followUp ? "Suggested follow-up: " + followUp.ToLocalTime().ToString("MMM d, yyyy") : string.Empty;
             SuggestionState = suggestion is null ? "No pending suggestion" : "PENDING · review required · never auto-saved";
             FocusMemories.Clear();

@@ -20,7 +20,7 @@ public sealed class ManualMemoryService
     }
 
     public async Task SaveAsync(Guid creatorId, Guid viewerId, string text,
-        MemoryCategory category, CancellationToken ct = default)
+        MemoryCategory category = MemoryCategory.Other, CancellationToken ct = default)
     {
         // Length is checked after trimming, so padding around 500 characters still passes;
         // whitespace-only text is rejected.

@@ -5,7 +5,7 @@ using CommunityToolkit.Mvvm.Input;
 
 namespace Beacon.App;
 
-public sealed class MemoryApprovalQueueViewModel : ObservableObject
+public sealed partial class MemoryApprovalQueueViewModel : ObservableObject
 {
     private readonly IBeaconRepository _repository;
     private readonly IMemoryWorkflowService _workflow;

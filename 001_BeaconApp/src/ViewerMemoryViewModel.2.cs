@@ -1,6 +1,5 @@
 using System.Windows;
 using Beacon.Core;
-using Beacon.Infrastructure.Ai;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.DependencyInjection;
@@ -36,7 +35,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
     {
         // Without the identity service the colour cannot be saved, so the dialog is not even
         // opened.
-        if (row is null || _identityService is null)
+        if (row is null || _subjectColorStore is null)
         {
             return;
         }
@@ -64,7 +63,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
 
     private async Task ApplySubjectColorsAsync(string status)
     {
-        if (_identityService is null)
+        if (_subjectColorStore is null)
         {
             return;
         }
@@ -73,12 +72,12 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         {
             // The save comes first; if it throws, RunAsync skips the repaint, the notification and
             // the status, so no confirmation is shown for colours that were not stored.
-            await _identityService.SaveAsync(_storedSubjectColors);
+            await _subjectColorStore.SaveAsync(_storedSubjectColors);
             FillMemoryColors(_storedSubjectColors);
             // Rebuilding the rows repaints the Approved memories list beside the
             // pickers instead of waiting for a page change.
             RefreshMemoryRows();
-            MemoryChangeNotifier.NotifyMemoryColorsChanged();
+            _viewerContext.NotifyMemoryColorsChanged();
             Status = status;
         });
     }
@@ -158,7 +157,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         // window does not bring a deleted row back.
         foreach (var memory in viewer.Memories
                      .Where(x => !x.IsArchived && x.Id != _pendingDeleteMemory?.Id)
-                     .OrderBy(x => MemorySubjects.Label(x.Category), StringComparer.Ordinal)
+                     .OrderBy(x => MemorySubjects.Name(x.Category), StringComparer.Ordinal)
                      .ThenByDescending(x => x.ApprovedAt))
         {
             ActiveMemories.Add(memory);
@@ -234,8 +233,8 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         memory.SurfaceLive = surfaceLive;
         await RunAsync(async () =>
         {
-            await Repository.UpdateMemoryAsync(memory);
-            MemoryChangeNotifier.NotifyMemoryChanged(memory.ViewerProfileId);
+            await _repository.UpdateMemoryAsync(memory);
+            _viewerContext.NotifyMemoryChanged(memory.ViewerProfileId);
             Status = surfaceLive
                 ? "This memory can appear on the HUD again."
                 : "Kept on the profile. It won't appear on the HUD on its own.";
@@ -246,11 +245,11 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
     {
         // The creator id has to be set first; QueueNewUiFilterReload and
         // RefreshAfterExternalChangeAsync do nothing while it is still empty.
-        _creatorId = (await CreatorAccounts.GetViewerDataCreatorAsync()).Id;
+        _creatorId = (await _creatorContext.GetViewerDataCreatorAsync()).Id;
         // Remembered choices come back before the page draws.
         await Engagement.LoadPreferencesAsync(_creatorId);
 
-        var identity = await IdentityService.LoadAsync();
+        var identity = await _identityStore.LoadAsync();
         _identity = identity;
         await LoadMemoryColorsAsync();
 
@@ -260,7 +259,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         {
             _viewerContextWired = true;
             // Refresh the people list whenever a memory changes elsewhere.
-            MemoryChangeNotifier.ViewerMemoryChanged += changedViewerId =>
+            _viewerContext.ViewerMemoryChanged += changedViewerId =>
             {
                 var dispatcher = Application.Current?.Dispatcher;
                 // The notifier may fire from a worker thread. The refresh touches bound
@@ -292,7 +291,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         IsReviewOpen = false;
         await LoadViewersAsync();
         await LoadSuggestionsAsync();
-        var intelligence = await _intelligenceService.LoadAsync();
+        var intelligence = await _memorySettingsStore.LoadAsync();
         ReviewSensitiveSuggestions = intelligence.SensitiveSuggestionHandling == SensitiveSuggestionHandling.SaveForReview;
         SuggestDateFollowUps = intelligence.AutoCreateFollowUpSuggestions;
         MemorySuggestionCategories.Clear();
@@ -318,7 +317,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
     [RelayCommand]
     private async Task SaveMemoryPreferencesAsync()
     {
-        var intelligence = await _intelligenceService.LoadAsync();
+        var intelligence = await _memorySettingsStore.LoadAsync();
         intelligence.SensitiveSuggestionHandling = ReviewSensitiveSuggestions
             ? SensitiveSuggestionHandling.SaveForReview
             : SensitiveSuggestionHandling.DoNotSave;
@@ -327,7 +326,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
             .Where(x => x.IsAllowed)
             .Select(x => x.Category)
             .ToHashSet();
-        await _intelligenceService.SaveAsync(intelligence);
+        await _memorySettingsStore.SaveAsync(intelligence);
         MemoryPreferenceStatus = "Memory suggestion preferences saved.";
     }
 
@@ -368,7 +367,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
             // A manual viewer gets a unique "local:" id so it cannot collide with a real platform
             // viewer id.
             var viewer = new ViewerProfile { CreatorAccountId = _creatorId, Platform = Platform.Twitch, StablePlatformViewerId = $"local:{Guid.NewGuid():N}", Username = NewUsername.Trim(), DisplayName = string.IsNullOrWhiteSpace(NewDisplayName) ? NewUsername.Trim() : NewDisplayName.Trim() };
-            await Repository.CreateViewerAsync(viewer);
+            await _repository.CreateViewerAsync(viewer);
             // Keep the dialog's values until the person is safely saved.
             NewUsername = NewDisplayName = string.Empty;
             await LoadViewersAsync(viewer.Id);
@@ -386,7 +385,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         }
         await RunAsync(async () =>
         {
-            await Repository.UpdateViewerAsync(SelectedViewer);
+            await _repository.UpdateViewerAsync(SelectedViewer);
             await ReloadSelectedAsync();
             Status = "Viewer changes saved.";
         });
@@ -416,7 +415,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         {
             // The target was captured earlier, so the delete, the status text and the name it
             // shows still refer to the armed person even if the selection changes.
-            await Repository.DeleteViewerAsync(_creatorId, target.Id);
+            await _repository.DeleteViewerAsync(_creatorId, target.Id);
             DisarmDeleteViewer();
             SelectedViewer = null;
             await LoadViewersAsync();
@@ -442,7 +441,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         var chosenCategory = ManualMemoryCategory;
         await RunAsync(async () =>
         {
-            await new ManualMemoryService(Repository, MemoryChangeNotifier).SaveAsync(
+            await new ManualMemoryService(_repository, _viewerContext).SaveAsync(
                 _creatorId,
                 personId,
                 text,
@@ -462,10 +461,10 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         {
             SelectedMemory.Summary = EditingMemorySummary.Trim();
             SelectedMemory.Category = EditingMemoryCategory;
-            await Repository.UpdateMemoryAsync(SelectedMemory);
+            await _repository.UpdateMemoryAsync(SelectedMemory);
             // A changed sentence or colour should reach other pages without
             // waiting for the person list to refresh.
-            MemoryChangeNotifier.NotifyMemoryChanged(viewerId);
+            _viewerContext.NotifyMemoryChanged(viewerId);
             await ReloadSelectedAsync(SelectedMemory.Id, DataSelection.Memory);
             Status = "Memory updated.";
         });
@@ -512,11 +511,11 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         var resumeAt = FollowUpLifecycle.EmphasisUntil(FollowUpDecision.Create, occurrence, _clock.UtcNow);
         await RunAsync(async () =>
         {
-            await Repository.DismissMemoryEmphasisAsync(
+            await _repository.DismissMemoryEmphasisAsync(
                 _creatorId,
                 memoryId,
                 dismissed ? null : resumeAt);
-            MemoryChangeNotifier.NotifyMemoryChanged(viewerId);
+            _viewerContext.NotifyMemoryChanged(viewerId);
             await ReloadSelectedAsync(memoryId, DataSelection.Memory);
             Status = dismissed
                 ? "Reminders for this date are back on."
@@ -595,14 +594,14 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         if (SelectedViewer is null || string.IsNullOrWhiteSpace(NewReminderText)) return;
         // The notification uses the selection after the reload, so if the selection is gone by
         // then it sends an empty id.
-        await RunAsync(async () => { await Repository.AddReminderAsync(new ViewerReminder { CreatorAccountId = _creatorId, ViewerProfileId = SelectedViewer!.Id, Text = NewReminderText.Trim() }); NewReminderText = string.Empty; await ReloadSelectedAsync(); MemoryChangeNotifier.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty); Status = "Reminder added."; });
+        await RunAsync(async () => { await _repository.AddReminderAsync(new ViewerReminder { CreatorAccountId = _creatorId, ViewerProfileId = SelectedViewer!.Id, Text = NewReminderText.Trim() }); NewReminderText = string.Empty; await ReloadSelectedAsync(); _viewerContext.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty); Status = "Reminder added."; });
     }
 
     [RelayCommand]
     private async Task UpdateReminderAsync()
     {
         if (SelectedReminder is null || string.IsNullOrWhiteSpace(EditingReminderText)) return;
-        await RunAsync(async () => { SelectedReminder.Text = EditingReminderText.Trim(); await Repository.UpdateReminderAsync(SelectedReminder); await ReloadSelectedAsync(SelectedReminder.Id, DataSelection.Reminder); MemoryChangeNotifier.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty); Status = "Reminder updated."; });
+        await RunAsync(async () => { SelectedReminder.Text = EditingReminderText.Trim(); await _repository.UpdateReminderAsync(SelectedReminder); await ReloadSelectedAsync(SelectedReminder.Id, DataSelection.Reminder); _viewerContext.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty); Status = "Reminder updated."; });
     }
 
     [RelayCommand]
@@ -611,13 +610,13 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         if (SelectedReminder is null) return;
         // The status reads the flag after the reload, so it reports the new state, or reopened if
         // the selection has vanished.
-        await RunAsync(async () => { SelectedReminder.IsResolved = !SelectedReminder.IsResolved; await Repository.UpdateReminderAsync(SelectedReminder); await ReloadSelectedAsync(SelectedReminder.Id, DataSelection.Reminder); MemoryChangeNotifier.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty); Status = SelectedReminder?.IsResolved == true ? "Reminder completed." : "Reminder reopened."; });
+        await RunAsync(async () => { SelectedReminder.IsResolved = !SelectedReminder.IsResolved; await _repository.UpdateReminderAsync(SelectedReminder); await ReloadSelectedAsync(SelectedReminder.Id, DataSelection.Reminder); _viewerContext.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty); Status = SelectedReminder?.IsResolved == true ? "Reminder completed." : "Reminder reopened."; });
     }
 
     [RelayCommand]
     private async Task DeleteReminderAsync()
     {
         if (SelectedReminder is null) return;
-        await RunAsync(async () => { await Repository.DeleteReminderAsync(_creatorId, SelectedReminder.Id); await ReloadSelectedAsync(); MemoryChangeNotifier.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty); Status = "Reminder deleted."; });
+        await RunAsync(async () => { await _repository.DeleteReminderAsync(_creatorId, SelectedReminder.Id); await ReloadSelectedAsync(); _viewerContext.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty); Status = "Reminder deleted."; });
     }
 }

@@ -19,7 +19,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
             await ReloadSelectedAsync(null, DataSelection.None);
             // SelectedViewer may have changed during the reload, so Guid.Empty is sent when no
             // viewer is left selected.
-            _notifications.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty);
+            _viewerContext.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty);
             Status = "Note saved.";
         });
     }
@@ -35,7 +35,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
             SelectedNote.Text = EditingNoteText.Trim();
             await _repository.UpdateNoteAsync(SelectedNote);
             await ReloadSelectedAsync(SelectedNote.Id, DataSelection.Note);
-            _notifications.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty);
+            _viewerContext.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty);
             Status = "Note updated.";
         });
     }
@@ -48,7 +48,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         {
             await _repository.DeleteNoteAsync(_creatorId, SelectedNote.Id);
             await ReloadSelectedAsync(null, DataSelection.None);
-            _notifications.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty);
+            _viewerContext.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty);
             Status = "Note deleted.";
         });
     }
@@ -84,7 +84,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
 
             NewTagName = string.Empty;
             await ReloadSelectedAsync(null, DataSelection.None);
-            _notifications.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty);
+            _viewerContext.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty);
             Status = "Tag added.";
         });
     }
@@ -98,7 +98,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
             SelectedTag.Name = EditingTagName.Trim();
             await _repository.UpdateTagAsync(SelectedTag);
             await ReloadSelectedAsync(SelectedTag.Id, DataSelection.Tag);
-            _notifications.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty);
+            _viewerContext.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty);
             Status = "Tag updated.";
         });
     }
@@ -111,7 +111,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         {
             await _repository.DeleteTagAsync(_creatorId, SelectedTag.Id);
             await ReloadSelectedAsync(null, DataSelection.None);
-            _notifications.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty);
+            _viewerContext.NotifyMemoryChanged(SelectedViewer?.Id ?? Guid.Empty);
             Status = "Tag removed.";
         });
     }
@@ -125,13 +125,13 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         var viewerId = SelectedSuggestion.ViewerProfileId;
         await RunAsync(async () =>
         {
-            var accepted = await _adjudication.AcceptAsync(_creatorId, SelectedSuggestion.Id);
+            var accepted = await _workflow.AcceptAsync(_creatorId, SelectedSuggestion.Id);
             // A null result means the suggestion was no longer pending, so no memory change is
             // announced.
             Status = accepted == null ? "This suggestion was already resolved." : "Suggestion accepted as a private memory.";
             if (accepted != null)
             {
-                _notifications.NotifyMemoryChanged(viewerId);
+                _viewerContext.NotifyMemoryChanged(viewerId);
             }
             // Suggestions are reloaded before the selected viewer, so the review list drops the
             // resolved item first.
@@ -147,11 +147,11 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         var viewerId = SelectedSuggestion.ViewerProfileId;
         await RunAsync(async () =>
         {
-            var accepted = await _adjudication.AcceptAsync(_creatorId, SelectedSuggestion.Id, EditedSuggestionSummary);
+            var accepted = await _workflow.AcceptAsync(_creatorId, SelectedSuggestion.Id, EditedSuggestionSummary);
             Status = accepted == null ? "This suggestion was already resolved." : "Edited suggestion accepted.";
             if (accepted != null)
             {
-                _notifications.NotifyMemoryChanged(viewerId);
+                _viewerContext.NotifyMemoryChanged(viewerId);
             }
             await LoadSuggestionsAsync();
             await ReloadSelectedAsync();
@@ -165,9 +165,9 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         var deniedFor = SelectedSuggestion.ViewerProfileId;
         await RunAsync(async () =>
         {
-            await _adjudication.DenyAsync(_creatorId, SelectedSuggestion.Id);
+            await _workflow.DenyAsync(_creatorId, SelectedSuggestion.Id);
             Status = "Suggestion denied. No memory was created.";
-            _notifications.NotifyMemoryChanged(deniedFor);
+            _viewerContext.NotifyMemoryChanged(deniedFor);
             await LoadSuggestionsAsync();
             await ReloadSelectedAsync();
         });
@@ -179,9 +179,9 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         if (SelectedSuggestion == null) return;
         var snoozedFor = SelectedSuggestion.ViewerProfileId;
         // This is scheduled one day from the current UTC time, not from local midnight.
-        await _adjudication.SnoozeAsync(_creatorId, SelectedSuggestion.Id, DateTimeOffset.UtcNow.AddDays(1));
+        await _workflow.SnoozeAsync(_creatorId, SelectedSuggestion.Id, DateTimeOffset.UtcNow.AddDays(1));
         Status = "Suggestion snoozed until tomorrow.";
-        _notifications.NotifyMemoryChanged(snoozedFor);
+        _viewerContext.NotifyMemoryChanged(snoozedFor);
         await LoadSuggestionsAsync();
     }
 
@@ -193,10 +193,10 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         var suppressedFor = SelectedSuggestion.ViewerProfileId;
         // The category is suppressed before the suggestion is denied, so the suppression is
         // already stored when the deny step runs.
-        await _adjudication.SuppressCategoryAsync(_creatorId, suppressedFor, category);
-        await _adjudication.DenyAsync(_creatorId, SelectedSuggestion.Id);
+        await _workflow.SuppressCategoryAsync(_creatorId, suppressedFor, category);
+        await _workflow.DenyAsync(_creatorId, SelectedSuggestion.Id);
         Status = $"{category} suggestions disabled for this viewer.";
-        _notifications.NotifyMemoryChanged(suppressedFor);
+        _viewerContext.NotifyMemoryChanged(suppressedFor);
         await LoadSuggestionsAsync();
         await ReloadSelectedAsync();
     }

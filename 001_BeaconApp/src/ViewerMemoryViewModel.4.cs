@@ -16,7 +16,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         // suggestion for the creator.
         IReadOnlyList<MemorySuggestion> suggestions = viewerId is null
             ? []
-            : (await _memory.GetPendingSuggestionsAsync(_creatorId)).Where(x => x.ViewerProfileId == viewerId).ToList();
+            : (await _repository.GetPendingSuggestionsAsync(_creatorId)).Where(x => x.ViewerProfileId == viewerId).ToList();
         PendingSuggestions.Clear();
         foreach (MemorySuggestion suggestion in suggestions) PendingSuggestions.Add(suggestion);
         SelectedSuggestion = PendingSuggestions.FirstOrDefault(x => x.Id == selectedId) ?? PendingSuggestions.FirstOrDefault();
@@ -60,8 +60,8 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
             // Blank or whitespace input stores null rather than an empty string, which NameOf
             // treats the same way and falls back to the display name.
             person.Nickname = string.IsNullOrWhiteSpace(nickname) ? null : nickname;
-            await _memory.UpdateViewerAsync(person);
-            MemoryService.NotifyMemoryChanged(person.Id);
+            await _repository.UpdateViewerAsync(person);
+            _viewerContext.NotifyMemoryChanged(person.Id);
             await LoadViewersAsync(person.Id);
             Status = string.IsNullOrWhiteSpace(nickname)
                 ? $"Nickname removed. {person.DisplayName} is shown by their platform name again."
@@ -157,7 +157,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
 
         await RunAsync(async () =>
         {
-            LinkPeopleResult result = await _memory.LinkPeopleAsync(_creatorId, survivor.Id, candidate.PersonId);
+            LinkPeopleResult result = await _repository.LinkPeopleAsync(_creatorId, survivor.Id, candidate.PersonId);
             if (!result.IsSuccess)
             {
                 // A failed merge disarms the button, so retrying needs two clicks again rather
@@ -215,7 +215,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
 
         await RunAsync(async () =>
         {
-            UnlinkIdentityResult result = await _memory.UnlinkIdentityAsync(_creatorId, account.Id);
+            UnlinkIdentityResult result = await _repository.UnlinkIdentityAsync(_creatorId, account.Id);
             // Disarm before checking the result so that a failed unlink also needs two fresh
             // clicks to retry.
             DisarmUnlink();

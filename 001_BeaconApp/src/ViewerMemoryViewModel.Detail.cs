@@ -15,7 +15,7 @@ public sealed partial class ViewerMemoryViewModel
     /// the await so a second trigger finds nothing and returns.
     /// </summary>
     [RelayCommand]
-    private async Task DeleteSelectedMemoryAsync()
+    private async Task FinalizePendingDeleteAsync()
     {
         var memory = _pendingDeleteMemory;
         if (memory is null) return;
@@ -27,10 +27,10 @@ public sealed partial class ViewerMemoryViewModel
 
         try
         {
-            await _integration.DeleteMemoryAsync(_creatorId, memory.Id);
+            await _repository.DeleteMemoryAsync(_creatorId, memory.Id);
             // The local copy is only dropped after the store confirms the delete.
             memory.Viewer?.Memories.Remove(memory);
-            _lifeContext.NotifyMemoryChanged(viewerIdToDelete);
+            _viewerContext.NotifyMemoryChanged(viewerIdToDelete);
         }
         catch (Exception ex)
         {
@@ -48,7 +48,7 @@ public sealed partial class ViewerMemoryViewModel
         var viewerId = SelectedViewer.Id;
 
         // Asks for at most 25 matches, excluding the selected person.
-        var candidates = await _integration.SearchLinkCandidatesAsync(_creatorId, LinkSearch, viewerId, 25, cancellationToken);
+        var candidates = await _repository.SearchLinkCandidatesAsync(_creatorId, LinkSearch, viewerId, 25, cancellationToken);
         // A late result for a person no longer selected, or a cancelled search, must not overwrite
         // the current list.
         if (SelectedViewer?.Id != viewerId || cancellationToken.IsCancellationRequested) return;
@@ -65,7 +65,7 @@ public sealed partial class ViewerMemoryViewModel
         OnPropertyChanged(nameof(HasLinkCandidates));
     }
 
-    private async Task LoadSelectedAsync(Guid? viewerId)
+    private async Task LoadSelectedDetailAsync(Guid? viewerId)
     {
         // Everything from the previous person is cleared first so stale details never show while
         // the new one loads.
@@ -84,12 +84,12 @@ public sealed partial class ViewerMemoryViewModel
             await LoadSuggestionsAsync();
             return;
         }
-        var notes = await _integration.GetNotesAsync(_creatorId, id);
-        var tags = await _integration.GetTagsAsync(_creatorId, id);
+        var notes = await _repository.GetNotesAsync(_creatorId, id);
+        var tags = await _repository.GetTagsAsync(_creatorId, id);
         // Bail out if the selection moved during either load.
         if (SelectedViewer?.Id != id) return;
         // These are the accounts the creator has already decided belong together.
-        var accounts = await _integration.GetIdentitiesAsync(_creatorId, id);
+        var accounts = await _repository.GetIdentitiesAsync(_creatorId, id);
         // Checked again because the identity load is a separate await.
         if (SelectedViewer?.Id != id) return;
         foreach (var note in notes) Notes.Add(note);
@@ -127,9 +127,9 @@ public sealed partial class ViewerMemoryViewModel
     /// latest approved memories and activity, unless the selection moved on
     /// while the person was loading.
     /// </summary>
-    private async Task ShowViewerAsync(Guid viewerId)
+    private async Task LoadSelectedTimelineAsync(Guid viewerId)
     {
-        var viewer = await _integration.GetViewerAsync(_creatorId, viewerId);
+        var viewer = await _repository.GetViewerAsync(_creatorId, viewerId);
         if (viewer is null || SelectedViewer?.Id != viewerId) return;
 
         Engagement.Apply(viewer.Activities);

@@ -99,9 +99,9 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
     [ObservableProperty] private string _newUsername = string.Empty;
     [ObservableProperty] private string _newDisplayName = string.Empty;
     [ObservableProperty] private string _manualMemorySummary = string.Empty;
-    [ObservableProperty] private MemoryCategory _manualMemoryCategory = MemoryCategory.Add;
+    [ObservableProperty] private MemoryCategory _manualMemoryCategory = MemoryCategory.Other;
     [ObservableProperty] private string _editingMemorySummary = string.Empty;
-    [ObservableProperty] private MemoryCategory _editingMemoryCategory = MemoryCategory.Add;
+    [ObservableProperty] private MemoryCategory _editingMemoryCategory = MemoryCategory.Other;
     [ObservableProperty] private string _editingMemoryPrivacyWarning = string.Empty;
     [ObservableProperty] private string _deleteMemoryLabel = "Delete";
     [ObservableProperty] private bool _hasPendingMemoryDelete;

@@ -79,7 +79,7 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
         }
         if (targetPersonId == sourcePersonId)
         {
-            throw new ArgumentException("Choose two different people to link.");
+            return new LinkPeopleResult(targetPersonId, 0, LinkPeopleOutcome.SamePerson);
         }
 
         await using var lease = await OpenAsync(cancellationToken);
@@ -88,9 +88,16 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
             x => x.CreatorAccountId == creatorId && x.Id == targetPersonId, cancellationToken);
         var source = await db.ViewerProfiles.FirstOrDefaultAsync(
             x => x.CreatorAccountId == creatorId && x.Id == sourcePersonId, cancellationToken);
-        if (target == null || source == null)
+        // A person missing here is either no longer on file or kept in another community.
+        if (target == null)
         {
-            throw new InvalidOperationException("One of the people is no longer available.");
+            return new LinkPeopleResult(targetPersonId, 0, await ExistsAnywhereAsync(db, targetPersonId, cancellationToken)
+                ? LinkPeopleOutcome.CreatorMismatch : LinkPeopleOutcome.UnknownPrimary);
+        }
+        if (source == null)
+        {
+            return new LinkPeopleResult(targetPersonId, 0, await ExistsAnywhereAsync(db, sourcePersonId, cancellationToken)
+                ? LinkPeopleOutcome.CreatorMismatch : LinkPeopleOutcome.UnknownDuplicate);
         }
 
         // Every reparent and the removal of the source profile commit together. If any step fails,
@@ -134,7 +141,7 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
             x => x.CreatorAccountId == creatorId && x.Id == identityId, cancellationToken);
         if (identity == null)
         {
-            throw new InvalidOperationException("That account is no longer linked to you.");
+            return UnlinkIdentityResult.Failed("That account is no longer linked to you.");
         }
 
         var sourcePersonId = identity.ViewerProfileId;
@@ -252,6 +259,9 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
         }
         await using var lease = await OpenAsync(cancellationToken);
         await EnsureViewerAsync(lease.Db, suggestion.CreatorAccountId, suggestion.ViewerProfileId, cancellationToken);
+        // A subject the creator turned off for this viewer gets no new suggestions.
+        var viewer = await lease.Db.ViewerProfiles.AsNoTracking().FirstAsync(x => x.Id == suggestion.ViewerProfileId, cancellationToken);
+        if (MemoryVisibility.SuppressedCategories(viewer).Contains(suggestion.Category)) return;
         // The summary is trimmed before it is cut to 500 characters, so surrounding spaces do not
         // use up the limit.
         suggestion.ProposedSummary = Limit(suggestion.ProposedSummary.Trim(), 500);

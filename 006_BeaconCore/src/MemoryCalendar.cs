@@ -36,6 +36,30 @@ public sealed class UnplacedMemory
 
 public static class MemoryCalendar
 {
+    /// <summary>The occurrence's days as they next fall: a yearly one in the year it next ends on or after today.</summary>
+    public static (DateOnly Start, DateOnly End) ProjectedSpan(MemoryOccurrence occurrence, DateOnly today)
+    {
+        if (occurrence.Recurrence != OccurrenceRecurrence.Annual) return (occurrence.StartsOn, occurrence.EndsOn);
+        var span = Shift(occurrence, today.Year);
+        return span.Item2 < today ? Shift(occurrence, today.Year + 1) : span;
+    }
+
+    /// <summary>When a memory happens, in words: its days and how far they are from today.</summary>
+    public static string WhenText(MemoryOccurrence? occurrence, DateOnly today)
+    {
+        if (occurrence is null) return "No date yet";
+        var (start, end) = ProjectedSpan(occurrence, today);
+        var format = start.Year == today.Year ? "MMM d" : "MMM d, yyyy";
+        var days = end > start ? $"{start.ToString(format)} – {end.ToString(format)}" : start.ToString(format);
+        var distance = start <= today && today <= end ? "today"
+            : start > today
+                ? start.DayNumber - today.DayNumber == 1 ? "tomorrow" : $"in {start.DayNumber - today.DayNumber} days"
+                : today.DayNumber - end.DayNumber == 1 ? "yesterday" : $"{today.DayNumber - end.DayNumber} days ago";
+        return occurrence.Recurrence == OccurrenceRecurrence.Annual
+            ? $"Every year · {days} ({distance})"
+            : $"{days} ({distance})";
+    }
+
     /// <summary>Entries overlapping the window, ordered by start day then viewer name.</summary>
     public static IReadOnlyList<CalendarEntry> Entries(IEnumerable<(ViewerProfile viewer, ViewerMemory memory)> memories, DateOnly from, DateOnly to)
     {

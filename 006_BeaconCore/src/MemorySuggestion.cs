@@ -28,6 +28,9 @@ public sealed class MemorySuggestion
     public DateTimeOffset? FollowUpAt { get; set; }
     public DateTimeOffset? ExpiresAt { get; set; }
 
+    /// <summary>What WelriTia's privacy rules make of the proposed wording and the message it came from.</summary>
+    public SensitivityLevel SensitivityLevel => MemoryPrivacyClassifier.Classify($"{ProposedSummary} {OriginalSourceMessage}");
+
     private decimal _confidence;
     private decimal _relevanceScore;
 
