@@ -97,7 +97,7 @@ public sealed partial class AskWelriTiaPageViewModel : ObservableObject
         HandsFreeViewModel? handsFree = null)
     {
         _repository = repository;
-        Ask = new AskWelriTiaViewModel(repository, creatorContext, creatorIdentity, updateHotkey: false);
+        Ask = new AskWelriTiaViewModel(repository, creatorContext, creatorIdentity, liveOnly: false);
         Ask.SearchCompleted += RecordQuestionAsync;
         HandsFree = handsFree;
     }

@@ -7,8 +7,6 @@ using Beacon.Core;
 
 namespace Beacon.App;
 
-public sealed record BriefingItem(string Text, string Detail, bool IsBad);
-
 public sealed partial class HomeViewModel : ObservableObject
 {
     private readonly IBeaconRepository _repository;

@@ -22,7 +22,7 @@ public sealed class CalendarEntry
 /// <summary>A remembered item that has no date yet.</summary>
 public sealed class UnplacedMemory
 {
-    public Guid? MemoryId { get; init; }
+    public Guid MemoryId { get; init; }
     public Guid ViewerProfileId { get; init; }
     public string? ViewerName { get; init; }
     public string? Title { get; init; }
@@ -31,11 +31,85 @@ public sealed class UnplacedMemory
     public bool IsDated { get; set; }
     public bool HasSourceExpression => !string.IsNullOrWhiteSpace(SourceExpression);
     public string Label => $"{ViewerName}: {Summary}";
-    public string? When => SourceExpression;
+    /// <summary>What is known of its day: the words it was said in, or the date it carries.</summary>
+    public string? When { get; init; }
+}
+
+/// <summary>One cell of the month grid: its day and the entries that fall on it.</summary>
+public sealed class CalendarDay
+{
+    public DateOnly Date { get; init; }
+    public bool IsInMonth { get; init; }
+    public bool IsToday { get; init; }
+    public IReadOnlyList<CalendarEntry> Entries { get; init; } = [];
+    public int DayNumber => Date.Day;
+}
+
+/// <summary>A month as the Calendar draws it: the grid's days, the entries placed on them, and dated entries with no day to sit on.</summary>
+public sealed class CalendarMonth
+{
+    public string Title { get; init; } = string.Empty;
+    public IReadOnlyList<CalendarDay> Days { get; init; } = [];
+    public IReadOnlyList<CalendarEntry> Entries { get; init; } = [];
+    public IReadOnlyList<CalendarEntry> UnplacedEntries { get; init; } = [];
+    public bool IsEmpty => Entries.Count == 0;
 }
 
 public static class MemoryCalendar
 {
+    /// <summary>The month to draw: today's while the calendar follows today (or has none yet), else the one chosen.</summary>
+    public static (int Year, int Month) MonthToShow(bool followsToday, int year, int month, DateOnly today) =>
+        followsToday || year < 1 || month is < 1 or > 12 ? (today.Year, today.Month) : (year, month);
+
+    /// <summary>The days a Monday-first grid shows for the month: from the Monday on or before the 1st to the Sunday on or after its last day.</summary>
+    public static (DateOnly From, DateOnly To) GridRange(int year, int month)
+    {
+        var first = new DateOnly(year, month, 1);
+        var last = first.AddMonths(1).AddDays(-1);
+        return (first.AddDays(-(((int)first.DayOfWeek + 6) % 7)), last.AddDays((7 - (int)last.DayOfWeek) % 7));
+    }
+
+    /// <summary>
+    /// The month's grid with each entry on every day it covers. Entries of unknown precision carry a
+    /// date but no day to stand on, so they are handed back as unplaced, once per memory.
+    /// </summary>
+    public static CalendarMonth Build(int year, int month, IReadOnlyList<CalendarEntry> entries, DateOnly today)
+    {
+        var (from, to) = GridRange(year, month);
+        var placed = entries.Where(x => x.Precision != OccurrencePrecision.Unknown).ToList();
+        var days = new List<CalendarDay>();
+        for (var day = from; day <= to; day = day.AddDays(1))
+        {
+            var date = day;
+            days.Add(new CalendarDay
+            {
+                Date = date,
+                IsInMonth = date.Month == month,
+                IsToday = date == today,
+                Entries = placed.Where(x => x.StartsOn <= date && x.EndsOn >= date).ToList()
+            });
+        }
+        return new CalendarMonth
+        {
+            Title = new DateOnly(year, month, 1).ToString("MMMM yyyy"),
+            Days = days,
+            Entries = placed.Where(x => x.StartsOn <= to && x.EndsOn >= from).ToList(),
+            UnplacedEntries = entries.Where(x => x.Precision == OccurrencePrecision.Unknown).DistinctBy(x => x.MemoryId).ToList()
+        };
+    }
+
+    /// <summary>A dated entry that cannot be placed, listed with the memories waiting for a day.</summary>
+    public static UnplacedMemory AsUnplaced(CalendarEntry entry) => new()
+    {
+        MemoryId = entry.MemoryId,
+        ViewerProfileId = entry.ViewerProfileId,
+        ViewerName = entry.ViewerName,
+        Title = entry.Title,
+        Summary = entry.Summary,
+        IsDated = true,
+        When = entry.DateLabel
+    };
+
     /// <summary>Entries overlapping the window, ordered by start day then viewer name.</summary>
     public static IReadOnlyList<CalendarEntry> Entries(IEnumerable<(ViewerProfile viewer, ViewerMemory memory)> memories, DateOnly from, DateOnly to)
     {
@@ -76,6 +150,7 @@ public static class MemoryCalendar
                 Title = x.memory.Summary,
                 Summary = x.memory.Summary,
                 SourceExpression = x.memory.UnresolvedTemporalExpression,
+                When = x.memory.UnresolvedTemporalExpression,
                 IsDated = x.memory.Occurrence is not null
             }).ToList();
 

@@ -14,7 +14,7 @@ public partial class CalendarView : UserControl
     /// <summary>
     /// Tracks the press point and memory id until movement passes the drag threshold.
     /// </summary>
-    readonly CalendarDragGesture _gesture = new();
+    CalendarDragGesture _gesture = new();
 
     public CalendarView() => InitializeComponent();
 
