@@ -44,4 +44,8 @@ public sealed record ChatEventMetadata(
     string RawPayload,
     int TotalDiamondsSpent,
     string? GroupId,
-    int? GiftType);
+    int? GiftType)
+{
+    public int? LikeCount { get; init; }
+    public int? TreasureChestDiamonds { get; init; }
+}

@@ -28,6 +28,9 @@ public sealed class MemorySuggestion
     public DateTimeOffset? FollowUpAt { get; set; }
     public DateTimeOffset? ExpiresAt { get; set; }
 
+    /// <summary>A high-confidence suggestion is offered to the creator during the LIVE; the others wait in the review queue.</summary>
+    public bool ShouldPromptCreator => Status == SuggestionStatus.HighConfidence;
+
     private decimal _confidence;
     private decimal _relevanceScore;
 
