@@ -78,4 +78,20 @@ public sealed partial class BetterTokSetupViewModel : ObservableObject
         CopyConfirmation = "New link created. Copy it and paste it into BetterTok again to replace the old one.";
         StatusText = "Copy the new link and paste it into BetterTok.";
     }
+
+    /// <summary>
+    /// The receiver reports Connected as soon as it listens; it counts as connected only once a
+    /// comment has arrived (LastEventAt set). Any other state shows the connector's own message.
+    /// </summary>
+    private void ApplyStatus(ConnectorStatus status, string? lastUsername)
+    {
+        var listening = status.State == ConnectorState.Connected;
+        IsConnected = listening && status.LastEventAt is not null;
+        IsWaiting = listening && status.LastEventAt is null;
+        StatusText = IsConnected
+            ? string.IsNullOrWhiteSpace(lastUsername)
+                ? "Receiving comments from BetterTok."
+                : $"Receiving comments from BetterTok. Last comment from @{lastUsername.TrimStart('@')}."
+            : IsWaiting ? "Waiting for BetterTok comments." : status.Message;
+    }
 }

@@ -51,7 +51,7 @@ public sealed partial class LiveConnectionViewModel : ObservableObject
         {
             // Only rewrites the detail while a connect attempt is in flight, so a later Connecting
             // status cannot overwrite a failure or connected message.
-            if (status == ConnectorStatus.Connecting && IsBusy) Detail = "Connecting to live chat…";
+            if (status.State == ConnectorState.Connecting && IsBusy) Detail = "Connecting to live chat…";
         });
     }
 

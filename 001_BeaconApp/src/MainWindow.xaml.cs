@@ -117,6 +117,22 @@ public sealed partial class EulerSetupViewModel : CommunityToolkit.Mvvm.Componen
         StatusText = Detail;
         DisconnectRequested?.Invoke();
     }
+
+    /// <summary>
+    /// Connected without an event yet means waiting for the LIVE; NeedsAttention and the failure
+    /// states mean TikTok Direct can't be used until the user acts. The connector's message is shown
+    /// as it is.
+    /// </summary>
+    private void ApplyStatus(ConnectorStatus status)
+    {
+        IsConnected = status.State == ConnectorState.Connected;
+        IsWaiting = status.State is ConnectorState.Connecting or ConnectorState.Reconnecting
+            || (IsConnected && status.LastEventAt is null);
+        IsUnavailable = status.State is ConnectorState.NeedsAttention or ConnectorState.NotConfigured or ConnectorState.Error or ConnectorState.Failed;
+        Headline = IsUnavailable ? "TikTok needs attention" : "TikTok";
+        Detail = status.Message;
+        StatusText = status.Message;
+    }
 }
 
 public sealed class FeedbackSender : IFeedbackSender

@@ -273,7 +273,7 @@ public sealed class EulerChatSession : IChatSession
                             _logger.LogInformation("TikTok Direct reported the LIVE ended by NOT_LIVE close");
                             Publish(new ConnectorStatus(ConnectorState.Connected,
                                 "@" + _username + "'s TikTok LIVE ended. Waiting for the next one.",
-                                _lastEventAt, AttemptCount: 0, BackoffUntil: DateTimeOffset.UtcNow));
+                                _lastEventAt) { LiveEndedAt = DateTimeOffset.UtcNow });
                         }
                         else
                         {
@@ -414,7 +414,7 @@ public sealed class EulerChatSession : IChatSession
                     _logger.LogInformation("TikTok Direct reported the LIVE ended");
                     Publish(new ConnectorStatus(ConnectorState.Connected,
                         "@" + _username + "'s TikTok LIVE ended. Waiting for the next one.",
-                        _lastEventAt, AttemptCount: 0, BackoffUntil: DateTimeOffset.UtcNow));
+                        _lastEventAt) { LiveEndedAt = DateTimeOffset.UtcNow });
                     continue;
                 }
 
