@@ -31,6 +31,9 @@ public sealed class MemorySuggestion
     /// <summary>What WelriTia's privacy rules make of the proposed wording and the message it came from.</summary>
     public SensitivityLevel SensitivityLevel => MemoryPrivacyClassifier.Classify($"{ProposedSummary} {OriginalSourceMessage}");
 
+    /// <summary>A high-confidence suggestion is offered to the creator during the LIVE; the others wait in the review queue.</summary>
+    public bool ShouldPromptCreator => Status == SuggestionStatus.HighConfidence;
+
     private decimal _confidence;
     private decimal _relevanceScore;
 
