@@ -29,7 +29,7 @@ public sealed class BeaconDbContext : DbContext
     }
 
     /// <summary>The id of the newest migration in Migrations/, which a current database has applied last.</summary>
-    public const string LatestMigrationId = "20261213112036_InitialCreate";
+    public const string LatestMigrationId = "20261220090000_CreatorFeatureSwitches";
 
     /// <summary>
     /// True when the database file exists and holds the settings table and the creator accounts'

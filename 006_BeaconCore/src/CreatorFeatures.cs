@@ -6,11 +6,36 @@ public sealed class CreatorFeaturePreferences
     public string? MicrophoneDeviceId { get; set; }
     public string? MicrophoneDeviceName { get; set; }
     public string HandsFreeHotkey { get; set; } = string.Empty;
-    public string EnabledCueCategories { get; set; } = string.Empty;
-    public string EnabledPromptCategories { get; set; } = string.Empty;
-    public int DeadAirSeconds { get; set; }
-    public int CueDurationSeconds { get; set; }
+    /// <summary>Comma-separated category names; every category starts on.</summary>
+    public string EnabledCueCategories { get; set; } = "Test,ViewerStatus,CommunityActivity,GoalCelebration,ConversationRescue,SystemConnection";
+    public string EnabledPromptCategories { get; set; } = string.Join(',', Enum.GetValues<ConversationIdeaCategory>()
+        .Where(x => x is not (ConversationIdeaCategory.Learned or ConversationIdeaCategory.Suggestion)));
+    public int DeadAirSeconds { get; set; } = 60;
+    public int CueDurationSeconds { get; set; } = 8;
+    public bool DesktopCuesEnabled { get; set; } = true;
+    public bool CompanionCuesEnabled { get; set; } = true;
+    public LiveCoachSensitivity CoachSensitivity { get; set; } = LiveCoachSensitivity.Balanced;
+    public bool HandsFreeEnabled { get; set; }
+    public bool DeadAirEnabled { get; set; }
+    public bool TopicLearningEnabled { get; set; }
     public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow;
+
+    /// <summary>
+    /// Cue Settings switch ViewerStatus, CommunityActivity, GoalCelebration, ConversationRescue and
+    /// SystemConnection, each on while EnabledCueCategories lists its name; the other categories
+    /// are always on.
+    /// </summary>
+    public bool CueCategoryEnabled(CreatorCueCategory category) =>
+        category is not (CreatorCueCategory.ViewerStatus or CreatorCueCategory.CommunityActivity
+            or CreatorCueCategory.GoalCelebration or CreatorCueCategory.ConversationRescue
+            or CreatorCueCategory.SystemConnection)
+        || Listed(EnabledCueCategories, category.ToString());
+
+    public bool PromptCategoryEnabled(ConversationIdeaCategory category) =>
+        Listed(EnabledPromptCategories, category.ToString());
+
+    private static bool Listed(string list, string name) =>
+        list.Split(',', StringSplitOptions.TrimEntries).Contains(name, StringComparer.OrdinalIgnoreCase);
 }
 
 public sealed class CreatorConversationIdea
@@ -18,6 +43,8 @@ public sealed class CreatorConversationIdea
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid CreatorAccountId { get; set; }
     public string Text { get; set; } = string.Empty;
+    public ConversationIdeaCategory Category { get; set; }
+    public bool IsEnabled { get; set; } = true;
     public int SortOrder { get; set; }
     public bool IsFavorite { get; set; }
     public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
@@ -34,6 +61,7 @@ public sealed class CreatorLearnedTopic
     public int SessionsDiscussed { get; set; }
     public Guid? LastStreamSessionId { get; set; }
     public DateTimeOffset LastDiscussedAt { get; set; }
+    public bool UseForPrompts { get; set; } = true;
     public DateTimeOffset UpdatedAt { get; set; } = DateTimeOffset.UtcNow;
 }
 

@@ -101,11 +101,17 @@ namespace Beacon.Infrastructure.Migrations
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT");
 
+                    b.Property<int>("Category")
+                        .HasColumnType("INTEGER");
+
                     b.Property<DateTimeOffset>("CreatedAt")
                         .HasColumnType("TEXT");
 
                     b.Property<Guid>("CreatorAccountId")
                         .HasColumnType("TEXT");
+
+                    b.Property<bool>("IsEnabled")
+                        .HasColumnType("INTEGER");
 
                     b.Property<bool>("IsFavorite")
                         .HasColumnType("INTEGER");
@@ -134,10 +140,22 @@ namespace Beacon.Infrastructure.Migrations
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT");
 
+                    b.Property<int>("CoachSensitivity")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("CompanionCuesEnabled")
+                        .HasColumnType("INTEGER");
+
                     b.Property<int>("CueDurationSeconds")
                         .HasColumnType("INTEGER");
 
                     b.Property<int>("DeadAirSeconds")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("DeadAirEnabled")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("DesktopCuesEnabled")
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("EnabledCueCategories")
@@ -149,6 +167,9 @@ namespace Beacon.Infrastructure.Migrations
                         .IsRequired()
                         .HasMaxLength(300)
                         .HasColumnType("TEXT");
+
+                    b.Property<bool>("HandsFreeEnabled")
+                        .HasColumnType("INTEGER");
 
                     b.Property<string>("HandsFreeHotkey")
                         .IsRequired()
@@ -162,6 +183,9 @@ namespace Beacon.Infrastructure.Migrations
                     b.Property<string>("MicrophoneDeviceName")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
+
+                    b.Property<bool>("TopicLearningEnabled")
+                        .HasColumnType("INTEGER");
 
                     b.Property<DateTimeOffset>("UpdatedAt")
                         .HasColumnType("TEXT");
@@ -204,6 +228,9 @@ namespace Beacon.Infrastructure.Migrations
 
                     b.Property<DateTimeOffset>("UpdatedAt")
                         .HasColumnType("TEXT");
+
+                    b.Property<bool>("UseForPrompts")
+                        .HasColumnType("INTEGER");
 
                     b.HasKey("Id");
 
