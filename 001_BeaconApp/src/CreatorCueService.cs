@@ -93,7 +93,7 @@ public sealed partial class CreatorCueService : ObservableObject, IDisposable
     public bool ShouldShowCurrentOnDesktop => Current?.Category == CreatorCueCategory.HandsFree
         ? _preferences?.HandsFreeEnabled == true : _preferences?.DesktopCuesEnabled == true;
 
-    public bool IsConversationRescueCue => Current?.Category == CreatorCueCategory.Conversation;
+    public bool IsConversationRescueCue => Current?.Category == CreatorCueCategory.ConversationRescue;
 
     public void Dismiss(Guid id, bool forLive = true) => queue.Dismiss(id, forLive);
     public void Complete(Guid id) => queue.Complete(id);

@@ -84,7 +84,7 @@ public partial class CreatorCueWindow : Window
         await _service.PublishAsync(new CreatorCue(
             Guid.NewGuid(),
             $"rescue-another:{Guid.NewGuid():N}",
-            CreatorCueCategory.Conversation,
+            CreatorCueCategory.ConversationRescue,
             CreatorCuePriority.Informational,
             "Need something to talk about?",
             prompt.Text,

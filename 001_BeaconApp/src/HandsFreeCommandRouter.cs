@@ -12,7 +12,7 @@ public sealed partial class HandsFreeCommandRouter : ObservableObject {
         var write=MemoryCommand().Match(text);
         // The 0.75 confidence threshold applies only to preparing a memory. This outcome does not
         // save anything; it asks for review with the recognized text.
-        if(write.Success){if(confidence<.75)return Fail("I’m not confident enough to prepare that memory. Try again clearly.");var person=await FindPersonAsync(creatorId,write.Groups["person"].Value,ct);if(person is null)return Fail("I couldn’t identify exactly one person named "+write.Groups["person"].Value.Trim()+".");return new(HandsFreeOutcomeKind.PendingMemory,$"Save a memory for {Name(person)}?","Review the recognized text before saving.",PendingPersonId:person.Id,PendingMemoryText:write.Groups["memory"].Value.Trim());}
+        if(write.Success){if(confidence<.75)return Fail("I’m not confident enough to prepare that memory. Try again clearly.");var person=await FindPersonAsync(creatorId,write.Groups["person"].Value,ct);if(person is null)return Fail("I couldn’t identify exactly one person named "+write.Groups["person"].Value.Trim()+".");return new(HandsFreeOutcomeKind.PendingMemory,$"Save a memory for {Name(person)}?","Review the recognized text before saving.",ViewerId:person.Id,MemoryText:write.Groups["memory"].Value.Trim());}
         if(norm is "open community" or "show community")return Navigate("Community","Open Community");
         if(norm.Contains("conversation rescue")&&(norm.StartsWith("open")||norm.StartsWith("show")))return Navigate("ConversationRescue","Open Conversation Rescue");
         if(norm.Contains("live coach")&&(norm.StartsWith("open")||norm.StartsWith("show")))return Navigate("LiveCoach","Open Live Coach");
@@ -23,7 +23,7 @@ public sealed partial class HandsFreeCommandRouter : ObservableObject {
         // Checked after the fixed screen commands so that "open community" and "open goals" go to
         // their screens and not to a viewer called "community" or "goals".
         var open=OpenPerson().Match(text);
-        if(open.Success){var person=await FindPersonAsync(creatorId,open.Groups["person"].Value,ct);return person is null?Fail("I couldn’t identify exactly one matching person."):new(HandsFreeOutcomeKind.Navigate,"Open "+Name(person),Destination:"Person",PendingPersonId:person.Id);}
+        if(open.Success){var person=await FindPersonAsync(creatorId,open.Groups["person"].Value,ct);return person is null?Fail("I couldn’t identify exactly one matching person."):new(HandsFreeOutcomeKind.Navigate,"Open "+Name(person),Destination:"Person",ViewerId:person.Id);}
         var result=await ask.QueryAsync(creatorId,text,ct:ct);
         // Shows at most five people. If there are none, it shows the metrics, and if there are no
         // metrics either, the summary. With 8 people the evidence ends "Showing 5 of 8 people".

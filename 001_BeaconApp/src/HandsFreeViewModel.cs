@@ -177,8 +177,8 @@ public sealed partial class HandsFreeViewModel : ObservableObject, IDisposable
             await cues.PublishAsync(new(
                 Guid.NewGuid(),
                 "hands-free-result",
-                CreatorCueCategory.Automation,
-                CreatorCuePriority.Information,
+                CreatorCueCategory.HandsFree,
+                CreatorCuePriority.Informational,
                 "Hands Free",
                 outcome.Answer,
                 DateTimeOffset.UtcNow,

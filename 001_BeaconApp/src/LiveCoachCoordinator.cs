@@ -58,9 +58,9 @@ public sealed class LiveCoachCoordinator
     {
         Recent.Clear();
         var now = DateTimeOffset.UtcNow;
-        Recent.Add(new LiveCoachObservation(Guid.NewGuid(), "preview-comeback", "Strong comeback night", "6 previous newcomers returned tonight.", now.AddMinutes(-2), CreatorCueCategory.EngagementIdea));
-        Recent.Add(new LiveCoachObservation(Guid.NewGuid(), "preview-familiar", "Familiar room tonight", "12 regulars have been active.", now.AddMinutes(-8), CreatorCueCategory.EngagementIdea));
-        Recent.Add(new LiveCoachObservation(Guid.NewGuid(), "preview-goal", "Community Goal", "2 more newcomer returns needed: 18 / 20", now.AddMinutes(-14), CreatorCueCategory.CommunityGoal));
+        Recent.Add(new LiveCoachObservation(Guid.NewGuid(), "preview-comeback", "Strong comeback night", "6 previous newcomers returned tonight.", now.AddMinutes(-2), CreatorCueCategory.CommunityActivity));
+        Recent.Add(new LiveCoachObservation(Guid.NewGuid(), "preview-familiar", "Familiar room tonight", "12 regulars have been active.", now.AddMinutes(-8), CreatorCueCategory.CommunityActivity));
+        Recent.Add(new LiveCoachObservation(Guid.NewGuid(), "preview-goal", "Community Goal", "2 more newcomer returns needed: 18 / 20", now.AddMinutes(-14), CreatorCueCategory.GoalCelebration));
         Changed?.Invoke();
     }
 
@@ -140,16 +140,16 @@ public sealed class LiveCoachCoordinator
             var snapshot = CommunityBuilder.Build(_history.Sessions, CommunityRange.Week, now);
             var observations = new List<LiveCoachObservation>();
             var latest = snapshot.LatestSession;
-            if (latest is not null) observations.Add(new(Guid.NewGuid(), $"history:{latest.SessionId}", "Your latest LIVE", $"{latest.PeopleObserved} people · {latest.ReturningPeople} returning · {latest.NewPeople} new · {latest.MemoriesSaved} memories saved", latest.EndedAt, CreatorCueCategory.EngagementIdea));
-            observations.AddRange(snapshot.CameBackRecently.Take(3).Select(person => new LiveCoachObservation(Guid.NewGuid(), $"history:return:{person.ViewerId}", $"{person.DisplayName} came back", person.DaysSincePreviousActivity is { } days ? $"Returned after {days} days away." : "Returned after time away.", person.LastObservedAt, CreatorCueCategory.ViewerContext, person.ViewerId)));
-            observations.AddRange(snapshot.RegularPeople.Take(3).Select(person => new LiveCoachObservation(Guid.NewGuid(), $"history:regular:{person.ViewerId}", person.DisplayName, $"Regular · seen in {person.SessionsSeen} LIVEs in the last 30 days.", person.LastObservedAt, CreatorCueCategory.ViewerContext, person.ViewerId)));
+            if (latest is not null) observations.Add(new(Guid.NewGuid(), $"history:{latest.SessionId}", "Your latest LIVE", $"{latest.PeopleObserved} people · {latest.ReturningPeople} returning · {latest.NewPeople} new · {latest.MemoriesSaved} memories saved", latest.EndedAt, CreatorCueCategory.CommunityActivity));
+            observations.AddRange(snapshot.CameBackRecently.Take(3).Select(person => new LiveCoachObservation(Guid.NewGuid(), $"history:return:{person.ViewerId}", $"{person.DisplayName} came back", person.DaysSincePreviousActivity is { } days ? $"Returned after {days} days away." : "Returned after time away.", person.LastObservedAt, CreatorCueCategory.ViewerStatus, person.ViewerId)));
+            observations.AddRange(snapshot.RegularPeople.Take(3).Select(person => new LiveCoachObservation(Guid.NewGuid(), $"history:regular:{person.ViewerId}", person.DisplayName, $"Regular · seen in {person.SessionsSeen} LIVEs in the last 30 days.", person.LastObservedAt, CreatorCueCategory.ViewerStatus, person.ViewerId)));
             var goals = await _featureStore.LoadGoalsAsync(_creatorId);
             observations.AddRange(goals.Where(x => x.State == CommunityGoalState.Active).Take(3).Select(goal =>
             {
                 var current = CommunityGoalCalculator.Calculate(goal, _history, now);
                 // Progress is clamped to the target, so an exceeded goal shows for example 20 / 20
                 // rather than 23 / 20.
-                return new LiveCoachObservation(Guid.NewGuid(), $"history:goal:{goal.Id}", "Community goal", $"{CommunityGoalCalculator.Name(goal.Type)} · {Math.Min(current, goal.Target)} / {goal.Target}", goal.UpdatedAt, CreatorCueCategory.CommunityGoal, GoalId: goal.Id);
+                return new LiveCoachObservation(Guid.NewGuid(), $"history:goal:{goal.Id}", "Community goal", $"{CommunityGoalCalculator.Name(goal.Type)} · {Math.Min(current, goal.Target)} / {goal.Target}", goal.UpdatedAt, CreatorCueCategory.GoalCelebration, GoalId: goal.Id);
             }));
             // Historical items are merged and the 12 most recent are kept, whatever their kind.
             ReplaceRecent(observations.OrderByDescending(x => x.OccurredAt).Take(12));
@@ -195,9 +195,9 @@ public sealed class LiveCoachCoordinator
             // long-return cue, even if this is their second LIVE or they are a regular. For
             // example, last seen 45.7 days ago reads "First appearance in 45 days."
             if (_priorLastSeen.TryGetValue(activity.Viewer.Id, out var lastSeen) && (now - lastSeen).TotalDays >= 30)
-                await PublishObservationAsync($"long-return:{activity.Viewer.Id}", activity.Viewer.DisplayName + " returned", $"First appearance in {(int)(now - lastSeen).TotalDays} days.", CreatorCueCategory.ViewerContext, activity.Viewer.Id, cooldown: TimeSpan.FromDays(1));
-            else if (priorAppearances == 1) await PublishObservationAsync($"second-live:{activity.Viewer.Id}", activity.Viewer.DisplayName + " came back", "Second LIVE", CreatorCueCategory.ViewerContext, activity.Viewer.Id, cooldown: TimeSpan.FromHours(12));
-            else if (_regulars.Contains(activity.Viewer.Id)) await PublishObservationAsync($"regular:{activity.Viewer.Id}", activity.Viewer.DisplayName, $"Regular, LIVE #{priorAppearances + 1}", CreatorCueCategory.ViewerContext, activity.Viewer.Id, cooldown: TimeSpan.FromHours(12));
+                await PublishObservationAsync($"long-return:{activity.Viewer.Id}", activity.Viewer.DisplayName + " returned", $"First appearance in {(int)(now - lastSeen).TotalDays} days.", CreatorCueCategory.ViewerStatus, activity.Viewer.Id, cooldown: TimeSpan.FromDays(1));
+            else if (priorAppearances == 1) await PublishObservationAsync($"second-live:{activity.Viewer.Id}", activity.Viewer.DisplayName + " came back", "Second LIVE", CreatorCueCategory.ViewerStatus, activity.Viewer.Id, cooldown: TimeSpan.FromHours(12));
+            else if (_regulars.Contains(activity.Viewer.Id)) await PublishObservationAsync($"regular:{activity.Viewer.Id}", activity.Viewer.DisplayName, $"Regular, LIVE #{priorAppearances + 1}", CreatorCueCategory.ViewerStatus, activity.Viewer.Id, cooldown: TimeSpan.FromHours(12));
 
             var thresholds = LiveCoachThresholds.For(_preferences.CoachSensitivity);
             foreach (var rule in LiveCoachRules.Evaluate(thresholds, _recentNewcomers.Count, _activeRegulars.Count, _newcomerReturns.Count))
@@ -231,11 +231,11 @@ public sealed class LiveCoachCoordinator
         var before = goals.ToDictionary(x => x.Id, x => x.State);
         var progress = await _goals.SyncAsync(_creatorId, combined, now);
         foreach (var item in progress.Where(x => x.Goal.State == CommunityGoalState.Completed && before.GetValueOrDefault(x.Goal.Id) == CommunityGoalState.Active))
-            await PublishObservationAsync($"goal-complete:{item.Goal.Id}", "Goal complete", $"{item.Name}: {item.Goal.Target} / {item.Goal.Target}", CreatorCueCategory.CommunityGoal, goalId: item.Goal.Id, priority: CreatorCuePriority.Important, cooldown: TimeSpan.FromDays(365));
+            await PublishObservationAsync($"goal-complete:{item.Goal.Id}", "Goal complete", $"{item.Name}: {item.Goal.Target} / {item.Goal.Target}", CreatorCueCategory.GoalCelebration, goalId: item.Goal.Id, priority: CreatorCuePriority.Important, cooldown: TimeSpan.FromDays(365));
         // A near-goal cue fires only when one or two units remain. A goal already met (Remaining
         // 0) is excluded here.
         foreach (var item in progress.Where(x => x.Goal.State == CommunityGoalState.Active && x.Remaining is > 0 and <= 2))
-            await PublishObservationAsync($"goal-near:{item.Goal.Id}", "Community Goal", $"{item.Remaining} more needed: {item.ProgressLabel}", CreatorCueCategory.CommunityGoal, goalId: item.Goal.Id, cooldown: TimeSpan.FromMinutes(20));
+            await PublishObservationAsync($"goal-near:{item.Goal.Id}", "Community Goal", $"{item.Remaining} more needed: {item.ProgressLabel}", CreatorCueCategory.GoalCelebration, goalId: item.Goal.Id, cooldown: TimeSpan.FromMinutes(20));
     }
 
     private async Task PublishObservationAsync(string key, string title, string detail, CreatorCueCategory category, Guid? viewerId = null, Guid? goalId = null, CreatorCuePriority priority = CreatorCuePriority.StyleObservation, TimeSpan? cooldown = null)

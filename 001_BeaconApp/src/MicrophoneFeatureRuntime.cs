@@ -186,7 +186,7 @@ public sealed class MicrophoneFeatureRuntime : IMicrophoneFeatureRuntime, IDispo
     {
         var prompt = await _rescue.NextAsync();
         if (prompt is null) return;
-        await _cues.PublishAsync(new CreatorCue(Guid.NewGuid(), $"dead-air:{_sessionId}", CreatorCueCategory.MicrophoneRescue, CreatorCuePriority.Normal, "Need something to talk about?", prompt.Text, DateTimeOffset.UtcNow, TimeSpan.Zero, null, null, false), TimeSpan.FromMinutes(5));
+        await _cues.PublishAsync(new CreatorCue(Guid.NewGuid(), $"dead-air:{_sessionId}", CreatorCueCategory.ConversationRescue, CreatorCuePriority.Normal, "Need something to talk about?", prompt.Text, DateTimeOffset.UtcNow, TimeSpan.Zero, null, null, false), TimeSpan.FromMinutes(5));
     }
 
     private void RecordingStopped(object? sender, StoppedEventArgs e)
