@@ -48,8 +48,13 @@ public sealed class CreatorCommunityGoal
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid CreatorAccountId { get; set; }
+    public CommunityGoalType Type { get; set; }
     public CommunityGoalState State { get; set; }
     public int Target { get; set; }
+    /// <summary>The progress frozen when the goal completed or ended.</summary>
+    public int FinalProgress { get; set; }
+    public DateTimeOffset? CompletedAt { get; set; }
+    public DateTimeOffset? EndedAt { get; set; }
     public DateTimeOffset PeriodStart { get; set; }
     public DateTimeOffset PeriodEnd { get; set; }
     public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;

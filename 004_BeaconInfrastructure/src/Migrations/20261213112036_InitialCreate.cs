@@ -46,8 +46,12 @@ namespace Beacon.Infrastructure.Migrations
                 {
                     Id = table.Column<Guid>(type: "TEXT", nullable: false),
                     CreatorAccountId = table.Column<Guid>(type: "TEXT", nullable: false),
+                    Type = table.Column<int>(type: "INTEGER", nullable: false),
                     State = table.Column<int>(type: "INTEGER", nullable: false),
                     Target = table.Column<int>(type: "INTEGER", nullable: false),
+                    FinalProgress = table.Column<int>(type: "INTEGER", nullable: false),
+                    CompletedAt = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
+                    EndedAt = table.Column<DateTimeOffset>(type: "TEXT", nullable: true),
                     PeriodStart = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
                     PeriodEnd = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),
                     CreatedAt = table.Column<DateTimeOffset>(type: "TEXT", nullable: false),

@@ -67,11 +67,20 @@ namespace Beacon.Infrastructure.Migrations
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT");
 
+                    b.Property<DateTimeOffset?>("CompletedAt")
+                        .HasColumnType("TEXT");
+
                     b.Property<DateTimeOffset>("CreatedAt")
                         .HasColumnType("TEXT");
 
                     b.Property<Guid>("CreatorAccountId")
                         .HasColumnType("TEXT");
+
+                    b.Property<DateTimeOffset?>("EndedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("FinalProgress")
+                        .HasColumnType("INTEGER");
 
                     b.Property<DateTimeOffset>("PeriodEnd")
                         .HasColumnType("TEXT");
@@ -83,6 +92,9 @@ namespace Beacon.Infrastructure.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<int>("Target")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("Type")
                         .HasColumnType("INTEGER");
 
                     b.Property<DateTimeOffset>("UpdatedAt")
