@@ -684,7 +684,7 @@ public sealed partial class SettingsViewModel : ObservableObject
             _ => "Using the default WelriTia background."
         };
         // For example, the Classic style at a scale of 1.1 reads "Classic and 110% scale saved."
-        Status = $"{(SelectedInterfaceStyle == InterfaceStylePreference.New ? "New UI" : "Classic")} and {InterfaceScale:P0} scale saved.";
+        Status = $"{(SelectedInterfaceStyle == InterfaceStylePreference.NewUi ? "New UI" : "Classic")} and {InterfaceScale:P0} scale saved.";
     }
 
     [RelayCommand]
@@ -1024,5 +1024,3 @@ public sealed partial class SettingsViewModel : ObservableObject
         return settings;
     }
 }
-
-public sealed record HudDisplayModeOption(HudDisplayMode Value, string Label);
