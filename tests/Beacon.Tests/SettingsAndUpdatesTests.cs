@@ -42,4 +42,24 @@ public sealed class SettingsAndUpdatesTests : IDisposable
         var loaded = await new AppAppearanceSettingsStore(await StartAsync()).LoadAsync();
         Assert.Equal(JsonSerializer.Serialize(saved), JsonSerializer.Serialize(loaded));
     }
+
+    [Fact]
+    public async Task RawBackupRestoresTheNewestSavedCopy()
+    {
+        var repository = await StartAsync();
+        var database = new DatabaseMaintenanceService(_paths.DatabasePath);
+        var backups = Directory.CreateDirectory(Path.Combine(_paths.Root, "WelriTia Backups")).FullName;
+        var legacy = Directory.CreateDirectory(Path.Combine(_paths.Root, "Beacon Backups")).FullName;
+        await repository.SetSettingAsync("home.whatsnew.dismissed", "older");
+        await database.BackupAsync(Path.Combine(backups, "welritia-20240101-000000.db"));
+        File.SetLastWriteTimeUtc(Path.Combine(backups, "welritia-20240101-000000.db"), DateTime.UtcNow.AddDays(-1));
+        await repository.SetSettingAsync("home.whatsnew.dismissed", "saved");
+        await database.BackupAsync(Path.Combine(legacy, "beacon.db"));
+        await repository.SetSettingAsync("home.whatsnew.dismissed", "after");
+
+        var latest = BackupFinder.MostRecent([backups, legacy, Path.Combine(_paths.Root, "missing")]);
+        await database.RestoreAsync(latest!);
+
+        Assert.Equal("saved", await (await StartAsync()).GetSettingAsync("home.whatsnew.dismissed"));
+    }
 }
