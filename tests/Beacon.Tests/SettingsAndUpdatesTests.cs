@@ -1,7 +1,9 @@
+using System.Security.Cryptography;
 using System.Text.Json;
 using Beacon.App;
 using Beacon.Core;
 using Beacon.Infrastructure;
+using Beacon.Stubs;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -61,5 +63,66 @@ public sealed class SettingsAndUpdatesTests : IDisposable
         await database.RestoreAsync(latest!);
 
         Assert.Equal("saved", await (await StartAsync()).GetSettingAsync("home.whatsnew.dismissed"));
+    }
+
+    private const string Hash = "9f86d081884c7d659a2feaa0c55ad015a3bf4f1b2b0b822cd15d6c15b0f00a08";
+    private const string Manifest = $$"""{"latestVersion":"1.4.0","installerUrl":"https://updates.invalid/setup.exe","installerSize":4,"installerSha256":"{{Hash}}"}""";
+
+    [Fact]
+    public void ManifestWithoutAVersionOrWithABadHashIsRejected()
+    {
+        Assert.Equal("1.4.0", UpdateManifestParser.Parse(Manifest).Manifest!.LatestVersion);
+        var withoutVersion = UpdateManifestParser.Parse(Manifest.Replace("\"latestVersion\":\"1.4.0\",", ""));
+        var badHash = UpdateManifestParser.Parse(Manifest.Replace(Hash, Hash[..63] + "g"));
+        Assert.All([withoutVersion, badHash], parsed => { Assert.Null(parsed.Manifest); Assert.NotNull(parsed.Rejection); });
+        Assert.Equal(UpdateDecision.Rejected, UpdatePolicy.Decide(badHash, "1.3.6"));
+    }
+
+    [Fact]
+    public void OnlyANewerVersionIsAnUpdate()
+    {
+        var parsed = UpdateManifestParser.Parse(Manifest);
+        Assert.Equal(UpdateDecision.UpdateAvailable, UpdatePolicy.Decide(parsed, "1.3.6"));
+        Assert.Equal(UpdateDecision.UpToDate, UpdatePolicy.Decide(parsed, "1.4.0"));
+        Assert.Equal(UpdateDecision.UpToDate, UpdatePolicy.Decide(parsed, "1.10.0"));
+    }
+
+    private sealed class Reports : List<double>, IProgress<double>
+    {
+        public void Report(double value) => Add(value);
+    }
+
+    [Fact]
+    public async Task InstallerFromTheUpdateFeedStandInIsVerifiedAndRefusedOnceItsBytesChange()
+    {
+        var release = Directory.CreateDirectory(Path.Combine(_paths.Root, "release")).FullName;
+        var served = Path.Combine(release, "WelriTia-Setup.exe");
+        await File.WriteAllBytesAsync(served, RandomNumberGenerator.GetBytes(300_000));
+        await using var feed = new UpdateFeedStandIn().Build(0, release, "99.0.0");
+        await feed.StartAsync();
+        var repository = await StartAsync();
+        await repository.SetSettingAsync(VeldetiaUpdateFeed.EndpointSettingKey, feed.Urls.First() + "/manifest");
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+
+        var parsed = UpdateManifestParser.Parse((await new VeldetiaUpdateFeed(http, repository).FetchManifestJsonAsync())!);
+        Assert.Equal(UpdateDecision.UpdateAvailable, UpdatePolicy.Decide(parsed, "1.3.6"));
+        var downloader = new InstallerDownloader(http, _paths);
+        var progress = new Reports();
+        var result = await downloader.DownloadAsync(parsed.Manifest!, progress);
+        Assert.True(result.Succeeded);
+        Assert.Equal(1, progress[^1]);
+        using (var staged = downloader.OpenForVerifiedLaunch(result.InstallerPath!)!)
+            Assert.True(downloader.VerifyOpenArtifact(parsed.Manifest!, staged));
+
+        // One byte changed on disk after the download.
+        var bytes = await File.ReadAllBytesAsync(result.InstallerPath!);
+        bytes[^1] ^= 1;
+        await File.WriteAllBytesAsync(result.InstallerPath!, bytes);
+        using (var staged = downloader.OpenForVerifiedLaunch(result.InstallerPath!)!)
+            Assert.False(downloader.VerifyOpenArtifact(parsed.Manifest!, staged));
+
+        // The served file changed after the manifest was read: the download itself is refused.
+        await File.WriteAllBytesAsync(served, bytes);
+        Assert.Equal(InstallerDownloadOutcome.VerificationFailed, (await downloader.DownloadAsync(parsed.Manifest!, null)).Outcome);
     }
 }
