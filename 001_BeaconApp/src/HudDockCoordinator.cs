@@ -39,7 +39,7 @@ public sealed class HudDockCoordinator
         var settings = await _settingsStore.LoadAsync(cancellationToken);
         _preferredPort = settings.HudDockPort > 0 ? settings.HudDockPort : 28765;
         if (!settings.IsEnabled
-            || settings.DisplayMode == ViewerHudDisplayMode.Off)
+            || settings.DisplayMode == HudDisplayMode.FloatingWindow)
         {
             await _server.StopAsync();
             return;

@@ -32,4 +32,7 @@ public sealed class HudDockCommand
     public Guid? ItemId { get; set; }
     public string? Text { get; set; }
     public HudDockAppearance? Appearance { get; set; }
+    /// <summary>With Preference, the choice a "preference" command makes.</summary>
+    public LiveInformationCategory? Category { get; set; }
+    public LivePreference? Preference { get; set; }
 }

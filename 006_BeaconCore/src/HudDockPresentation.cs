@@ -23,7 +23,11 @@ public sealed record HudDockPresentation
     public IReadOnlyList<string> PrivateNotes { get; init; } = Array.Empty<string>();
     public string FollowingLabel { get; init; } = "Following chat";
     public int PendingSuggestions { get; init; }
+    /// <summary>The "What to surface" rows the dock's preferences panel lists.</summary>
+    public IReadOnlyList<HudDockPreference> Preferences { get; init; } = Array.Empty<HudDockPreference>();
 }
+
+public sealed record HudDockPreference(LiveInformationCategory Category, string Label, string Description, LivePreference Preference);
 
 public sealed record HudDockRecall(string Question, string Answer, string Provenance);
 
