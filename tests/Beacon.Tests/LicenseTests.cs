@@ -1,10 +1,9 @@
+using System.Buffers.Text;
 using System.Net;
+using System.Security.Cryptography;
 using Beacon.Core;
 using Beacon.Infrastructure;
 using Beacon.Stubs;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace Beacon.Tests;
 
@@ -67,5 +66,93 @@ public class LicenseTests
         var handler = new Answer(() => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent("""{"token":"t"}""") });
         await new VeldetiaLicenseApi(new HttpClient(handler), "http://127.0.0.1:1/a").ActivateAsync("ABC-123", "fp");
         Assert.Equal("""{"licenseKey":"ABC-123","deviceFingerprint":"fp","productId":"welritia"}""", handler.Body);
+    }
+
+    private sealed class MemoryEntitlements : IEntitlementStore
+    {
+        public StoredEntitlement? Stored;
+        public Task<StoredEntitlement?> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(Stored);
+        public Task SaveAsync(StoredEntitlement entitlement, CancellationToken cancellationToken = default) { Stored = entitlement; return Task.CompletedTask; }
+        public Task ClearAsync(CancellationToken cancellationToken = default) { Stored = null; return Task.CompletedTask; }
+    }
+
+    private sealed class Device : IInstallIdentity
+    {
+        public Task<string> GetFingerprintAsync(CancellationToken cancellationToken = default) => Task.FromResult(new string('a', 64));
+    }
+
+    /// <summary>The public half of a fresh key: no token made here verifies against it.</summary>
+    private static string PublicKey()
+    {
+        using var rsa = RSA.Create(2048);
+        return rsa.ExportSubjectPublicKeyInfoPem();
+    }
+
+    private static LicenseService Service(HttpMessageHandler server, MemoryEntitlements entitlements)
+        => new(new VeldetiaLicenseApi(new HttpClient(server), "http://127.0.0.1:1/a"), entitlements, new Device(), PublicKey());
+
+    [Fact]
+    public async Task WithNoStoredEntitlementUseIsNotAllowed()
+    {
+        var license = Service(new Answer(() => throw new HttpRequestException("unused")), new MemoryEntitlements());
+        await license.TryLoadAsync();
+        Assert.Equal(LicenseState.NotActivated, license.Status.State);
+        Assert.False(license.AllowsUseNow());
+    }
+
+    [Fact]
+    public async Task ActivatingAnyKeyAgainstTheStandInIsRefusedAndStoresNothing()
+    {
+        await using var server = new LicenseServerStandIn().Build(0);
+        await server.StartAsync();
+        var entitlements = new MemoryEntitlements();
+        var license = new LicenseService(new VeldetiaLicenseApi(new HttpClient(), server.Urls.First() + "/api/license/activate"), entitlements, new Device(), PublicKey());
+        var result = await license.ActivateAsync(" ABCD-EFGH-IJKL-MNOP ");
+        Assert.False(result.Succeeded);
+        Assert.Equal(ActivationOutcome.LicenseNotFound, result.Outcome);
+        Assert.Equal("That license key wasn't found. Check it against your store.example receipt.", result.Message);
+        Assert.Null(entitlements.Stored);
+        Assert.False(license.AllowsUseNow());
+        await server.StopAsync();
+    }
+
+    [Fact]
+    public async Task AStoredTokenThatThePublicKeyDoesNotVerifyDoesNotAllowUse()
+    {
+        var claims = Base64Url.EncodeToString("""{"trial":true,"exp":4102444800}"""u8);
+        var token = $"{Base64Url.EncodeToString("""{"alg":"RS256","typ":"JWT"}"""u8)}.{claims}.{Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(256))}";
+        var license = Service(new Answer(() => throw new HttpRequestException("unused")), new MemoryEntitlements { Stored = new StoredEntitlement { Token = token } });
+        await license.TryLoadAsync();
+        Assert.Equal(LicenseState.Violation, license.Status.State);
+        Assert.False(license.AllowsUseNow());
+    }
+
+    [Fact]
+    public async Task AFailedRevalidationLeavesTheStoredEntitlementAsItWas()
+    {
+        var stored = new StoredEntitlement { Token = "t", LicenseKey = "ABCD-EFGH-IJKL-MNOP" };
+        var entitlements = new MemoryEntitlements { Stored = stored };
+        var license = Service(new Answer(() => throw new HttpRequestException("refused")), entitlements);
+        await Assert.ThrowsAsync<HttpRequestException>(() => license.RevalidateIfDueAsync(null));
+        await license.RefreshIfDueAsync();
+        Assert.Same(stored, entitlements.Stored);
+        Assert.Equal("t", stored.Token);
+    }
+
+    [Fact]
+    public void ABlankOrMalformedKeyDoesNotLookLikeALicenseKey()
+    {
+        Assert.True(WelriTiaLicensing.LooksLikeLicenseKey(" ABCD-EFGH-IJKL-MNOP "));
+        Assert.False(WelriTiaLicensing.LooksLikeLicenseKey("   "));
+        Assert.False(WelriTiaLicensing.LooksLikeLicenseKey("ABC-123"));
+        Assert.False(WelriTiaLicensing.LooksLikeLicenseKey("ABCD EFGH IJKL MNOP"));
+    }
+
+    [Fact]
+    public void DaysRemainingCountsWholeDaysToTheExpiry()
+    {
+        var now = new DateTimeOffset(2025, 3, 1, 20, 0, 0, TimeSpan.Zero);
+        Assert.Equal(2, LicensePolicy.DaysRemaining(now.AddDays(2).AddHours(20), now));
+        Assert.Equal(0, LicensePolicy.DaysRemaining(now.AddHours(-1), now));
     }
 }
