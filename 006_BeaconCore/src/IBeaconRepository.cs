@@ -17,6 +17,9 @@ public interface IBeaconRepository : ILiveSessionStore
     Task<ViewerProfile> CreateViewerAsync(ViewerProfile viewer, CancellationToken cancellationToken = default);
     Task UpdateViewerAsync(ViewerProfile viewer, CancellationToken cancellationToken = default);
     Task DeleteViewerAsync(Guid creatorId, Guid viewerId, CancellationToken cancellationToken = default);
+    Task<ViewerIdentityMatch?> FindIdentityAsync(Guid creatorId, Platform platform, string? stableId, string? username, CancellationToken cancellationToken = default);
+    Task TouchIdentityAsync(Guid creatorId, Guid identityId, string? stableId, string? username, string? displayName, string? avatarUrl, DateTimeOffset seenAt, CancellationToken cancellationToken = default);
+    Task UpdateViewerIdentityAsync(ViewerProfile viewer, CancellationToken cancellationToken = default);
 
     Task<IReadOnlyList<LinkCandidate>> SearchLinkCandidatesAsync(Guid creatorId, string search, Guid excludePersonId, int limit = 25, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<ViewerPlatformIdentity>> GetIdentitiesAsync(Guid creatorId, Guid viewerId, CancellationToken cancellationToken = default);
@@ -24,6 +27,7 @@ public interface IBeaconRepository : ILiveSessionStore
     Task<UnlinkIdentityResult> UnlinkIdentityAsync(Guid creatorId, Guid identityId, CancellationToken cancellationToken = default);
 
     Task<MemorySuggestion?> GetSuggestionAsync(Guid creatorId, Guid suggestionId, CancellationToken cancellationToken = default);
+    Task AddSuggestionAsync(MemorySuggestion suggestion, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<MemorySuggestion>> GetPendingSuggestionsAsync(Guid creatorId, CancellationToken cancellationToken = default);
     Task<int> CountPendingSuggestionsAsync(Guid creatorId, CancellationToken cancellationToken = default);
     Task<IReadOnlyDictionary<Guid, int>> CountPendingSuggestionsByViewerAsync(Guid creatorId, CancellationToken cancellationToken = default);

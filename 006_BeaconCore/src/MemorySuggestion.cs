@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
 namespace Beacon.Core;
 
 public enum SuggestionStatus
@@ -28,8 +30,9 @@ public sealed class MemorySuggestion
     public DateTimeOffset? FollowUpAt { get; set; }
     public DateTimeOffset? ExpiresAt { get; set; }
 
-    /// <summary>A high-confidence suggestion is offered to the creator during the LIVE; the others wait in the review queue.</summary>
-    public bool ShouldPromptCreator => Status == SuggestionStatus.HighConfidence;
+    /// <summary>Set by the live pipeline when the approval policy offers this new suggestion to the creator during the LIVE; not stored.</summary>
+    [NotMapped]
+    public bool ShouldPromptCreator { get; set; }
 
     private decimal _confidence;
     private decimal _relevanceScore;
