@@ -25,6 +25,22 @@ public sealed class CreatorIdentity
         account.ConfirmedAt = confirmedAt;
     }
 
+    /// <summary>
+    /// Forgets this platform's account. When it was the first account, the next one takes its
+    /// place, so the identity stays confirmed while any account is left.
+    /// </summary>
+    public void ClearAccount(Platform platform)
+    {
+        OtherAccounts.RemoveAll(x => x.Platform == platform);
+        if (Platform != platform) return;
+        var next = OtherAccounts.FirstOrDefault() ?? new CreatorIdentity { Platform = platform };
+        OtherAccounts.Remove(next);
+        Platform = next.Platform;
+        StablePlatformUserId = next.StablePlatformUserId;
+        Username = next.Username;
+        ConfirmedAt = next.ConfirmedAt;
+    }
+
     /// <summary>True when a confirmed account of this platform has the same real stable id, or the same username ignoring case and '@'.</summary>
     public bool Matches(Platform platform, string? stableId, string? username)
     {

@@ -46,6 +46,25 @@ public sealed class SettingsAndUpdatesTests : IDisposable
     }
 
     [Fact]
+    public async Task ClearingTheTikTokAccountKeepsTheTwitchOneConfirmed()
+    {
+        var store = new CreatorIdentityStore(await StartAsync());
+        var identity = await store.LoadAsync();
+        identity.SetAccount(Platform.TikTok, string.Empty, "@sam", DateTimeOffset.UtcNow);
+        identity.SetAccount(Platform.Twitch, string.Empty, "sam_tv", DateTimeOffset.UtcNow);
+        await store.SaveAsync(identity);
+
+        identity = await store.LoadAsync();
+        identity.ClearAccount(Platform.TikTok);
+        await store.SaveAsync(identity);
+
+        identity = await new CreatorIdentityStore(await StartAsync()).LoadAsync();
+        Assert.Null(identity.AccountFor(Platform.TikTok));
+        Assert.True(identity.IsConfirmed);
+        Assert.True(identity.Matches(Platform.Twitch, null, "@Sam_TV"));
+    }
+
+    [Fact]
     public async Task RawBackupRestoresTheNewestSavedCopy()
     {
         var repository = await StartAsync();
