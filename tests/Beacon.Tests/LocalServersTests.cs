@@ -77,6 +77,7 @@ public class HudDockServerTests
         Assert.Equal(HttpStatusCode.OK, (await Post("""{"action":"preference","category":1,"preference":2}""", token)).StatusCode);
         Assert.Equal(["accept", "snooze", "preference"], seen.Select(x => x.Action));
         Assert.Equal(itemId, seen[0].ItemId);
+        Assert.Equal((LiveInformationCategory.Memories, LivePreference.Priority), (seen[2].Category, seen[2].Preference));
 
         Assert.Equal(HttpStatusCode.Conflict, (await Post("""{"action":"deny"}""", token)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await Post("""{"action":"accept"}""", null)).StatusCode);
