@@ -1,6 +1,6 @@
 namespace Beacon.Core;
 
-/// <summary>Where the viewer HUD appears: the floating window, the OBS browser dock, or both; taskbar-only shows the window only when asked.</summary>
+/// <summary>Where the viewer HUD shows: its floating window, the OBS dock, both, or only from the taskbar.</summary>
 public enum HudDisplayMode
 {
     FloatingWindow,
