@@ -34,6 +34,14 @@ public sealed partial class HelpViewModel : ObservableObject
         SearchResults = new ObservableCollection<HelpSearchResult>();
     }
 
+    /// <summary>
+    /// The dock URL is kept with the active TikFinity profile, so diagnostics read it from there.
+    /// </summary>
+    public HelpViewModel(ITikFinityConnector connector, ITikFinitySettingsStore settings, IClipboardService clipboard, ITikFinityProfileStore profiles)
+        : this(connector, settings, clipboard) => _profiles = profiles;
+
+    private readonly ITikFinityProfileStore? _profiles;
+
     public string VersionLine => WelriTiaProduct.NameAndVersion;
 
     public ObservableCollection<HelpSection> Sections { get; }
@@ -134,27 +142,27 @@ public sealed partial class HelpViewModel : ObservableObject
         // Dock URL presence is reported, never its value - the URL is what connects
         // the app to the account and is part of the thing being debugged.
         var settings = await _settingsStore.LoadAsync();
-        var snapshot = _connector.CurrentConnectionSnapshot;
+        var snapshot = _connector.Status;
         var builder = new StringBuilder();
         // The report has six lines, matching the count promised in the "What to include" help
         // topic; adding or removing a line here makes that text wrong.
         builder.AppendLine($"WelriTia {WelriTiaProduct.Version} (.NET {Environment.Version})");
         // A blank source kind is reported as TikFinity, so the summary always names a source even
         // when none was saved.
-        builder.AppendLine("Source: " + (string.IsNullOrWhiteSpace(settings.SourceKind) ? "TikFinity" : settings.SourceKind));
-        builder.AppendLine("Dock URL configured: " + (string.IsNullOrWhiteSpace(settings.DockUrl) ? "no" : "yes"));
-        // A null snapshot means the connector has not produced a state yet, and it is reported as
-        // "initializing" rather than as an error.
+        builder.AppendLine("Source: " + (string.IsNullOrWhiteSpace(settings.ProviderId) ? "TikFinity" : settings.ProviderId));
+        builder.AppendLine("Dock URL configured: " + (TikFinityDockUrl.IsConfigured(_profiles is null ? null : await _profiles.GetActiveAsync()) ? "yes" : "no"));
         builder.AppendLine("Connection state: " + (snapshot?.State.ToString() ?? "initializing"));
         // The last-event time is shifted to UTC and printed with the "u" pattern, e.g. 2024-05-01
-        // 18:30:00Z, so support reads the same clock whatever zone the user is in. Both a missing
-        // snapshot and a snapshot with no event so far print "none".
-        builder.AppendLine("Last event seen: " + (snapshot?.LastEventUtc?.ToOffset(TimeSpan.Zero).ToString("u") ?? "none"));
+        // 18:30:00Z, so support reads the same clock whatever zone the user is in. A status with
+        // no event so far prints "none".
+        builder.AppendLine("Last event seen: " + (snapshot?.LastEventAt?.ToOffset(TimeSpan.Zero).ToString("u") ?? "none"));
         builder.AppendLine($"OS: {System.Runtime.InteropServices.RuntimeInformation.OSDescription} {System.Runtime.InteropServices.RuntimeInformation.OSArchitecture}");
         // The report is trimmed of its trailing newline before copying, and a failed copy never
-        // throws here: the service's message, when non-blank, is appended to the status so the
+        // throws here: the clipboard's message, when non-blank, is appended to the status so the
         // user sees why.
-        bool copied = _clipboard.TrySetText(builder.ToString().TrimEnd(), out string? failureMessage);
+        bool copied; string? failureMessage = null;
+        try { _clipboard.SetText(builder.ToString().TrimEnd()); copied = true; }
+        catch (Exception ex) { copied = false; failureMessage = ex.Message; }
         Status = copied
             ? "Diagnostics copied - paste them into your Discord message."
             : $"Couldn't copy diagnostics to the clipboard{(string.IsNullOrWhiteSpace(failureMessage) ? "." : $": {failureMessage}")}";
