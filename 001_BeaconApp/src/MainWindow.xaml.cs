@@ -146,6 +146,16 @@ public sealed class FeedbackSender : IFeedbackSender
         this.entitlements = entitlements;
     }
 
+    public const string EndpointSettingKey = "feedback.endpoint";
+    private IBeaconRepository? settings;
+
+    /// <summary>
+    /// Posts to the address in the <c>feedback.endpoint</c> setting when one is set, read on each
+    /// send, else to the product's own address.
+    /// </summary>
+    public FeedbackSender(HttpClient client, IEntitlementStore entitlements, IBeaconRepository settings)
+        : this(client, entitlements) => this.settings = settings;
+
     public async Task SendAsync(string category, string message, string version)
     {
         var entitlement = await entitlements.LoadAsync();
@@ -154,7 +164,7 @@ public sealed class FeedbackSender : IFeedbackSender
             throw new InvalidOperationException("Activate WelriTia before sending feedback, or email help@welritia.example.");
 
         using var request = new HttpRequestMessage(HttpMethod.Post,
-            "https://welritia.example/api/feedback");
+            settings is not null && await settings.GetSettingAsync(EndpointSettingKey) is { Length: > 0 } endpoint ? endpoint : "https://welritia.example/api/feedback");
         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", entitlement.Token);
         request.Content = JsonContent.Create(new { category, message, version });
         using var response = await http.SendAsync(request);

@@ -1,0 +1,50 @@
+// Stands in for the product's feedback API (POST /api/feedback, {category, message, version} with
+// the activation's Bearer token). It logs each post: its type, its text and whether a token came.
+// The server checks that token against the activations it issued; this stand-in, like the licence
+// stand-in, knows none, so every post is answered 401 Unauthorized as the server answers a token
+// it can't verify.
+using System.Text.Json.Nodes;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+
+namespace Beacon.Stubs;
+
+public sealed class FeedbackStandIn : IStandIn
+{
+    public string Name => "feedback";
+    public string Usage => "[--port N]  feedback API on 127.0.0.1; logs each post (default port 5393)";
+
+    public WebApplication Build(int port)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Logging.ClearProviders();
+        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
+        var app = builder.Build();
+        app.MapPost("/api/feedback", async (HttpContext context) =>
+        {
+            JsonObject? body;
+            try { body = await JsonNode.ParseAsync(context.Request.Body, cancellationToken: context.RequestAborted) as JsonObject; }
+            catch (System.Text.Json.JsonException) { body = null; }
+            if (body is null) return Results.BadRequest();
+            var auth = context.Request.Headers.Authorization.ToString();
+            var token = auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && auth.Length > 7;
+            Console.WriteLine($"Feedback ({body["category"]?.ToString() ?? "no type"}, version {body["version"]?.ToString() ?? "?"}, token: {(token ? "yes" : "no")}):");
+            Console.WriteLine(body["message"]?.ToString() ?? "");
+            return Results.Unauthorized();
+        });
+        return app;
+    }
+
+    public async Task RunAsync(string[] args, CancellationToken cancellationToken)
+    {
+        var index = Array.IndexOf(args, "--port");
+        var port = index >= 0 && index + 1 < args.Length ? int.Parse(args[index + 1]) : 5393;
+        await using var app = Build(port);
+        await app.StartAsync(cancellationToken);
+        Console.WriteLine($"Feedback stand-in: {app.Urls.First()}/api/feedback (logs each post; verifies no activation)");
+        try { await Task.Delay(Timeout.Infinite, cancellationToken); } catch (OperationCanceledException) { }
+        await app.StopAsync();
+    }
+}
