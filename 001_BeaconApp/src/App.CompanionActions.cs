@@ -46,7 +46,7 @@ public sealed class CompanionActions(IBeaconRepository repository, CreatorContex
     return card.ViewerId == _dismissed ? card with { ViewerId = null, Name = "Waiting for the next viewer", Username = "", Blocks = [] } : card;
   }
   public async Task<CompanionAskResult> AskAsync(Guid creatorId, string query, CancellationToken ct)
-  { await CheckAsync(creatorId, ct); var response = await new AskWelriTiaQueryService(_repository, _identity).QueryAsync(creatorId, query, documented: false, ct); if (response.Community is { } c) return new(c.Summary, c.Evidence, c.People.Take(100).ToArray(), c.Metrics); var rows = response.Memories; return new(rows.Count == 0 ? "I don’t have that saved." : $"{rows.Count} matches", "Actual saved memories · Up to 25 results", rows.Select(r => new CommunityAnswerPerson(r.ViewerId, r.DisplayName, r.Username, r.MemoryText)).ToArray(), new Dictionary<string, string>()); }
+  { await CheckAsync(creatorId, ct); var response = await new AskWelriTiaQueryService(_repository, _identity).QueryAsync(creatorId, query, liveOnly: false, ct); if (response.Community is { } c) return new(c.Summary, c.Evidence, c.People.Take(100).ToArray(), c.Metrics); var rows = response.Memories; return new(rows.Count == 0 ? "I don’t have that saved." : $"{rows.Count} matches", "Actual saved memories · Up to 25 results", rows.Select(r => new CommunityAnswerPerson(r.ViewerId, r.DisplayName, r.Username, r.MemoryText)).ToArray(), new Dictionary<string, string>()); }
   public async Task<IReadOnlyList<CompanionPerson>> LookupAsync(Guid creatorId, string query, CancellationToken ct)
   { await CheckAsync(creatorId, ct); return (await _repository.GetViewersAsync(creatorId, query, ct)).Take(50).Select(p => new CompanionPerson(p.Id, string.IsNullOrWhiteSpace(p.Nickname) ? p.DisplayName : p.Nickname, "@" + p.Username.TrimStart('@'))).ToArray(); }
   public async Task SaveMemoryAsync(Guid creatorId, Guid viewerId, string text, MemoryCategory category, CancellationToken ct)
@@ -57,7 +57,7 @@ public sealed class CompanionActions(IBeaconRepository repository, CreatorContex
     await CheckAsync(creatorId, ct); var p = await _repository.GetViewerAsync(creatorId, viewerId, ct) ?? throw new InvalidOperationException("Person not found.");
     var presentation = new ViewerCardRelevanceRanker().Build(p, DateTimeOffset.UtcNow);
     // Shows at most the 100 most recently updated shareable memories, followed by up to 50 notes.
-    var blocks = p.Shareable(DateTimeOffset.UtcNow).OrderByDescending(m => m.LastUpdatedAt).Take(100).Select(m => new CompanionBlock(MemorySubjects.Name(m.Category), m.Summary)).Concat(presentation.Notes.Take(50).Select(t => new CompanionBlock("Note", t))).ToList();
+    var blocks = MemoryVisibility.Shareable(p.Memories, MemoryVisibility.SuppressedCategories(p), DateTimeOffset.UtcNow).OrderByDescending(m => m.LastUpdatedAt).Take(100).Select(m => new CompanionBlock(MemorySubjects.Name(m.Category), m.Summary)).Concat(presentation.Notes.Take(50).Select(t => new CompanionBlock("Note", t))).ToList();
     // Each Insert(0) pushes earlier items down. The final order is reminder, identities, last
     // seen, sessions, then memories and notes.
     blocks.Insert(0, new CompanionBlock("Last seen", p.LastSeenAt.ToLocalTime().ToString("MMM d, yyyy h:mm tt"))); blocks.Insert(1, new CompanionBlock("Sessions", p.TotalSessionsSeen.ToString("N0")));

@@ -127,4 +127,28 @@ public sealed class BackupTests : IDisposable
         await automatic.ConfigureAsync(folder, BackupSchedule.Off, "");
         Assert.Empty(secrets.Values);
     }
+
+    [Fact]
+    public async Task ArchiveIsNeverWrittenOverTheActiveDatabase()
+    {
+        var source = await SeedAsync("source", "sarah", Guid.NewGuid());
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => new PortableBackupService(source, "1.0").CreateAsync(source, Password));
+        Assert.Equal("Choose an archive file, not the active database.", error.Message);
+        await using var db = Open(source);
+        Assert.Equal("sarah", (await db.ViewerProfiles.SingleAsync()).Username);
+    }
+
+    [Fact]
+    public async Task AutomaticBackupIntoAMissingFolderReportsAndRecordsNoSuccess()
+    {
+        var source = await SeedAsync("source", "sarah", Guid.NewGuid());
+        var folder = Directory.CreateDirectory(Path.Combine(_root, "auto")).FullName;
+        using var automatic = new AutomaticBackupService(new PortableBackupService(source, "1.0"), new MemorySecretStore());
+        await automatic.ConfigureAsync(folder, BackupSchedule.Daily, Password);
+        Directory.Delete(folder);
+
+        await automatic.RunDueAsync(DateTimeOffset.UtcNow);
+        Assert.StartsWith("Automatic backup couldn’t complete.", automatic.Status);
+        Assert.Null((await automatic.LoadAsync()).LastSuccess);
+    }
 }

@@ -301,6 +301,17 @@ public class CompanionServerTests
     }
 
     [Fact]
+    public void RenewedPairingCodeReplacesTheOldOne()
+    {
+        var access = new CompanionAccess();
+        var old = access.RenewPairing();
+        var renewed = access.RenewPairing();
+        if (renewed != old) Assert.Null(access.Pair(old, "Old phone"));
+        Assert.NotNull(access.Pair(renewed, "Pixel"));
+        Assert.Equal("Pixel", Assert.Single(access.Devices).Name);
+    }
+
+    [Fact]
     public async Task PhonePairedToAnotherCommunityIsRefusedAndStopForgetsDevices()
     {
         await using var server = new CompanionServer(new Actions());

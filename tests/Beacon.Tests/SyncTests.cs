@@ -128,4 +128,34 @@ public sealed class SyncTests : IAsyncLifetime
         Assert.Empty(second.Secrets.Values);
         Assert.Null(second.Sync.Status.Group);
     }
+
+    [Fact]
+    public async Task RestoredDatabaseTurnsSyncOffUntilPairedAgain()
+    {
+        var pc = await NewPcAsync();
+        await pc.Sync.SetupAsync(pc.Community, "First PC");
+        var archive = Path.Combine(_dir, "community.ssbackup");
+        var backup = new PortableBackupService(pc.Path, "1.0");
+        await backup.CreateAsync(archive, "correct horse battery");
+        await backup.RestoreAsync(archive, "correct horse battery");
+
+        using var restarted = new CommunitySyncService(pc.Path, pc.Secrets, new HttpSyncTransport(_http, pc.Repository));
+        await restarted.InitializeAsync();
+        Assert.StartsWith("Disabled after database restore", restarted.Status.State);
+        Assert.False(restarted.Status.Enabled);
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => restarted.SetEnabledAsync(true, "First PC"));
+        Assert.StartsWith("Unlink and pair again", refused.Message);
+    }
+
+    [Fact]
+    public async Task PairingFileWithAShortKeyIsRefused()
+    {
+        var first = await NewPcAsync();
+        await first.Sync.SetupAsync(first.Community, "First PC");
+        var pairing = await first.Sync.CreatePairingAsync();
+        var second = await NewPcAsync();
+        var error = await Assert.ThrowsAsync<ArgumentException>(() => second.Sync.SetupAsync(second.Community, "Second PC", pairing with { Key = Convert.ToBase64String(new byte[16]) }));
+        Assert.Equal("Invalid pairing file.", error.Message);
+        Assert.Null(second.Sync.Status.Group);
+    }
 }
