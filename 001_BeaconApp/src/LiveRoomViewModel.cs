@@ -699,7 +699,7 @@ public sealed partial class LiveRoomViewModel(
         var viewerId = _selectedViewer.Id;
         try
         {
-            await new ManualMemoryService(_repository, _viewerContext).SaveAsync(_creatorId, viewerId, NewMemoryText);
+            await new ManualMemoryService(_repository, _viewerContext).SaveAsync(_creatorId, viewerId, NewMemoryText, MemoryCategory.Other);
             NewMemoryText = string.Empty;
             ViewerActionStatus = "Memory saved.";
             // Refreshes only if the same viewer is still selected after the save, so a slow save
@@ -1181,29 +1181,29 @@ public sealed partial class LiveRoomViewModel(
             if (!_live.IsOnAir || !_live.IsPersisted)
                 return;
             var result = await _processor.ProcessAsync(_creatorId, chatEvent);
+            _summaryAccumulator?.Processed(result);
             // Card gating runs on whichever profile the processor just persisted,
             // never a cached snapshot.
             var decision = result.Activity?.Decision ?? result.Decision;
-            // Only a QueueMemories decision carries a viewer into the feed item; any other
-            // decision leaves the card viewer null so no memory is attached.
+            // Only a QueueMemories decision carries a viewer into the overlay card; any other
+            // decision leaves the card viewer null so no card is queued.
             var queuedCardViewer = decision?.Type == OverlayDecisionType.QueueMemories
                 ? result.Viewer
                 : null;
-            // Picks the approved memory created from this event's suggestion, if any. When
-            // result.Suggestion is null this compares against null, so it matches only memories
-            // with no source suggestion.
-            var queuedSuggestion = queuedCardViewer?.Memories.FirstOrDefault(x =>
-                x.SourceSuggestionId == result.Suggestion?.Id);
-            var item = LiveRoomEventItem.From(result, queuedSuggestion, queuedCardViewer);
+            // Overlay settings are read on every event, so a change in settings applies to the
+            // next event without a restart.
+            var overlaySettings = await _overlaySettingsStore.LoadAsync();
+            var queued = queuedCardViewer is not null && _overlay.QueueViewer(queuedCardViewer, overlaySettings, decision!.Priority, result.CardReason, result.ActivityId, decision.Delay);
+            var item = LiveRoomEventItem.From(result, queued);
             // The Dock, HUD, Events feed and live actions all read the same activity and outcome.
             if (result.Activity is not null)
             {
                 ActivityProcessed?.Invoke(result.Activity);
+                _ = _viewerHud.HandleEventAsync(result, UniqueViewerCount, MessageCount);
+                if (await FindReferencedViewerAsync(chatEvent, result.Activity.Viewer) is { Viewer: { } referenced } focus)
+                    _ = _viewerHud.HandleEventAsync(result with { Viewer = referenced, Recall = focus.Recall }, UniqueViewerCount, MessageCount, isReferencedViewer: true);
                 _ = _liveActions.DispatchAsync(result.Activity.Event);
             }
-            // Overlay settings are read on every event, so a change in settings applies to the
-            // next event without a restart.
-            var overlaySettings = await _overlaySettingsStore.LoadAsync();
             Dispatch(() =>
             {
                 if (!result.WasIgnored && result.Viewer is not null
@@ -1258,7 +1258,7 @@ public sealed partial class LiveRoomViewModel(
         }
         catch (Exception exception)
         {
-            Microsoft.Extensions.Logging.LoggerExtensions.LogError(_logger, exception, "A live event could not be processed safely. EventType={EventType} EventText={EventText} StreamSessionId={StreamSessionId}", new object[] { chatEvent.Type, chatEvent.Text, _session?.SessionId });
+            Microsoft.Extensions.Logging.LoggerExtensions.LogError(_logger, exception, "A live event could not be processed safely. EventType={EventType} EventText={EventText} StreamSessionId={StreamSessionId}", new object[] { chatEvent.Type, chatEvent.Message, _session?.SessionId });
             Dispatch(() => ConnectionMessage = "An event could not be processed safely: " + exception.Message);
         }
     }
