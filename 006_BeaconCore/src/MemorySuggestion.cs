@@ -30,6 +30,9 @@ public sealed class MemorySuggestion
     public DateTimeOffset? FollowUpAt { get; set; }
     public DateTimeOffset? ExpiresAt { get; set; }
 
+    /// <summary>What WelriTia's privacy rules make of the proposed wording and the message it came from.</summary>
+    public SensitivityLevel SensitivityLevel => MemoryPrivacyClassifier.Classify($"{ProposedSummary} {OriginalSourceMessage}");
+
     /// <summary>Set by the live pipeline when the approval policy offers this new suggestion to the creator during the LIVE; not stored.</summary>
     [NotMapped]
     public bool ShouldPromptCreator { get; set; }
