@@ -199,7 +199,8 @@ public sealed partial class ChatEventProcessor(
     /// <summary>
     /// Each sentence of a chat in which the viewer speaks of themselves and names a subject becomes
     /// a suggestion, unless the viewer opted out, the subject is turned off or suppressed for the
-    /// viewer, or it repeats a memory or suggestion the viewer already has (counted as merged). A
+    /// viewer, its wording is private beyond what the settings keep, or it repeats a memory or
+    /// suggestion the viewer already has (counted as merged). A
     /// date the sentence gives becomes the suggestion's follow-up through the memory structuring
     /// rules; a memory about the same subject becomes its related memory.
     /// </summary>
@@ -221,6 +222,10 @@ public sealed partial class ChatEventProcessor(
         foreach (var (summary, category, subject, possessive) in statements)
         {
             if (!settings.IsAllowed(category) || suppressed.Contains(category)) continue;
+            // Secrets are never kept as they were said; other private context follows the sensitive-suggestion setting.
+            var sensitivity = MemoryPrivacyClassifier.Classify(summary);
+            if (sensitivity == SensitivityLevel.High
+                || sensitivity != SensitivityLevel.None && settings.SensitiveSuggestionHandling == SensitiveSuggestionHandling.DoNotSave) continue;
             if (!known.Add(Normalize(summary))) { merged++; continue; }
             var (facets, reading, _) = MemoryStructuring.Structure(summary, null, category, chatEvent.OccurredAt, _zone);
             var day = reading is null ? (DateOnly?)null

@@ -94,6 +94,17 @@ public sealed class LiveRoomTests : IDisposable
     }
 
     [Fact]
+    public async Task PrivateWordingWaitsForReviewWithoutAPromptAndSecretsAreNotKept()
+    {
+        await GoLiveAsync();
+        Assert.True((await ProcessAsync(Chat("tt-4", "kim", "My cat is called Miso"))).Suggestion!.ShouldPromptCreator);
+        var privateContext = (await ProcessAsync(Chat("tt-4", "kim", "My mom was diagnosed last spring"))).Suggestion!;
+        Assert.Equal((SensitivityLevel.NeedsReview, false), (privateContext.SensitivityLevel, privateContext.ShouldPromptCreator));
+        var secret = await ProcessAsync(Chat("tt-4", "kim", "My dog's name is my password"));
+        Assert.Equal((1, 0), (secret.ExtractedCount, secret.SuggestionCount));
+    }
+
+    [Fact]
     public async Task ReturningViewerWithAnApprovedMemoryGetsQueueMemoriesUnlessTheGateOrOverlayHoldsItBack()
     {
         var firstLive = await GoLiveAsync();
