@@ -699,7 +699,7 @@ public sealed partial class LiveRoomViewModel(
         var viewerId = _selectedViewer.Id;
         try
         {
-            await new ManualMemoryService(_repository, _viewerContext).SaveAsync(_creatorId, viewerId, NewMemoryText, MemoryCategory.Other);
+            await new ManualMemoryService(_repository, _viewerContext).SaveAsync(_creatorId, viewerId, NewMemoryText);
             NewMemoryText = string.Empty;
             ViewerActionStatus = "Memory saved.";
             // Refreshes only if the same viewer is still selected after the save, so a slow save
