@@ -205,6 +205,27 @@ public sealed class RepositoryTests : IDisposable
     }
 
     [Fact]
+    public async Task LinkingOrUnlinkingThatCannotBeDoneSaysWhyAndChangesNothing()
+    {
+        var creator = await CreatorAsync();
+        var other = await CreatorAsync("creator-2");
+        var alice = await ViewerAsync(creator.Id, "1001", "alice");
+        var gone = await ViewerAsync(creator.Id, "2002", "gone");
+        var elsewhere = await ViewerAsync(other.Id, "3003", "elsewhere");
+        await _repo.DeleteViewerAsync(creator.Id, gone.Id);
+
+        Assert.Equal(LinkPeopleOutcome.SamePerson, (await _repo.LinkPeopleAsync(creator.Id, alice.Id, alice.Id)).Outcome);
+        Assert.Equal(LinkPeopleOutcome.UnknownDuplicate, (await _repo.LinkPeopleAsync(creator.Id, alice.Id, gone.Id)).Outcome);
+        Assert.Equal(LinkPeopleOutcome.UnknownPrimary, (await _repo.LinkPeopleAsync(creator.Id, gone.Id, alice.Id)).Outcome);
+        var mismatch = await _repo.LinkPeopleAsync(creator.Id, alice.Id, elsewhere.Id);
+        Assert.Equal((LinkPeopleOutcome.CreatorMismatch, false), (mismatch.Outcome, mismatch.IsSuccess));
+        Assert.NotNull(await _repo.GetViewerAsync(other.Id, elsewhere.Id));
+
+        var unlink = await _repo.UnlinkIdentityAsync(creator.Id, Assert.Single(elsewhere.Identities).Id);
+        Assert.Equal((false, "That account is no longer linked to you."), (unlink.IsSuccess, unlink.Message));
+    }
+
+    [Fact]
     public async Task LiveSessionsGiveRecapsAndCommunityHistory()
     {
         var creator = await CreatorAsync();

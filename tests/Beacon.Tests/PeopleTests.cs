@@ -1,0 +1,184 @@
+using Beacon.Core;
+using Beacon.Infrastructure;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+
+namespace Beacon.Tests;
+
+/// <summary>The People page and the approval window, through the Core and Infrastructure code their view models call.</summary>
+public sealed class PeopleTests : IDisposable
+{
+    private readonly string _path = Path.Combine(Path.GetTempPath(), $"beacon-people-{Guid.NewGuid():N}.db");
+    private readonly BeaconRepository _repo;
+    private readonly MemoryWorkflowService _workflow;
+
+    public PeopleTests()
+    {
+        var options = new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={_path}").Options;
+        _repo = new BeaconRepository(new PooledDbContextFactory<BeaconDbContext>(options), TimeZoneInfo.Utc);
+        _repo.InitializeAsync().GetAwaiter().GetResult();
+        _workflow = new MemoryWorkflowService(_repo, new MemoryIntelligenceSettingsStore(_repo));
+    }
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        File.Delete(_path);
+    }
+
+    private async Task<(Guid Creator, ViewerProfile Viewer)> PersonAsync()
+    {
+        var creator = await _repo.GetOrCreateCreatorForIdentityAsync(Platform.TikTok, "creator-1", "Creator");
+        var viewer = await _repo.CreateViewerAsync(new ViewerProfile
+        {
+            CreatorAccountId = creator.Id, Platform = Platform.TikTok, StablePlatformViewerId = "1001",
+            Username = "alice", DisplayName = "Alice", FirstSeenAt = DateTimeOffset.UtcNow, LastSeenAt = DateTimeOffset.UtcNow
+        });
+        return (creator.Id, viewer);
+    }
+
+    private async Task<MemorySuggestion> SuggestAsync(Guid creator, Guid viewer, string summary, MemoryCategory category = MemoryCategory.Hobby)
+    {
+        var suggestion = new MemorySuggestion
+        {
+            CreatorAccountId = creator, ViewerProfileId = viewer, ProposedSummary = summary, Category = category,
+            ExtractionReason = "chat", OriginalSourceMessage = $"fyi {summary.ToLowerInvariant()}"
+        };
+        await _repo.AddSuggestionAsync(suggestion);
+        return suggestion;
+    }
+
+    [Fact]
+    public async Task AcceptingWithAnEditSavesTheEditedMemoryAndDenyingKeepsItOutOfReview()
+    {
+        var (creator, alice) = await PersonAsync();
+        var chess = await SuggestAsync(creator, alice.Id, "Plays chess");
+        var rain = await SuggestAsync(creator, alice.Id, "Likes rain");
+
+        var memory = await _workflow.AcceptAsync(creator, chess.Id, "Plays chess on Sundays");
+        await _workflow.DenyAsync(creator, rain.Id);
+
+        // The built-in policy keeps no source messages, so the chat line is not stored with the memory.
+        Assert.Equal(("Plays chess on Sundays", chess.Id, null), (memory!.Summary, memory.SourceSuggestionId, memory.SourceMessage));
+        Assert.Equal(SuggestionStatus.Accepted, (await _repo.GetSuggestionAsync(creator, chess.Id))!.Status);
+        Assert.Empty(await _repo.GetPendingSuggestionsAsync(creator));
+        Assert.Null(await _workflow.AcceptAsync(creator, rain.Id));
+    }
+
+    [Fact]
+    public async Task SnoozingPutsASuggestionAwayUntilItIsDueButLeavesADecidedOneDecided()
+    {
+        var (creator, alice) = await PersonAsync();
+        var later = await SuggestAsync(creator, alice.Id, "Learning piano");
+        var due = await SuggestAsync(creator, alice.Id, "Runs marathons");
+        var accepted = await SuggestAsync(creator, alice.Id, "Has a dog");
+        await _workflow.AcceptAsync(creator, accepted.Id);
+
+        await _workflow.SnoozeAsync(creator, later.Id, DateTimeOffset.UtcNow.AddDays(1));
+        await _workflow.SnoozeAsync(creator, due.Id, DateTimeOffset.UtcNow.AddMinutes(-1));
+        await _workflow.SnoozeAsync(creator, accepted.Id, DateTimeOffset.UtcNow.AddDays(1));
+
+        Assert.Equal(due.Id, Assert.Single(await _repo.GetPendingSuggestionsAsync(creator)).Id);
+        Assert.Equal(SuggestionStatus.Accepted, (await _repo.GetSuggestionAsync(creator, accepted.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task ASubjectTurnedOffForAViewerGetsNoNewSuggestions()
+    {
+        var (creator, alice) = await PersonAsync();
+        await _workflow.SuppressCategoryAsync(creator, alice.Id, MemoryCategory.Pet);
+        await _workflow.SuppressCategoryAsync(creator, alice.Id, MemoryCategory.Pet);
+
+        await SuggestAsync(creator, alice.Id, "Has a cat", MemoryCategory.Pet);
+        var hobby = await SuggestAsync(creator, alice.Id, "Knits scarves");
+
+        Assert.Equal(hobby.Id, Assert.Single(await _repo.GetPendingSuggestionsAsync(creator)).Id);
+        Assert.Equal("Pet", (await _repo.GetViewerAsync(creator, alice.Id))!.SuppressedMemoryCategories);
+    }
+
+    [Fact]
+    public async Task SubjectColourStoreKeepsAUsableColourAndRefusesOneThatIsNot()
+    {
+        var store = new MemorySubjectColorStore(_repo);
+        await store.SaveAsync(new() { [MemoryCategory.Pet] = "30a46c" });
+
+        await Assert.ThrowsAsync<ArgumentException>(() => store.SaveAsync(new() { [MemoryCategory.Pet] = "#0F0", [MemoryCategory.Food] = "#AD7F58" }));
+
+        var loaded = await store.LoadAsync();
+        Assert.Equal("#30A46C", Assert.Single(loaded, x => x.Key == MemoryCategory.Pet).Value);
+        Assert.Single(loaded);
+    }
+
+    [Theory]
+    [InlineData("My password is hunter2", SensitivityLevel.High)]
+    [InlineData("Was diagnosed last spring", SensitivityLevel.NeedsReview)]
+    [InlineData("Runs the chess Assn in town", SensitivityLevel.None)]
+    public void PrivacyRulesDecideHowCarefullyASuggestionIsReviewed(string summary, SensitivityLevel expected)
+    {
+        Assert.Equal(expected, new MemorySuggestion { ProposedSummary = summary }.SensitivityLevel);
+    }
+
+    [Fact]
+    public void EngagementTotalsCountGiftsByNameAndTheirDiamondsWithinTheWindow()
+    {
+        var now = DateTimeOffset.UtcNow;
+        ViewerSessionActivity Did(ChatEventType type, int daysAgo, string? message = null) =>
+            new() { EventType = type, OccurredAt = now.AddDays(-daysAgo), Message = message };
+        var rose = new ChatEventMetadata("5655", "Rose", 1, 5, true, null, null, null, null, "{}", 0, null, 1);
+        var activities = new[]
+        {
+            Did(ChatEventType.Gift, 1, ViewerEngagement.GiftMessage(rose)),
+            Did(ChatEventType.Gift, 2, "rose ×2"),
+            Did(ChatEventType.Gift, 3, "Galaxy ×1 · 1000 diamonds"),
+            Did(ChatEventType.Like, 1), Did(ChatEventType.JoinStarrySky, 1), Did(ChatEventType.Follow, 1),
+            Did(ChatEventType.Gift, 60, "Lion ×1 · 29999 diamonds"),
+        };
+
+        var month = ViewerEngagement.SummarizeInWindow(activities, now, 30);
+
+        Assert.Equal((1L, 8L, 1005L, 1L, 1L, 2L), (month.Likes, month.Gifts, month.Diamonds, month.Follows, month.Shares, month.UnvaluedGifts));
+        Assert.Equal(new[] { new ViewerGiftTotal("Rose", 7), new ViewerGiftTotal("Galaxy", 1) }, month.GiftTypes);
+        Assert.Equal("Galaxy", Assert.Single(ViewerEngagement.Filter(month.GiftTypes, "gal")).Name);
+        Assert.Equal(31004L, ViewerEngagement.SummarizeInWindow(activities, now, null).Diamonds);
+    }
+
+    [Fact]
+    public void PeopleNotSeenForFifteenDaysCountAsInactive()
+    {
+        var now = DateTimeOffset.UtcNow;
+        var recent = new ViewerProfile { LastSeenAt = now.AddDays(-14) };
+        var away = new ViewerProfile { LastSeenAt = now.AddDays(-15) };
+
+        Assert.Equal(new[] { recent }, ViewerActivity.Active([recent, away], now));
+        Assert.Equal(new[] { away }, ViewerActivity.Inactive([recent, away], now));
+    }
+
+    [Fact]
+    public void AYearlyDateIsShownWhereItNextFalls()
+    {
+        var birthday = new MemoryOccurrence
+        {
+            StartsOn = new DateOnly(1990, 3, 5), EndsOn = new DateOnly(1990, 3, 5), Recurrence = OccurrenceRecurrence.Annual
+        };
+        var today = new DateOnly(2025, 12, 1);
+
+        Assert.Equal(new DateOnly(2026, 3, 5), MemoryCalendar.ProjectedSpan(birthday, today).Start);
+        Assert.Equal("Every year · Mar 5, 2026 (in 94 days)", MemoryCalendar.WhenText(birthday, today));
+        var trip = new MemoryOccurrence { StartsOn = new DateOnly(2025, 11, 28), EndsOn = new DateOnly(2025, 12, 3) };
+        Assert.Equal("Nov 28 – Dec 3 (today)", MemoryCalendar.WhenText(trip, today));
+    }
+
+    [Fact]
+    public void ASecondReadingIsAskedForOnlyWhenProcessingMayLeaveThisPc()
+    {
+        var related = new MemoryUpdateMatch(Guid.NewGuid(), MemoryUpdateKind.Corrects, "Has a cat", string.Empty);
+        var localOnly = new MemoryIntelligenceSettings { AiInterpretationEnabled = true };
+        var allowed = new MemoryIntelligenceSettings { AiInterpretationEnabled = true, LocalOnlyMode = false };
+
+        Assert.False(MemoryInterpretationEscalation.Evaluate("actually two cats", localOnly, true, null, null, related).Escalate);
+        Assert.False(MemoryInterpretationEscalation.Evaluate("actually two cats", allowed, false, null, null, related).Escalate);
+        Assert.Equal(new InterpretationEscalation(true, MemoryInterpretationTask.Contradiction),
+            MemoryInterpretationEscalation.Evaluate("actually two cats", allowed, true, null, null, related));
+    }
+}
