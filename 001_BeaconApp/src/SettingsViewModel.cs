@@ -1024,5 +1024,3 @@ public sealed partial class SettingsViewModel : ObservableObject
         return settings;
     }
 }
-
-public sealed record HudDisplayModeOption(HudDisplayMode Value, string Label);

@@ -33,7 +33,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
     [RelayCommand]
     private async Task PickSubjectColorAsync(MemorySubjectColorRow? row)
     {
-        // Without the identity service the colour cannot be saved, so the dialog is not even
+        // Without the colour store the colour cannot be saved, so the dialog is not even
         // opened.
         if (row is null || _subjectColorStore is null)
         {
