@@ -259,9 +259,6 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
         }
         await using var lease = await OpenAsync(cancellationToken);
         await EnsureViewerAsync(lease.Db, suggestion.CreatorAccountId, suggestion.ViewerProfileId, cancellationToken);
-        // A subject the creator turned off for this viewer gets no new suggestions.
-        var viewer = await lease.Db.ViewerProfiles.AsNoTracking().FirstAsync(x => x.Id == suggestion.ViewerProfileId, cancellationToken);
-        if (MemoryVisibility.SuppressedCategories(viewer).Contains(suggestion.Category)) return;
         // The summary is trimmed before it is cut to 500 characters, so surrounding spaces do not
         // use up the limit.
         suggestion.ProposedSummary = Limit(suggestion.ProposedSummary.Trim(), 500);

@@ -64,7 +64,9 @@ public sealed partial class ChatEventProcessor(
         var activity = new ViewerSessionActivity
         {
             CreatorAccountId = creatorId, StreamSessionId = sessionId, ViewerProfileId = viewer.Id,
-            EventType = chatEvent.Type, Message = chatEvent.Message, OccurredAt = at
+            EventType = chatEvent.Type, OccurredAt = at,
+            // A gift keeps its name, count and diamonds for the engagement totals.
+            Message = chatEvent.Type == ChatEventType.Gift ? ViewerEngagement.GiftMessage(chatEvent.Metadata) : chatEvent.Message
         };
         await repository.SaveActivityAsync(activity, cancellationToken);
 

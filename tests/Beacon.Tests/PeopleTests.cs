@@ -83,18 +83,35 @@ public sealed class PeopleTests : IDisposable
         Assert.Equal(SuggestionStatus.Accepted, (await _repo.GetSuggestionAsync(creator, accepted.Id))!.Status);
     }
 
-    [Fact]
-    public async Task ASubjectTurnedOffForAViewerGetsNoNewSuggestions()
+    private sealed class Live : ILiveSessionGate
     {
-        var (creator, alice) = await PersonAsync();
-        await _workflow.SuppressCategoryAsync(creator, alice.Id, MemoryCategory.Pet);
-        await _workflow.SuppressCategoryAsync(creator, alice.Id, MemoryCategory.Pet);
+        public bool IsLive => true;
+    }
 
-        await SuggestAsync(creator, alice.Id, "Has a cat", MemoryCategory.Pet);
-        var hobby = await SuggestAsync(creator, alice.Id, "Knits scarves");
+    [Fact]
+    public async Task ASubjectTurnedOffForAViewerGetsNoNewSuggestionsAndGiftsAreRecordedForTheirTotals()
+    {
+        var creator = (await _repo.GetOrCreateCreatorForIdentityAsync(Platform.TikTok, "creator-1", "Creator")).Id;
+        var sessions = new LiveSessionCoordinator(_repo);
+        var processor = new ChatEventProcessor(_repo, sessions, new Live(), new OverlaySettingsStore(_repo), new TikFinitySettingsStore(_repo),
+            new MemoryIntelligenceSettingsStore(_repo), new CreatorIdentityStore(_repo), new MemoryApprovalPolicy(), TimeZoneInfo.Utc);
+        await sessions.EnsureAsync(creator, Guid.NewGuid(), false, DateTimeOffset.UtcNow);
+        ChatEvent Said(string text) => new("tt-1", "amy", "Amy", ChatEventType.Chat, text, DateTimeOffset.UtcNow, Guid.NewGuid().ToString("N"));
 
-        Assert.Equal(hobby.Id, Assert.Single(await _repo.GetPendingSuggestionsAsync(creator)).Id);
-        Assert.Equal("Pet", (await _repo.GetViewerAsync(creator, alice.Id))!.SuppressedMemoryCategories);
+        var dog = await processor.ProcessAsync(creator, Said("My dog Rex is two years old"));
+        await _workflow.SuppressCategoryAsync(creator, dog.Viewer!.Id, MemoryCategory.Pet);
+        await _workflow.SuppressCategoryAsync(creator, dog.Viewer.Id, MemoryCategory.Pet);
+        await _workflow.DenyAsync(creator, dog.MemorySuggestionId!.Value);
+        await processor.ProcessAsync(creator, Said("My cat Tom sleeps all day"));
+        var hobby = await processor.ProcessAsync(creator, Said("I am learning to play the guitar"));
+        var rose = new ChatEventMetadata("5655", "Rose", 1, 5, true, null, null, null, null, "{}", 0, null, 1);
+        await processor.ProcessAsync(creator, new ChatEvent("tt-1", "amy", "Amy", ChatEventType.Gift, null, DateTimeOffset.UtcNow, "gift-1", Metadata: rose));
+
+        Assert.Equal(hobby.MemorySuggestionId, Assert.Single(await _repo.GetPendingSuggestionsAsync(creator)).Id);
+        var amy = (await _repo.GetViewerAsync(creator, dog.Viewer.Id))!;
+        Assert.Equal("Pet", amy.SuppressedMemoryCategories);
+        var totals = ViewerEngagement.Summarize(amy.Activities);
+        Assert.Equal((5L, 5L, 0L), (totals.Gifts, totals.Diamonds, totals.UnvaluedGifts));
     }
 
     [Fact]
