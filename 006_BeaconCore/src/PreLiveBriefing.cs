@@ -15,8 +15,7 @@ public static class PreLiveBriefing
     /// <summary>
     /// Coming up: dated memories whose day falls in the next days, and open follow-ups due in them.
     /// Worth asking: dated memories whose day is today or has just gone, the moment to ask about
-    /// them. A memory whose follow-up was resolved stays out until its emphasis comes back; each
-    /// list is soonest first and holds at most <paramref name="limit"/> lines.
+    /// them. Each list is soonest first and holds at most <paramref name="limit"/> lines.
     /// </summary>
     public static (IReadOnlyList<BriefingLine> ComingUp, IReadOnlyList<BriefingLine> WorthAsking) BeforeYouGoLive(
         IEnumerable<ViewerProfile> viewers, DateTimeOffset now, int limit, TimeZoneInfo zone)
@@ -29,8 +28,12 @@ public static class PreLiveBriefing
             var name = ViewerDisplayText.NameOf(viewer);
             foreach (var memory in MemoryVisibility.Shareable(viewer.Memories, MemoryVisibility.SuppressedCategories(viewer), now))
             {
-                if (memory.Occurrence is not { } occurrence || occurrence.EmphasisDismissedUntil > now) continue;
+                if (memory.Occurrence is not { } occurrence) continue;
                 var (start, end) = Nearest(occurrence, today);
+                // A snoozed line waits until the snooze ends; a done or dismissed one stays out for
+                // the rest of this occurrence, and a yearly one comes back the next year.
+                if (occurrence.EmphasisDismissedUntil is { } until
+                    && (until > now || DateOnly.FromDateTime(TimeZoneInfo.ConvertTime(until, zone).DateTime) > end)) continue;
                 if (start > today && start.DayNumber - today.DayNumber <= ComingUpDays)
                     comingUp.Add((start, new(name, memory.Summary, DayText(start, today), viewer.Id, memory.Id)));
                 else if (start <= today && today.DayNumber - end.DayNumber <= FollowUpDays)
