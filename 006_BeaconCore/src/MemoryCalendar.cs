@@ -57,6 +57,30 @@ public sealed class CalendarMonth
 
 public static class MemoryCalendar
 {
+    /// <summary>The occurrence's days as they next fall: a yearly one in the year it next ends on or after today.</summary>
+    public static (DateOnly Start, DateOnly End) ProjectedSpan(MemoryOccurrence occurrence, DateOnly today)
+    {
+        if (occurrence.Recurrence != OccurrenceRecurrence.Annual) return (occurrence.StartsOn, occurrence.EndsOn);
+        var span = Shift(occurrence, today.Year);
+        return span.Item2 < today ? Shift(occurrence, today.Year + 1) : span;
+    }
+
+    /// <summary>When a memory happens, in words: its days and how far they are from today.</summary>
+    public static string WhenText(MemoryOccurrence? occurrence, DateOnly today)
+    {
+        if (occurrence is null) return "No date yet";
+        var (start, end) = ProjectedSpan(occurrence, today);
+        var format = start.Year == today.Year ? "MMM d" : "MMM d, yyyy";
+        var days = end > start ? $"{start.ToString(format)} – {end.ToString(format)}" : start.ToString(format);
+        var distance = start <= today && today <= end ? "today"
+            : start > today
+                ? start.DayNumber - today.DayNumber == 1 ? "tomorrow" : $"in {start.DayNumber - today.DayNumber} days"
+                : today.DayNumber - end.DayNumber == 1 ? "yesterday" : $"{today.DayNumber - end.DayNumber} days ago";
+        return occurrence.Recurrence == OccurrenceRecurrence.Annual
+            ? $"Every year · {days} ({distance})"
+            : $"{days} ({distance})";
+    }
+
     /// <summary>The month to draw: today's while the calendar follows today (or has none yet), else the one chosen.</summary>
     public static (int Year, int Month) MonthToShow(bool followsToday, int year, int month, DateOnly today) =>
         followsToday || year < 1 || month is < 1 or > 12 ? (today.Year, today.Month) : (year, month);

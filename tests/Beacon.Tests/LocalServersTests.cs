@@ -77,6 +77,7 @@ public class HudDockServerTests
         Assert.Equal(HttpStatusCode.OK, (await Post("""{"action":"preference","category":1,"preference":2}""", token)).StatusCode);
         Assert.Equal(["accept", "snooze", "preference"], seen.Select(x => x.Action));
         Assert.Equal(itemId, seen[0].ItemId);
+        Assert.Equal((LiveInformationCategory.Memories, LivePreference.Priority), (seen[2].Category, seen[2].Preference));
 
         Assert.Equal(HttpStatusCode.Conflict, (await Post("""{"action":"deny"}""", token)).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await Post("""{"action":"accept"}""", null)).StatusCode);
@@ -226,6 +227,14 @@ public class LiveActionTests
         Assert.Null(sent["args"]!["welritia.comment.text"]);
         stop.Cancel();
         await running;
+    }
+
+    [Fact]
+    public void AFollowRunsItsActionWithoutGiftFields()
+    {
+        var follow = Beacon.Integrations.TikTok.TikFinityEventParser.Parse("{\"event\":\"follow\",\"data\":{\"uniqueId\":\"ann\"}}"u8.ToArray())!;
+        var context = LiveActionEventContext.From(follow);
+        Assert.Equal<(string?, int?, int?)>((null, null, null), (context.GiftName, context.GiftCount, context.GiftDiamondCount));
     }
 
     [Fact]
