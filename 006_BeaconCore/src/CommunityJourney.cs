@@ -25,7 +25,7 @@ public sealed class CommunityJourney
                 var stage = CommunityBuilder.BecameRegular(own) ? JourneyPerson.Regular
                     : own.Length > 1 ? JourneyPerson.Back : JourneyPerson.New;
                 people[newcomer.ViewerId] = new JourneyPerson(newcomer.ViewerId, newcomer.Name, newcomer.Handle, live.SessionId,
-                    live.StartedAt, own[^1], own.Length, stage,
+                    newcomer.ObservedAt, own[^1], own.Length, stage,
                     CameBackInTime: own.Length > 1 && own[1] <= followUpEnd,
                     HasFollowUpCoverage: followUpEnd <= now && !gapStarts.Any(x => x >= live.StartedAt && x <= followUpEnd));
             }
@@ -35,7 +35,7 @@ public sealed class CommunityJourney
     /// <summary>Every newcomer in the history, newest first.</summary>
     public JourneyPerson[] People { get; }
 
-    /// <summary>The newcomers whose first LIVE started inside the period, with returns followed through now.</summary>
+    /// <summary>The newcomers first seen inside the period, newest first, with returns followed through now.</summary>
     public JourneySnapshot Cohort(CommunityPeriod period)
     {
         var people = People.Where(x => period.Contains(x.FirstSeenAt)).ToArray();

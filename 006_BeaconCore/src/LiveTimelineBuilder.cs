@@ -14,7 +14,6 @@ public enum LiveTimelineEventKind
 public sealed record LiveTimelineEvent(DateTimeOffset At, LiveTimelineEventKind Kind, string Title, string Detail, Guid? ViewerId = null, Guid? GoalId = null)
 {
     public string TimeLabel => At.ToLocalTime().ToString("h:mm tt");
-    public bool IsCoverageGap => Kind == LiveTimelineEventKind.CoverageGap;
 }
 
 /// <summary>A LIVE replayed as its events in time order.</summary>
