@@ -2,7 +2,7 @@
 // place and always reports itself not configured, so WelriTia keeps to its local rules.
 namespace Beacon.Core;
 
-public sealed class UnconfiguredTextIntelligenceProvider : ITextIntelligenceProvider
+public sealed class NotConfiguredTextIntelligenceProvider : ITextIntelligenceProvider
 {
     public bool IsConfigured => false;
     public string ConfigurationStatus => "AI not configured; local rules are active.";
