@@ -1,3 +1,5 @@
+using System.ComponentModel.DataAnnotations.Schema;
+
 namespace Beacon.Core;
 
 public enum SuggestionStatus
@@ -27,6 +29,13 @@ public sealed class MemorySuggestion
     public MemoryCategory Category { get; set; }
     public DateTimeOffset? FollowUpAt { get; set; }
     public DateTimeOffset? ExpiresAt { get; set; }
+
+    /// <summary>What WelriTia's privacy rules make of the proposed wording and the message it came from.</summary>
+    public SensitivityLevel SensitivityLevel => MemoryPrivacyClassifier.Classify($"{ProposedSummary} {OriginalSourceMessage}");
+
+    /// <summary>Set by the live pipeline when the approval policy offers this new suggestion to the creator during the LIVE; not stored.</summary>
+    [NotMapped]
+    public bool ShouldPromptCreator { get; set; }
 
     private decimal _confidence;
     private decimal _relevanceScore;

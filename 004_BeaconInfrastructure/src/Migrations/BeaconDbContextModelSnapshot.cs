@@ -67,11 +67,20 @@ namespace Beacon.Infrastructure.Migrations
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT");
 
+                    b.Property<DateTimeOffset?>("CompletedAt")
+                        .HasColumnType("TEXT");
+
                     b.Property<DateTimeOffset>("CreatedAt")
                         .HasColumnType("TEXT");
 
                     b.Property<Guid>("CreatorAccountId")
                         .HasColumnType("TEXT");
+
+                    b.Property<DateTimeOffset?>("EndedAt")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("FinalProgress")
+                        .HasColumnType("INTEGER");
 
                     b.Property<DateTimeOffset>("PeriodEnd")
                         .HasColumnType("TEXT");
@@ -83,6 +92,9 @@ namespace Beacon.Infrastructure.Migrations
                         .HasColumnType("INTEGER");
 
                     b.Property<int>("Target")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("Type")
                         .HasColumnType("INTEGER");
 
                     b.Property<DateTimeOffset>("UpdatedAt")
@@ -101,11 +113,17 @@ namespace Beacon.Infrastructure.Migrations
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT");
 
+                    b.Property<int>("Category")
+                        .HasColumnType("INTEGER");
+
                     b.Property<DateTimeOffset>("CreatedAt")
                         .HasColumnType("TEXT");
 
                     b.Property<Guid>("CreatorAccountId")
                         .HasColumnType("TEXT");
+
+                    b.Property<bool>("IsEnabled")
+                        .HasColumnType("INTEGER");
 
                     b.Property<bool>("IsFavorite")
                         .HasColumnType("INTEGER");
@@ -134,10 +152,22 @@ namespace Beacon.Infrastructure.Migrations
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT");
 
+                    b.Property<int>("CoachSensitivity")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("CompanionCuesEnabled")
+                        .HasColumnType("INTEGER");
+
                     b.Property<int>("CueDurationSeconds")
                         .HasColumnType("INTEGER");
 
                     b.Property<int>("DeadAirSeconds")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("DeadAirEnabled")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("DesktopCuesEnabled")
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("EnabledCueCategories")
@@ -149,6 +179,9 @@ namespace Beacon.Infrastructure.Migrations
                         .IsRequired()
                         .HasMaxLength(300)
                         .HasColumnType("TEXT");
+
+                    b.Property<bool>("HandsFreeEnabled")
+                        .HasColumnType("INTEGER");
 
                     b.Property<string>("HandsFreeHotkey")
                         .IsRequired()
@@ -162,6 +195,9 @@ namespace Beacon.Infrastructure.Migrations
                     b.Property<string>("MicrophoneDeviceName")
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
+
+                    b.Property<bool>("TopicLearningEnabled")
+                        .HasColumnType("INTEGER");
 
                     b.Property<DateTimeOffset>("UpdatedAt")
                         .HasColumnType("TEXT");
@@ -204,6 +240,9 @@ namespace Beacon.Infrastructure.Migrations
 
                     b.Property<DateTimeOffset>("UpdatedAt")
                         .HasColumnType("TEXT");
+
+                    b.Property<bool>("UseForPrompts")
+                        .HasColumnType("INTEGER");
 
                     b.HasKey("Id");
 
