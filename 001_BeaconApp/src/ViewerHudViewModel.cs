@@ -770,4 +770,81 @@ public sealed partial class ViewerHudViewModel : ObservableObject
     partial void OnAccentColorChanged(string value) => PreviewAppearance();
     partial void OnShowBorderChanged(bool value) => PreviewAppearance();
     partial void OnShowShadowChanged(bool value) => PreviewAppearance();
+
+    /// <summary>
+    /// Puts a presentation on the card. A viewer new to the card opens expanded unless the mode is
+    /// Compact; in Standard mode it folds back after eight seconds unless the creator toggles it.
+    /// </summary>
+    private void ApplyPresentation(ViewerHudPresentation p, ViewerProfile viewer)
+    {
+        var newViewer = _viewer?.Id != viewer.Id;
+        _viewer = viewer;
+        _applyingPresentation = true;
+        DisplayName = p.DisplayName;
+        Username = p.Username;
+        Initials = p.Initials;
+        ViewerState = p.ViewerState;
+        IsWaitingForViewer = false;
+        LastSeen = p.LastSeen;
+        SessionCount = p.SessionCount;
+        VipBadge = p.VipBadge ?? string.Empty;
+        ShowVipBadge = p.VipBadge is not null;
+        HasRecall = p.Recall is not null;
+        RecallQuestion = p.Recall?.Question ?? string.Empty;
+        RecallAnswer = p.Recall?.Answer ?? string.Empty;
+        RecallProvenance = p.Recall?.Provenance ?? string.Empty;
+        ReplaceProfileContext(Tags, p.Tags);
+        ReplaceProfileContext(FollowUpNotes, p.FollowUpNotes);
+        ReplaceProfileContext(PrivateNotes, p.PrivateNotes);
+        _availableBlocks = p.Blocks;
+        _presetHiddenMemories = p.HiddenMemoryCount;
+        // Viewers who came after the one shown, while pinned or browsing back.
+        WaitingViewerCount = Math.Max(0, _controller.HistoryCount - _controller.HistoryPosition);
+        if (newViewer)
+        {
+            IsExpanded = Mode != ViewerHudMode.Compact;
+            _collapseTimer.Stop();
+            _collapseTimer.Interval = TimeSpan.FromSeconds(8);
+            if (Mode == ViewerHudMode.Standard) _collapseTimer.Start();
+        }
+        _applyingPresentation = false;
+        RenderAvailableBlocks();
+        OnPropertyChanged(nameof(HasTags));
+        OnPropertyChanged(nameof(HasFollowUpNotes));
+        OnPropertyChanged(nameof(HasPrivateNotes));
+        OnPropertyChanged(nameof(PinLabel));
+        RefreshFollowingState();
+        PublishDockState();
+    }
+
+    /// <summary>The card as the OBS dock draws it, with the same look and the "What to surface" rows.</summary>
+    private HudDockPresentation DockPresentation() => new()
+    {
+        Appearance = new HudDockAppearance
+        {
+            AccentColor = AccentColor, BackgroundOpacity = BackgroundOpacity, ContentOpacity = ContentOpacity,
+            TopBarOpacity = TopBarOpacity, BottomBarOpacity = BottomBarOpacity, FontScale = FontScale,
+            ContentSize = ContentSize, Density = Density, ShowBorder = ShowBorder, ShowShadow = ShowShadow
+        },
+        Rows = Blocks.ToArray(),
+        ShowAvatar = ShowAvatar,
+        Initials = Initials,
+        ShowDisplayName = ShowDisplayName,
+        ShowUsername = ShowUsername,
+        ShowViewerStatus = ShowViewerStatus,
+        VipBadge = ShowVipBadge ? VipBadge : null,
+        IsLocked = IsLocked,
+        IsPinned = _controller.PinnedViewerId is not null,
+        IsExpanded = IsExpanded,
+        Recall = HasRecall ? new HudDockRecall(RecallQuestion, RecallAnswer, RecallProvenance) : null,
+        Suggestion = _suggestion is { } suggestion && suggestion.ViewerProfileId == _viewer?.Id ? new HudDockSuggestion(suggestion.Id, SuggestionSummary, SuggestionMeta) : null,
+        SavedMemoryCount = SavedMemoryCount,
+        HiddenMemoryCount = HiddenBlockCount,
+        Tags = Tags.ToArray(),
+        FollowUpNotes = FollowUpNotes.ToArray(),
+        PrivateNotes = PrivateNotes.ToArray(),
+        FollowingLabel = FollowingLabel,
+        PendingSuggestions = PendingSuggestions,
+        Preferences = LivePreferences.Select(x => new HudDockPreference(x.Category, x.Label, x.Description, x.Preference)).ToArray()
+    };
 }
