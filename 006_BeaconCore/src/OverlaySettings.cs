@@ -43,5 +43,6 @@ public sealed class OverlaySettings
     public bool ReminderCardsEnabled { get; set; } = true;
     public bool JoinCardsEnabled { get; set; } = true;
     public bool MemorySuggestionsInOverlayEnabled { get; set; }
+    public MemoryApprovalMode ApprovalMode { get; set; } = MemoryApprovalMode.Standard;
     public int BetweenActionChatThresholdPerMinute { get; set; } = 8;
 }
