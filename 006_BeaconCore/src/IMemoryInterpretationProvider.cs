@@ -33,16 +33,3 @@ public interface IMemoryInterpretationProvider
 
     Task<MemoryInterpretation> InterpretAsync(MemoryInterpretationRequest request, CancellationToken cancellationToken = default);
 }
-
-/// <summary>
-/// The interpretation provider of this build: no outside AI service is configured, so it says so and
-/// WelriTia reads memories with its own local rules (MemoryFacetExtractor, MemoryEventContextClassifier,
-/// TemporalResolver). Nothing here calls a remote service.
-/// </summary>
-public sealed class NotConfiguredInterpretationProvider : IMemoryInterpretationProvider
-{
-    public bool IsConfigured => false;
-
-    public Task<MemoryInterpretation> InterpretAsync(MemoryInterpretationRequest request, CancellationToken cancellationToken = default) =>
-        throw new InvalidOperationException("AI not configured; local rules are active.");
-}
