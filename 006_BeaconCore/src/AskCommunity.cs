@@ -42,9 +42,8 @@ public static class AskCommunity
         {
             var latest = history.Sessions.Select(x => x.EndedAt).DefaultIfEmpty().Max();
             var regulars = CommunityBuilder.BuildRegulars(history.Sessions, latest);
-            var recent = history.Sessions.Where(x => x.EndedAt >= latest - CommunityBuilder.RegularWindow).ToList();
             var people = regulars.Select(r => new CommunityAnswerPerson(r.ViewerId, r.DisplayName, r.Handle,
-                $"Seen in {recent.Count(s => s.People.Any(p => p.ViewerId == r.ViewerId))} LIVEs in the last 30 days")).ToList();
+                $"Seen in {r.SessionsSeen} LIVEs in the last 30 days")).ToList();
             return new(people.Count == 0 ? "Nobody is a regular yet." : $"{Count(people.Count, "person is", "people are")} regulars right now.",
                 $"A regular was seen in at least {CommunityBuilder.RegularLives} LIVEs in the 30 days up to your latest LIVE.",
                 people, new Dictionary<string, string> { ["Regulars"] = people.Count.ToString("N0") });
