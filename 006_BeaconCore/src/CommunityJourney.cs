@@ -25,7 +25,7 @@ public sealed class CommunityJourney
                 var stage = CommunityBuilder.BecameRegular(own) ? JourneyPerson.Regular
                     : own.Length > 1 ? JourneyPerson.Back : JourneyPerson.New;
                 people[newcomer.ViewerId] = new JourneyPerson(newcomer.ViewerId, newcomer.Name, newcomer.Handle, live.SessionId,
-                    newcomer.ObservedAt, own[^1], own.Length, stage,
+                    newcomer.ObservedAt, own.Length, stage,
                     CameBackInTime: own.Length > 1 && own[1] <= followUpEnd,
                     HasFollowUpCoverage: followUpEnd <= now && !gapStarts.Any(x => x >= live.StartedAt && x <= followUpEnd));
             }
@@ -60,7 +60,6 @@ public sealed record JourneyPerson(
     string Handle,
     Guid FirstSessionId,
     DateTimeOffset FirstSeenAt,
-    DateTimeOffset LastSeenAt,
     int Lives,
     string Stage,
     bool CameBackInTime,

@@ -204,6 +204,15 @@ public sealed class CommunityTests : IDisposable
         Assert.Equal((2, 1, "2 / 3"), (before.Current, before.Remaining, before.ProgressLabel));
         var after = new CommunityGoalProgress(goal, CommunityGoalCalculator.Calculate(goal, history, Now), CommunityGoalCalculator.Name(goal.Type));
         Assert.Equal((3, 0), (after.Current, after.Remaining));
+        // The done state is stored with its frozen progress, as the goal service saves it.
+        (goal.State, goal.FinalProgress, goal.CompletedAt) = (CommunityGoalState.Completed, after.Current, Now);
+        await store.SaveGoalAsync(goal);
+        var done = Assert.Single(await store.LoadGoalsAsync(_creator.Id));
+        Assert.Equal((CommunityGoalState.Completed, 3, Now), (done.State, done.FinalProgress, done.CompletedAt));
+        var big = new CreatorCommunityGoal { CreatorAccountId = _creator.Id, Target = 250000, PeriodStart = period.Start, PeriodEnd = period.End };
+        await store.SaveGoalAsync(big);
+        Assert.Equal(100000, (await store.LoadGoalsAsync(_creator.Id)).Single(x => x.Id == big.Id).Target);
+        await Assert.ThrowsAsync<ArgumentException>(() => store.SaveGoalAsync(new CreatorCommunityGoal { CreatorAccountId = _creator.Id, PeriodStart = period.End, PeriodEnd = period.Start }));
 
         goal.Type = CommunityGoalType.EndowSeedlings;
         Assert.Equal(2, CommunityGoalCalculator.Calculate(goal, history, Now));
