@@ -29,7 +29,7 @@ public sealed record LiveRecapPerson(
     DateTimeOffset ObservedAt,
     int? DaysSincePreviousActivity,
     DateTimeOffset? PreviousActivityAt,
-    DateTimeOffset FirstActivityAt);
+    DateTimeOffset? FirstActivityAt);
 
 public sealed record LiveRecapMemory(
     Guid MemoryId,
