@@ -1,16 +1,6 @@
-namespace Beacon.App;
+using Beacon.Core;
 
-/// <summary>
-/// What database the desktop preview runs against. A preview never touches the
-/// live database unless you deliberately opt in with a diagnostic override.
-/// </summary>
-/// <param name="DatabasePath">Where EF Core opens the local database.</param>
-/// <param name="IsDisposableFixture">A disposable, demo-only database we may seed.</param>
-public sealed record PreviewDatabasePlan(string DatabasePath, bool IsDisposableFixture)
-{
-    /// <summary>Only the disposable fixture is ever safe to seed with demo data.</summary>
-    public bool MaySeedFixtureData => IsDisposableFixture;
-}
+namespace Beacon.App;
 
 /// <summary>
 /// Routes the desktop preview onto a disposable, demo-only database.

@@ -71,6 +71,17 @@ public sealed class AutomaticBackupService : IDisposable
 
     public void Start() => _loop ??= Task.Run(LoopAsync);
 
+    /// <summary>
+    /// Start-up upkeep once the database is open: finishes the connection-secret cleanup a restore
+    /// left behind, then starts the backup schedule.
+    /// </summary>
+    public async Task RunStartupMaintenanceAsync()
+    {
+        if (await backup.HasPendingConnectionSecretCleanupAsync())
+            await backup.ClearConnectionSecretsAfterRestoreAsync(secrets);
+        Start();
+    }
+
     public async Task StopAsync(CancellationToken ct = default)
     {
         _stop.Cancel();

@@ -73,21 +73,34 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
     /// <summary>The warnings of the last ownership backfill: rows it left alone and why.</summary>
     public IReadOnlyList<string> OwnershipIgnoredReasons { get; private set; } = [];
 
-    /// <summary>Sorts creator accounts into workspace and community, backing the database file up first when it writes.</summary>
-    public async Task<OwnershipBackfillResult> ApplyOwnershipBackfillAsync(CancellationToken cancellationToken = default)
+    /// <summary>
+    /// Sorts creator accounts into workspace and community, backing the database file up first when it writes.
+    /// The account that already holds the verified owner's id, when one does, is kept as the community.
+    /// </summary>
+    public async Task<OwnershipBackfillResult> ApplyOwnershipBackfillAsync(VerifiedSessionOwner? owner = null, CancellationToken cancellationToken = default)
     {
         await using var lease = await OpenAsync(cancellationToken);
+        var known = owner is null ? null : await lease.Db.CreatorAccounts.AsNoTracking()
+            .Where(x => x.StablePlatformAccountId == owner.UserId)
+            .Select(x => (Guid?)x.Id).FirstOrDefaultAsync(cancellationToken);
         var result = await OwnershipBackfillRunner.RunAsync(
-            lease.Db, lease.Db.Database.GetDbConnection().DataSource, cancellationToken);
+            lease.Db, lease.Db.Database.GetDbConnection().DataSource, known, cancellationToken);
         lease.Db.ChangeTracker.Clear();
         OwnershipIgnoredReasons = result.Plan.Warnings;
-        return result;
+        return result with
+        {
+            VerifiedUserId = owner?.UserId,
+            HasPreviouslyKnownVerifiedIdentity = known is not null,
+            IgnoredReason = owner is null || (known is not null && result.Plan.CommunityId == known) ? null
+                : known is null ? $"no creator account holds this {owner.Source} identity"
+                : "its account is the workspace, not a community"
+        };
     }
 
-    public async Task<StructuredMemoryBackfillResult> ApplyStructuredMemoryBackfillAsync(CancellationToken cancellationToken = default)
+    public async Task<StructuredMemoryBackfillResult> ApplyStructuredMemoryBackfillAsync(IMemoryExtractionService extraction, CancellationToken cancellationToken = default)
     {
         await using var lease = await OpenAsync(cancellationToken);
-        var result = await StructuredMemoryBackfill.RunAsync(lease.Db, _zone, cancellationToken);
+        var result = await StructuredMemoryBackfill.RunAsync(lease.Db, extraction, _zone, cancellationToken);
         lease.Db.ChangeTracker.Clear();
         return result;
     }

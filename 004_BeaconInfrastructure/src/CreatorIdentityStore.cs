@@ -45,6 +45,47 @@ public sealed class CreatorIdentityStore : ICreatorIdentityStore
             cancellationToken);
     }
 
+    public async Task<CreatorIdentityPayload> LoadPayloadAsync(CancellationToken cancellationToken = default)
+    {
+        var json = await _repository.GetSettingAsync(Key, cancellationToken);
+        if (string.IsNullOrWhiteSpace(json))
+        {
+            return new CreatorIdentityPayload(false, new StoredCreatorIdentity(new CreatorIdentity(), false));
+        }
+
+        try
+        {
+            return new CreatorIdentityPayload(true, new StoredCreatorIdentity(
+                JsonSerializer.Deserialize<CreatorIdentity>(json) ?? new CreatorIdentity(), false));
+        }
+        catch (JsonException)
+        {
+            return new CreatorIdentityPayload(true, new StoredCreatorIdentity(null, true));
+        }
+    }
+
+    /// <summary>
+    /// HasLegacyFallback holds while the stored active account is still the local fallback account
+    /// (Platform.Local) without a real platform id. An unreadable stored identity is never repaired.
+    /// </summary>
+    public async Task<bool> RepairAccountAsync(
+        CreatorRepairCondition condition,
+        Action<CreatorIdentity> change,
+        CancellationToken cancellationToken = default)
+    {
+        var payload = await LoadPayloadAsync(cancellationToken);
+        if (payload.State is not { IsRedacted: false, Value: { } identity }
+            || condition != CreatorRepairCondition.HasLegacyFallback
+            || identity.ActiveAccount is not { Platform: Platform.Local, SyncUserId: null })
+        {
+            return false;
+        }
+
+        change(identity);
+        await SaveAsync(identity, cancellationToken);
+        return true;
+    }
+
     /// <summary>
     /// Clearing writes a default identity rather than deleting the key, and LoadAsync then reads it
     /// back as a default.

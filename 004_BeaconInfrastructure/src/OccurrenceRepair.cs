@@ -22,7 +22,10 @@ public sealed record OccurrenceRepairResult(
     bool Applied)
 {
     /// <summary>Rows the run put right.</summary>
-    public int Repaired => MetaRemoved + PrecisionWidened + DaysCorrected;
+    public int RepairedRows => MetaRemoved + PrecisionWidened + DaysCorrected;
+
+    /// <summary>Why each row left for manual review was left alone.</summary>
+    public IReadOnlyList<string> IgnoredReasons { get; init; } = [];
 
     /// <summary>Nothing changed, because the database had already been repaired.</summary>
     public static readonly OccurrenceRepairResult None = new(0, 0, 0, 0, Applied: false);
@@ -66,6 +69,7 @@ public static class OccurrenceRepair
         var precisionWidened = 0;
         var daysCorrected = 0;
         var manual = 0;
+        var ignored = new List<string>();
         foreach (var occurrence in occurrences)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -130,6 +134,7 @@ public static class OccurrenceRepair
                         // A marker row that is not corrected and has an anchor adds nothing to any
                         // counter.
                         manual++;
+                        ignored.Add($"occurrence {occurrence.Id} has no anchor day");
                     }
                 }
             }
@@ -137,6 +142,7 @@ public static class OccurrenceRepair
             {
                 // One malformed row must not abort the pass; it is counted, never corrected.
                 manual++;
+                ignored.Add($"occurrence {occurrence.Id} could not be read ({exception.GetType().Name})");
             }
         }
 
@@ -148,7 +154,7 @@ public static class OccurrenceRepair
         // still tracked.
         db.ChangeTracker.Clear();
 
-        return new OccurrenceRepairResult(metaRemoved, precisionWidened, daysCorrected, manual, Applied: true);
+        return new OccurrenceRepairResult(metaRemoved, precisionWidened, daysCorrected, manual, Applied: true) { IgnoredReasons = ignored };
     }
 
     /// <summary>

@@ -12,7 +12,17 @@ public sealed record OwnershipBackfillResult(
     OwnershipPlan Plan,
     bool Applied,
     /// <summary>Path of the byte copy taken before the write. It is the undo.</summary>
-    string? BackupPath);
+    string? BackupPath)
+{
+    /// <summary>The verified owner of legacy sessions the run was given, or null.</summary>
+    public string? VerifiedUserId { get; init; }
+
+    /// <summary>A creator account already held <see cref="VerifiedUserId"/> before this run.</summary>
+    public bool HasPreviouslyKnownVerifiedIdentity { get; init; }
+
+    /// <summary>Why the verified owner did not choose the community; null when it did or none was given.</summary>
+    public string? IgnoredReason { get; init; }
+}
 
 /// <summary>
 /// Decides from a dry inspection first, so the backup is taken only when ApplyAsync will write.
@@ -31,14 +41,15 @@ public static class OwnershipBackfillRunner
     public static async Task<OwnershipBackfillResult> RunAsync(
         BeaconDbContext db,
         string databasePath,
+        Guid? activeProfileCommunityId = null,
         CancellationToken cancellationToken = default)
     {
-        var plan = await CreatorOwnershipMigrator.InspectAsync(db, cancellationToken: cancellationToken);
+        var plan = await CreatorOwnershipMigrator.InspectAsync(db, activeProfileCommunityId, cancellationToken);
         if (!plan.RequiresChanges)
             return new OwnershipBackfillResult(plan, Applied: false, BackupPath: null);
 
         var backupPath = await TryBackUpAsync(db, databasePath, cancellationToken);
-        var applied = await CreatorOwnershipMigrator.ApplyAsync(db, cancellationToken: cancellationToken);
+        var applied = await CreatorOwnershipMigrator.ApplyAsync(db, activeProfileCommunityId, cancellationToken);
         // The result carries the plan returned by ApplyAsync, not the inspected one.
         return new OwnershipBackfillResult(applied, Applied: true, backupPath);
     }

@@ -66,6 +66,21 @@ public sealed class PortableBackupService(string databasePath, string appVersion
     }, ct);
 
     public bool HasPendingRestore => File.Exists(PendingPath) && File.Exists(PendingKeyPath);
+
+    /// <summary>False only when a restore is staged and this Windows user can no longer read its key.</summary>
+    public bool CanReadPendingRestoreKey()
+    {
+        if (!HasPendingRestore) return true;
+        try
+        {
+            CryptographicOperations.ZeroMemory(ProtectedData.Unprotect(File.ReadAllBytes(PendingKeyPath), null, DataProtectionScope.CurrentUser));
+            return true;
+        }
+        catch (CryptographicException)
+        {
+            return false;
+        }
+    }
     public Task CancelPendingRestoreAsync(CancellationToken ct = default) => RunLockedAsync(() =>
     {
         File.Delete(PendingKeyPath);

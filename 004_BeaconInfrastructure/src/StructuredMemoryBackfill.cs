@@ -17,7 +17,7 @@ public static class StructuredMemoryBackfill
     /// One bad record must not block the rest of the upgrade.</para>
     /// </summary>
     public static async Task<StructuredMemoryBackfillResult> RunAsync(
-        BeaconDbContext db, TimeZoneInfo? zone = null,
+        BeaconDbContext db, IMemoryExtractionService extraction, TimeZoneInfo? zone = null,
         CancellationToken cancellationToken = default)
     {
         // Only the key's presence is checked. Its value is just the UTC time the upgrade was
@@ -66,7 +66,7 @@ public static class StructuredMemoryBackfill
             {
                 // Facets first, and unconditionally. Every memory gets them,
                 // dated or not.
-                var facets = MemoryFacetExtractor.Extract(
+                var facets = extraction.Extract(
                     memory.Summary, memory.Details, memory.Category);
                 // With no facets extracted it stores an empty object rather than null, so the null
                 // filter never selects this memory again.

@@ -98,11 +98,13 @@ public sealed class TikFinityProfileStore : ITikFinityProfileStore
         return collection.Profiles.FirstOrDefault(x => x.Id == collection.ActiveProfileId);
     }
 
-    // The id of the profile whose TikFinity source belongs to the given owner, or null.
+    // The personal source URL (held in the secret store) of the profile whose TikFinity source
+    // belongs to the given owner, or null: a profile whose source secret is gone, as after a restore
+    // from another PC, no longer vouches for its owner.
     public async Task<string?> GetSynchronizationTokenAsync(string ownerUserId, CancellationToken cancellationToken = default)
     {
         var collection = await LoadAsync(cancellationToken);
-        return collection.Profiles.FirstOrDefault(x => string.Equals(x.SourceCustomerId, ownerUserId, StringComparison.OrdinalIgnoreCase))?.Id.ToString("N");
+        return collection.Profiles.FirstOrDefault(x => string.Equals(x.SourceCustomerId, ownerUserId, StringComparison.OrdinalIgnoreCase))?.PersonalSourceUrl;
     }
 
     public async Task RemoveSourceAsync(Guid profileId, CancellationToken cancellationToken = default)

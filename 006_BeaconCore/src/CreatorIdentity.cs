@@ -12,6 +12,14 @@ public sealed class CreatorIdentity
     public bool IsConfirmed => ConfirmedAt is not null
         && (CreatorOwnershipRules.IsRealStableId(StablePlatformUserId) || !string.IsNullOrWhiteSpace(Username));
 
+    /// <summary>The account in use: this first one; <see cref="OtherAccounts"/> hold the other platforms.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public CreatorIdentity ActiveAccount => this;
+
+    /// <summary>The real platform id the creator's data is kept under, or null while the account has none.</summary>
+    [System.Text.Json.Serialization.JsonIgnore]
+    public string? SyncUserId => CreatorOwnershipRules.IsRealStableId(StablePlatformUserId) ? StablePlatformUserId.Trim() : null;
+
     public CreatorIdentity? AccountFor(Platform platform) =>
         Platform == platform && IsConfirmed ? this : OtherAccounts.FirstOrDefault(x => x.Platform == platform);
 

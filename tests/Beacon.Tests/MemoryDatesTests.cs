@@ -83,8 +83,8 @@ public sealed class MemoryDatesTests : IDisposable
 
         await using (var db = Open())
         {
-            Assert.Equal(new StructuredMemoryBackfillResult(4, 2, 1, true), await StructuredMemoryBackfill.RunAsync(db, Zone));
-            Assert.Equal(StructuredMemoryBackfillResult.None, await StructuredMemoryBackfill.RunAsync(db, Zone));
+            Assert.Equal(new StructuredMemoryBackfillResult(4, 2, 1, true), await StructuredMemoryBackfill.RunAsync(db, new MemoryFacetExtractionService(), Zone));
+            Assert.Equal(StructuredMemoryBackfillResult.None, await StructuredMemoryBackfill.RunAsync(db, new MemoryFacetExtractionService(), Zone));
         }
 
         await using var check = Open();
@@ -123,7 +123,8 @@ public sealed class MemoryDatesTests : IDisposable
         await using (var db = Open())
         {
             var result = await OccurrenceRepair.RunAsync(db, Zone);
-            Assert.Equal(new OccurrenceRepairResult(1, 1, 1, 1, true), result);
+            Assert.Equal((1, 1, 1, 1, true), (result.MetaRemoved, result.PrecisionWidened, result.DaysCorrected, result.LeftForManualReview, result.Applied));
+            Assert.Contains("no anchor day", Assert.Single(result.IgnoredReasons));
             Assert.Equal(OccurrenceRepairResult.None, await OccurrenceRepair.RunAsync(db, Zone));
         }
 
