@@ -51,10 +51,12 @@ public partial class App : Application
             Shutdown(1);
             return;
         }
+        // --fixture runs on a throw-away database in the temp fixture folder; ServiceShutdown discards it.
+        var preview = PreviewFixture.Plan(e.Args, null, paths.DatabasePath, PreviewFixture.CreateDisposableDatabasePath);
         _databasePlan = DatabasePlanner.Plan(
-            paths.DatabasePath,
+            preview.DatabasePath,
             BeaconDbContext.LatestMigrationId,
-            DatabaseWritability.Check(paths));
+            DatabaseWritability.Check(paths)) with { IsDisposableFixture = preview.IsDisposableFixture };
         // An unreadable protection key is checked before the generic attention case so the user
         // gets the specific message, and the existing database is left in place.
         if (_databasePlan.State == DatabaseStartupState.UnreadableProtection)
@@ -138,13 +140,15 @@ public partial class App : Application
             _services = BuildServices(services, paths, _databasePlan);
             // Analytics is fire-and-forget; a failure here never blocks startup.
             _ = _services.GetRequiredService<IAnalyticsService>().TrackAsync(BeaconAnalyticsEvents.AppStarted);
+            // A restore staged in Settings › Backup replaces the database before anything opens it.
+            await _services.GetRequiredService<PortableBackupService>().ApplyPendingRestoreAsync();
             await _services.GetRequiredService<IBeaconRepository>().InitializeAsync();
             // Ownership backfill runs after the repository is initialized and before the licence
             // and preferences load, so those later steps see repaired ownership data.
             await ApplyOwnershipBackfillAsync();
             license = _services.GetRequiredService<LicenseService>();
             await license.TryLoadAsync();
-            await _services.GetRequiredService<AppPreferencesService>().LoadAsync();
+            await _services.GetRequiredService<AppThemeService>().LoadAsync();
             await _databaseBackups.RunStartupMaintenanceAsync();
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
@@ -168,67 +172,30 @@ public partial class App : Application
         }
 
         viewerHudViewModel = _services.GetRequiredService<ViewerHudViewModel>();
-        updates = UpdateService.Create(paths);
+        updates = _services.GetRequiredService<UpdateService>();
         twitch = _services.GetRequiredService<TwitchRuntimeConnection>();
         creatorIdentity = _services.GetRequiredService<ICreatorIdentityStore>();
         twitchAuthentication = _services.GetRequiredService<TwitchAuthenticationService>();
         twitchLogger = _services.GetRequiredService<ILogger<App>>();
 
+        // The licence gate, then the first-run onboarding, come before any other window.
+        if (!PassLicenseGate(license)) return;
+        await ShowOnboardingIfNeededAsync(_services.GetRequiredService<IOnboardingStateStore>(), _services.GetRequiredService<OnboardingViewModel>());
         var activeCreator = _services.GetRequiredService<StreamSessionManager>().ActiveCreator;
         MainWindow? authenticationWindow = null;
         // The first window depends on whether the active creator already has an authorized scope.
         // Without one, an authentication window is built directly from services; otherwise the
         // regular main window is displayed.
-        var authenticationRequired = !HasAuthorizedCreatorScope(activeCreator, _services.GetRequiredService<IOAuthTokenStore>());
+        var authenticationRequired = !HasAuthorizedCreatorScope(activeCreator, _services.GetRequiredService<ITwitchTokenStore>());
         if (authenticationRequired)
         {
-            authenticationWindow = new MainWindow
-            {
-                DataContext = new MainWindowViewModel(
-                    _services.GetRequiredService<IAnalyticsService>(),
-                    _services.GetRequiredService<ILicenseScopePreparation>(),
-                    _services.GetRequiredService<ILoginAutoStartRestoration>(),
-                    _services.GetRequiredService<FeedbackService>(),
-                    _services.GetRequiredService<DiagnosticReportService>(),
-                    _services.GetRequiredService<ISupportBundleRedaction>(),
-                    _services.GetRequiredService<StreamSessionManager>(),
-                    _services.GetRequiredService<ITikFinitySettingsStore>(),
-                    _services.GetRequiredService<IOBSOverlaySettingsStore>(),
-                    _services.GetRequiredService<PermissionReadinessService>(),
-                    _services.GetRequiredService<BackupReadinessService>(),
-                    _services.GetRequiredService<ChatMonitor>(),
-                    _services.GetRequiredService<OverlayWindow>(),
-                    _services.GetRequiredService<MemoryApprovalWindow>(),
-                    _services.GetRequiredService<ViewerHudWindow>(),
-                    _services.GetRequiredService<IOAuthTokenStore>(),
-                    _services.GetRequiredService<TikFinityProfileStore>(),
-                    _services.GetRequiredService<IAppStateStore>(),
-                    _services.GetRequiredService<CommunitySyncService>(),
-                    _services.GetRequiredService<TokenDecryptionReadiness>(),
-                    _services.GetRequiredService<PerformanceMonitor>(),
-                    _services.GetRequiredService<UpdateService>(),
-                    _services.GetRequiredService<IDesktopDeviceRegistrationProvider>(),
-                    _services.GetRequiredService<IAudioIntelligenceService>(),
-                    _services.GetRequiredService<AudioCalibrationWindow>(),
-                    _services.GetRequiredService<StartupService>(),
-                    _services.GetRequiredService<CreatorControlWindow>(),
-                    ActivateMainWindow,
-                    appliedTheme =>
-                    {
-                        // The theme callback can fire before the theme worker assigns
-                        // _themeService, so a null service is skipped rather than dereferenced.
-                        if (_themeService is { } activeTheme)
-                        {
-                            activeTheme.SetTheme(appliedTheme);
-                        }
-                    },
-                    _services.GetRequiredService<IChatPermissionSnapshotReader>(),
-                    _services.GetRequiredService<IChatPermissionRepairService>())
-            };
+            authenticationWindow = new MainWindow(
+                _services.GetRequiredService<MainWindowViewModel>(),
+                _services.GetRequiredService<ShutdownCoordinator>());
 
             AppEnvironment.StartThemeWorker(
                 ref _themeService,
-                _services.GetRequiredService<AppPreferencesService>(),
+                _services.GetRequiredService<AppThemeService>(),
                 ActivateMainWindow,
                 authenticationWindow.Dispatcher);
             authenticationWindow.Show();
@@ -314,7 +281,7 @@ public partial class App : Application
             return;
         }
 
-        var repository = _services.GetRequiredService<IBeaconRepository>();
+        var repository = _services.GetRequiredService<BeaconRepository>();
         var creatorStore = _services.GetRequiredService<ICreatorIdentityStore>();
         var profileStore = _services.GetRequiredService<ITikFinityProfileStore>();
         var connectionProfile = await profileStore.LoadAsync();
@@ -377,7 +344,7 @@ public partial class App : Application
             creator => creator.SetAccount(
                 Platform.Local,
                 backfill.VerifiedUserId!,
-                creator.ActiveAccount.Login,
+                creator.ActiveAccount.Username,
                 DateTimeOffset.UtcNow));
             if (!updated)
             {

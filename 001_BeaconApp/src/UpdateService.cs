@@ -5,10 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Beacon.Core;
 using Beacon.Infrastructure;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Beacon.App;
 
@@ -30,20 +27,6 @@ public sealed class UpdateService
         _feed = feed;
         _downloader = downloader;
         _logger = logger;
-    }
-
-    /// <summary>
-    /// The service the app starts with: the feed named by the update.feed.endpoint setting in the
-    /// database under <paramref name="paths"/>, and a downloader that stages into its Updates folder.
-    /// </summary>
-    public static UpdateService Create(WelriTiaPaths paths)
-    {
-        // Like the registered downloader's client: no automatic redirects, and ten minutes for a
-        // large installer.
-        var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(10) };
-        var settings = new BeaconRepository(new PooledDbContextFactory<BeaconDbContext>(
-            new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={paths.DatabasePath}").Options));
-        return new UpdateService(new VeldetiaUpdateFeed(client, settings), new InstallerDownloader(client, paths), NullLogger<UpdateService>.Instance);
     }
 
     /// <summary>Raised on the thread the transition happened on; the updates view marshals onto the UI thread.</summary>

@@ -114,7 +114,7 @@ public sealed partial class ViewerMemoryViewModel
     /// Shows one person and then selects one of their active memories, unless
     /// the selection moved to someone else while the person was loading.
     /// </summary>
-    public async Task LoadViewerAndSelectMemoryAsync(Guid viewerId, Guid memoryId)
+    public async Task ShowMemoryAsync(Guid memoryId, Guid viewerId)
     {
         await ShowViewerAsync(viewerId);
         // Selecting a memory here would apply it to a different person.

@@ -1,0 +1,50 @@
+using Beacon.Core;
+using Beacon.Infrastructure;
+using Microsoft.Extensions.Logging;
+
+namespace Beacon.App;
+
+/// <summary>
+/// Starts, once the main window is up, the parts that run beside it for the whole session, and
+/// names the creator whose LIVE they follow: the Live Coach and the microphone features (dead air,
+/// topic learning) watch the Live Room, the HUD's OBS dock follows its saved settings, the creator
+/// cue window and the approval window's hotkey are ready before either is opened, and community
+/// sync resumes. Each part starts on its own; one that fails is logged and the others still start.
+/// Runs on the UI thread, which owns the windows.
+/// </summary>
+public sealed class StreamSessionManager(
+    CreatorContextService context,
+    LiveCoachCoordinator coach,
+    MicrophoneFeatureRuntime microphone,
+    HudDockCoordinator dock,
+    CreatorCueWindow cues,
+    MemoryApprovalWindow approval,
+    CommunitySyncService sync,
+    ILogger<StreamSessionManager> logger)
+{
+    /// <summary>The community whose LIVE the session follows; null until <see cref="StartAsync"/> has read it.</summary>
+    public CreatorAccount? ActiveCreator { get; private set; }
+
+    public async Task StartAsync()
+    {
+        await StartPartAsync("active creator", async () => ActiveCreator = await context.GetViewerDataCreatorAsync());
+        await StartPartAsync("creator cues", () => { cues.Initialize(); return Task.CompletedTask; });
+        await StartPartAsync("approval hotkey", () => { approval.InitializeHotkey(); return Task.CompletedTask; });
+        await StartPartAsync("Live Coach", coach.InitializeAsync);
+        await StartPartAsync("microphone features", microphone.InitializeAsync);
+        await StartPartAsync("HUD dock", () => dock.SyncAsync());
+        await StartPartAsync("community sync", async () => { await sync.InitializeAsync(); sync.Start(); });
+    }
+
+    private async Task StartPartAsync(string part, Func<Task> start)
+    {
+        try
+        {
+            await start();
+        }
+        catch (Exception exception)
+        {
+            logger.LogWarning(exception, "The {Part} could not be started; the rest of the app runs without it.", part);
+        }
+    }
+}
