@@ -1,8 +1,6 @@
 // Stands in for the product's feedback API (POST /api/feedback, {category, message, version} with
-// the activation's Bearer token). It logs each post: its type, its text and whether a token came.
-// The server checks that token against the activations it issued; this stand-in, like the licence
-// stand-in, knows none, so every post is answered 401 Unauthorized as the server answers a token
-// it can't verify.
+// the activation's Bearer token). It takes each post and logs what it got: its type, its text and
+// whether a token came.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -32,7 +30,7 @@ public sealed class FeedbackStandIn : IStandIn
             var token = auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) && auth.Length > 7;
             Console.WriteLine($"Feedback ({body["category"]?.ToString() ?? "no type"}, version {body["version"]?.ToString() ?? "?"}, token: {(token ? "yes" : "no")}):");
             Console.WriteLine(body["message"]?.ToString() ?? "");
-            return Results.Unauthorized();
+            return Results.Ok();
         });
         return app;
     }
@@ -43,7 +41,7 @@ public sealed class FeedbackStandIn : IStandIn
         var port = index >= 0 && index + 1 < args.Length ? int.Parse(args[index + 1]) : 5393;
         await using var app = Build(port);
         await app.StartAsync(cancellationToken);
-        Console.WriteLine($"Feedback stand-in: {app.Urls.First()}/api/feedback (logs each post; verifies no activation)");
+        Console.WriteLine($"Feedback stand-in: {app.Urls.First()}/api/feedback (logs each post)");
         try { await Task.Delay(Timeout.Infinite, cancellationToken); } catch (OperationCanceledException) { }
         await app.StopAsync();
     }
