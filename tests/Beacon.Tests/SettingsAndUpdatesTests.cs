@@ -65,6 +65,70 @@ public sealed class SettingsAndUpdatesTests : IDisposable
     }
 
     [Fact]
+    public void AMadeUpIdAloneDoesNotNameTheCreatorsOwnAccount()
+    {
+        // Settings › Your accounts refuses a blank username with such an id, and never stores it.
+        Assert.All(["", " ", "0", "local:7f3a", "Fallback:sam", "username:sam", "legacy:12"], id => Assert.False(CreatorOwnershipRules.IsRealStableId(id)));
+        Assert.True(CreatorOwnershipRules.IsRealStableId(" 6912345 "));
+        var identity = new CreatorIdentity();
+        identity.SetAccount(Platform.TikTok, "local:7f3a", "", DateTimeOffset.UtcNow);
+        Assert.False(identity.IsConfirmed);
+        Assert.False(identity.Matches(Platform.TikTok, "local:7f3a", "viewer"));
+    }
+
+    private sealed class OnAir : ILiveSessionGate
+    {
+        public bool IsLive => true;
+    }
+
+    [Fact]
+    public async Task JoinsAreProcessedOnlyWhileTrackedAndTheirCardFollowsTheJoinCardChoice()
+    {
+        var repository = await StartAsync();
+        var sessions = new LiveSessionCoordinator(repository);
+        var events = new TikFinitySettingsStore(repository);
+        var processor = new ChatEventProcessor(repository, sessions, new OnAir(), new OverlaySettingsStore(repository), events,
+            new MemoryIntelligenceSettingsStore(repository), new CreatorIdentityStore(repository), new MemoryApprovalPolicy(), TimeZoneInfo.Utc);
+        var creatorId = (await repository.GetOrCreateCreatorForIdentityAsync(Platform.TikTok, "creator-1", "Creator")).Id;
+        // Saved as Settings › Connection saves its filters: the stored settings, with the choices changed.
+        async Task SaveFiltersAsync(bool trackJoins, bool joinCardsWithMemories)
+        {
+            var settings = await events.LoadAsync();
+            settings.TrackJoins = trackJoins;
+            settings.ShowJoinCardsWithMemories = joinCardsWithMemories;
+            await events.SaveAsync(settings);
+        }
+        async Task<Guid> GoLiveAsync()
+        {
+            var sessionId = Guid.NewGuid();
+            await sessions.EnsureAsync(creatorId, sessionId, false, DateTimeOffset.UtcNow);
+            return sessionId;
+        }
+        Task<ChatProcessingResult> JoinAsync() =>
+            processor.ProcessAsync(creatorId, new ChatEvent("tt-3", "leo", "Leo", ChatEventType.JoinGalaxy, null, DateTimeOffset.UtcNow));
+
+        var first = await GoLiveAsync();
+        var told = await processor.ProcessAsync(creatorId, new ChatEvent("tt-3", "leo", "Leo", ChatEventType.Chat, "My dog is Cooper and we are training for agility", DateTimeOffset.UtcNow));
+        await repository.AcceptSuggestionAsync(creatorId, told.MemorySuggestionId!.Value);
+        await sessions.CompleteAsync(creatorId, first, DateTimeOffset.UtcNow);
+
+        var second = await GoLiveAsync();
+        await SaveFiltersAsync(trackJoins: false, joinCardsWithMemories: true);
+        Assert.True((await JoinAsync()).WasIgnored);
+        await SaveFiltersAsync(trackJoins: true, joinCardsWithMemories: true);
+        var tracked = await JoinAsync();
+        Assert.False(tracked.WasIgnored);
+        Assert.Equal(OverlayDecisionType.QueueMemories, tracked.Decision!.Type);
+        await sessions.CompleteAsync(creatorId, second, DateTimeOffset.UtcNow);
+
+        await GoLiveAsync();
+        await SaveFiltersAsync(trackJoins: true, joinCardsWithMemories: false);
+        var noCard = await JoinAsync();
+        Assert.False(noCard.WasIgnored);
+        Assert.Equal(OverlayDecisionType.None, noCard.Decision!.Type);
+    }
+
+    [Fact]
     public async Task RawBackupRestoresTheNewestSavedCopy()
     {
         var repository = await StartAsync();
