@@ -57,5 +57,4 @@ public interface IEntitlementStore
 {
     Task<StoredEntitlement?> LoadAsync(CancellationToken cancellationToken = default);
     Task SaveAsync(StoredEntitlement entitlement, CancellationToken cancellationToken = default);
-    Task ClearAsync(CancellationToken cancellationToken = default);
 }

@@ -73,7 +73,6 @@ public class LicenseTests
         public StoredEntitlement? Stored;
         public Task<StoredEntitlement?> LoadAsync(CancellationToken cancellationToken = default) => Task.FromResult(Stored);
         public Task SaveAsync(StoredEntitlement entitlement, CancellationToken cancellationToken = default) { Stored = entitlement; return Task.CompletedTask; }
-        public Task ClearAsync(CancellationToken cancellationToken = default) { Stored = null; return Task.CompletedTask; }
     }
 
     private sealed class Device : IInstallIdentity
