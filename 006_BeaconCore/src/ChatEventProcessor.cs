@@ -159,8 +159,8 @@ public sealed partial class ChatEventProcessor(
     /// <summary>
     /// A card is wanted on the viewer's first activity or first comment of the session, once per
     /// session: with approved memories or an open reminder it shows them, a new viewer gets a first
-    /// card, and joins follow the join-card settings. The session gate and the overlay switch can
-    /// hold a wanted card back; the viewer's cooldown delays it.
+    /// card, and joins follow the join-card settings (with memories, or every returning viewer). The
+    /// session gate and the overlay switch can hold a wanted card back; the viewer's cooldown delays it.
     /// </summary>
     private async Task<OverlayDecision> DecideAsync(Guid creatorId, Guid sessionId, ViewerProfile viewer, ChatEvent chatEvent, bool isNew, bool opensSession,
         IReadOnlyList<ViewerMemory> memories, ViewerReminder? reminder, TimeSpan cooldown, OverlaySettings overlay, CancellationToken cancellationToken)
@@ -169,8 +169,8 @@ public sealed partial class ChatEventProcessor(
         var isJoin = chatEvent.Type is ChatEventType.JoinGalaxy or ChatEventType.JoinStarrySky;
         var joins = isJoin ? await eventSettings.LoadAsync(cancellationToken) : null;
         var type = !opensSession ? OverlayDecisionType.None
-            : isJoin && !(hasContext ? joins!.ShowJoinCardsWithMemories : !isNew && joins!.ShowAllReturningJoins) ? OverlayDecisionType.None
-            : hasContext ? OverlayDecisionType.QueueMemories
+            : isJoin && !(hasContext && joins!.ShowJoinCardsWithMemories || !isNew && joins!.ShowAllReturningJoins) ? OverlayDecisionType.None
+            : hasContext || isJoin && !isNew ? OverlayDecisionType.QueueMemories
             : isNew ? OverlayDecisionType.QueueNewViewer
             : OverlayDecisionType.None;
         var priority = reminder is not null ? ViewerCardPriority.Reminder
@@ -182,6 +182,7 @@ public sealed partial class ChatEventProcessor(
         var reason = type switch
         {
             OverlayDecisionType.QueueMemories when reminder is not null => "Open follow-up: " + reminder.Text,
+            OverlayDecisionType.QueueMemories when !hasContext => "Returning viewer joined the LIVE.",
             OverlayDecisionType.QueueMemories => $"Returning viewer with {memories.Count} approved memor{(memories.Count == 1 ? "y" : "ies")}.",
             OverlayDecisionType.QueueNewViewer => "New viewer.",
             _ when !opensSession => "Already active in this LIVE.",

@@ -7,7 +7,7 @@ public enum OverlayDecisionType
     None,
     /// <summary>A card was worth showing, but the session gate, the overlay settings or an earlier card held it back.</summary>
     Suppressed,
-    /// <summary>A card with the viewer's approved memories or open reminder.</summary>
+    /// <summary>A card with the viewer's approved memories or open reminder, or a returning viewer's join card.</summary>
     QueueMemories,
     /// <summary>A first card for a viewer seen for the first time.</summary>
     QueueNewViewer

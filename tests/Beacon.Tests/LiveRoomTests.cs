@@ -133,6 +133,26 @@ public sealed class LiveRoomTests : IDisposable
     }
 
     [Fact]
+    public async Task AReturningViewersJoinWithoutMemoriesGetsACardOnlyWhenEveryReturningJoinIsShown()
+    {
+        var firstLive = await GoLiveAsync();
+        await ProcessAsync(Chat("tt-5", "max", "hi"));
+        await _sessions.CompleteAsync(_creatorId, firstLive, DateTimeOffset.UtcNow);
+        ChatEvent Join(string id, string user) => new(id, user, user, ChatEventType.JoinGalaxy, null, DateTimeOffset.UtcNow, Guid.NewGuid().ToString("N"));
+
+        await GoLiveAsync();
+        Assert.Equal(OverlayDecisionType.None, (await ProcessAsync(Join("tt-5", "max"))).Decision!.Type);
+        var settings = new TikFinitySettingsStore(_repo);
+        var joins = await settings.LoadAsync();
+        joins.ShowAllReturningJoins = true;
+        await settings.SaveAsync(joins);
+        await GoLiveAsync();
+        var back = await ProcessAsync(Join("tt-5", "max"));
+        Assert.Equal((OverlayDecisionType.QueueMemories, ViewerCardPriority.Join, true), (back.Decision!.Type, back.Decision.Priority, back.ViewerCardShown));
+        Assert.Equal(OverlayDecisionType.None, (await ProcessAsync(Join("tt-6", "newcomer"))).Decision!.Type);
+    }
+
+    [Fact]
     public async Task EndingTheSessionStoresItsEndAndTheSummaryCountsAndThenNothingIsStored()
     {
         var startedAt = DateTimeOffset.UtcNow;
