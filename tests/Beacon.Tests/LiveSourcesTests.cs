@@ -59,10 +59,13 @@ public class TikFinityConnectorTests
         await using var standIn = new TikFinityStandIn();
         var endpoint = await standIn.StartAsync(0);
         var quiet = new TikFinityConnector(new ProfileStore(endpoint.AbsoluteUri), new ClientWebSocketFactory(), TimeSpan.FromMilliseconds(200));
+        // Statuses are recorded: a short-lived one can be over before a poll looks.
+        var statuses = new ConcurrentQueue<ConnectorStatus>();
+        quiet.StatusChanged += statuses.Enqueue;
         await (await quiet.ConnectAsync(Guid.NewGuid())).StartAsync();
         await Eventually.Until(() => standIn.ClientCount == 1 && quiet.Status.State == ConnectorState.Stale);
         await standIn.SendLineAsync("hello");
-        await Eventually.Until(() => quiet.Status is { State: ConnectorState.Connected, LastEventAt: not null });
+        await Eventually.Until(() => statuses.Any(s => s is { State: ConnectorState.Connected, LastEventAt: not null }));
         await quiet.DisconnectAsync();
 
         var closed = new TcpListener(IPAddress.Loopback, 0);
@@ -70,9 +73,11 @@ public class TikFinityConnectorTests
         var port = ((IPEndPoint)closed.LocalEndpoint).Port;
         closed.Stop();
         var missing = new TikFinityConnector(new ProfileStore($"ws://127.0.0.1:{port}/"), new ClientWebSocketFactory());
+        var failures = new ConcurrentQueue<ConnectorStatus>();
+        missing.StatusChanged += failures.Enqueue;
         await (await missing.ConnectAsync(Guid.NewGuid())).StartAsync();
-        await Eventually.Until(() => missing.Status.State == ConnectorState.Degraded);
-        Assert.Equal(1, missing.Status.AttemptCount);
+        await Eventually.Until(() => failures.Any(s => s.State == ConnectorState.Degraded));
+        Assert.Equal(1, failures.First(s => s.State == ConnectorState.Degraded).AttemptCount);
         await missing.DisconnectAsync();
     }
 
