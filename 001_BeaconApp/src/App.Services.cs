@@ -119,7 +119,14 @@ public partial class App
             (LiveProviderCatalog.BetterTok.Id, provider.GetRequiredService<BetterTokConnector>()),
             (LiveProviderCatalog.Euler.Id, provider.GetRequiredService<EulerConnector>())
         ]));
-        services.AddSingleton<ITikFinityConnector>(provider => provider.GetRequiredService<ActiveLiveConnector>());
+        // The connector the pages use: the chosen TikTok source in the aggregate's single-connector
+        // slot (connect, status), with Twitch's events forwarded beside it to the Live Room.
+        services.AddSingleton<ITikFinityConnector>(provider => new AggregateLiveConnector(
+        [
+            (Platform.WelriTiaLive, provider.GetRequiredService<ActiveLiveConnector>()),
+            (Platform.Twitch, provider.GetRequiredService<TwitchConnector>())
+        ]));
+        // The Live Room's per-platform view: each platform's status under its own name.
         services.AddSingleton(provider => new AggregateLiveConnector(
         [
             (Platform.TikTok, provider.GetRequiredService<ActiveLiveConnector>()),

@@ -93,7 +93,10 @@ public sealed class BackupTests : IDisposable
 
         await service.RestoreAsync(archive, Password);
         Assert.True(await service.HasPendingConnectionSecretCleanupAsync());
-        await service.ClearConnectionSecretsAfterRestoreAsync(secrets);
+        // The next start's backup upkeep finishes the cleanup.
+        var automatic = new AutomaticBackupService(service, secrets);
+        await automatic.RunStartupMaintenanceAsync();
+        await automatic.StopAsync();
 
         Assert.Equal(["portable.backup.password"], secrets.Values.Keys);
         Assert.False(await service.HasPendingConnectionSecretCleanupAsync());
