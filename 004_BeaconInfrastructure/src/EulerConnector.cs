@@ -95,7 +95,9 @@ public sealed class EulerConnector : ILiveConnector, IChatConnector
 
     public async ValueTask DisposeAsync() => await DisconnectAsync();
 
-    private void OnStatusChanged(ConnectorStatus status) => SetStatus(status);
+    // TikTok Direct is a TikTok source: its statuses say so, as TikFinity's do, so a LIVE end routed
+    // through the aggregate connector is not taken for another platform's.
+    private void OnStatusChanged(ConnectorStatus status) => SetStatus(status with { Platform = Platform.TikTok });
 
     private void OnEventReceived(Beacon.Core.ChatEvent chatEvent) => EventReceived?.Invoke(chatEvent);
 

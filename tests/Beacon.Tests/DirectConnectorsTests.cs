@@ -68,6 +68,7 @@ public class EulerConnectorTests
         // stream_end while the socket stays open, then a NOT_LIVE close: "ended" once, then "waiting".
         await standIn.HandleLineAsync("end");
         await Eventually.Until(() => connector.Status.Message == "@sarah_k's TikTok LIVE ended. Waiting for the next one.");
+        Assert.Equal(Platform.TikTok, connector.Status.Platform);
         Assert.NotNull(connector.Status.LiveEndedAt);
         await standIn.HandleLineAsync("notlive");
         await Eventually.Until(() => connector.Status.Message == "Waiting for @sarah_k to go live on TikTok.");
