@@ -137,7 +137,7 @@ public sealed class LiveCoachCoordinator
                 : new CommunityHistory(Array.Empty<LiveRecap>(), new Dictionary<Guid, string>(), new Dictionary<Guid, string[]>());
             _history = history;
             var now = DateTimeOffset.UtcNow;
-            var snapshot = CommunityBuilder.Build(_history.Sessions, CommunityRange.Week, now);
+            var snapshot = CommunityBuilder.Build(_history.Sessions, CommunityRange.Last7Days, now);
             var observations = new List<LiveCoachObservation>();
             var latest = snapshot.LatestSession;
             if (latest is not null) observations.Add(new(Guid.NewGuid(), $"history:{latest.SessionId}", "Your latest LIVE", $"{latest.PeopleObserved} people · {latest.ReturningPeople} returning · {latest.NewPeople} new · {latest.MemoriesSaved} memories saved", latest.EndedAt, CreatorCueCategory.CommunityActivity));

@@ -8,7 +8,7 @@ public sealed record CommunityPeriod(DateTimeOffset Start, DateTimeOffset End, s
     /// <summary>The range's days back from now; All time starts at the earliest instant.</summary>
     public static CommunityPeriod Rolling(CommunityRange range, DateTimeOffset now) => range switch
     {
-        CommunityRange.Last7Days or CommunityRange.Week => new(now.AddDays(-7), now, "Last 7 days"),
+        CommunityRange.Last7Days => new(now.AddDays(-7), now, "Last 7 days"),
         CommunityRange.Last30Days => new(now.AddDays(-30), now, "Last 30 days"),
         CommunityRange.Last90Days => new(now.AddDays(-90), now, "Last 90 days"),
         _ => new(DateTimeOffset.MinValue, now, "All time")
