@@ -1,35 +1,19 @@
 using Beacon.Core;
 using Beacon.Infrastructure;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
 /// <summary>Calendar, follow-ups, the Home briefing, release notes and Ask WelriTia, through the Core rules and the repository their pages call.</summary>
-public sealed class CalendarAndHomeTests : IDisposable
+public sealed class CalendarAndHomeTests : RepositoryFixture
 {
     // Wednesday 5 March 2025, noon UTC.
     private static readonly DateTimeOffset Now = new(2025, 3, 5, 12, 0, 0, TimeSpan.Zero);
     private static readonly DateOnly Today = new(2025, 3, 5);
 
-    private readonly string _path = Path.Combine(Path.GetTempPath(), $"beacon-home-{Guid.NewGuid():N}.db");
-    private readonly BeaconRepository _repo;
     private readonly CreatorAccount _creator;
 
-    public CalendarAndHomeTests()
-    {
-        var options = new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={_path}").Options;
-        _repo = new BeaconRepository(new PooledDbContextFactory<BeaconDbContext>(options), TimeZoneInfo.Utc);
-        _repo.InitializeAsync().GetAwaiter().GetResult();
+    public CalendarAndHomeTests() =>
         _creator = _repo.GetOrCreateCreatorForIdentityAsync(Platform.TikTok, "creator-1", "Creator").GetAwaiter().GetResult();
-    }
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        File.Delete(_path);
-    }
 
     private async Task<ViewerProfile> ViewerAsync(string stableId, string username, DateTimeOffset? seen = null) =>
         await _repo.CreateViewerAsync(new ViewerProfile

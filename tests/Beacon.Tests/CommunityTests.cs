@@ -1,8 +1,5 @@
 using Beacon.Core;
 using Beacon.Infrastructure;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
@@ -11,28 +8,12 @@ namespace Beacon.Tests;
 /// six viewers and the creator's own account, chats, gifts, a follow, memories and a connection gap
 /// that never closed in the last LIVE.
 /// </summary>
-public sealed class CommunityTests : IDisposable
+public sealed class CommunityTests : RepositoryFixture
 {
     private static readonly DateTimeOffset Now = new(2025, 6, 30, 20, 0, 0, TimeSpan.Zero);
-    private readonly string _path = Path.Combine(Path.GetTempPath(), $"beacon-{Guid.NewGuid():N}.db");
-    private readonly PooledDbContextFactory<BeaconDbContext> _factory;
-    private readonly BeaconRepository _repo;
     private CreatorAccount _creator = null!;
     private readonly Dictionary<string, ViewerProfile> _viewers = [];
     private readonly StreamSession[] _lives = new StreamSession[4];
-
-    public CommunityTests()
-    {
-        _factory = new(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={_path}").Options);
-        _repo = new BeaconRepository(_factory, TimeZoneInfo.Utc);
-        _repo.InitializeAsync().GetAwaiter().GetResult();
-    }
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        File.Delete(_path);
-    }
 
     private static DateTimeOffset At(int month, int day, int hour, int minute = 0) => new(2025, month, day, hour, minute, 0, TimeSpan.Zero);
 

@@ -1,31 +1,14 @@
 using Beacon.Core;
 using Beacon.Infrastructure;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
 /// <summary>The People page and the approval window, through the Core and Infrastructure code their view models call.</summary>
-public sealed class PeopleTests : IDisposable
+public sealed class PeopleTests : RepositoryFixture
 {
-    private readonly string _path = Path.Combine(Path.GetTempPath(), $"beacon-people-{Guid.NewGuid():N}.db");
-    private readonly BeaconRepository _repo;
     private readonly MemoryWorkflowService _workflow;
 
-    public PeopleTests()
-    {
-        var options = new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={_path}").Options;
-        _repo = new BeaconRepository(new PooledDbContextFactory<BeaconDbContext>(options), TimeZoneInfo.Utc);
-        _repo.InitializeAsync().GetAwaiter().GetResult();
-        _workflow = new MemoryWorkflowService(_repo, new MemoryIntelligenceSettingsStore(_repo));
-    }
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        File.Delete(_path);
-    }
+    public PeopleTests() => _workflow = new MemoryWorkflowService(_repo, new MemoryIntelligenceSettingsStore(_repo));
 
     private async Task<(Guid Creator, ViewerProfile Viewer)> PersonAsync()
     {

@@ -1,29 +1,11 @@
 using Beacon.Core;
 using Beacon.Infrastructure;
-using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
-public sealed class RepositoryTests : IDisposable
+public sealed class RepositoryTests : RepositoryFixture
 {
-    private readonly string _path = Path.Combine(Path.GetTempPath(), $"beacon-{Guid.NewGuid():N}.db");
-    private readonly BeaconRepository _repo;
-
-    public RepositoryTests()
-    {
-        var options = new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={_path}").Options;
-        _repo = new BeaconRepository(new PooledDbContextFactory<BeaconDbContext>(options), TimeZoneInfo.Utc);
-        _repo.InitializeAsync().GetAwaiter().GetResult();
-    }
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        File.Delete(_path);
-    }
-
     private async Task<CreatorAccount> CreatorAsync(string id = "creator-1") =>
         await _repo.GetOrCreateCreatorForIdentityAsync(Platform.TikTok, id, "Creator");
 
