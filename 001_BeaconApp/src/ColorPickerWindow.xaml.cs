@@ -13,7 +13,6 @@ public partial class ColorPickerWindow : Window
     {
         InitializeComponent();
         NativeWindowTheme.UseDarkTitleBar(this);
-        Presets.ItemsSource = MemorySubjects.All.Select(MemorySubjects.Color).OfType<string>().Distinct().ToList();
         HexBox.Text = hex;
     }
 
@@ -32,11 +31,6 @@ public partial class ColorPickerWindow : Window
             : new SolidColorBrush((Color)ColorConverter.ConvertFromString(color));
         ErrorText.Text = color is null ? "Enter a colour as #RRGGBB." : string.Empty;
         OkButton.IsEnabled = color is not null;
-    }
-
-    private void Preset_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is FrameworkElement { DataContext: string hex }) HexBox.Text = hex;
     }
 
     private void Ok_Click(object sender, RoutedEventArgs e)
