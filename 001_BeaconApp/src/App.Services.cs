@@ -25,15 +25,16 @@ public partial class App
     private AppThemeService? _themeService;
 
     /// <summary>
-    /// Registers the app on the database the plan names. Nothing here opens the database or reads a
-    /// setting: classes built from settings read them when first resolved, after start-up has
+    /// Registers the app on the database the plan names, or on its recovery copy when the database
+    /// itself needs attention (that file is left as it is). Nothing here opens the database or reads
+    /// a setting: classes built from settings read them when first resolved, after start-up has
     /// migrated the database.
     /// </summary>
     private IServiceProvider BuildServices(ServiceCollection services, WelriTiaPaths paths, PreviewDatabasePlan plan)
     {
-        _databasePath = plan.DatabasePath;
+        _databasePath = plan.RecoveryPath ?? plan.DatabasePath;
         // The data folder exists already (DatabaseWritability made it); a --fixture database sits in the temp fixture folder.
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(plan.DatabasePath))!);
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_databasePath))!);
         // ServiceShutdown, registered by OnStartup before this runs, must stay the last shutdown step.
         var lastSteps = services.Where(x => x.ServiceType == typeof(IShutdownParticipant)).ToList();
         foreach (var step in lastSteps) services.Remove(step);
@@ -42,7 +43,7 @@ public partial class App
         services.AddSingleton(paths);
         services.AddSingleton(new HttpClient());
         services.AddSingleton<IDbContextFactory<BeaconDbContext>>(new PooledDbContextFactory<BeaconDbContext>(
-            new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={plan.DatabasePath}").Options));
+            new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={_databasePath}").Options));
 
         // The database and the stores over it; secrets and the entitlement are DPAPI files in the data folder.
         services.AddSingleton(provider => new BeaconRepository(provider.GetRequiredService<IDbContextFactory<BeaconDbContext>>()));
@@ -70,11 +71,11 @@ public partial class App
 
         // Start-up, log, backups and sync.
         services.AddSingleton(new PrivacySafeCrashReportService(PersistentLogService.Folder(paths)));
-        services.AddSingleton(new PortableBackupService(plan.DatabasePath, WelriTiaProduct.Version));
+        services.AddSingleton(new PortableBackupService(_databasePath, WelriTiaProduct.Version));
         services.AddSingleton<AutomaticBackupService>();
-        services.AddSingleton(new DatabaseMaintenanceService(plan.DatabasePath));
+        services.AddSingleton(new DatabaseMaintenanceService(_databasePath));
         services.AddSingleton<ISyncTransport, HttpSyncTransport>();
-        services.AddSingleton(provider => new CommunitySyncService(plan.DatabasePath, provider.GetRequiredService<ISecretStore>(), provider.GetRequiredService<ISyncTransport>()));
+        services.AddSingleton(provider => new CommunitySyncService(_databasePath, provider.GetRequiredService<ISecretStore>(), provider.GetRequiredService<ISyncTransport>()));
         services.AddSingleton<IAnalyticsService, LoggedAnalyticsService>();
         services.AddSingleton<IMemoryExtractionService, MemoryFacetExtractionService>();
         services.AddSingleton<IClock, SystemClock>();
