@@ -146,7 +146,8 @@ public partial class App
         services.AddSingleton<LiveSessionCoordinator>();
         services.AddSingleton<ILiveSessionGate, LiveRoomSessionGate>();
         services.AddSingleton<IChatEventProcessor, ChatEventProcessor>();
-        services.AddSingleton<ILiveActionExecutor, StreamerBotActionExecutor>();
+        // Its own client with the 2-second timeout, not the shared one: a live action that Streamer.bot does not answer must not hold the next.
+        services.AddSingleton<ILiveActionExecutor>(new StreamerBotActionExecutor());
         services.AddSingleton<ILiveActionDispatcher, LiveActionDispatcher>();
         services.AddSingleton<ManualMemoryService>();
         services.AddSingleton<IViewerCardRelevanceRanker, ViewerCardRelevanceRanker>();
