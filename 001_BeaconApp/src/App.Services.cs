@@ -33,8 +33,6 @@ public partial class App
     private IServiceProvider BuildServices(ServiceCollection services, WelriTiaPaths paths, PreviewDatabasePlan plan)
     {
         _databasePath = plan.RecoveryPath ?? plan.DatabasePath;
-        // The data folder exists already (DatabaseWritability made it); a --fixture database sits in the temp fixture folder.
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_databasePath))!);
         // ServiceShutdown, registered by OnStartup before this runs, must stay the last shutdown step.
         var lastSteps = services.Where(x => x.ServiceType == typeof(IShutdownParticipant)).ToList();
         foreach (var step in lastSteps) services.Remove(step);
