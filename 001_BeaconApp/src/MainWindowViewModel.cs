@@ -112,6 +112,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public LiveEffectsPrototypeViewModel LiveEffects => _liveEffects;
     public LiveRoomViewModel Live => _liveRoom;
 
+    /// <summary>The appearance the New interface's background host shows; announced again on each theme change.</summary>
+    public Beacon.Core.AppAppearanceSettings Appearance => _themeService.Settings;
+
     public string VersionText => "v" + WelriTiaProduct.Version;
 
     public void ApplyLicenseStatus(Beacon.Core.LicenseStatus status, System.DateTimeOffset now)
@@ -564,6 +567,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var newUi = _themeService.Settings.InterfaceStyle == InterfaceStylePreference.NewUi;
         IsNewUi = newUi;
         IsClassicUi = !newUi;
+        OnPropertyChanged(nameof(Appearance));
     }
 
     private void SetHeading(string title, string subtitle)
