@@ -57,13 +57,10 @@ public sealed class CalendarMonth
 
 public static class MemoryCalendar
 {
-    /// <summary>The occurrence's days as they next fall: a yearly one in the year it next ends on or after today.</summary>
-    public static (DateOnly Start, DateOnly End) ProjectedSpan(MemoryOccurrence occurrence, DateOnly today)
-    {
-        if (occurrence.Recurrence != OccurrenceRecurrence.Annual) return (occurrence.StartsOn, occurrence.EndsOn);
-        var span = Shift(occurrence, today.Year);
-        return span.Item2 < today ? Shift(occurrence, today.Year + 1) : span;
-    }
+    /// <summary>The occurrence's days as they next fall: a yearly one in the year it next ends on or after today (last year's when it runs into this one).</summary>
+    public static (DateOnly Start, DateOnly End) ProjectedSpan(MemoryOccurrence occurrence, DateOnly today) =>
+        occurrence.Recurrence != OccurrenceRecurrence.Annual ? (occurrence.StartsOn, occurrence.EndsOn)
+        : new[] { today.Year - 1, today.Year, today.Year + 1 }.Select(year => Shift(occurrence, year)).First(x => x.Item2 >= today);
 
     /// <summary>When a memory happens, in words: its days and how far they are from today.</summary>
     public static string WhenText(MemoryOccurrence? occurrence, DateOnly today)

@@ -29,7 +29,8 @@ public static class PreLiveBriefing
             foreach (var memory in MemoryVisibility.Shareable(viewer.Memories, MemoryVisibility.SuppressedCategories(viewer), now))
             {
                 if (memory.Occurrence is not { } occurrence) continue;
-                var (start, end) = Nearest(occurrence, today);
+                // A yearly memory is taken in the first year whose days are not more than FollowUpDays gone.
+                var (start, end) = MemoryCalendar.ProjectedSpan(occurrence, today.AddDays(-FollowUpDays));
                 // A snoozed line waits until the snooze ends; a done or dismissed one stays out for
                 // the rest of this occurrence, and a yearly one comes back the next year.
                 if (occurrence.EmphasisDismissedUntil is { } until
@@ -76,19 +77,6 @@ public static class PreLiveBriefing
         -1 => "Yesterday",
         _ => day.ToString("ddd, MMM d")
     };
-
-    // A yearly memory is looked at in last year's, this year's and next year's place, and the
-    // first one not long gone is taken.
-    private static (DateOnly Start, DateOnly End) Nearest(MemoryOccurrence occurrence, DateOnly today)
-    {
-        if (occurrence.Recurrence != OccurrenceRecurrence.Annual) return (occurrence.StartsOn, occurrence.EndsOn);
-        var length = occurrence.EndsOn.DayNumber - occurrence.StartsOn.DayNumber;
-        return new[] { today.Year - 1, today.Year, today.Year + 1 }
-            .Select(year => new DateOnly(year, occurrence.StartsOn.Month,
-                Math.Min(occurrence.StartsOn.Day, DateTime.DaysInMonth(year, occurrence.StartsOn.Month))))
-            .Select(start => (start, start.AddDays(length)))
-            .First(span => today.DayNumber - span.Item2.DayNumber <= FollowUpDays);
-    }
 
     private static IReadOnlyList<BriefingLine> Take(List<(DateOnly Day, BriefingLine Line)> lines, int limit) =>
         lines.OrderBy(x => x.Day).ThenBy(x => x.Line.Headline, StringComparer.OrdinalIgnoreCase).Take(limit).Select(x => x.Line).ToList();

@@ -167,6 +167,9 @@ public sealed class PeopleTests : RepositoryFixture
         Assert.Equal("Every year · Mar 5, 2026 (in 94 days)", MemoryCalendar.WhenText(birthday, today));
         var trip = new MemoryOccurrence { StartsOn = new DateOnly(2025, 11, 28), EndsOn = new DateOnly(2025, 12, 3) };
         Assert.Equal("Nov 28 – Dec 3 (today)", MemoryCalendar.WhenText(trip, today));
+        // A yearly range that runs into the new year is still today on its last days.
+        var holidays = new MemoryOccurrence { StartsOn = new DateOnly(2020, 12, 30), EndsOn = new DateOnly(2021, 1, 2), Recurrence = OccurrenceRecurrence.Annual };
+        Assert.Equal("Every year · Dec 30, 2025 – Jan 2, 2026 (today)", MemoryCalendar.WhenText(holidays, new DateOnly(2026, 1, 1)));
     }
 
     [Fact]
