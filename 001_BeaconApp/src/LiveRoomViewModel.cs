@@ -391,7 +391,10 @@ public sealed partial class LiveRoomViewModel(
         {
             _connectorWired = true;
             _connector.StatusChanged += OnStatusChanged;
-            _connector.EventReceived += OnEventReceived;
+            // The aggregate hands on every platform's events (Twitch's beside the active TikTok
+            // source's), each once; without one, the connector's own.
+            if (_liveConnectors is not null) _liveConnectors.EventReceived += OnEventReceived;
+            else _connector.EventReceived += OnEventReceived;
             if (_liveConnectors is not null) _liveConnectors.PlatformStatusChanged += OnPlatformStatusChanged;
         }
         ApplyRoomStatus();

@@ -201,6 +201,11 @@ public class ProviderRoutingTests
         Assert.Equal((ConnectorState.Connected, Platform.Twitch), (aggregate.OverallStatus.State, aggregate.OverallStatus.Platform));
         Assert.Equal(ConnectorState.Reconnecting, aggregate.Status.State);
         Assert.Equal(ConnectorState.Offline, aggregate.StatusFor(Platform.YouTube).State);
+        var events = new List<ChatEvent>();
+        aggregate.EventReceived += events.Add;
+        tikTok.Raise();
+        twitch.Raise();
+        Assert.Equal(["t", "w"], events.Select(e => e.Username));
         Assert.Equal(ConnectorState.Offline, new AggregateLiveConnector([]).OverallStatus.State);
     }
 }
