@@ -8,8 +8,8 @@ namespace Beacon.App;
 /// Starts, once the main window is up, the parts that run beside it for the whole session, and
 /// names the creator whose LIVE they follow: the Live Coach and the microphone features (dead air,
 /// topic learning) watch the Live Room, the HUD's OBS dock follows its saved settings, the creator
-/// cue window and the approval window's hotkey are ready before either is opened, and community
-/// sync resumes. Each part starts on its own; one that fails is logged and the others still start.
+/// cue service follows its queue, the cue window and the approval window's hotkey are ready before
+/// either is opened, and community sync resumes. Each part starts on its own; one that fails is logged and the others still start.
 /// Runs on the UI thread, which owns the windows.
 /// </summary>
 public sealed class StreamSessionManager(
@@ -17,6 +17,7 @@ public sealed class StreamSessionManager(
     LiveCoachCoordinator coach,
     MicrophoneFeatureRuntime microphone,
     HudDockCoordinator dock,
+    CreatorCueService cueService,
     CreatorCueWindow cues,
     MemoryApprovalWindow approval,
     CommunitySyncService sync,
@@ -28,7 +29,7 @@ public sealed class StreamSessionManager(
     public async Task StartAsync()
     {
         await StartPartAsync("active creator", async () => ActiveCreator = await context.GetViewerDataCreatorAsync());
-        await StartPartAsync("creator cues", () => { cues.Initialize(); return Task.CompletedTask; });
+        await StartPartAsync("creator cues", async () => { await cueService.InitializeAsync(); cues.Initialize(); });
         await StartPartAsync("approval hotkey", () => { approval.InitializeHotkey(); return Task.CompletedTask; });
         await StartPartAsync("Live Coach", coach.InitializeAsync);
         await StartPartAsync("microphone features", microphone.InitializeAsync);
