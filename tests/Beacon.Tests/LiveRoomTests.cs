@@ -3,22 +3,17 @@ using Beacon.Core;
 using Beacon.Infrastructure;
 using Beacon.Integrations.TikTok;
 using Beacon.Stubs;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
 /// <summary>The Live Room's pipeline: the session coordinator, the event processor and the repository, called as the Live Room calls them.</summary>
-public sealed class LiveRoomTests : IDisposable
+public sealed class LiveRoomTests : RepositoryFixture
 {
     private sealed class Gate : ILiveSessionGate
     {
         public bool IsLive { get; set; } = true;
     }
 
-    private readonly string _path = Path.Combine(Path.GetTempPath(), $"beacon-{Guid.NewGuid():N}.db");
-    private readonly BeaconRepository _repo;
     private readonly LiveSessionCoordinator _sessions;
     private readonly Gate _gate = new();
     private readonly ChatEventProcessor _processor;
@@ -26,19 +21,10 @@ public sealed class LiveRoomTests : IDisposable
 
     public LiveRoomTests()
     {
-        var options = new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={_path}").Options;
-        _repo = new BeaconRepository(new PooledDbContextFactory<BeaconDbContext>(options), TimeZoneInfo.Utc);
-        _repo.InitializeAsync().GetAwaiter().GetResult();
         _sessions = new LiveSessionCoordinator(_repo);
         _processor = new ChatEventProcessor(_repo, _sessions, _gate, new OverlaySettingsStore(_repo), new TikFinitySettingsStore(_repo),
             new MemoryIntelligenceSettingsStore(_repo), new CreatorIdentityStore(_repo), new MemoryApprovalPolicy(), TimeZoneInfo.Utc);
         _creatorId = _repo.GetOrCreateCreatorForIdentityAsync(Platform.TikTok, "creator-1", "Creator").GetAwaiter().GetResult().Id;
-    }
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        File.Delete(_path);
     }
 
     private static ChatEvent Chat(string id, string user, string text, DateTimeOffset? at = null) =>
