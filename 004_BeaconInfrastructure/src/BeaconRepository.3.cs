@@ -95,11 +95,11 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
             memory.Facets = facets;
             memory.UnresolvedTemporalExpression = unresolved;
             // Facets and the unresolved expression are refreshed for every source. Only the date
-            // re-derivation is limited to Resolved, so an Explicit or None date is never
+            // re-derivation is limited to Resolved, so a Manual or Cleared date is never
             // overwritten by the text.
             if (memory.TemporalSource != MemoryTemporalSource.Resolved)
             {
-                return; // explicit/none: nothing to re-derive
+                return; // manual/cleared: nothing to re-derive
             }
 
             // The occurrence is queried only when the caller did not pass one in.
@@ -169,8 +169,8 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
             {
                 lease.Db.MemoryOccurrences.Remove(existing);
             }
-            // None makes later structuring skip re-derivation, so a cleared date stays cleared.
-            memory.TemporalSource = MemoryTemporalSource.None;
+            // Cleared makes later structuring skip re-derivation, so a cleared date stays cleared.
+            memory.TemporalSource = MemoryTemporalSource.Cleared;
             memory.LastUpdatedAt = DateTimeOffset.UtcNow;
             await SaveAsync(lease.Db, cancellationToken);
             return;
@@ -196,8 +196,8 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
         {
             lease.Db.MemoryOccurrences.Add(occurrence);
         }
-        // Explicit keeps structuring from moving this date later, whatever the summary says.
-        memory.TemporalSource = MemoryTemporalSource.Explicit;
+        // Manual keeps structuring from moving this date later, whatever the summary says.
+        memory.TemporalSource = MemoryTemporalSource.Manual;
         memory.ExpiresAt = null;
         memory.LastUpdatedAt = DateTimeOffset.UtcNow;
         await SaveAsync(lease.Db, cancellationToken);

@@ -17,20 +17,23 @@ public sealed class MemorySubjectColorStore : IMemorySubjectColorStore
         Dictionary<string, string>? stored = null;
         try { stored = string.IsNullOrWhiteSpace(json) ? null : JsonSerializer.Deserialize<Dictionary<string, string>>(json); }
         catch (JsonException) { }
-        return (stored ?? [])
+        var chosen = (stored ?? [])
             .Where(x => Enum.TryParse<MemoryCategory>(x.Key, out _) && MemoryColors.IsUsable(x.Value))
             .ToDictionary(x => Enum.Parse<MemoryCategory>(x.Key), x => MemoryColors.Normalize(x.Value)!);
+        MemorySubjects.Chosen = new Dictionary<MemoryCategory, string>(chosen);
+        return chosen;
     }
 
     /// <summary>Refuses the whole map when one colour is not a usable "#RRGGBB".</summary>
-    public Task SaveAsync(Dictionary<MemoryCategory, string> colors, CancellationToken cancellationToken = default)
+    public async Task SaveAsync(Dictionary<MemoryCategory, string> colors, CancellationToken cancellationToken = default)
     {
         foreach (var (subject, color) in colors)
         {
             if (!MemoryColors.IsUsable(color))
                 throw new ArgumentException($"“{color}” is not a colour WelriTia can use for {MemorySubjects.Name(subject)}. Use #RRGGBB.");
         }
-        return _repository.SetSettingAsync(Key,
+        await _repository.SetSettingAsync(Key,
             JsonSerializer.Serialize(colors.ToDictionary(x => x.Key.ToString(), x => MemoryColors.Normalize(x.Value)!)), cancellationToken);
+        MemorySubjects.Chosen = colors.ToDictionary(x => x.Key, x => MemoryColors.Normalize(x.Value)!);
     }
 }

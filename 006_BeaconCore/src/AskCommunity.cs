@@ -8,7 +8,7 @@ namespace Beacon.Core;
 /// </summary>
 public static class AskCommunity
 {
-    private enum Kind { Comments, Gifts, ShowsUp, CameBack, Newcomers, Regulars, HowMany }
+    private enum Kind { Comments, ShowsUp, CameBack, Regulars }
 
     private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
 
@@ -16,11 +16,8 @@ public static class AskCommunity
     [
         (Kind.Regulars, new(@"\bregulars?\b", Options)),
         (Kind.Comments, new(@"\b(comment|chat|message|talk)\w*\b.*\bmost\b|\bmost\b.*\b(comment|chat|message|talk)\w*", Options)),
-        (Kind.Gifts, new(@"\bgift\w*\b.*\bmost\b|\bmost\b.*\bgift\w*", Options)),
         (Kind.CameBack, new(@"\b(came|come|comes|coming) back\b|\breturned\b|\bcomebacks?\b", Options)),
-        (Kind.Newcomers, new(@"\bnew (people|viewers|faces)\b|\bnewcomers?\b|\bfirst[- ]timers?\b", Options)),
         (Kind.ShowsUp, new(@"\b(show|shows|showed|turn|turns|turned) up\b|\battend\w*|\bmost (often|active|lives|streams)\b", Options)),
-        (Kind.HowMany, new(@"\bhow many (lives|streams|people|viewers)\b", Options)),
     ];
 
     /// <summary>True when the question is about the community rather than what is saved about someone.</summary>
@@ -40,7 +37,7 @@ public static class AskCommunity
 
         if (kind == Kind.Regulars)
         {
-            var latest = history.Sessions.Select(x => x.EndedAt).DefaultIfEmpty().Max();
+            var latest = history.Sessions.Select(x => (DateTimeOffset?)x.EndedAt).Max();
             var regulars = CommunityBuilder.BuildRegulars(history.Sessions, latest);
             var people = regulars.Select(r => new CommunityAnswerPerson(r.ViewerId, r.DisplayName, r.Handle,
                 $"Seen in {r.SessionsSeen} LIVEs in the last 30 days")).ToList();
@@ -52,21 +49,20 @@ public static class AskCommunity
 
         switch (kind)
         {
-            case Kind.Comments or Kind.Gifts:
+            case Kind.Comments:
             {
-                var type = kind == Kind.Comments ? ChatEventType.Chat : ChatEventType.Gift;
-                var noun = kind == Kind.Comments ? "comment" : "gift";
+                var noun = "comment";
                 var ids = sessions.Select(x => x.SessionId).ToHashSet();
-                var counts = history.ActivityCounts.Where(x => x.EventType == type && ids.Contains(x.SessionId))
+                var counts = history.ActivityCounts.Where(x => x.EventType == ChatEventType.Chat && ids.Contains(x.SessionId))
                     .GroupBy(x => x.ViewerId)
                     .Select(x => (ViewerId: x.Key, Total: x.Sum(c => c.Count), Lives: x.Select(c => c.SessionId).Distinct().Count()))
                     .Where(x => x.Total > 0)
                     .OrderByDescending(x => x.Total).ThenBy(x => names.GetValueOrDefault(x.ViewerId)?.Name, StringComparer.OrdinalIgnoreCase)
                     .ToList();
                 var people = counts.Select(x => Person(x.ViewerId, $"{Count(x.Total, noun, noun + "s")} in {Lives(x.Lives)}")).ToList();
-                metrics[noun == "comment" ? "Comments" : "Gifts"] = counts.Sum(x => x.Total).ToString("N0");
+                metrics["Comments"] = counts.Sum(x => x.Total).ToString("N0");
                 return new(people.Count == 0 ? $"Nobody sent a {noun} {period}."
-                    : $"{people[0].DisplayName} {(kind == Kind.Comments ? "commented" : "sent gifts")} the most {period}: {Count(counts[0].Total, noun, noun + "s")}.",
+                    : $"{people[0].DisplayName} commented the most {period}: {Count(counts[0].Total, noun, noun + "s")}.",
                     evidence, people, metrics);
             }
             case Kind.ShowsUp:
@@ -78,7 +74,7 @@ public static class AskCommunity
                 return new(people.Count == 0 ? $"Nobody was seen {period}."
                     : $"{people[0].DisplayName} showed up the most {period}: {seen[0].Lives} of {Lives(sessions.Count)}.", evidence, people, metrics);
             }
-            case Kind.CameBack:
+            default: // Kind.CameBack
             {
                 var back = sessions.SelectMany(s => s.Comebacks).GroupBy(x => x.ViewerId).Select(x => x.MaxBy(p => p.ObservedAt)!)
                     .OrderByDescending(x => x.ObservedAt).ToList();
@@ -87,19 +83,6 @@ public static class AskCommunity
                 return new(people.Count == 0 ? $"Nobody came back after a long time away {period}."
                     : $"{Count(people.Count, "person", "people")} came back after a month or more away {period}.", evidence, people, metrics);
             }
-            case Kind.Newcomers:
-            {
-                var fresh = sessions.SelectMany(s => s.Newcomers).GroupBy(x => x.ViewerId).Select(x => x.MinBy(p => p.FirstActivityAt)!)
-                    .OrderByDescending(x => x.FirstActivityAt).ToList();
-                var people = fresh.Select(x => Person(x.ViewerId, $"First seen {x.FirstActivityAt:MMM d}")).ToList();
-                metrics["New people"] = people.Count.ToString("N0");
-                return new(people.Count == 0 ? $"No new people {period}." : $"{Count(people.Count, "new person", "new people")} {period}.",
-                    evidence, people, metrics);
-            }
-            default:
-                metrics["New people"] = sessions.Sum(x => x.NewPeople).ToString("N0");
-                metrics["Came back"] = sessions.Sum(x => x.LongTimeReturns).ToString("N0");
-                return new($"{Lives(sessions.Count)} {period}, with {Count(names.Count, "person", "people")}.", evidence, [], metrics);
         }
     }
 

@@ -42,8 +42,11 @@ public static class MemorySubjects
     public static string Name(MemoryCategory subject) =>
         Table.FirstOrDefault(x => x.Subject == subject).Name ?? subject.ToString();
 
-    /// <summary>The subject's dot colour as "#RRGGBB", or null for a subject that has none.</summary>
-    public static string? Color(MemoryCategory subject) => Table.FirstOrDefault(x => x.Subject == subject).Color;
+    /// <summary>The colours the creator chose, as IMemorySubjectColorStore last loaded or saved them.</summary>
+    public static IReadOnlyDictionary<MemoryCategory, string> Chosen { get; set; } = new Dictionary<MemoryCategory, string>();
+
+    /// <summary>The subject's dot colour as "#RRGGBB" (the chosen one, else the shipped one), or null for a subject that has none.</summary>
+    public static string? Color(MemoryCategory subject) => Chosen.GetValueOrDefault(subject) ?? Table.FirstOrDefault(x => x.Subject == subject).Color;
 
     /// <summary>The colour the subject's label is written in: its own colour, else a neutral grey.</summary>
     public static string LabelColor(MemoryCategory subject) => Color(subject) ?? Neutral;

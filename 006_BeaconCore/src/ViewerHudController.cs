@@ -204,7 +204,7 @@ public sealed class ViewerHudController(IViewerCardRelevanceRanker ranker, ICloc
         IsPrimary = preference == LivePreference.Priority,
         MemoryId = memory.Id,
         TemporalLabel = followUp ? "FOLLOW UP" : null,
-        Accent = memory.CustomColor ?? ""
+        Accent = memory.CustomColor ?? MemorySubjects.Color(memory.Category) ?? ""
     };
 
     /// <summary>

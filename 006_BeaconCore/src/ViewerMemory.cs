@@ -30,7 +30,6 @@ public enum MemoryTemporalSource
 {
     None,
     Resolved,
-    Explicit,
     Inherited,
     RecurrenceOccurrence,
     Manual,

@@ -153,5 +153,6 @@ public sealed class CalendarAndHomeTests : RepositoryFixture
         Assert.Equal([alice, bob], comments.People.Select(x => x.ViewerId));
         Assert.Equal(("2", "8"), (comments.Metrics["LIVEs"], comments.Metrics["Comments"]));
         Assert.Equal(alice, Assert.Single(AskCommunity.Answer("Who are my regulars?", history, Now).People).ViewerId);
+        Assert.Equal("Nobody is a regular yet.", AskCommunity.Answer("Who are my regulars?", new CommunityHistory([], [], []), Now).Summary);
     }
 }

@@ -36,6 +36,19 @@ public sealed class MemoryDatesTests : IDisposable
     }
 
     [Fact]
+    public async Task PlacedDateIsManualAndARemovedOneIsCleared()
+    {
+        await using var db = await SeedAsync();
+        var repo = new BeaconRepository(db, Zone);
+        var memory = new ViewerMemory { CreatorAccountId = _creator, ViewerProfileId = _viewer, Summary = "Loves tea", ApprovedAt = Said };
+        await repo.AddMemoryAsync(memory);
+        await repo.SetMemoryOccurrenceAsync(_creator, memory.Id, new DateOnly(2025, 4, 1));
+        Assert.Equal(MemoryTemporalSource.Manual, (await db.ViewerMemories.AsNoTracking().SingleAsync()).TemporalSource);
+        await repo.SetMemoryOccurrenceAsync(_creator, memory.Id, null);
+        Assert.Equal(MemoryTemporalSource.Cleared, (await db.ViewerMemories.AsNoTracking().SingleAsync()).TemporalSource);
+    }
+
+    [Fact]
     public void CountdownIsReadAsAMarkerOffsetButEarnsNoOccurrence()
     {
         var reading = TemporalResolver.Resolve("婚禮倒數40天", Said, Zone)!;

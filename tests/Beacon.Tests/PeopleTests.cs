@@ -110,6 +110,20 @@ public sealed class PeopleTests : RepositoryFixture
         Assert.Single(loaded);
     }
 
+    [Fact]
+    public async Task ChosenSubjectColourPaintsMemoriesAndTheHudUntilReset()
+    {
+        var store = new MemorySubjectColorStore(_repo);
+        await store.SaveAsync(new() { [MemoryCategory.Food] = "#123456" });
+        var viewer = new ViewerProfile { DisplayName = "Amy", Username = "amy" };
+        viewer.Memories.Add(new ViewerMemory { Category = MemoryCategory.Food, Summary = "Loves ramen" });
+        var card = new ViewerHudController(new ViewerCardRelevanceRanker(), SystemClock.Instance).ShowManual(viewer, new ViewerHudSettings())!;
+        Assert.Equal(("#123456", "#123456"), (MemorySubjects.LabelColor(MemoryCategory.Food), Assert.Single(card.Blocks, x => x.IsMemory).Accent));
+
+        await store.SaveAsync(new());
+        Assert.Equal("#AD7F58", MemorySubjects.Color(MemoryCategory.Food));
+    }
+
     [Theory]
     [InlineData("My password is hunter2", SensitivityLevel.High)]
     [InlineData("Was diagnosed last spring", SensitivityLevel.NeedsReview)]
