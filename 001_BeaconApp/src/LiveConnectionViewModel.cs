@@ -49,8 +49,9 @@ public sealed partial class LiveConnectionViewModel : ObservableObject
         // dispatcher; with no running Application the event is dropped.
         _connector.StatusChanged += status => Application.Current?.Dispatcher.Invoke(() =>
         {
-            // Only rewrites the detail while a connect attempt is in flight, so a later Connecting
-            // status cannot overwrite a failure or connected message.
+            // The card shows each status the connector reports; an event time means events arrived.
+            Apply(status.State, status.LastEventAt is not null);
+            // Only rewrites the detail while a connect attempt is in flight.
             if (status.State == ConnectorState.Connecting && IsBusy) Detail = "Connecting to live chat…";
         });
     }

@@ -1148,11 +1148,12 @@ public sealed partial class LiveRoomViewModel(
 
     /// <summary>
     /// Processing needs an open chat session. The aggregate platform state, which is null when no
-    /// aggregate connector is wired, is left to LiveConnectionPolicy to judge.
+    /// aggregate connector is wired, is left to LiveConnectionPolicy to judge; during a simulation
+    /// the simulated connector stands in for the platform it simulates.
     /// </summary>
     private bool CanProcess(Platform platform) => LiveConnectionPolicy.CanProcessEvents(
         _session is not null,
-        _liveConnectors?.StatusFor(platform).State);
+        (_simulatedSession is not null && _simulatedConnector.Status.Platform == platform ? _simulatedConnector.Status : _liveConnectors?.StatusFor(platform))?.State);
 
     private void OnEventReceived(ChatEvent chatEvent) => _ = ProcessEventAsync(chatEvent);
 
@@ -1188,9 +1189,9 @@ public sealed partial class LiveRoomViewModel(
             // Card gating runs on whichever profile the processor just persisted,
             // never a cached snapshot.
             var decision = result.Activity?.Decision ?? result.Decision;
-            // Only a QueueMemories decision carries a viewer into the overlay card; any other
-            // decision leaves the card viewer null so no card is queued.
-            var queuedCardViewer = decision?.Type == OverlayDecisionType.QueueMemories
+            // Only a decision that shows a card (memories or a new viewer) carries a viewer into
+            // the overlay card; any other decision leaves the card viewer null so no card is queued.
+            var queuedCardViewer = decision is { ShowsCard: true }
                 ? result.Viewer
                 : null;
             // Overlay settings are read on every event, so a change in settings applies to the

@@ -17,6 +17,7 @@ public sealed class StreamSessionManager(
     LiveCoachCoordinator coach,
     MicrophoneFeatureRuntime microphone,
     HudDockCoordinator dock,
+    ViewerHudWindow hud,
     CreatorCueService cueService,
     CreatorCueWindow cues,
     MemoryApprovalWindow approval,
@@ -31,6 +32,7 @@ public sealed class StreamSessionManager(
         await StartPartAsync("active creator", async () => ActiveCreator = await context.GetViewerDataCreatorAsync());
         await StartPartAsync("creator cues", async () => { await cueService.InitializeAsync(); cues.Initialize(); });
         await StartPartAsync("approval hotkey", () => { approval.InitializeHotkey(); return Task.CompletedTask; });
+        await StartPartAsync("viewer HUD", hud.InitializeAsync);
         await StartPartAsync("Live Coach", coach.InitializeAsync);
         await StartPartAsync("microphone features", microphone.InitializeAsync);
         await StartPartAsync("HUD dock", () => dock.SyncAsync());
