@@ -51,7 +51,8 @@ public partial class App : Application
             Shutdown(1);
             return;
         }
-        // --fixture runs on a throw-away database in the temp fixture folder; ServiceShutdown discards it.
+        // --fixture runs on a throw-away database in the temp fixture folder; ServiceShutdown discards
+        // it, and OnExit when start-up ends before the main window does.
         var preview = PreviewFixture.Plan(e.Args, null, paths.DatabasePath, PreviewFixture.CreateDisposableDatabasePath);
         _databasePlan = DatabasePlanner.Plan(
             preview.DatabasePath,
@@ -181,6 +182,7 @@ public partial class App : Application
         // The licence gate, then the first-run onboarding, come before any other window.
         if (!PassLicenseGate(license)) return;
         await ShowOnboardingIfNeededAsync(_services.GetRequiredService<IOnboardingStateStore>(), _services.GetRequiredService<OnboardingViewModel>());
+        await _services.GetRequiredService<StreamSessionManager>().LoadActiveCreatorAsync();
         var activeCreator = _services.GetRequiredService<StreamSessionManager>().ActiveCreator;
         MainWindow? authenticationWindow = null;
         // The first window depends on whether the active creator already has an authorized scope.
@@ -192,6 +194,7 @@ public partial class App : Application
             authenticationWindow = new MainWindow(
                 _services.GetRequiredService<MainWindowViewModel>(),
                 _services.GetRequiredService<ShutdownCoordinator>());
+            AppEnvironment.Prepare(_services, authenticationWindow, viewerId => viewerHudViewModel.ShowViewerAsync(viewerId));
 
             AppEnvironment.StartThemeWorker(
                 ref _themeService,
@@ -248,6 +251,9 @@ public partial class App : Application
 
         _ = _services.GetRequiredService<StreamSessionManager>().StartAsync();
         await license.RefreshIfDueAsync();
+        // The main window shows what a revalidation answered (a refusal, a renewal) as it shows the start-up status.
+        var mainWindowViewModel = _services.GetRequiredService<MainWindowViewModel>();
+        mainWindowViewModel.ApplyLicenseStatus(license.Status, DateTimeOffset.UtcNow);
         var revalidationLogger = _services.GetRequiredService<ILogger<App>>();
         // Periodic revalidation failures are logged and swallowed, so one failed check neither
         // stops the timer nor changes the stored entitlement.
@@ -256,6 +262,7 @@ public partial class App : Application
             try
             {
                 await license.RevalidateIfDueAsync(null);
+                mainWindowViewModel.ApplyLicenseStatus(license.Status, DateTimeOffset.UtcNow);
             }
             catch (Exception exception)
             {
@@ -271,6 +278,17 @@ public partial class App : Application
         // Awaited last so the window, session start and licence refresh are not held up by the
         // Twitch connection.
         await twitchAuthenticationCompletion;
+    }
+
+    /// <summary>
+    /// A --fixture run's throw-away database goes on every exit, also when start-up ends before the
+    /// main window (the licence gate refuses, a start-up error); once the main window has closed,
+    /// ServiceShutdown has discarded it already.
+    /// </summary>
+    protected override void OnExit(ExitEventArgs e)
+    {
+        if (_databasePlan is not null) PreviewFixture.Discard(_databasePlan);
+        base.OnExit(e);
     }
 
     private async Task ApplyOwnershipBackfillAsync()

@@ -27,16 +27,26 @@ public static class AppEnvironment
         Func<Guid, Task> showViewer)
     {
         var window = services.GetRequiredService<MainWindow>();
+        Prepare(services, window, showViewer);
+        var theme = services.GetRequiredService<AppThemeService>();
+        themeService = theme;
+        Follow(theme, applyTheme, activate, window.Dispatcher);
+        return (window, theme);
+    }
+
+    /// <summary>
+    /// Makes the window the app's main window with the licence's trial notice in its header, lets
+    /// the approval queue show the viewer of its current card on the HUD, and loads its pages.
+    /// DisplayMainWindow and the sign-in window start-up builds both go through it.
+    /// </summary>
+    public static void Prepare(IServiceProvider services, MainWindow window, Func<Guid, Task> showViewer)
+    {
         var viewModel = services.GetRequiredService<MainWindowViewModel>();
         Application.Current.MainWindow = window;
         viewModel.ApplyLicenseStatus(services.GetRequiredService<LicenseService>().Status, DateTimeOffset.UtcNow);
         services.GetRequiredService<MemoryApprovalQueueViewModel>().ViewerRequested += viewerId => _ = showViewer(viewerId);
-        var theme = services.GetRequiredService<AppThemeService>();
-        themeService = theme;
-        Follow(theme, applyTheme, activate, window.Dispatcher);
         // The pages load once the window is up, so the window shows before the stores finish.
         window.Loaded += async (_, _) => await viewModel.InitializeAsync();
-        return (window, theme);
     }
 
     /// <summary>Gives the app its loaded theme service and keeps Follow Windows in step for a window built without DisplayMainWindow.</summary>

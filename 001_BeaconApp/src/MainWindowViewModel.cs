@@ -115,6 +115,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
     /// <summary>The appearance the New interface's background host shows; announced again on each theme change.</summary>
     public Beacon.Core.AppAppearanceSettings Appearance => _themeService.Settings;
 
+    /// <summary>How opaque the New interface's panels are: Settings' panel transparency lets the background through.</summary>
+    public double PanelOpacity => 1 - _themeService.Settings.PanelTransparency;
+
     public string VersionText => "v" + WelriTiaProduct.Version;
 
     public void ApplyLicenseStatus(Beacon.Core.LicenseStatus status, System.DateTimeOffset now)
@@ -568,6 +571,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         IsNewUi = newUi;
         IsClassicUi = !newUi;
         OnPropertyChanged(nameof(Appearance));
+        OnPropertyChanged(nameof(PanelOpacity));
+        // The effective theme's dictionary (Themes/Theme.Dark.xaml or Theme.Light.xaml) is the app's
+        // only merged one; the window takes its background and text from it.
+        var themes = System.Windows.Application.Current.Resources.MergedDictionaries;
+        themes.Clear();
+        themes.Add(new System.Windows.ResourceDictionary { Source = new System.Uri($"Themes/Theme.{_themeService.EffectiveTheme}.xaml", System.UriKind.Relative) });
     }
 
     private void SetHeading(string title, string subtitle)

@@ -119,6 +119,8 @@ public sealed partial class OnboardingViewModel : ObservableObject
         // Each load replaces the identity and preference rows, so re-entering the flow shows
         // stored values.
         await Connection.LoadAsync();
+        // Step 1 shows the Twitch channel whose stored token Twitch accepts.
+        await Twitch.LoadAsync();
 
         var identity = await _creatorIdentity.LoadAsync();
         ApplyIdentity(identity);

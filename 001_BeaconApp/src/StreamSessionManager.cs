@@ -9,7 +9,7 @@ namespace Beacon.App;
 /// names the creator whose LIVE they follow: the Live Coach and the microphone features (dead air,
 /// topic learning) watch the Live Room, the HUD's OBS dock follows its saved settings, the creator
 /// cue service follows its queue, the cue window and the approval window's hotkey are ready before
-/// either is opened, and community sync resumes. Each part starts on its own; one that fails is logged and the others still start.
+/// either is opened, community sync resumes and automatic backups follow their schedule. Each part starts on its own; one that fails is logged and the others still start.
 /// Runs on the UI thread, which owns the windows.
 /// </summary>
 public sealed class StreamSessionManager(
@@ -21,20 +21,25 @@ public sealed class StreamSessionManager(
     CreatorCueWindow cues,
     MemoryApprovalWindow approval,
     CommunitySyncService sync,
+    AutomaticBackupService backups,
     ILogger<StreamSessionManager> logger)
 {
-    /// <summary>The community whose LIVE the session follows; null until <see cref="StartAsync"/> has read it.</summary>
+    /// <summary>The community whose LIVE the session follows; null until <see cref="LoadActiveCreatorAsync"/> has read it.</summary>
     public CreatorAccount? ActiveCreator { get; private set; }
+
+    /// <summary>Reads the active creator; start-up calls it before it chooses the first window, and StartAsync again.</summary>
+    public Task LoadActiveCreatorAsync() => StartPartAsync("active creator", async () => ActiveCreator = await context.GetViewerDataCreatorAsync());
 
     public async Task StartAsync()
     {
-        await StartPartAsync("active creator", async () => ActiveCreator = await context.GetViewerDataCreatorAsync());
+        await LoadActiveCreatorAsync();
         await StartPartAsync("creator cues", async () => { await cueService.InitializeAsync(); cues.Initialize(); });
         await StartPartAsync("approval hotkey", () => { approval.InitializeHotkey(); return Task.CompletedTask; });
         await StartPartAsync("Live Coach", coach.InitializeAsync);
         await StartPartAsync("microphone features", microphone.InitializeAsync);
         await StartPartAsync("HUD dock", () => dock.SyncAsync());
         await StartPartAsync("community sync", async () => { await sync.InitializeAsync(); sync.Start(); });
+        await StartPartAsync("automatic backups", () => { backups.Start(); return Task.CompletedTask; });
     }
 
     private async Task StartPartAsync(string part, Func<Task> start)

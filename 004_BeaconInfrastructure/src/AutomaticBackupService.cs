@@ -73,13 +73,12 @@ public sealed class AutomaticBackupService : IDisposable
 
     /// <summary>
     /// Start-up upkeep once the database is open: finishes the connection-secret cleanup a restore
-    /// left behind, then starts the backup schedule.
+    /// left behind. The backup schedule starts later, with the session, once the licence allows use.
     /// </summary>
     public async Task RunStartupMaintenanceAsync()
     {
         if (await backup.HasPendingConnectionSecretCleanupAsync())
             await backup.ClearConnectionSecretsAfterRestoreAsync(secrets);
-        Start();
     }
 
     public async Task StopAsync(CancellationToken ct = default)

@@ -1,3 +1,5 @@
+using Microsoft.Data.Sqlite;
+
 namespace Beacon.Infrastructure;
 
 /// <summary>
@@ -11,8 +13,17 @@ public sealed class DatabaseMaintenanceService(string databasePath)
 
     /// <summary>
     /// Replaces the live database with the backup's contents. The app is restarted before more
-    /// changes are made, and the start-up migration brings an older backup up to date.
+    /// changes are made, and the start-up migration brings an older backup up to date. The copy's
+    /// sync marker is dropped, so community sync sees a replaced database, as after a portable restore.
     /// </summary>
-    public Task RestoreAsync(string backup, CancellationToken cancellationToken = default) =>
-        PortableBackupService.SnapshotAsync(backup, databasePath, cancellationToken);
+    public async Task RestoreAsync(string backup, CancellationToken cancellationToken = default)
+    {
+        await PortableBackupService.SnapshotAsync(backup, databasePath, cancellationToken);
+        await using var db = new SqliteConnection(PortableBackupService.Connection(databasePath));
+        await db.OpenAsync(cancellationToken);
+        await using var command = db.CreateCommand();
+        command.CommandText = "DELETE FROM AppSettings WHERE Key=$key";
+        command.Parameters.AddWithValue("$key", "sync.database.marker");
+        await command.ExecuteNonQueryAsync(cancellationToken);
+    }
 }

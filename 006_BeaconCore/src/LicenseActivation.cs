@@ -51,6 +51,9 @@ public sealed class StoredEntitlement
     public string? Token { get; set; }
     public string? LicenseKey { get; set; }
     public DateTimeOffset? ValidatedAt { get; set; }
+
+    /// <summary>The server's refusal at the last revalidation; it stands until a key is activated again.</summary>
+    public ActivationOutcome? Refusal { get; set; }
 }
 
 public interface IEntitlementStore

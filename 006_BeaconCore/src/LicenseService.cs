@@ -20,9 +20,12 @@ public sealed class LicenseService(ILicenseApi api, IEntitlementStore store, IIn
 
     public LicenseStatus Status { get; private set; } = new();
 
-    /// <summary>Reads the stored entitlement; a missing or unreadable one reads as not activated.</summary>
+    /// <summary>Reads the stored entitlement; a missing or unreadable one reads as not activated, a refused one as its refusal.</summary>
     public async Task TryLoadAsync(CancellationToken cancellationToken = default)
-        => Status = Evaluate((await store.LoadAsync(cancellationToken))?.Token);
+    {
+        var stored = await store.LoadAsync(cancellationToken);
+        Status = stored?.Refusal is { } refusal ? Refused(refusal) : Evaluate(stored?.Token);
+    }
 
     public bool AllowsUseNow() => (Status.State is LicenseState.Trial or LicenseState.Active) && DateTimeOffset.UtcNow < Status.ExpiresAt;
 
@@ -44,7 +47,8 @@ public sealed class LicenseService(ILicenseApi api, IEntitlementStore store, IIn
 
     /// <summary>
     /// Sends the stored key again once the last validation is older than <paramref name="interval"/>
-    /// (a day when null). The server's refusal becomes the status; a failure to get an answer throws
+    /// (a day when null). The server's refusal becomes the status and is stored with the entitlement,
+    /// so the next start's licence gate sees it; a failure to get an answer throws
     /// HttpRequestException and changes nothing.
     /// </summary>
     public async Task RevalidateIfDueAsync(TimeSpan? interval, CancellationToken cancellationToken = default)
@@ -53,15 +57,19 @@ public sealed class LicenseService(ILicenseApi api, IEntitlementStore store, IIn
         if (stored?.LicenseKey is not { } key || DateTimeOffset.UtcNow - stored.ValidatedAt < (interval ?? RevalidationInterval)) return;
         var result = await api.ActivateAsync(key, await identity.GetFingerprintAsync(cancellationToken), cancellationToken);
         if (result.Succeeded) { await AcceptAsync(key, result.Token!, cancellationToken); return; }
-        Status = result.Outcome switch
-        {
-            ActivationOutcome.TrialExpired => new LicenseStatus { State = LicenseState.TrialExpired },
-            ActivationOutcome.SubscriptionExpired => new LicenseStatus { State = LicenseState.SubscriptionLapsed, Message = LapsedMessage },
-            ActivationOutcome.LicenseNotFound or ActivationOutcome.WrongProduct or ActivationOutcome.UnknownProduct or ActivationOutcome.Revoked
-                or ActivationOutcome.PcReplaced or ActivationOutcome.TooManyPcs => new LicenseStatus { State = LicenseState.Violation, Message = result.Message },
-            _ => throw new HttpRequestException($"The licence server did not revalidate the licence: {result.Outcome}."),
-        };
+        Status = Refused(result.Outcome);
+        stored.Refusal = result.Outcome;
+        await store.SaveAsync(stored, cancellationToken);
     }
+
+    private static LicenseStatus Refused(ActivationOutcome outcome) => outcome switch
+    {
+        ActivationOutcome.TrialExpired => new LicenseStatus { State = LicenseState.TrialExpired },
+        ActivationOutcome.SubscriptionExpired => new LicenseStatus { State = LicenseState.SubscriptionLapsed, Message = LapsedMessage },
+        ActivationOutcome.LicenseNotFound or ActivationOutcome.WrongProduct or ActivationOutcome.UnknownProduct or ActivationOutcome.Revoked
+            or ActivationOutcome.PcReplaced or ActivationOutcome.TooManyPcs => new LicenseStatus { State = LicenseState.Violation, Message = new ActivationResult(outcome).Message },
+        _ => throw new HttpRequestException($"The licence server did not revalidate the licence: {outcome}."),
+    };
 
     /// <summary>Only a token that verifies is stored, so a bad answer never replaces a good entitlement.</summary>
     private async Task AcceptAsync(string key, string token, CancellationToken cancellationToken)

@@ -139,6 +139,18 @@ public class LicenseTests
     }
 
     [Fact]
+    public async Task ARefusalAtRevalidationIsStoredSoTheNextStartDoesNotAllowUse()
+    {
+        var entitlements = new MemoryEntitlements { Stored = new StoredEntitlement { Token = "t", LicenseKey = "ABCD-EFGH-IJKL-MNOP" } };
+        var ended = new Answer(() => new HttpResponseMessage(HttpStatusCode.PaymentRequired) { Content = new StringContent("""{"code":"subscription_expired"}""") });
+        await Service(ended, entitlements).RefreshIfDueAsync();
+        var nextStart = Service(new Answer(() => throw new HttpRequestException("unused")), entitlements);
+        await nextStart.TryLoadAsync();
+        Assert.Equal(LicenseState.SubscriptionLapsed, nextStart.Status.State);
+        Assert.False(nextStart.AllowsUseNow());
+    }
+
+    [Fact]
     public void ABlankOrMalformedKeyDoesNotLookLikeALicenseKey()
     {
         Assert.True(WelriTiaLicensing.LooksLikeLicenseKey(" ABCD-EFGH-IJKL-MNOP "));

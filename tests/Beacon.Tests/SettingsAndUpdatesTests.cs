@@ -136,6 +136,7 @@ public sealed class SettingsAndUpdatesTests : IDisposable
         var backups = Directory.CreateDirectory(Path.Combine(_paths.Root, "WelriTia Backups")).FullName;
         var legacy = Directory.CreateDirectory(Path.Combine(_paths.Root, "Beacon Backups")).FullName;
         await repository.SetSettingAsync("home.whatsnew.dismissed", "older");
+        await repository.SetSettingAsync("sync.database.marker", "this-device");
         await database.BackupAsync(Path.Combine(backups, "welritia-20240101-000000.db"));
         File.SetLastWriteTimeUtc(Path.Combine(backups, "welritia-20240101-000000.db"), DateTime.UtcNow.AddDays(-1));
         await repository.SetSettingAsync("home.whatsnew.dismissed", "saved");
@@ -145,7 +146,10 @@ public sealed class SettingsAndUpdatesTests : IDisposable
         var latest = BackupFinder.MostRecent([backups, legacy, Path.Combine(_paths.Root, "missing")]);
         await database.RestoreAsync(latest!);
 
-        Assert.Equal("saved", await (await StartAsync()).GetSettingAsync("home.whatsnew.dismissed"));
+        var restored = await StartAsync();
+        Assert.Equal("saved", await restored.GetSettingAsync("home.whatsnew.dismissed"));
+        // Community sync sees the restored file as a replaced database.
+        Assert.Null(await restored.GetSettingAsync("sync.database.marker"));
     }
 
     private const string Hash = "9f86d081884c7d659a2feaa0c55ad015a3bf4f1b2b0b822cd15d6c15b0f00a08";
