@@ -9,7 +9,7 @@ namespace Beacon.App;
 /// names the creator whose LIVE they follow: the Live Coach and the microphone features (dead air,
 /// topic learning) watch the Live Room, the HUD's OBS dock follows its saved settings, the creator
 /// cue service follows its queue, the cue window and the approval window's hotkey are ready before
-/// either is opened, community sync resumes and automatic backups follow their schedule. Each part starts on its own; one that fails is logged and the others still start.
+/// either is opened, the viewer HUD answers its hotkeys and the dock while it stays hidden, community sync resumes and automatic backups follow their schedule. Each part starts on its own; one that fails is logged and the others still start.
 /// Runs on the UI thread, which owns the windows.
 /// </summary>
 public sealed class StreamSessionManager(
