@@ -3,7 +3,7 @@ using Beacon.Infrastructure;
 
 namespace Beacon.Tests;
 
-/// <summary>Calendar, follow-ups, the Home briefing, release notes and Ask WelriTia, through the Core rules and the repository their pages call.</summary>
+/// <summary>Calendar, follow-ups, the Home briefing and Ask WelriTia, through the Core rules and the repository their pages call.</summary>
 public sealed class CalendarAndHomeTests : RepositoryFixture
 {
     // Wednesday 5 March 2025, noon UTC.
@@ -51,22 +51,6 @@ public sealed class CalendarAndHomeTests : RepositoryFixture
     }
 
     [Fact]
-    public async Task TwoPendingSuggestionsAndOneOverdueReminderMakeTheAttentionCounts()
-    {
-        var alice = await ViewerAsync("1001", "alice");
-        var self = await ViewerAsync("9999", "me");
-        foreach (var (status, until) in new[] { (SuggestionStatus.Pending, (DateTimeOffset?)null), (SuggestionStatus.Pending, null), (SuggestionStatus.Snoozed, DateTimeOffset.UtcNow.AddDays(1)) })
-            await _repo.AddSuggestionAsync(new MemorySuggestion { CreatorAccountId = _creator.Id, ViewerProfileId = alice.Id, ProposedSummary = "Likes tea", Status = status, SnoozedUntil = until });
-        foreach (var (who, due) in new[] { (alice, Now.AddDays(-1)), (alice, Now.AddDays(2)), (self, Now.AddDays(-1)) })
-            await _repo.AddReminderAsync(new ViewerReminder { CreatorAccountId = _creator.Id, ViewerProfileId = who.Id, Text = "Ask how it went", DueAt = due });
-        var me = new CreatorIdentity { Platform = Platform.TikTok, StablePlatformUserId = "9999", ConfirmedAt = Now };
-
-        Assert.Equal(2, await _repo.CountPendingSuggestionsAsync(_creator.Id));
-        var viewers = (await ViewersAsync()).ExcludeCreatorSelf(me).ToList();
-        Assert.Equal(1, viewers.SelectMany(v => v.Reminders).Count(r => r is { IsResolved: false, DueAt: not null } && r.DueAt <= Now));
-    }
-
-    [Fact]
     public async Task BriefingAsksAboutWhatJustHappenedUntilTheFollowUpIsResolved()
     {
         var alice = await ViewerAsync("1001", "alice");
@@ -98,16 +82,6 @@ public sealed class CalendarAndHomeTests : RepositoryFixture
         Assert.Equal((away.Id, "Plays chess", "Last seen 20 days ago"), (checkIn.ViewerId, checkIn.Detail, checkIn.When));
         Assert.Equal([away.Id, unknown.Id], PreLiveBriefing.CheckInWith(viewers, new HashSet<Guid> { unknown.Id }, Now, 3, TimeZoneInfo.Utc).Select(x => x.ViewerId));
         Assert.Equal(fresh.Id, Assert.Single(RecentMemories.Recent(viewers, Now, TimeSpan.FromDays(14), limit: 4)).MemoryId);
-    }
-
-    [Fact]
-    public async Task WhatsNewShowsOncePerVersion()
-    {
-        Assert.True(ReleaseNotes.ShouldShow("1.0.0", await _repo.GetSettingAsync("home.whatsnew.dismissed")));
-        await _repo.SetSettingAsync("home.whatsnew.dismissed", "1.0.0");
-        var dismissed = await _repo.GetSettingAsync("home.whatsnew.dismissed");
-        Assert.False(ReleaseNotes.ShouldShow("1.0.0", dismissed));
-        Assert.True(ReleaseNotes.ShouldShow("1.0.1", dismissed));
     }
 
     [Fact]

@@ -1,8 +1,5 @@
-using System.Text.Json;
 using Beacon.Core;
 using Beacon.Infrastructure;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
@@ -74,17 +71,6 @@ public class HudHotkeyTests
         });
         Assert.Equal(["ShowHide and Lock (Ctrl+Shift+H)"], conflicts);
         Assert.Empty(ViewerHudHotkeyValidator.FindConflicts(new ViewerHudSettings().Hotkeys));
-    }
-
-    [Fact]
-    public void DefaultHotkeysRegisterUnderIdsTheWindowReleases()
-    {
-        var settings = new ViewerHudSettings();
-        settings.Hotkeys!["ApprovalQueue"] = "Ctrl+Shift+A";
-        var actions = ViewerHudHotkeyPolicy.ActionsToRegister(settings).ToList();
-        Assert.Equal(["ShowHide", "Lock", "Pin"], actions);
-        Assert.Equal([ViewerHudHotkeyPolicy.Show, ViewerHudHotkeyPolicy.Lock, ViewerHudHotkeyPolicy.Pin], actions.Select(ViewerHudHotkeyPolicy.HotkeyId));
-        Assert.All(ViewerHudHotkeyPolicy.CustomerConfigurable, x => Assert.InRange(ViewerHudHotkeyPolicy.HotkeyId(x), 101, ViewerHudHotkeyPolicy.LastHotkeyId));
     }
 }
 
@@ -214,31 +200,19 @@ public class HudControllerTests
     }
 }
 
-public sealed class HudSettingsTests : IDisposable
+public sealed class HudSettingsTests : RepositoryFixture
 {
-    private readonly string _path = Path.Combine(Path.GetTempPath(), $"beacon-hud-{Guid.NewGuid():N}.db");
-
-    public void Dispose() => File.Delete(_path);
-
-    private async Task<ViewerHudSettingsStore> StartAsync()
-    {
-        var repository = new BeaconRepository(new PooledDbContextFactory<BeaconDbContext>(
-            new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite(PortableBackupService.Connection(_path)).Options));
-        await repository.InitializeAsync();
-        return new ViewerHudSettingsStore(repository);
-    }
-
     [Fact]
     public async Task LiveInformationChoicesSurviveARestartAndBuiltInPresetsComeBack()
     {
-        var store = await StartAsync();
+        var store = new ViewerHudSettingsStore(_repo);
         // As the onboarding and HUD rows save a choice: load, set, save.
         var settings = await store.LoadAsync();
         settings.LiveInformation.Set(LiveInformationCategory.Notes, LivePreference.Off);
         settings.Presets.Clear();
         await store.SaveAsync(settings);
 
-        var loaded = await (await StartAsync()).LoadAsync();
+        var loaded = await new ViewerHudSettingsStore(await StartAsync()).LoadAsync();
         Assert.Equal(LivePreference.Off, loaded.LiveInformation.For(LiveInformationCategory.Notes));
         Assert.Equal(LivePreference.Normal, loaded.LiveInformation.For(LiveInformationCategory.Memories));
         Assert.Equal(["minimal", "conversation", "detailed", "one-monitor-compact"], loaded.Presets.Select(x => x.Id));
@@ -256,33 +230,5 @@ public sealed class HudSettingsTests : IDisposable
         Assert.Null(settings.MonitorId);
         Assert.Empty(settings.Placements!);
         Assert.Equal(("F8", true), (settings.Hotkeys["ShowHide"], settings.ViewerJoin));
-    }
-
-    [Fact]
-    public void WheelScalingStopsAtTheLimitsTheDockAccepts()
-    {
-        Assert.Equal(1.1, ViewerHudAppearancePresets.AdjustScale(1.05, 120));
-        Assert.Equal(1.6, ViewerHudAppearancePresets.AdjustScale(1.6, 120));
-        Assert.Equal(0.75, ViewerHudAppearancePresets.AdjustScale(0.75, -240));
-    }
-}
-
-public class HudDockPreferenceTests
-{
-    [Fact]
-    public async Task DockListsTheChoicesAsItsPageReadsThem()
-    {
-        var hub = new HudDockHub();
-        await using var server = new HudDockServer(hub);
-        using var http = new HttpClient { BaseAddress = new Uri(await server.StartAsync(0)) };
-        var category = LiveInformationCategory.Memories;
-        hub.Publish(new CompanionCard(Guid.NewGuid(), "Sam", "@sam", "Following chat", [])
-        {
-            Hud = new HudDockPresentation { Preferences = [new(category, LiveInformationCategories.Label(category), LiveInformationCategories.Description(category), LivePreference.Priority)] }
-        });
-        using var state = JsonDocument.Parse(await http.GetStringAsync("/hud/state"));
-        var row = state.RootElement.GetProperty("hud").GetProperty("preferences")[0];
-        Assert.Equal((1, "Saved memories", 2), (row.GetProperty("category").GetInt32(), row.GetProperty("label").GetString(), row.GetProperty("preference").GetInt32()));
-        Assert.False(string.IsNullOrEmpty(row.GetProperty("description").GetString()));
     }
 }

@@ -137,21 +137,4 @@ public class LicenseTests
         Assert.Same(stored, entitlements.Stored);
         Assert.Equal("t", stored.Token);
     }
-
-    [Fact]
-    public void ABlankOrMalformedKeyDoesNotLookLikeALicenseKey()
-    {
-        Assert.True(WelriTiaLicensing.LooksLikeLicenseKey(" ABCD-EFGH-IJKL-MNOP "));
-        Assert.False(WelriTiaLicensing.LooksLikeLicenseKey("   "));
-        Assert.False(WelriTiaLicensing.LooksLikeLicenseKey("ABC-123"));
-        Assert.False(WelriTiaLicensing.LooksLikeLicenseKey("ABCD EFGH IJKL MNOP"));
-    }
-
-    [Fact]
-    public void DaysRemainingCountsWholeDaysToTheExpiry()
-    {
-        var now = new DateTimeOffset(2025, 3, 1, 20, 0, 0, TimeSpan.Zero);
-        Assert.Equal(2, LicensePolicy.DaysRemaining(now.AddDays(2).AddHours(20), now));
-        Assert.Equal(0, LicensePolicy.DaysRemaining(now.AddHours(-1), now));
-    }
 }

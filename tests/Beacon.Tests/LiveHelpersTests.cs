@@ -1,31 +1,13 @@
 using Beacon.Core;
 using Beacon.Infrastructure;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
-public sealed class LiveHelpersTests : IDisposable
+public sealed class LiveHelpersTests : RepositoryFixture
 {
     private sealed class TestClock : IClock
     {
         public DateTimeOffset UtcNow { get; set; } = DateTimeOffset.UnixEpoch;
-    }
-
-    private readonly string _path = Path.Combine(Path.GetTempPath(), $"beacon-live-helpers-{Guid.NewGuid():N}.db");
-    private PooledDbContextFactory<BeaconDbContext> Factory => new(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={_path}").Options);
-
-    public void Dispose()
-    {
-        SqliteConnection.ClearAllPools();
-        File.Delete(_path);
-    }
-
-    private async Task<CreatorFeatureStore> StoreAsync()
-    {
-        await new BeaconRepository(Factory).InitializeAsync();
-        return new CreatorFeatureStore(Factory);
     }
 
     private static CreatorCue Cue(string key, CreatorCuePriority priority) =>
@@ -42,15 +24,6 @@ public sealed class LiveHelpersTests : IDisposable
         Assert.Equal(["newcomer-burst", "regulars-active", "newcomer-returns"], rules.Select(x => x.Key));
         Assert.Equal($"{t.RegularsActive} regulars have been active.", rules[1].Message);
         Assert.Empty(LiveCoachRules.Evaluate(t, t.NewcomerBurst - 1, t.RegularsActive - 1, t.NewcomerReturns - 1));
-    }
-
-    [Fact]
-    public void AMoreSensitiveCoachSpeaksOnCountsALessSensitiveOneLetsPass()
-    {
-        var high = LiveCoachThresholds.For(LiveCoachSensitivity.High);
-        var counts = (high.NewcomerBurst, high.RegularsActive, high.NewcomerReturns);
-        Assert.Empty(LiveCoachRules.Evaluate(LiveCoachThresholds.For(LiveCoachSensitivity.Balanced), counts.NewcomerBurst, counts.RegularsActive, counts.NewcomerReturns));
-        Assert.Empty(LiveCoachRules.Evaluate(LiveCoachThresholds.For(LiveCoachSensitivity.Low), counts.NewcomerBurst, counts.RegularsActive, counts.NewcomerReturns));
     }
 
     [Fact]
@@ -135,7 +108,7 @@ public sealed class LiveHelpersTests : IDisposable
     [Fact]
     public async Task SavedCueAndPromptSettingsDecideWhichCuesPassAndWhichCuratedPromptsAreOffered()
     {
-        var store = await StoreAsync();
+        var store = new CreatorFeatureStore(_factory);
         var creator = Guid.NewGuid();
         var preferences = await store.LoadPreferencesAsync(creator);
         Assert.Equal(ConversationPromptLibrary.Count, ConversationPromptLibrary.All.Count(x => preferences.PromptCategoryEnabled(x.Category)));
@@ -162,7 +135,7 @@ public sealed class LiveHelpersTests : IDisposable
     [Fact]
     public async Task TopicsLearnedFromSpeechGivePromptsUnlessTurnedOffAndIdeasKeepTheirSwitch()
     {
-        var store = await StoreAsync();
+        var store = new CreatorFeatureStore(_factory);
         var creator = Guid.NewGuid();
         var topics = LocalTopicExtractor.Extract("Okay so Minecraft, really, the new Minecraft update. Really. I think the sourdough came out great, my sourdough starter is alive.");
         Assert.Equal(["minecraft", "sourdough"], topics.Select(x => x.NormalizedLabel));

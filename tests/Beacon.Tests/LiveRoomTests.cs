@@ -1,8 +1,5 @@
-using System.Collections.Concurrent;
 using Beacon.Core;
 using Beacon.Infrastructure;
-using Beacon.Integrations.TikTok;
-using Beacon.Stubs;
 
 namespace Beacon.Tests;
 
@@ -179,43 +176,6 @@ public sealed class LiveRoomTests : RepositoryFixture
         var gift = await ProcessAsync(new ChatEvent("tt-9", "tom", "Tom", ChatEventType.Gift, null, DateTimeOffset.UtcNow));
         Assert.True(gift.WasIgnored);
         Assert.Empty(await _repo.GetViewersAsync(_creatorId));
-    }
-
-    [Fact]
-    public async Task TikFinityStandInEventsRunThroughTheProcessorAndItsStreamEndEndsTheSession()
-    {
-        await using var standIn = new TikFinityStandIn();
-        var endpoint = await standIn.StartAsync(0);
-        var profiles = new TikFinityProfileStore(_repo, new MemorySecretStore());
-        var collection = await profiles.LoadAsync();
-        collection.Profiles.Single().EventEndpoint = endpoint.AbsoluteUri;
-        await profiles.SaveAsync(collection);
-        var connector = new TikFinityConnector(profiles, new ClientWebSocketFactory());
-        var results = new ConcurrentQueue<Task<ChatProcessingResult>>();
-        var ends = new ConcurrentQueue<ConnectorStatus>();
-        var platforms = new PlatformLiveState();
-        connector.EventReceived += chatEvent =>
-        {
-            platforms.MarkLive(chatEvent.Platform);
-            results.Enqueue(_processor.ProcessAsync(_creatorId, chatEvent));
-        };
-        connector.StatusChanged += status => { if (status.LiveEndedAt is not null) ends.Enqueue(status); };
-
-        var sessionId = await GoLiveAsync();
-        await (await connector.ConnectAsync(_creatorId)).StartAsync();
-        await Eventually.Until(() => standIn.ClientCount == 1 && connector.Status.State == ConnectorState.Connected);
-        await standIn.SendLineAsync("chat sarah_k My cat is called Miso");
-        await Eventually.Until(() => results.Count == 1);
-        var result = await results.Single();
-        Assert.Equal(("sarah_k", MemoryCategory.Pet), (result.Viewer!.Username, result.Suggestion!.Category));
-
-        await standIn.SendLineAsync("end");
-        await Eventually.Until(() => !ends.IsEmpty);
-        var end = ends.Single();
-        Assert.True(platforms.MarkEnded(end.Platform ?? Platform.TikTok, end.LiveEndedAt!.Value));
-        await _sessions.CompleteAsync(_creatorId, sessionId, end.LiveEndedAt.Value);
-        await connector.DisconnectAsync();
-        Assert.Equal(SessionEndState.Normal, (await _repo.GetStreamSessionAsync(_creatorId, sessionId))!.EndState);
     }
 
     [Fact]

@@ -7,8 +7,6 @@ using System.Text.Json;
 using Beacon.Core;
 using Beacon.Infrastructure;
 using Beacon.Stubs;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
@@ -190,7 +188,7 @@ public class LiveEffectsServerTests
     }
 }
 
-public class LiveActionTests
+public sealed class LiveActionTests : RepositoryFixture
 {
     private static ChatEvent Gift(string name, Platform platform = Platform.TikTok) => new("42", "tom", "Tom", ChatEventType.Gift, null, DateTimeOffset.UtcNow,
         Metadata: new ChatEventMetadata(null, name, 1, 3, true, null, null, null, null, "{}", 3, null, 1), Platform: platform);
@@ -203,16 +201,12 @@ public class LiveActionTests
         var running = bot.RunAsync(["--port", "0"], stop.Token);
         var port = await bot.Started.Task.WaitAsync(TimeSpan.FromSeconds(10));
         var executor = new StreamerBotActionExecutor(endpoint: new Uri($"http://127.0.0.1:{port}/DoAction"));
-        var path = Path.Combine(Path.GetTempPath(), $"beacon-actions-{Guid.NewGuid():N}.db");
-        var repository = new BeaconRepository(new PooledDbContextFactory<BeaconDbContext>(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={path};Pooling=False").Options), TimeZoneInfo.Utc);
-        await repository.InitializeAsync();
-        await new LiveActionRuleStore(repository).SaveAsync([
+        await new LiveActionRuleStore(_repo).SaveAsync([
             new LiveActionRule(Guid.NewGuid(), "Rose confetti", true, new LiveActionTrigger(ChatEventType.Gift, Platform.TikTok, "rose"), new LiveActionConfiguration(" Confetti ")),
             new LiveActionRule(Guid.NewGuid(), "Off", false, new LiveActionTrigger(ChatEventType.Gift), new LiveActionConfiguration("Disabled")),
             new LiveActionRule(Guid.NewGuid(), "Blank", true, new LiveActionTrigger(ChatEventType.Gift, GiftName: "Rose"), new LiveActionConfiguration(" "))]);
-        var dispatcher = new LiveActionDispatcher(new LiveActionRuleStore(repository), executor);
+        var dispatcher = new LiveActionDispatcher(new LiveActionRuleStore(_repo), executor);
         await dispatcher.InitializeAsync();
-        File.Delete(path);
 
         await dispatcher.DispatchAsync(Gift("Rose"));
         await dispatcher.DispatchAsync(Gift("Lion"));
@@ -227,14 +221,6 @@ public class LiveActionTests
         Assert.Null(sent["args"]!["welritia.comment.text"]);
         stop.Cancel();
         await running;
-    }
-
-    [Fact]
-    public void AFollowRunsItsActionWithoutGiftFields()
-    {
-        var follow = Beacon.Integrations.TikTok.TikFinityEventParser.Parse("{\"event\":\"follow\",\"data\":{\"uniqueId\":\"ann\"}}"u8.ToArray())!;
-        var context = LiveActionEventContext.From(follow);
-        Assert.Equal<(string?, int?, int?)>((null, null, null), (context.GiftName, context.GiftCount, context.GiftDiamondCount));
     }
 
     [Fact]

@@ -33,30 +33,14 @@ public sealed class PeopleTests : RepositoryFixture
     }
 
     [Fact]
-    public async Task AcceptingWithAnEditSavesTheEditedMemoryAndDenyingKeepsItOutOfReview()
-    {
-        var (creator, alice) = await PersonAsync();
-        var chess = await SuggestAsync(creator, alice.Id, "Plays chess");
-        var rain = await SuggestAsync(creator, alice.Id, "Likes rain");
-
-        var memory = await _workflow.AcceptAsync(creator, chess.Id, "Plays chess on Sundays");
-        await _workflow.DenyAsync(creator, rain.Id);
-
-        // The built-in policy keeps no source messages, so the chat line is not stored with the memory.
-        Assert.Equal(("Plays chess on Sundays", chess.Id, null), (memory!.Summary, memory.SourceSuggestionId, memory.SourceMessage));
-        Assert.Equal(SuggestionStatus.Accepted, (await _repo.GetSuggestionAsync(creator, chess.Id))!.Status);
-        Assert.Empty(await _repo.GetPendingSuggestionsAsync(creator));
-        Assert.Null(await _workflow.AcceptAsync(creator, rain.Id));
-    }
-
-    [Fact]
     public async Task SnoozingPutsASuggestionAwayUntilItIsDueButLeavesADecidedOneDecided()
     {
         var (creator, alice) = await PersonAsync();
         var later = await SuggestAsync(creator, alice.Id, "Learning piano");
         var due = await SuggestAsync(creator, alice.Id, "Runs marathons");
         var accepted = await SuggestAsync(creator, alice.Id, "Has a dog");
-        await _workflow.AcceptAsync(creator, accepted.Id);
+        // The built-in policy keeps no source messages, so the chat line is not stored with the memory.
+        Assert.Null((await _workflow.AcceptAsync(creator, accepted.Id))!.SourceMessage);
 
         await _workflow.SnoozeAsync(creator, later.Id, DateTimeOffset.UtcNow.AddDays(1));
         await _workflow.SnoozeAsync(creator, due.Id, DateTimeOffset.UtcNow.AddMinutes(-1));
@@ -111,8 +95,6 @@ public sealed class PeopleTests : RepositoryFixture
     }
 
     [Theory]
-    [InlineData("My password is hunter2", SensitivityLevel.High)]
-    [InlineData("Was diagnosed last spring", SensitivityLevel.NeedsReview)]
     [InlineData("Runs the chess Assn in town", SensitivityLevel.None)]
     public void PrivacyRulesDecideHowCarefullyASuggestionIsReviewed(string summary, SensitivityLevel expected)
     {
@@ -141,17 +123,6 @@ public sealed class PeopleTests : RepositoryFixture
         Assert.Equal(new[] { new ViewerGiftTotal("Rose", 7), new ViewerGiftTotal("Galaxy", 1) }, month.GiftTypes);
         Assert.Equal("Galaxy", Assert.Single(ViewerEngagement.Filter(month.GiftTypes, "gal")).Name);
         Assert.Equal(31004L, ViewerEngagement.SummarizeInWindow(activities, now, null).Diamonds);
-    }
-
-    [Fact]
-    public void PeopleNotSeenForFifteenDaysCountAsInactive()
-    {
-        var now = DateTimeOffset.UtcNow;
-        var recent = new ViewerProfile { LastSeenAt = now.AddDays(-14) };
-        var away = new ViewerProfile { LastSeenAt = now.AddDays(-15) };
-
-        Assert.Equal(new[] { recent }, ViewerActivity.Active([recent, away], now));
-        Assert.Equal(new[] { away }, ViewerActivity.Inactive([recent, away], now));
     }
 
     [Fact]

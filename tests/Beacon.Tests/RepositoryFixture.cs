@@ -14,12 +14,23 @@ public abstract class RepositoryFixture : IDisposable
 
     protected RepositoryFixture()
     {
-        _factory = new(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={_path}").Options);
+        _factory = Factory(_path);
         _repo = new BeaconRepository(_factory, TimeZoneInfo.Utc);
         _repo.InitializeAsync().GetAwaiter().GetResult();
     }
 
-    public void Dispose()
+    private static PooledDbContextFactory<BeaconDbContext> Factory(string path) =>
+        new(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={path}").Options);
+
+    /// <summary>A fresh start of the app over this test's database file, or over the one at <paramref name="path"/>.</summary>
+    protected async Task<BeaconRepository> StartAsync(string? path = null)
+    {
+        var repository = new BeaconRepository(Factory(path ?? _path), TimeZoneInfo.Utc);
+        await repository.InitializeAsync();
+        return repository;
+    }
+
+    public virtual void Dispose()
     {
         SqliteConnection.ClearAllPools();
         File.Delete(_path);

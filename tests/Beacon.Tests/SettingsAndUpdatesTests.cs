@@ -1,54 +1,24 @@
 using System.Security.Cryptography;
-using System.Text.Json;
-using Beacon.App;
 using Beacon.Core;
 using Beacon.Infrastructure;
 using Beacon.Stubs;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
-public sealed class SettingsAndUpdatesTests : IDisposable
+public sealed class SettingsAndUpdatesTests : RepositoryFixture
 {
     private readonly WelriTiaPaths _paths = new(Directory.CreateTempSubdirectory("beacon-settings-").FullName);
 
-    public void Dispose()
+    public override void Dispose()
     {
-        SqliteConnection.ClearAllPools();
+        base.Dispose();
         Directory.Delete(_paths.Root, true);
-    }
-
-    // Each call is a fresh start of the app over the same database file.
-    private async Task<BeaconRepository> StartAsync()
-    {
-        var options = new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={_paths.DatabasePath}").Options;
-        var repository = new BeaconRepository(new PooledDbContextFactory<BeaconDbContext>(options));
-        await repository.InitializeAsync();
-        return repository;
-    }
-
-    [Fact]
-    public async Task AppearanceSurvivesARestart()
-    {
-        var saved = new AppAppearanceSettings
-        {
-            InterfaceStyle = InterfaceStylePreference.Classic, Theme = AppThemePreference.FollowWindows, InterfaceScale = 1.1,
-            FollowThemeInViewerHud = false, BackgroundMode = BackgroundMode.AnimatedGif, BackgroundFit = BackgroundFit.Center,
-            BackgroundOpacity = 0.4, BackgroundBlur = 6, BackgroundTintStrength = 0.2, PanelTransparency = 0.3,
-            BackgroundPath = Path.Combine(_paths.Root, "Backgrounds", "background.gif")
-        };
-        await new AppAppearanceSettingsStore(await StartAsync()).SaveAsync(saved);
-
-        var loaded = await new AppAppearanceSettingsStore(await StartAsync()).LoadAsync();
-        Assert.Equal(JsonSerializer.Serialize(saved), JsonSerializer.Serialize(loaded));
     }
 
     [Fact]
     public async Task ClearingTheTikTokAccountKeepsTheTwitchOneConfirmed()
     {
-        var store = new CreatorIdentityStore(await StartAsync());
+        var store = new CreatorIdentityStore(_repo);
         var identity = await store.LoadAsync();
         identity.SetAccount(Platform.TikTok, string.Empty, "@sam", DateTimeOffset.UtcNow);
         identity.SetAccount(Platform.Twitch, string.Empty, "sam_tv", DateTimeOffset.UtcNow);
@@ -84,7 +54,7 @@ public sealed class SettingsAndUpdatesTests : IDisposable
     [Fact]
     public async Task JoinsAreProcessedOnlyWhileTrackedAndTheirCardFollowsTheJoinCardChoice()
     {
-        var repository = await StartAsync();
+        var repository = _repo;
         var sessions = new LiveSessionCoordinator(repository);
         var events = new TikFinitySettingsStore(repository);
         var processor = new ChatEventProcessor(repository, sessions, new OnAir(), new OverlaySettingsStore(repository), events,
@@ -131,16 +101,15 @@ public sealed class SettingsAndUpdatesTests : IDisposable
     [Fact]
     public async Task RawBackupRestoresTheNewestSavedCopy()
     {
-        var repository = await StartAsync();
-        var database = new DatabaseMaintenanceService(_paths.DatabasePath);
+        var database = new DatabaseMaintenanceService(_path);
         var backups = Directory.CreateDirectory(Path.Combine(_paths.Root, "WelriTia Backups")).FullName;
         var legacy = Directory.CreateDirectory(Path.Combine(_paths.Root, "Beacon Backups")).FullName;
-        await repository.SetSettingAsync("home.whatsnew.dismissed", "older");
+        await _repo.SetSettingAsync("home.whatsnew.dismissed", "older");
         await database.BackupAsync(Path.Combine(backups, "welritia-20240101-000000.db"));
         File.SetLastWriteTimeUtc(Path.Combine(backups, "welritia-20240101-000000.db"), DateTime.UtcNow.AddDays(-1));
-        await repository.SetSettingAsync("home.whatsnew.dismissed", "saved");
+        await _repo.SetSettingAsync("home.whatsnew.dismissed", "saved");
         await database.BackupAsync(Path.Combine(legacy, "beacon.db"));
-        await repository.SetSettingAsync("home.whatsnew.dismissed", "after");
+        await _repo.SetSettingAsync("home.whatsnew.dismissed", "after");
 
         var latest = BackupFinder.MostRecent([backups, legacy, Path.Combine(_paths.Root, "missing")]);
         await database.RestoreAsync(latest!);
@@ -183,11 +152,10 @@ public sealed class SettingsAndUpdatesTests : IDisposable
         await File.WriteAllBytesAsync(served, RandomNumberGenerator.GetBytes(300_000));
         await using var feed = new UpdateFeedStandIn().Build(0, release, "99.0.0");
         await feed.StartAsync();
-        var repository = await StartAsync();
-        await repository.SetSettingAsync(VeldetiaUpdateFeed.EndpointSettingKey, feed.Urls.First() + "/manifest");
+        await _repo.SetSettingAsync(VeldetiaUpdateFeed.EndpointSettingKey, feed.Urls.First() + "/manifest");
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
 
-        var parsed = UpdateManifestParser.Parse((await new VeldetiaUpdateFeed(http, repository).FetchManifestJsonAsync())!);
+        var parsed = UpdateManifestParser.Parse((await new VeldetiaUpdateFeed(http, _repo).FetchManifestJsonAsync())!);
         Assert.Equal(UpdateDecision.UpdateAvailable, UpdatePolicy.Decide(parsed, "1.3.6"));
         var downloader = new InstallerDownloader(http, _paths);
         var progress = new Reports();

@@ -2,27 +2,23 @@ using Beacon.Core;
 using Beacon.Infrastructure;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
-public sealed class StartupTests : IDisposable
+public sealed class StartupTests : RepositoryFixture
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("beacon-startup-").FullName;
 
-    public void Dispose()
+    public override void Dispose()
     {
-        SqliteConnection.ClearAllPools();
+        base.Dispose();
         Directory.Delete(_dir, recursive: true);
     }
 
-    private static BeaconRepository Repository(string path) =>
-        new(new PooledDbContextFactory<BeaconDbContext>(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={path}").Options), TimeZoneInfo.Utc);
-
     /// <summary>A database a newer WelriTia wrote: this version's schema plus a migration it does not know.</summary>
-    private static async Task WriteNewerDatabaseAsync(string path)
+    private async Task WriteNewerDatabaseAsync(string path)
     {
-        await Repository(path).InitializeAsync();
+        await StartAsync(path);
         await using var connection = new SqliteConnection($"Data Source={path};Pooling=False");
         await connection.OpenAsync();
         await using var command = connection.CreateCommand();
@@ -40,7 +36,7 @@ public sealed class StartupTests : IDisposable
         Assert.Equal((DatabaseStartupState.Fresh, false, null), (fresh.State, fresh.NeedsAttention, fresh.RecoveryPath));
         Assert.False(File.Exists(paths.DatabasePath));
 
-        await Repository(paths.DatabasePath).InitializeAsync();
+        await StartAsync(paths.DatabasePath);
         var current = DatabasePlanner.Plan(paths.DatabasePath, BeaconDbContext.LatestMigrationId, DatabaseWritability.Check(paths));
         Assert.Equal((DatabaseStartupState.Current, false), (current.State, current.NeedsAttention));
     }
@@ -60,7 +56,7 @@ public sealed class StartupTests : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(newerCopy)!);
         Directory.CreateDirectory(Path.GetDirectoryName(olderCopy)!);
         await WriteNewerDatabaseAsync(newerCopy);
-        await Repository(olderCopy).InitializeAsync();
+        await StartAsync(olderCopy);
         File.SetLastWriteTimeUtc(olderCopy, DateTime.UtcNow.AddDays(-1));
 
         var with = DatabasePlanner.Plan(paths.DatabasePath, BeaconDbContext.LatestMigrationId, DatabaseWritability.Check(paths));
@@ -83,8 +79,8 @@ public sealed class StartupTests : IDisposable
     public async Task TheVerifiedOwnersAccountIsKeptAsTheCommunityAndAnUnknownOwnerIsReported()
     {
         var path = Path.Combine(_dir, "beacon.db");
-        var repository = Repository(path);
-        await repository.InitializeAsync();
+        // Its own folder: the backfill backs the database up into a folder beside it.
+        var repository = await StartAsync(path);
         var owned = await repository.GetOrCreateCreatorForIdentityAsync(Platform.TikTok, "7001", "Owned");
         var bigger = await repository.GetOrCreateCreatorForIdentityAsync(Platform.TikTok, "7002", "Bigger");
         await repository.CreateViewerAsync(new ViewerProfile
@@ -109,9 +105,7 @@ public sealed class StartupTests : IDisposable
     [Fact]
     public async Task OnlyTheLocalFallbackAccountIsRepairedAndAnUnreadableOneIsLeftAlone()
     {
-        var repository = Repository(Path.Combine(_dir, "beacon.db"));
-        await repository.InitializeAsync();
-        var store = new CreatorIdentityStore(repository);
+        var store = new CreatorIdentityStore(_repo);
         Action<CreatorIdentity> repair = creator => creator.SetAccount(Platform.Local, "7001", creator.ActiveAccount.Username, DateTimeOffset.UtcNow);
 
         Assert.False((await store.LoadPayloadAsync()).IsPersisted);
@@ -129,20 +123,18 @@ public sealed class StartupTests : IDisposable
         // The account now has a real id, so it no longer holds the fallback.
         Assert.False(await store.RepairAccountAsync(CreatorRepairCondition.HasLegacyFallback, repair));
 
-        await repository.SetSettingAsync("creator.identity", "{not json");
+        await _repo.SetSettingAsync("creator.identity", "{not json");
         var unreadable = await store.LoadPayloadAsync();
         Assert.Equal((true, true, null), (unreadable.IsPersisted, unreadable.State.IsRedacted, unreadable.State.Value));
         Assert.False(await store.RepairAccountAsync(CreatorRepairCondition.HasLegacyFallback, repair));
-        Assert.Equal("{not json", await repository.GetSettingAsync("creator.identity"));
+        Assert.Equal("{not json", await _repo.GetSettingAsync("creator.identity"));
     }
 
     [Fact]
     public async Task ATikFinityOwnerHasASynchronizationTokenOnlyWhileItsSourceSecretIsStored()
     {
-        var repository = Repository(Path.Combine(_dir, "beacon.db"));
-        await repository.InitializeAsync();
         var secrets = new MemorySecretStore();
-        var store = new TikFinityProfileStore(repository, secrets);
+        var store = new TikFinityProfileStore(_repo, secrets);
         var profiles = await store.LoadAsync();
         profiles.Profiles[0].SourceCustomerId = "7001";
         profiles.Profiles[0].PersonalSourceUrl = "https://tikfinity.zerody.one/widget/activity-feed?cid=7001&did=1";

@@ -1,8 +1,6 @@
 using System.Text.Json;
 using Beacon.Core;
 using Beacon.Infrastructure;
-using Microsoft.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Beacon.Tests;
 
@@ -60,26 +58,14 @@ public class TwitchTokenStoreTests
     }
 }
 
-public sealed class SettingsStoreTests : IDisposable
+public sealed class SettingsStoreTests : RepositoryFixture
 {
-    private readonly string _path = Path.Combine(Path.GetTempPath(), $"beacon-stores-{Guid.NewGuid():N}.db");
-    private PooledDbContextFactory<BeaconDbContext> Factory => new(new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite(PortableBackupService.Connection(_path)).Options);
     private readonly MemorySecretStore _secrets = new();
-
-    public void Dispose() => File.Delete(_path);
-
-    // Each call is a fresh start of the app over the same database file.
-    private async Task<BeaconRepository> StartAsync()
-    {
-        var repository = new BeaconRepository(Factory);
-        await repository.InitializeAsync();
-        return repository;
-    }
 
     [Fact]
     public async Task SettingsSurviveARestart()
     {
-        var repository = await StartAsync();
+        var repository = _repo;
         await new EulerSettingsStore(repository).SaveAsync(new EulerSettings { Username = "sarah_k" });
         await new OnboardingStateStore(repository).SaveAsync(new OnboardingState { IsCompleted = true, LastCompletedStep = 3 });
         await new TikFinitySettingsStore(repository).SaveAsync(new TikFinitySettings { TrackJoins = false, JoinTrackingPolicyVersion = 1, ProcessGifts = false });
@@ -104,15 +90,14 @@ public sealed class SettingsStoreTests : IDisposable
     [Fact]
     public async Task BlankOrMissingRowsGiveTheDefaults()
     {
-        var repository = await StartAsync();
-        await repository.SetSettingAsync("euler.settings", " ");
-        await repository.SetSettingAsync("viewer.hud.settings", "{broken");
-        await repository.SetSettingAsync("creator.identity", "{broken");
-        Assert.Null((await new EulerSettingsStore(repository).LoadAsync()).Username);
-        Assert.False((await new OnboardingStateStore(repository).LoadAsync()).IsCompleted);
-        Assert.Equal("tikfinity", (await new TikFinitySettingsStore(repository).LoadAsync()).ProviderId);
-        Assert.Equal("", (await new CreatorIdentityStore(repository).LoadAsync()).Username);
-        var hud = await new ViewerHudSettingsStore(repository).LoadAsync();
+        await _repo.SetSettingAsync("euler.settings", " ");
+        await _repo.SetSettingAsync("viewer.hud.settings", "{broken");
+        await _repo.SetSettingAsync("creator.identity", "{broken");
+        Assert.Null((await new EulerSettingsStore(_repo).LoadAsync()).Username);
+        Assert.False((await new OnboardingStateStore(_repo).LoadAsync()).IsCompleted);
+        Assert.Equal("tikfinity", (await new TikFinitySettingsStore(_repo).LoadAsync()).ProviderId);
+        Assert.Equal("", (await new CreatorIdentityStore(_repo).LoadAsync()).Username);
+        var hud = await new ViewerHudSettingsStore(_repo).LoadAsync();
         Assert.Equal(new ViewerHudSettings().Width, hud.Width);
         Assert.Equal("Ctrl+Shift+A", hud.Hotkeys!["ApprovalQueue"]);
     }
@@ -120,14 +105,13 @@ public sealed class SettingsStoreTests : IDisposable
     [Fact]
     public async Task LoadingMigratesOldTikFinityAndHudSettingsOnce()
     {
-        var repository = await StartAsync();
-        await repository.SetSettingAsync("tikfinity.settings", """{"TrackJoins":false,"JoinTrackingPolicyVersion":0}""");
-        await repository.SetSettingAsync("viewer.hud.settings", """{"Hotkeys":{"Accept":"ctrl+shift+a"},"Width":99999,"NewViewerComment":false,"ReturningViewerComment":false}""");
-        var tikfinity = await new TikFinitySettingsStore(repository).LoadAsync();
+        await _repo.SetSettingAsync("tikfinity.settings", """{"TrackJoins":false,"JoinTrackingPolicyVersion":0}""");
+        await _repo.SetSettingAsync("viewer.hud.settings", """{"Hotkeys":{"Accept":"ctrl+shift+a"},"Width":99999,"NewViewerComment":false,"ReturningViewerComment":false}""");
+        var tikfinity = await new TikFinitySettingsStore(_repo).LoadAsync();
         Assert.True(tikfinity.TrackJoins);
-        Assert.Contains("\"JoinTrackingPolicyVersion\":1", await repository.GetSettingAsync("tikfinity.settings"));
+        Assert.Contains("\"JoinTrackingPolicyVersion\":1", await _repo.GetSettingAsync("tikfinity.settings"));
 
-        var hud = await new ViewerHudSettingsStore(repository).LoadAsync();
+        var hud = await new ViewerHudSettingsStore(_repo).LoadAsync();
         Assert.Equal("Ctrl+Alt+A", hud.Hotkeys!["Accept"]);
         Assert.Equal("Ctrl+Shift+A", hud.Hotkeys["ApprovalQueue"]);
         Assert.True(hud.NewViewerComment);
@@ -138,10 +122,9 @@ public sealed class SettingsStoreTests : IDisposable
     [Fact]
     public async Task MemoryIntelligenceIgnoresStoredValuesAndKeepsTheBuiltInPolicy()
     {
-        var repository = await StartAsync();
-        await new MemoryIntelligenceSettingsStore(repository).SaveAsync(new MemoryIntelligenceSettings { LocalOnlyMode = false, AllowedCategories = [] });
-        Assert.Equal(JsonSerializer.Serialize(new MemoryIntelligenceSettings()), await repository.GetSettingAsync("memory.intelligence.settings"));
-        await repository.SetSettingAsync("memory.intelligence.settings", """{"LocalOnlyMode":false}""");
+        await new MemoryIntelligenceSettingsStore(_repo).SaveAsync(new MemoryIntelligenceSettings { LocalOnlyMode = false, AllowedCategories = [] });
+        Assert.Equal(JsonSerializer.Serialize(new MemoryIntelligenceSettings()), await _repo.GetSettingAsync("memory.intelligence.settings"));
+        await _repo.SetSettingAsync("memory.intelligence.settings", """{"LocalOnlyMode":false}""");
         var loaded = await new MemoryIntelligenceSettingsStore(await StartAsync()).LoadAsync();
         Assert.True(loaded.LocalOnlyMode);
         Assert.True(loaded.IsAllowed(MemoryCategory.Other));
@@ -150,8 +133,7 @@ public sealed class SettingsStoreTests : IDisposable
     [Fact]
     public async Task ProfileSourceUrlLivesInTheSecretStoreAndIsDeletedWithItsSource()
     {
-        var repository = await StartAsync();
-        var store = new TikFinityProfileStore(repository, _secrets);
+        var store = new TikFinityProfileStore(_repo, _secrets);
         var profiles = await store.LoadAsync();
         var main = Assert.Single(profiles.Profiles);
         Assert.Equal("Main TikTok", main.Name);
@@ -161,7 +143,7 @@ public sealed class SettingsStoreTests : IDisposable
         await store.SaveAsync(profiles);
 
         Assert.Equal(main.PersonalSourceUrl, _secrets.Values[$"tikfinity.source.{main.Id:N}"]);
-        Assert.DoesNotContain("widget", await repository.GetSettingAsync("tikfinity.connection.profiles"));
+        Assert.DoesNotContain("widget", await _repo.GetSettingAsync("tikfinity.connection.profiles"));
         store = new TikFinityProfileStore(await StartAsync(), _secrets);
         var active = await store.GetActiveAsync();
         Assert.Equal(main.PersonalSourceUrl, active!.PersonalSourceUrl);
@@ -176,7 +158,7 @@ public sealed class SettingsStoreTests : IDisposable
     [Fact]
     public async Task ProfileSaveRefusesDuplicateNamesOrSourcesBeforeWritingAnything()
     {
-        var store = new TikFinityProfileStore(await StartAsync(), _secrets);
+        var store = new TikFinityProfileStore(_repo, _secrets);
         var clash = new TikFinityProfileCollection { Profiles = [new() { Name = "Main", PersonalSourceUrl = "u1" }, new() { Name = " main ", PersonalSourceUrl = "u2" }] };
         Assert.Equal("Connection profile names must be unique.", (await Assert.ThrowsAsync<InvalidOperationException>(() => store.SaveAsync(clash))).Message);
         var sameSource = new TikFinityProfileCollection { Profiles = [new() { Name = "A", SourceCustomerId = "c", DockId = "d" }, new() { Name = "B", SourceCustomerId = "C", DockId = "D" }] };
@@ -187,23 +169,21 @@ public sealed class SettingsStoreTests : IDisposable
     [Fact]
     public async Task ProfilesWithoutCommunityJoinTheOnlyCommunity()
     {
-        var repository = await StartAsync();
-        await using (var db = Factory.CreateDbContext())
+        await using (var db = _factory.CreateDbContext())
         {
             db.CreatorAccounts.Add(new CreatorAccount { DisplayName = "Channel", Kind = CreatorAccountKind.ChannelCommunity });
             await db.SaveChangesAsync();
         }
-        var community = Assert.Single(await repository.GetCommunitiesAsync());
-        await new TikFinityProfileStore(repository, _secrets).LoadAsync();
-        var stored = JsonSerializer.Deserialize<TikFinityProfileCollection>((await repository.GetSettingAsync("tikfinity.connection.profiles"))!)!;
+        var community = Assert.Single(await _repo.GetCommunitiesAsync());
+        await new TikFinityProfileStore(_repo, _secrets).LoadAsync();
+        var stored = JsonSerializer.Deserialize<TikFinityProfileCollection>((await _repo.GetSettingAsync("tikfinity.connection.profiles"))!)!;
         Assert.Equal(community.Id, Assert.Single(stored.Profiles).CommunityId);
     }
 
     [Fact]
     public async Task CreatorFeaturesClampPreferencesAndCountTopicSessionsOnce()
     {
-        await StartAsync();
-        var store = new CreatorFeatureStore(Factory);
+        var store = new CreatorFeatureStore(_factory);
         var creator = Guid.NewGuid();
         await store.SavePreferencesAsync(new CreatorFeaturePreferences { CreatorAccountId = creator, DeadAirSeconds = 5, CueDurationSeconds = 900, HandsFreeHotkey = " " });
         var preferences = await store.LoadPreferencesAsync(creator);
