@@ -11,14 +11,14 @@ public sealed class BetterTokStandIn : IStandIn
 
     public async Task RunAsync(string[] args, CancellationToken cancellationToken)
     {
-        var url = TikFinityStandIn.Option(args, "--url");
+        var url = StandInHost.Option(args, "--url");
         if (url is null)
         {
             Console.WriteLine("Copy the link from WelriTia (Settings → Connection → BetterTok) and pass it with --url.");
             return;
         }
         using var http = new HttpClient();
-        var file = TikFinityStandIn.Option(args, "--file");
+        var file = StandInHost.Option(args, "--file");
         using var reader = file is null ? Console.In : new StreamReader(file);
         Console.WriteLine($"Posting chat lines to {url.Split('?')[0]}; Ctrl+C stops.");
         try

@@ -141,18 +141,11 @@ public sealed class EulerStandIn : IStandIn
 
     public async Task RunAsync(string[] args, CancellationToken cancellationToken)
     {
-        var index = Array.IndexOf(args, "--port");
-        var port = index >= 0 && index + 1 < args.Length ? int.Parse(args[index + 1]) : 5390;
-        await using var app = Build(port);
+        await using var app = Build(StandInHost.Port(args, 5390));
         await app.StartAsync(cancellationToken);
         var address = app.Urls.First();
         Console.WriteLine($"Euler stand-in: grant {address}/grant, WebSocket {address.Replace("http", "ws")}/ws");
         Console.WriteLine("Type: chat <user> <text> | gift <user> <gift> [count] | follow <user> | end | notlive | live | drop");
-        try
-        {
-            while (await Console.In.ReadLineAsync(cancellationToken) is { } line) await HandleLineAsync(line);
-        }
-        catch (OperationCanceledException) { }
-        await app.StopAsync();
+        await StandInHost.ServeAsync(app, cancellationToken, HandleLineAsync);
     }
 }

@@ -37,12 +37,9 @@ public sealed class FeedbackStandIn : IStandIn
 
     public async Task RunAsync(string[] args, CancellationToken cancellationToken)
     {
-        var index = Array.IndexOf(args, "--port");
-        var port = index >= 0 && index + 1 < args.Length ? int.Parse(args[index + 1]) : 5393;
-        await using var app = Build(port);
+        await using var app = Build(StandInHost.Port(args, 5393));
         await app.StartAsync(cancellationToken);
         Console.WriteLine($"Feedback stand-in: {app.Urls.First()}/api/feedback (logs each post)");
-        try { await Task.Delay(Timeout.Infinite, cancellationToken); } catch (OperationCanceledException) { }
-        await app.StopAsync();
+        await StandInHost.ServeAsync(app, cancellationToken);
     }
 }

@@ -24,12 +24,9 @@ public sealed class LicenseServerStandIn : IStandIn
 
     public async Task RunAsync(string[] args, CancellationToken cancellationToken)
     {
-        var index = Array.IndexOf(args, "--port");
-        var port = index >= 0 && index + 1 < args.Length ? int.Parse(args[index + 1]) : 5381;
-        await using var app = Build(port);
+        await using var app = Build(StandInHost.Port(args, 5381));
         await app.StartAsync(cancellationToken);
         Console.WriteLine($"Licence stand-in: {app.Urls.First()}/api/license/activate (refuses every key)");
-        try { await Task.Delay(Timeout.Infinite, cancellationToken); } catch (OperationCanceledException) { }
-        await app.StopAsync();
+        await StandInHost.ServeAsync(app, cancellationToken);
     }
 }

@@ -22,8 +22,7 @@ public sealed class StreamerBotStandIn : IStandIn
 
     public async Task RunAsync(string[] args, CancellationToken cancellationToken)
     {
-        var at = Array.IndexOf(args, "--port");
-        var port = at >= 0 && at + 1 < args.Length ? int.Parse(args[at + 1]) : 7474;
+        var port = StandInHost.Port(args, 7474);
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
         builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port));
@@ -40,7 +39,6 @@ public sealed class StreamerBotStandIn : IStandIn
         var bound = new Uri(app.Urls.Single()).Port;
         Console.WriteLine($"Streamer.bot stand-in on http://127.0.0.1:{bound}/DoAction");
         Started.TrySetResult(bound);
-        try { await Task.Delay(Timeout.Infinite, cancellationToken); } catch (OperationCanceledException) { }
-        await app.StopAsync(CancellationToken.None);
+        await StandInHost.ServeAsync(app, cancellationToken);
     }
 }

@@ -8,7 +8,6 @@ using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 namespace Beacon.Stubs;
@@ -39,10 +38,9 @@ public sealed class SyncRelayStandIn : IStandIn
 
     public async Task RunAsync(string[] args, CancellationToken cancellationToken)
     {
-        var port = args is ["--port", var value, ..] ? int.Parse(value) : 5380;
-        await using var app = await StartAsync(port, cancellationToken);
+        await using var app = await StartAsync(StandInHost.Port(args, 5380), cancellationToken);
         Console.WriteLine($"sync relay on {app.Urls.First()}/");
-        await app.WaitForShutdownAsync(cancellationToken);
+        await StandInHost.ServeAsync(app, cancellationToken);
     }
 
     /// <summary>Serves the relay on 127.0.0.1 (port 0 picks a free one; read it from Urls).</summary>

@@ -23,13 +23,12 @@ public sealed class TikFinityStandIn : IStandIn, IAsyncDisposable
 
     public async Task RunAsync(string[] args, CancellationToken cancellationToken)
     {
-        var port = int.TryParse(Option(args, "--port"), out var p) ? p : 21213;
-        var endpoint = await StartAsync(port, cancellationToken);
+        var endpoint = await StartAsync(StandInHost.Port(args, 21213), cancellationToken);
         // The web host takes SIGTERM and Ctrl+C for itself, so its stopping ends the run too.
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _app!.Lifetime.ApplicationStopping);
         cancellationToken = stop.Token;
         Console.WriteLine($"TikFinity stand-in on {endpoint}. Type lines (a plain line is a chat from 'viewer'); Ctrl+C stops.");
-        var file = Option(args, "--file");
+        var file = StandInHost.Option(args, "--file");
         using var reader = file is null ? Console.In : new StreamReader(file);
         try
         {
@@ -128,12 +127,6 @@ public sealed class TikFinityStandIn : IStandIn, IAsyncDisposable
         }
         var name = command switch { "join" => "member", _ => command };
         return JsonSerializer.Serialize(new { @event = name, data });
-    }
-
-    internal static string? Option(string[] args, string name)
-    {
-        var index = Array.IndexOf(args, name);
-        return index >= 0 && index + 1 < args.Length ? args[index + 1] : null;
     }
 
     public async ValueTask DisposeAsync()

@@ -201,18 +201,11 @@ public sealed class TwitchStandIn : IStandIn
 
     public async Task RunAsync(string[] args, CancellationToken cancellationToken)
     {
-        var index = Array.IndexOf(args, "--port");
-        var port = index >= 0 && index + 1 < args.Length ? int.Parse(args[index + 1]) : 5391;
-        await using var app = Build(port);
+        await using var app = Build(StandInHost.Port(args, 5391));
         await app.StartAsync(cancellationToken);
         var address = app.Urls.First();
         Console.WriteLine($"Twitch stand-in: validate {address}/oauth2/validate, Helix {address}/helix/, EventSub {address.Replace("http", "ws")}/ws");
         Console.WriteLine($"Store the access token {Token}; type: chat <user> <text> | follow <user> | online | offline | repeat | reconnect | revoke [type] | close <code>");
-        try
-        {
-            while (await Console.In.ReadLineAsync(cancellationToken) is { } line) await HandleLineAsync(line);
-        }
-        catch (OperationCanceledException) { }
-        await app.StopAsync();
+        await StandInHost.ServeAsync(app, cancellationToken, HandleLineAsync);
     }
 }

@@ -44,16 +44,14 @@ public sealed class UpdateFeedStandIn : IStandIn
 
     public async Task RunAsync(string[] args, CancellationToken cancellationToken)
     {
-        string? Option(string name) => Array.IndexOf(args, name) is var index and >= 0 && index + 1 < args.Length ? args[index + 1] : null;
-        if (Option("--folder") is not { } folder || !Directory.Exists(folder))
+        if (StandInHost.Option(args, "--folder") is not { } folder || !Directory.Exists(folder))
         {
             Console.WriteLine("Give the folder that holds the installer: update-feed --folder DIR");
             return;
         }
-        await using var app = Build(Option("--port") is { } port ? int.Parse(port) : 5392, folder, Option("--version") ?? "99.0.0");
+        await using var app = Build(StandInHost.Port(args, 5392), folder, StandInHost.Option(args, "--version") ?? "99.0.0");
         await app.StartAsync(cancellationToken);
         Console.WriteLine($"Update feed stand-in: {app.Urls.First()}/manifest (installer: the newest file in {Path.GetFullPath(folder)})");
-        try { await Task.Delay(Timeout.Infinite, cancellationToken); } catch (OperationCanceledException) { }
-        await app.StopAsync();
+        await StandInHost.ServeAsync(app, cancellationToken);
     }
 }
