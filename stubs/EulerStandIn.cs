@@ -11,9 +11,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace Beacon.Stubs;
 
@@ -36,10 +34,7 @@ public sealed class EulerStandIn : IStandIn
 
     public WebApplication Build(int port)
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        var app = builder.Build();
+        var app = StandInHost.Create(port);
         app.UseWebSockets();
         app.MapPost("/grant", () => _grantStatus == 200 ? Results.Json(new { credential = Credential }) : Results.StatusCode(_grantStatus));
         app.Map("/ws", async context =>

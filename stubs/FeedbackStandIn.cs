@@ -3,9 +3,7 @@
 // whether a token came.
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace Beacon.Stubs;
 
@@ -16,10 +14,7 @@ public sealed class FeedbackStandIn : IStandIn
 
     public WebApplication Build(int port)
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        var app = builder.Build();
+        var app = StandInHost.Create(port);
         app.MapPost("/api/feedback", async (HttpContext context) =>
         {
             JsonObject? body;

@@ -1,9 +1,7 @@
 // Stands in for the Veldetia licence server (POST /api/license/activate). It knows no key: every
 // activation is refused as the server refuses an unknown key, 404 {"code":"invalid_license"}.
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace Beacon.Stubs;
 
@@ -14,10 +12,7 @@ public sealed class LicenseServerStandIn : IStandIn
 
     public WebApplication Build(int port)
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        var app = builder.Build();
+        var app = StandInHost.Create(port);
         app.MapPost("/api/license/activate", () => Results.Json(new { code = "invalid_license" }, statusCode: StatusCodes.Status404NotFound));
         return app;
     }

@@ -2,12 +2,9 @@
 // and logs the action it was asked to run. Serves on 127.0.0.1; the port comes from --port (7474 by
 // default, Streamer.bot's own). The app's default endpoint is that port.
 using System.Collections.Concurrent;
-using System.Net;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace Beacon.Stubs;
 
@@ -23,10 +20,7 @@ public sealed class StreamerBotStandIn : IStandIn
     public async Task RunAsync(string[] args, CancellationToken cancellationToken)
     {
         var port = StandInHost.Port(args, 7474);
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port));
-        await using var app = builder.Build();
+        await using var app = StandInHost.Create(port);
         app.MapPost("/DoAction", async (HttpContext ctx) =>
         {
             if (await JsonNode.ParseAsync(ctx.Request.Body, cancellationToken: ctx.RequestAborted) is not JsonObject body

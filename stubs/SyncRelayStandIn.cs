@@ -2,13 +2,10 @@
 // pair-code hashes and the sealed envelopes it is sent, and pages envelopes out by cursor; it
 // never opens them. Start: dotnet run --project stubs -- sync-relay [--port 5380], then set the
 // app's sync.relay.url setting to http://127.0.0.1:5380/
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace Beacon.Stubs;
 
@@ -46,10 +43,7 @@ public sealed class SyncRelayStandIn : IStandIn
     /// <summary>Serves the relay on 127.0.0.1 (port 0 picks a free one; read it from Urls).</summary>
     public async Task<WebApplication> StartAsync(int port, CancellationToken cancellationToken = default)
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, port));
-        builder.Logging.ClearProviders();
-        var app = builder.Build();
+        var app = StandInHost.Create(port);
         app.MapPost("/", (Request request) => { lock (_groups) return Handle(request); });
         await app.StartAsync(cancellationToken);
         return app;

@@ -5,9 +5,7 @@ using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace Beacon.Stubs;
 
@@ -51,10 +49,7 @@ public sealed class TikFinityStandIn : IStandIn, IAsyncDisposable
     /// <summary>Starts listening on 127.0.0.1 (port 0 picks a free one) and returns the ws:// address.</summary>
     public async Task<Uri> StartAsync(int port, CancellationToken cancellationToken = default)
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        builder.Logging.ClearProviders();
-        _app = builder.Build();
+        _app = StandInHost.Create(port);
         _app.UseWebSockets();
         _app.Run(async context =>
         {

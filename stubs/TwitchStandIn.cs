@@ -10,9 +10,7 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace Beacon.Stubs;
 
@@ -35,10 +33,7 @@ public sealed class TwitchStandIn : IStandIn
 
     public WebApplication Build(int port)
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        var app = builder.Build();
+        var app = StandInHost.Create(port);
         app.UseWebSockets();
         app.MapGet("/oauth2/validate", (HttpRequest request) => request.Headers.Authorization == "OAuth " + Token
             ? Results.Json(new { client_id = "standin-client", login = Login, scopes = new[] { "user:read:chat", "moderator:read:followers", "channel:read:subscriptions" }, user_id = UserId, expires_in = 3600 })

@@ -4,9 +4,7 @@
 // on each request. It signs nothing.
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.Extensions.Logging;
 
 namespace Beacon.Stubs;
 
@@ -17,10 +15,7 @@ public sealed class UpdateFeedStandIn : IStandIn
 
     public WebApplication Build(int port, string folder, string version)
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.Logging.ClearProviders();
-        builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
-        var app = builder.Build();
+        var app = StandInHost.Create(port);
         app.MapGet("/manifest", (HttpRequest request) =>
         {
             var installer = new DirectoryInfo(folder).EnumerateFiles().OrderByDescending(file => file.LastWriteTimeUtc).FirstOrDefault();
