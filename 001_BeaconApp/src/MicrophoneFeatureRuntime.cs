@@ -67,8 +67,10 @@ public sealed class MicrophoneFeatureRuntime : IMicrophoneFeatureRuntime, IDispo
         if (_creatorId == Guid.Empty) return;
         _preferences = await _store.LoadPreferencesAsync(_creatorId);
         if (!_liveRoom.IsSessionActive) return;
+        // StopCapture clears _sessionId, so the LIVE's session is kept across the restart.
+        var sessionId = _sessionId;
         StopCapture();
-        await StartAsync(_sessionId);
+        await StartAsync(sessionId);
     }
 
     private void LiveChanged(bool active, Guid sessionId)

@@ -116,7 +116,7 @@ public partial class ViewerHudWindow : Window
         await _viewModel.ReloadSettingsAsync();
         _settings = await _settingsStore.LoadAsync();
         ApplySettings(reposition: false);
-        // Taskbar-only mode also hides an already visible floating HUD.
+        // OBS Dock mode also hides an already visible floating HUD.
         if (!_settings.IsEnabled || !FloatingEnabled)
             HideWithoutActivation();
     }
@@ -163,7 +163,7 @@ public partial class ViewerHudWindow : Window
         _settings = settings;
         // Window state is only touched after initialization; before that, the reset values are
         // applied on the next InitializeAsync.
-        if (_initialized) { ApplySettings(reposition: true); HideWithoutActivation(); }
+        if (_initialized) { await _viewModel.ReloadSettingsAsync(); ApplySettings(reposition: true); HideWithoutActivation(); }
         LastDiagnostics = CaptureDiagnostics(false, "Reset complete");
     }
 
@@ -388,11 +388,11 @@ public partial class ViewerHudWindow : Window
         if (theme is null) dictionaries.Insert(0, next); else dictionaries[dictionaries.IndexOf(theme)] = next;
     }
 
-    private bool FloatingEnabled => _settings.DisplayMode != HudDisplayMode.TaskbarOnly;
+    private bool FloatingEnabled => _settings.DisplayMode != HudDisplayMode.ObsDock;
 
     private void ShowWithoutActivation(bool explicitRequest = false)
     {
-        // Automatic shows respect taskbar-only mode; explicit requests always show.
+        // Automatic shows respect OBS Dock mode; explicit requests always show.
         if (!explicitRequest && !FloatingEnabled) return;
         EnsureReachable();
         if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
@@ -604,7 +604,7 @@ public partial class ViewerHudWindow : Window
         {
             case ViewerHudHotkeyPolicy.Show:
                 // The show hotkey toggles, and its show path is explicit so it works even in
-                // taskbar-only mode.
+                // OBS Dock mode.
                 if (IsVisible) HideWithoutActivation();
                 else ShowWithoutActivation(explicitRequest: true);
                 break;

@@ -1,10 +1,9 @@
 namespace Beacon.Core;
 
-/// <summary>Where the viewer HUD shows: its floating window, the OBS dock, both, or only from the taskbar.</summary>
+/// <summary>Where the viewer HUD shows: its floating window, the OBS dock (the floating window only when asked for), or both.</summary>
 public enum HudDisplayMode
 {
     FloatingWindow,
     ObsDock,
-    Both,
-    TaskbarOnly
+    Both
 }

@@ -20,7 +20,7 @@ public sealed class ViewerHudSettings
     public bool IsLocked { get; set; }
     public bool IsClickThrough { get; set; }
     public bool StartMinimized { get; set; }
-    public bool LaunchOnSessionStart { get; set; }
+    public bool LaunchOnSessionStart { get; set; } = true;
     public bool CaptureExclusionEnabled { get; set; }
     public bool ShowBorder { get; set; } = true;
     public bool ShowShadow { get; set; } = true;
@@ -30,10 +30,10 @@ public sealed class ViewerHudSettings
     public bool NewViewerComment { get; set; } = true;
     public bool ReturningViewerComment { get; set; } = true;
     public bool EveryNewCommenter { get; set; }
-    public bool FirstCommentOfSession { get; set; }
+    public bool FirstCommentOfSession { get; set; } = true;
     public bool ViewerJoin { get; set; }
-    public bool JoinWithSavedContext { get; set; }
-    public bool JoinWithUnresolvedReminder { get; set; }
+    public bool JoinWithSavedContext { get; set; } = true;
+    public bool JoinWithUnresolvedReminder { get; set; } = true;
     public List<string>? VisibleFactOrder { get; set; } = [];
     public Dictionary<string, string>? Placements { get; set; } = [];
     public Dictionary<string, string>? Hotkeys { get; set; } = new() { ["ShowHide"] = "Ctrl+Shift+H", ["Lock"] = "Ctrl+Shift+L", ["Pin"] = "Ctrl+Shift+P" };

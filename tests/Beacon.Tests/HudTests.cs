@@ -100,7 +100,7 @@ public class HudControllerTests
         Assert.Null(controller.Handle(Chat(Viewer("Again"), first: false), settings));
         Assert.Null(controller.Handle(Chat(Viewer("Creator")) with { IsEligible = false }, settings));
         var join = new ViewerHudEventContext(Viewer("Joiner"), ChatEventType.JoinGalaxy, false, false, true, false, false, Now, null, false, true);
-        Assert.Null(controller.Handle(join, settings));
+        Assert.Null(controller.Handle(join, new ViewerHudSettings { JoinWithSavedContext = false }));
         Assert.NotNull(controller.Handle(join, new ViewerHudSettings { JoinWithSavedContext = true }));
 
         settings.EveryNewCommenter = true;

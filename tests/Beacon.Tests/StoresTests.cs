@@ -106,7 +106,7 @@ public sealed class SettingsStoreTests : RepositoryFixture
     public async Task LoadingMigratesOldTikFinityAndHudSettingsOnce()
     {
         await _repo.SetSettingAsync("tikfinity.settings", """{"TrackJoins":false,"JoinTrackingPolicyVersion":0}""");
-        await _repo.SetSettingAsync("viewer.hud.settings", """{"Hotkeys":{"Accept":"ctrl+shift+a"},"Width":99999,"NewViewerComment":false,"ReturningViewerComment":false}""");
+        await _repo.SetSettingAsync("viewer.hud.settings", """{"Hotkeys":{"Accept":"ctrl+shift+a"},"Width":99999,"NewViewerComment":false,"ReturningViewerComment":false,"FirstCommentOfSession":false,"JoinWithSavedContext":false,"JoinWithUnresolvedReminder":false}""");
         var tikfinity = await new TikFinitySettingsStore(_repo).LoadAsync();
         Assert.True(tikfinity.TrackJoins);
         Assert.Contains("\"JoinTrackingPolicyVersion\":1", await _repo.GetSettingAsync("tikfinity.settings"));
