@@ -20,6 +20,7 @@ public sealed partial class CommunityTimelineViewModel : ObservableObject
     private CommunityHistory _history;
     private Guid _creatorId;
     private bool _loading;
+    private int _buildVersion;
 
     public CommunityTimelineViewModel(
         ICreatorFeatureStore store,
@@ -111,6 +112,7 @@ public sealed partial class CommunityTimelineViewModel : ObservableObject
     private async Task BuildSelectedAsync()
     {
         var selected = SelectedSession;
+        var version = ++_buildVersion;
         Events.Clear();
         // Before LoadAsync resolves a creator the id is empty, so nothing is fetched and Events
         // stays cleared.
@@ -126,9 +128,9 @@ public sealed partial class CommunityTimelineViewModel : ObservableObject
             _history.LiveTypes,
             memories,
             goals));
-        // The selection may have changed during the awaits; a stale build is dropped so Events
-        // only ever shows the current session.
-        if (SelectedSession?.SessionId != selected.SessionId) return;
+        // The selection may have changed or a newer build may have started during the awaits; a
+        // stale build is dropped so Events only ever shows the latest build of the current session.
+        if (version != _buildVersion || SelectedSession?.SessionId != selected.SessionId) return;
         foreach (var item in session.Events) Events.Add(item);
     }
 }
