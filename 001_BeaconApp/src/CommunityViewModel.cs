@@ -74,6 +74,7 @@ public sealed partial class CommunityViewModel : ObservableObject
     public bool IsWrappedTab => Tab == "Wrapped";
 
     private LiveRecap[] _allRecaps = Array.Empty<LiveRecap>();
+    private bool _hidesCreatorAccounts;
 
     [RelayCommand]
     private async Task SelectRangeAsync(CommunityRange range)
@@ -114,12 +115,15 @@ public sealed partial class CommunityViewModel : ObservableObject
         if (recap is null) return;
         try
         {
-            // With a history source, only the chosen session is reloaded, and the details view
+            // With a history source, only the chosen session is reloaded (or, when the creator's
+            // own accounts are hidden, taken from the filtered recaps), and the details view
             // gets that one recap. Otherwise it gets every loaded recap and opens at the chosen
             // one.
             if (_repository is ICommunityHistorySource source)
             {
-                var selected = await source.LoadSessionAsync((await _creatorContext.GetViewerDataCreatorAsync()).Id, recap.Recap.SessionId);
+                var selected = _hidesCreatorAccounts
+                    ? _allRecaps.FirstOrDefault(x => x.SessionId == recap.Recap.SessionId)
+                    : await source.LoadSessionAsync((await _creatorContext.GetViewerDataCreatorAsync()).Id, recap.Recap.SessionId);
                 // If the session no longer exists, nothing happens and the overview stays in
                 // place.
                 if (selected is null) return;
@@ -145,6 +149,7 @@ public sealed partial class CommunityViewModel : ObservableObject
         Status = string.Empty;
         try
         {
+            _hidesCreatorAccounts = false;
             var creator = await _creatorContext.GetViewerDataCreatorAsync(cancellationToken);
             var source = _repository as ICommunityHistorySource;
             var history = source is not null ? await source.LoadAsync(creator.Id, cancellationToken) : null;
@@ -162,6 +167,7 @@ public sealed partial class CommunityViewModel : ObservableObject
                     // Goals, timeline and features below are handed this filtered history, so all
                     // of them leave out the same people.
                     history = CommunityHistoryPrivacy.WithoutPeople(history, known);
+                    _hidesCreatorAccounts = true;
                 }
             }
             // Without a history source, the plain repository recaps are used with no limit on
