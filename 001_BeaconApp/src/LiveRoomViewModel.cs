@@ -792,7 +792,8 @@ public sealed partial class LiveRoomViewModel(
         _viewerContext.NotifyMemoryChanged(viewerId);
         var item = Events.FirstOrDefault(x => x.MemorySuggestionId == suggestionId);
         if (item is not null)
-            item.SuggestionStatus = status.StartsWith("Suggestion denied", StringComparison.Ordinal) ? "Denied" : "Accepted";
+            item.SuggestionStatus = status.Contains("accepted", StringComparison.Ordinal) ? "Accepted"
+                : status.StartsWith("Suggestion snoozed", StringComparison.Ordinal) ? "Snoozed" : "Denied";
     }
 
     private async Task<ReferencedViewerFocus> FindReferencedViewerAsync(ChatEvent chatEvent, ViewerProfile sender)
@@ -846,7 +847,7 @@ public sealed partial class LiveRoomViewModel(
             CurrentViewerUsername = string.IsNullOrWhiteSpace(viewer.Username) ? string.Empty : "@" + viewer.Username.TrimStart('@');
             CurrentViewerContext = $"{viewer.TotalSessionsSeen} sessions · {viewer.TotalCommentsObserved} comments · Last seen {viewer.LastSeenAt.ToLocalTime():MMM d, h:mm tt}";
             CardDecision = cardReason;
-            HasPendingSuggestion = false;
+            HasPendingSuggestion = IsSuggestionReviewVisible && suggestion is not null && suggestion.Id == preferredSuggestionId;
             PendingSuggestionSummary = suggestion?.ProposedSummary ?? string.Empty;
             EditedSuggestionSummary = string.Empty;
             SuggestionCategory = suggestion?.Category.ToString() ?? string.Empty;
@@ -1249,9 +1250,9 @@ public sealed partial class LiveRoomViewModel(
             var shouldPrompt = result.Suggestion?.ShouldPromptCreator == true;
             Dispatch(() =>
             {
-                // Runs as a second dispatch after the feed update, so setting SelectedEvent above,
-                // which reloads viewer focus and clears HasPendingSuggestion, can run before the
-                // prompt flag is set here.
+                // Runs as a second dispatch after the feed update. Setting SelectedEvent above
+                // reloads viewer focus, whose dispatch may come after this one; it keeps
+                // HasPendingSuggestion for the suggestion prompted here.
                 IsSuggestionReviewVisible = shouldPrompt && overlaySettings.MemorySuggestionsInOverlayEnabled;
                 HasPendingSuggestion = IsSuggestionReviewVisible;
             });
