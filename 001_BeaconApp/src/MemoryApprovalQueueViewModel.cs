@@ -175,9 +175,9 @@ public sealed partial class MemoryApprovalQueueViewModel : ObservableObject
     {
         MemorySuggestion? target = Current;
         if (target is null) return;
-        // High-sensitivity suggestions need non-blank edit text before plain approval. The edit
+        // High-sensitivity suggestions cannot be approved plainly; they need an edit first. The edit
         // text itself is not saved here; only EditApprove saves it.
-        if (target.SensitivityLevel == SensitivityLevel.High && string.IsNullOrWhiteSpace(EditedSummary))
+        if (target.SensitivityLevel == SensitivityLevel.High)
         {
             Confirmation = "This memory needs an edit before approval.";
             return;
