@@ -1,5 +1,6 @@
 using Beacon.Core;
 using NAudio.CoreAudioApi;
+using NAudio.Dmo;
 using NAudio.Wave;
 using System;
 using System.IO;
@@ -226,7 +227,7 @@ public sealed class MicrophoneFeatureRuntime : IMicrophoneFeatureRuntime, IDispo
     {
         if (stream is null) return;
         // Only the written length of the underlying array is zeroed.
-        if (stream.TryGetBuffer(out var buffer)) CryptographicOperations.ZeroMemory(buffer.AsSpan(0, (int)stream.Length));
+        if (stream.TryGetBuffer(out var buffer)) CryptographicOperations.ZeroMemory(buffer.AsSpan());
         stream.Dispose();
     }
     // WASAPI capture may deliver non-float formats (PCM16, extensible); the
@@ -235,7 +236,7 @@ public sealed class MicrophoneFeatureRuntime : IMicrophoneFeatureRuntime, IDispo
     {
         double peak = 0;
         // Formats other than 32-bit float or 16-bit return 0 and never register speech.
-        if (format.Encoding == WaveFormatEncoding.IeeeFloat && format.BitsPerSample == 32)
+        if ((format.Encoding == WaveFormatEncoding.IeeeFloat || (format is WaveFormatExtensible ext && ext.SubFormat == AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT)) && format.BitsPerSample == 32)
             for (var i = 0; i + 3 < bytes.Length; i += 4) peak = Math.Max(peak, Math.Abs(BitConverter.ToSingle(bytes.Slice(i, 4))));
         else if (format.BitsPerSample == 16)
             for (var i = 0; i + 1 < bytes.Length; i += 2) peak = Math.Max(peak, Math.Abs((int)BitConverter.ToInt16(bytes.Slice(i, 2))) / 32768d);
