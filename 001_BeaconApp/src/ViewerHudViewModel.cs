@@ -536,7 +536,8 @@ public sealed partial class ViewerHudViewModel : ObservableObject
     }
 
     private void RefreshFollowingState() { OnPropertyChanged(nameof(FollowingLabel)); OnPropertyChanged(nameof(IsBrowsingManually)); }
-    private void ApplyNavigation(ViewerHudPresentation? p) { if (p is not null) _ = LoadAndApplyAsync(p); }
+    private void ApplyNavigation(ViewerHudPresentation? p) { if (p is not null) _ = NavigateToAsync(p); }
+    private async Task NavigateToAsync(ViewerHudPresentation p) { await LoadAndApplyAsync(p); await LoadSuggestionAsync(p.ViewerId); }
     /// <summary>
     /// Navigating by history is not a chat event, so the source identity is cleared before the
     /// viewer is applied.
