@@ -165,17 +165,53 @@ public sealed class AnimatedBackgroundHost : Grid, IDisposable
                 var frames = new List<BitmapSource>(decoder.Frames.Count);
                 var delays = new List<int>(decoder.Frames.Count);
                 long pixels = 0;
+                // Later frames may cover only part of the logical screen, so each one is drawn
+                // over the canvas left by the previous frame's disposal method.
+                int canvasWidth = ReadMetaInt(decoder.Metadata, "/logscrdesc/Width", 0);
+                int canvasHeight = ReadMetaInt(decoder.Metadata, "/logscrdesc/Height", 0);
+                if (canvasWidth < 1) canvasWidth = decoder.Frames[0].PixelWidth;
+                if (canvasHeight < 1) canvasHeight = decoder.Frames[0].PixelHeight;
+                if (canvasWidth > MaxEdge || canvasHeight > MaxHeight) return;
+                var full = new Rect(0, 0, canvasWidth, canvasHeight);
+                BitmapSource? background = null;
                 foreach (var frame in decoder.Frames)
                 {
                     if (frame.PixelWidth > MaxEdge || frame.PixelHeight > MaxHeight) return;
                     // Widened to long so a large width times height cannot overflow int.
-                    pixels += (long)frame.PixelWidth * frame.PixelHeight;
+                    pixels += (long)canvasWidth * canvasHeight;
                     if (pixels > MaxPixels) return;
                     // Frozen frames can be shared and rendered without being tied to decoder
                     // state.
                     frame.Freeze();
-                    frames.Add(frame);
+                    var area = new Rect(
+                        ReadMetaInt(frame.Metadata, "/imgdesc/Left", 0),
+                        ReadMetaInt(frame.Metadata, "/imgdesc/Top", 0),
+                        frame.PixelWidth,
+                        frame.PixelHeight);
+                    var under = background;
+                    var composed = RenderCanvas(canvasWidth, canvasHeight, dc =>
+                    {
+                        if (under != null) dc.DrawImage(under, full);
+                        dc.DrawImage(frame, area);
+                    });
+                    frames.Add(composed);
                     delays.Add(ReadDelayMs(frame));
+                    // Disposal 2 clears the frame's area, 3 restores the previous canvas.
+                    int disposal = ReadMetaInt(frame.Metadata, "/grctlext/Disposal", 0);
+                    if (disposal == 2)
+                    {
+                        background = RenderCanvas(canvasWidth, canvasHeight, dc =>
+                        {
+                            dc.PushClip(new CombinedGeometry(GeometryCombineMode.Exclude,
+                                new RectangleGeometry(full), new RectangleGeometry(area)));
+                            dc.DrawImage(composed, full);
+                            dc.Pop();
+                        });
+                    }
+                    else if (disposal != 3)
+                    {
+                        background = composed;
+                    }
                 }
                 _frames = frames.ToArray();
                 _delays = delays.ToArray();
@@ -231,6 +267,34 @@ public sealed class AnimatedBackgroundHost : Grid, IDisposable
         }
 
         return 100;
+    }
+
+    private static int ReadMetaInt(ImageMetadata metadata, string query, int fallback)
+    {
+        try
+        {
+            if (metadata is BitmapMetadata meta && meta.ContainsQuery(query))
+            {
+                var value = meta.GetQuery(query);
+                if (value is ushort or byte) return Convert.ToInt32(value);
+            }
+        }
+        catch
+        {
+            // ignore - fall through to default
+        }
+
+        return fallback;
+    }
+
+    private static BitmapSource RenderCanvas(int width, int height, Action<DrawingContext> draw)
+    {
+        var visual = new DrawingVisual();
+        using (var dc = visual.RenderOpen()) draw(dc);
+        var bitmap = new RenderTargetBitmap(width, height, 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(visual);
+        bitmap.Freeze();
+        return bitmap;
     }
 
     private void ApplyVisuals()
