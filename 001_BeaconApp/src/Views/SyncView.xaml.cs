@@ -22,7 +22,7 @@ public partial class SyncView : UserControl
             await vm.LoadAsync();
         }
         // Started only after the initial load completes, so polling begins from loaded state.
-        _timer.Start();
+        if (IsLoaded) _timer.Start();
     }
 
     /// <summary>
