@@ -5,6 +5,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Windows.Input;
 using NAudio.CoreAudioApi;
+using NAudio.Dmo;
 using NAudio.Wave;
 
 namespace Beacon.App;
@@ -202,7 +203,8 @@ public sealed class WindowsLocalSpeechService : ILocalSpeechService, IDisposable
         capture.StopRecording();
         // This waits for RecordingStopped so the last DataAvailable buffers have been written. The
         // wait is capped at 3 seconds and throws TimeoutException when it runs out.
-        await stopped.WaitAsync(TimeSpan.FromSeconds(3), ct);
+        try { await stopped.WaitAsync(TimeSpan.FromSeconds(3), ct); }
+        catch { CancelUtterance(); throw; }
         byte[] wav;
         lock (_gate)
         {
@@ -278,7 +280,7 @@ public sealed class WindowsLocalSpeechService : ILocalSpeechService, IDisposable
         {
             // Each step reads one 16-bit little-endian sample. A trailing odd byte is skipped.
             for (int i = 0; i + 1 < read; i += 2)
-                peak = Math.Max(peak, Math.Abs(BitConverter.ToInt16(buffer, i)) / 32768.0);
+                peak = Math.Max(peak, Math.Abs((int)BitConverter.ToInt16(buffer, i)) / 32768.0);
             inputPcm.Write(buffer, 0, read);
         }
         // Gain is applied only to audible but quiet input and is capped at 8. For example, a peak
@@ -343,10 +345,10 @@ public sealed class WindowsLocalSpeechService : ILocalSpeechService, IDisposable
     static double Peak(ReadOnlySpan<byte> bytes, WaveFormat format)
     {
         double peak = 0;
-        if (format.Encoding == WaveFormatEncoding.IeeeFloat && format.BitsPerSample == 32)
+        if ((format.Encoding == WaveFormatEncoding.IeeeFloat || (format is WaveFormatExtensible ext && ext.SubFormat == AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT)) && format.BitsPerSample == 32)
             for (int i = 0; i + 3 < bytes.Length; i += 4) peak = Math.Max(peak, Math.Abs(BitConverter.ToSingle(bytes.Slice(i, 4))));
         else if (format.BitsPerSample == 16)
-            for (int i = 0; i + 1 < bytes.Length; i += 2) peak = Math.Max(peak, Math.Abs(BitConverter.ToInt16(bytes.Slice(i, 2))) / 32768.0);
+            for (int i = 0; i + 1 < bytes.Length; i += 2) peak = Math.Max(peak, Math.Abs((int)BitConverter.ToInt16(bytes.Slice(i, 2))) / 32768.0);
         return peak;
     }
 }
