@@ -161,6 +161,7 @@ public partial class ViewerCardWindow : Window
             if (_summary.TakeSummary() is { } summary) await DisplaySummaryAsync(summary);
         }
         finally { _workerRunning = false; }
+        if (_queue.Count > 0) _ = RunQueueAsync();
     }
     private async Task DisplayCoreAsync(OverlayRequest request, CancellationToken cancellationToken)
     {
@@ -190,11 +191,14 @@ public partial class ViewerCardWindow : Window
         var handle = new WindowInteropHelper(this).Handle;
         if (handle == IntPtr.Zero) return;
         var area = Screen.FromHandle(handle).WorkingArea;
+        var scale = VisualTreeHelper.GetDpi(this).DpiScaleX;
+        var areaLeft = HudCoordinateSpace.ToDip(area.Left, scale); var areaRight = HudCoordinateSpace.ToDip(area.Right, scale);
+        var areaTop = HudCoordinateSpace.ToDip(area.Top, scale); var areaBottom = HudCoordinateSpace.ToDip(area.Bottom, scale);
         // The window snaps to the nearest work-area edge, with a 16-pixel inset, on one axis only.
         // A tie goes to the first edge in left, right, top, bottom order. Left and Top are in DIPs
-        // while WorkingArea is in device pixels, so the two only agree at 100% scaling.
-        var distances = new[] { Math.Abs(Left - area.Left), Math.Abs(Left + ActualWidth - area.Right), Math.Abs(Top - area.Top), Math.Abs(Top + ActualHeight - area.Bottom) };
-        switch (Array.IndexOf(distances, distances.Min())) { case 0: Left = area.Left + 16; break; case 1: Left = area.Right - ActualWidth - 16; break; case 2: Top = area.Top + 16; break; default: Top = area.Bottom - ActualHeight - 16; break; }
+        // while WorkingArea is in device pixels, so the edges are converted to DIPs first.
+        var distances = new[] { Math.Abs(Left - areaLeft), Math.Abs(Left + ActualWidth - areaRight), Math.Abs(Top - areaTop), Math.Abs(Top + ActualHeight - areaBottom) };
+        switch (Array.IndexOf(distances, distances.Min())) { case 0: Left = areaLeft + 16; break; case 1: Left = areaRight - ActualWidth - 16; break; case 2: Top = areaTop + 16; break; default: Top = areaBottom - ActualHeight - 16; break; }
     }
     private void OnSourceInitialized(object? sender, EventArgs e)
     {
