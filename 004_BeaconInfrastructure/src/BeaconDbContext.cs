@@ -103,9 +103,9 @@ public sealed class BeaconDbContext : DbContext
         // Each suggestion can become at most one memory. SQLite treats nulls as distinct in unique
         // indexes, so any number of memories may have no source suggestion.
         modelBuilder.Entity<ViewerMemory>().HasIndex(x => x.SourceSuggestionId).IsUnique();
-        // The database default applies only when the column is omitted on insert; EF Core skips
-        // sending a bool that holds its CLR default of false, so a new memory saved with false is
-        // stored as true.
+        // The database default applies only when the column is omitted on insert; EF Core takes
+        // the default true as this bool's sentinel, so it omits only true and a new memory saved
+        // with false is stored as false.
         modelBuilder.Entity<ViewerMemory>().Property(x => x.SurfaceLive).HasDefaultValue(true);
         modelBuilder.Entity<ViewerMemory>().Property(x => x.CustomColor).HasMaxLength(9);
         // Tag uniqueness is checked on the normalized name, so two names that normalize alike
