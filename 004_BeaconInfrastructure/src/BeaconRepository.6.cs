@@ -165,10 +165,16 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
 
     private static async Task SaveAsync(BeaconDbContext db, CancellationToken cancellationToken)
     {
-        await db.SaveChangesAsync(cancellationToken);
-        // Clearing the tracker after every save keeps a long-lived shared context from serving
-        // stale entities or growing without bound across calls.
-        db.ChangeTracker.Clear();
+        try
+        {
+            await db.SaveChangesAsync(cancellationToken);
+        }
+        finally
+        {
+            // Clearing the tracker after every save, successful or not, keeps a long-lived shared
+            // context from serving stale entities or growing without bound across calls.
+            db.ChangeTracker.Clear();
+        }
     }
 
     private sealed class DbLease : IAsyncDisposable
