@@ -111,6 +111,7 @@ public sealed class BetterTokConnector : ILiveConnector, IChatConnector, IAsyncD
 public sealed class BetterTokChatSession : IChatSession, IAsyncDisposable
 {
     private readonly BetterTokReceiver receiver;
+    private readonly object _relayGate = new();
 
     public BetterTokChatSession(BetterTokReceiver receiver)
     {
@@ -124,7 +125,11 @@ public sealed class BetterTokChatSession : IChatSession, IAsyncDisposable
 
     public Task StartAsync(CancellationToken cancellationToken = default)
     {
-        receiver.EventReceived += Relay;
+        lock (_relayGate)
+        {
+            receiver.EventReceived -= Relay;
+            receiver.EventReceived += Relay;
+        }
         return receiver.StartAsync(cancellationToken);
     }
 
