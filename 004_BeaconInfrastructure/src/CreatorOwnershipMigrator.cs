@@ -100,6 +100,7 @@ public static class CreatorOwnershipMigrator
         // classification.
         if (community is null)
         {
+            if (apply) await db.SaveChangesAsync(cancellationToken);
             return new OwnershipPlan(workspace.Id, null, classifications, 0, 0, 0, 0, 0, 0, 0, 0, consolidations, warnings);
         }
 
@@ -218,7 +219,8 @@ public static class CreatorOwnershipMigrator
             x => { x.ViewerProfileId = canonical.Id; x.CreatorAccountId = owner; },
             apply, cancellationToken);
 
-        var existingTags = await db.ViewerTags.Where(x => x.ViewerProfileId == canonical.Id).Select(x => x.NormalizedName).ToListAsync(cancellationToken);
+        await db.ViewerTags.Where(x => x.ViewerProfileId == canonical.Id).LoadAsync(cancellationToken);
+        var existingTags = db.ViewerTags.Local.Where(x => x.ViewerProfileId == canonical.Id).Select(x => x.NormalizedName).ToList();
         var stagedTags = await db.ViewerTags.Where(x => x.ViewerProfileId == duplicate.Id).ToListAsync(cancellationToken);
         var tagMoved = 0;
         foreach (var tag in stagedTags)
@@ -232,10 +234,13 @@ public static class CreatorOwnershipMigrator
             if (apply) { tag.ViewerProfileId = canonical.Id; tag.CreatorAccountId = owner; }
         }
 
-        var existing = await db.ViewerSessionActivities
+        await db.ViewerSessionActivities
+            .Where(x => x.ViewerProfileId == canonical.Id)
+            .LoadAsync(cancellationToken);
+        var existing = db.ViewerSessionActivities.Local
             .Where(x => x.ViewerProfileId == canonical.Id)
             .Select(x => new { x.StreamSessionId, x.OccurredAt, x.EventType, x.Message })
-            .ToListAsync(cancellationToken);
+            .ToList();
         var staged = await db.ViewerSessionActivities.Where(x => x.ViewerProfileId == duplicate.Id).ToListAsync(cancellationToken);
         var activityMoved = 0;
         var activityKept = 0;
@@ -250,10 +255,13 @@ public static class CreatorOwnershipMigrator
             if (apply) { activity.ViewerProfileId = canonical.Id; activity.CreatorAccountId = owner; }
         }
 
-        var existingIdentities = await db.ViewerPlatformIdentities
+        await db.ViewerPlatformIdentities
+            .Where(x => x.ViewerProfileId == canonical.Id)
+            .LoadAsync(cancellationToken);
+        var existingIdentities = db.ViewerPlatformIdentities.Local
             .Where(x => x.ViewerProfileId == canonical.Id)
             .Select(x => new { x.Platform, x.StablePlatformViewerId })
-            .ToListAsync(cancellationToken);
+            .ToList();
         var accounts = await db.ViewerPlatformIdentities.Where(x => x.ViewerProfileId == duplicate.Id).ToListAsync(cancellationToken);
         // Reconcile runs in both modes so the dry-run report shows the same merged dates and
         // totals that apply would write.

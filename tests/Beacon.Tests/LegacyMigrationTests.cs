@@ -114,4 +114,28 @@ public sealed class LegacyMigrationTests : IDisposable
         Assert.Equal(community.Id, (await check.ViewerProfiles.SingleAsync(x => x.Id == stray.Id)).CreatorAccountId);
         Assert.Equal(CreatorAccountKind.Legacy, (await check.CreatorAccounts.SingleAsync(x => x.Id == legacy.Id)).Kind);
     }
+
+    [Fact]
+    public async Task OwnershipBackfillWithNoCommunitySavesTheReclassification()
+    {
+        var options = new DbContextOptionsBuilder<BeaconDbContext>().UseSqlite($"Data Source={Path.Combine(_dir, "beacon.db")};Pooling=False").Options;
+        CreatorAccount workspace = new() { DisplayName = "Me", Kind = CreatorAccountKind.Workspace },
+            legacy = new() { DisplayName = "Old", Kind = CreatorAccountKind.CompatibilityLocalCreator };
+        await using (var db = new BeaconDbContext(options))
+        {
+            await db.Database.EnsureCreatedAsync();
+            db.AddRange(workspace, legacy, new CreatorStoryItem { CreatorAccountId = workspace.Id, Title = "Story" });
+            await db.SaveChangesAsync();
+        }
+
+        await using (var db = new BeaconDbContext(options))
+        {
+            var repository = new BeaconRepository(db);
+            Assert.True((await repository.ApplyOwnershipBackfillAsync()).Applied);
+            Assert.False((await repository.ApplyOwnershipBackfillAsync()).Applied);
+        }
+
+        await using var check = new BeaconDbContext(options);
+        Assert.Equal(CreatorAccountKind.Legacy, (await check.CreatorAccounts.SingleAsync(x => x.Id == legacy.Id)).Kind);
+    }
 }
