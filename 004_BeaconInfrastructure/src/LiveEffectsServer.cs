@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using Beacon.Core;
@@ -14,6 +15,8 @@ public sealed class LiveEffectsServer : IAsyncDisposable, IDisposable
     private readonly LiveEffectEngine _engine;
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly ConcurrentDictionary<Guid, WebSocket> _clients = new();
+    // One send at a time per socket; WebSocket does not allow overlapping sends.
+    private static readonly ConditionalWeakTable<WebSocket, SemaphoreSlim> SendGates = new();
     private WebApplication? _app;
     private string? _token;
     private CancellationTokenSource? _tickCancellation;
@@ -219,12 +222,15 @@ public sealed class LiveEffectsServer : IAsyncDisposable, IDisposable
         PublishStatus("Running", _clients.Count == 0 ? "No clients" : "Delivered", current is null ? null : LiveEffectCatalog.Get(current.EffectId).Label);
     }
 
-    private static Task SendAsync(WebSocket socket, LiveEffectsSnapshot snapshot, CancellationToken cancellationToken)
+    private static async Task SendAsync(WebSocket socket, LiveEffectsSnapshot snapshot, CancellationToken cancellationToken)
     {
         // Web defaults produce camelCase names, which the page reads as active, instanceId,
         // effectId, startedAt, endsAt and payload.
         var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(snapshot, JsonOptions));
-        return socket.SendAsync(bytes, WebSocketMessageType.Text, true, cancellationToken);
+        var gate = SendGates.GetValue(socket, _ => new SemaphoreSlim(1, 1));
+        await gate.WaitAsync(cancellationToken);
+        try { await socket.SendAsync(bytes, WebSocketMessageType.Text, true, cancellationToken); }
+        finally { gate.Release(); }
     }
     private void PublishStatus(string server, string delivery, string? lastEffect = null)
         => StatusChanged?.Invoke(new LiveEffectsServerStatus(server, _clients.Count, delivery == "Connected" ? "Connected" : _clients.Count == 0 ? "Disconnected" : "Connected", lastEffect, delivery));
