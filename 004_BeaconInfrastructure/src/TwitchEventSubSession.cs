@@ -153,7 +153,7 @@ public sealed class TwitchEventSubSession : IAsyncDisposable
                     return;
                 }
             }
-            catch (OperationCanceledException) { return; }
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) { return; }
             catch (Exception ex)
             {
                 _log?.LogWarning(TwitchDiagnostics.SocketConnectFailed, ex, "The Twitch event socket could not be opened (attempt {Attempt}).", attempt + 1);

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Net.WebSockets;
 using System.Text;
 using Beacon.Core;
 using Beacon.Infrastructure;
@@ -132,7 +133,20 @@ public class TwitchConnectorTests
         }
     }
 
-    private static async Task<Setup> StartAsync(string? token, string? clientId = "standin-client")
+    /// <summary>The first socket's connect times out, as on a slow network; later sockets are real.</summary>
+    private sealed class FirstConnectTimesOut : ITwitchSocketFactory, ITwitchSocket
+    {
+        private int _created;
+        public ITwitchSocket Create() => _created++ == 0 ? this : new TwitchClientWebSocketFactory().Create();
+        public WebSocketState State => WebSocketState.None;
+        public int? CloseCode => null;
+        public Task ConnectAsync(Uri endpoint, CancellationToken cancellationToken) => Task.FromException(new TaskCanceledException("The connect timed out."));
+        public Task<TwitchReceiveResult> ReceiveAsync(Memory<byte> buffer, CancellationToken cancellationToken) => throw new InvalidOperationException();
+        public Task CloseAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+
+    private static async Task<Setup> StartAsync(string? token, string? clientId = "standin-client", ITwitchSocketFactory? sockets = null)
     {
         var standIn = new TwitchStandIn();
         var app = standIn.Build(0);
@@ -143,7 +157,7 @@ public class TwitchConnectorTests
         if (token is not null) await tokens.SaveAsync(new TwitchTokens(token, null, DateTimeOffset.UtcNow.AddHours(4), ["user:read:chat"], null, null));
         var http = new HttpClient();
         var authentication = new TwitchAuthenticationService(tokens, http, application);
-        var connector = new TwitchConnector(authentication, new TwitchClientWebSocketFactory(),
+        var connector = new TwitchConnector(authentication, sockets ?? new TwitchClientWebSocketFactory(),
             new HelixTwitchSubscriptionClient(http, tokens, application), application, NullLogger<TwitchConnector>.Instance);
         var events = new ConcurrentQueue<ChatEvent>();
         connector.EventReceived += events.Enqueue;
@@ -181,7 +195,8 @@ public class TwitchConnectorTests
     [Fact]
     public async Task ReconnectMessageMovesToTheNewAddressAndRevocationIsReported()
     {
-        await using var setup = await StartAsync(TwitchStandIn.Token);
+        // A connect that times out is retried like any failed open.
+        await using var setup = await StartAsync(TwitchStandIn.Token, sockets: new FirstConnectTimesOut());
         var standIn = setup.StandIn;
         await setup.Connector.ConnectAsync(Guid.NewGuid());
         await Eventually.Until(() => standIn.Subscriptions.Count == 5);
