@@ -317,7 +317,7 @@ public partial class App : Application
                 ? null
                 : SessionOwnershipPolicy.VerifiedTikFinityFromProfile(
                     activeConnectionProfile,
-                    fallbackProfileId: connectionProfile.ActiveProfileId,
+                    activeProfileId: connectionProfile.ActiveProfileId,
                     validateSelection: true));
         var backfill = await repository.ApplyOwnershipBackfillAsync(owner);
         await repository.ApplyStructuredMemoryBackfillAsync(
@@ -372,13 +372,13 @@ public partial class App : Application
 
         // The count combines ignored rows from the ownership backfill and from fallback repairs.
         // The warning is written only when at least one row was ignored.
-        var ownershipIgnoredReasons = repository.OwnershipIgnoredReasons.Count
+        var ignoredRows = repository.OwnershipIgnoredReasons.Count
             + repairs.IgnoredReasons.Count;
-        if (ownershipIgnoredReasons > 0)
+        if (ignoredRows > 0)
         {
             await _logger.WriteAsync(
                 "warning",
-                $"Ownership cleanup repaired {repairs.RepairedRows} legacy transcript text row(s) and ignored {ownershipIgnoredReasons} row(s): {string.Join(", ", repairs.IgnoredReasons)}, {string.Join(", ", repository.OwnershipIgnoredReasons)}");
+                $"Ownership cleanup repaired {repairs.RepairedRows} legacy transcript text row(s) and ignored {ignoredRows} row(s): {string.Join(", ", repairs.IgnoredReasons)}, {string.Join(", ", repository.OwnershipIgnoredReasons)}");
         }
 
         async System.Threading.Tasks.Task recordIgnoredReason()

@@ -74,8 +74,8 @@ public sealed partial class AskWelriTiaViewModel(IBeaconRepository repository, C
         IsSearching = true; HasSearched = false; HasStatus = false; HasResults = false; ResultSummary = string.Empty; Results.Clear(); Status = string.Empty;
         try
         {
-            var viewer = await creatorContext.GetViewerDataCreatorAsync();
-            var answer = await _queryService.QueryAsync(viewer.Id, question, liveOnly);
+            var creator = await creatorContext.GetViewerDataCreatorAsync();
+            var answer = await _queryService.QueryAsync(creator.Id, question, liveOnly);
             // A community answer takes precedence; memory matches are only used when Community is
             // null.
             if (answer.Community is { } community)

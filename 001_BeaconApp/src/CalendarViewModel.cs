@@ -181,9 +181,9 @@ public sealed partial class CalendarViewModel : ObservableObject
             _viewerContext.ViewerMemoryChanged += changedViewerId =>
             {
                 if (!IsOnScreen) return;
-                var view = System.Windows.Application.Current?.Dispatcher;
-                if (view is null || view.CheckAccess()) _ = RefreshAsync();
-                else view.BeginInvoke(() => RefreshAsync());
+                var dispatcher = System.Windows.Application.Current?.Dispatcher;
+                if (dispatcher is null || dispatcher.CheckAccess()) _ = RefreshAsync();
+                else dispatcher.BeginInvoke(() => RefreshAsync());
             };
         }
 

@@ -88,7 +88,7 @@ public sealed partial class LiveEffectsPrototypeViewModel : ObservableObject, IA
         if (saved is { Enabled: false }) { Status = "Enable this effect in My Effects before testing it."; return; }
         // Only a parsed count of exactly zero blocks the test; before any status event
         // OverlayClients is "0", so tests are refused until a client connects.
-        if (_serverStatusHasNoClients()) { Status = "Open your WelriTia overlay to preview this effect."; return; }
+        if (HasNoOverlayClients()) { Status = "Open your WelriTia overlay to preview this effect."; return; }
         var instance = _engine.Start(id, new(null, "prototype_test", null, null, null));
         PlaySound(instance.EffectId);
         Status = $"Testing {LiveEffectCatalog.Get(id).Label}.";
@@ -98,7 +98,7 @@ public sealed partial class LiveEffectsPrototypeViewModel : ObservableObject, IA
     /// A count that fails to parse is treated as having clients, so the test proceeds rather than
     /// being blocked.
     /// </summary>
-    private bool _serverStatusHasNoClients() => int.TryParse(OverlayClients, out var value) && value == 0;
+    private bool HasNoOverlayClients() => int.TryParse(OverlayClients, out var value) && value == 0;
 
     [RelayCommand] private async Task AddEffectAsync(LiveEffectId? effect)
     {

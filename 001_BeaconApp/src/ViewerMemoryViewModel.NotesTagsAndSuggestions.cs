@@ -321,11 +321,11 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         // are missing from the list, so a reload does not silently move the selection.
         if (isSearch == false && isGeneric && selectedId is { } keep)
         {
-            var clearAll = all.All(x => x.Id != keep);
-            if (clearAll)
+            var keptViewerMissing = all.All(x => x.Id != keep);
+            if (keptViewerMissing)
             {
-                var open = everyone.FirstOrDefault(x => x.Id == keep);
-                if (open is not null) filtered = [.. filtered, open];
+                var keptViewer = everyone.FirstOrDefault(x => x.Id == keep);
+                if (keptViewer is not null) filtered = [.. filtered, keptViewer];
             }
         }
 

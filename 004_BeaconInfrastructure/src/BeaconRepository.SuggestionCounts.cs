@@ -10,8 +10,8 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
 {
     public async Task<int> CountPendingSuggestionsAsync(Guid creatorId, CancellationToken cancellationToken = default)
     {
-        await using var db = await OpenAsync(cancellationToken);
-        var suggestions = await db.Db.MemorySuggestions
+        await using var lease = await OpenAsync(cancellationToken);
+        var suggestions = await lease.Db.MemorySuggestions
             .Where(x => x.CreatorAccountId == creatorId && (x.Status == SuggestionStatus.Pending || x.Status == SuggestionStatus.Snoozed))
             .Select(x => new { x.Status, x.SnoozedUntil })
             .AsNoTracking()
@@ -32,8 +32,8 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
     /// </summary>
     public async Task<IReadOnlyDictionary<Guid, int>> CountPendingSuggestionsByViewerAsync(Guid creatorId, CancellationToken cancellationToken = default)
     {
-        await using var db = await OpenAsync(cancellationToken);
-        var suggestions = await db.Db.MemorySuggestions
+        await using var lease = await OpenAsync(cancellationToken);
+        var suggestions = await lease.Db.MemorySuggestions
             .Where(x => x.CreatorAccountId == creatorId && (x.Status == SuggestionStatus.Pending || x.Status == SuggestionStatus.Snoozed))
             .Select(x => new { x.ViewerProfileId, x.Status, x.SnoozedUntil })
             .AsNoTracking()

@@ -144,7 +144,7 @@ public static class CommunityHistoryReader
             var bySession = attendance
                 .Where(x => people.ContainsKey(x.ViewerId))
                 .ToLookup(x => x.SessionId);
-            var bySessionBounds = attendance
+            var boundsByViewer = attendance
                 .Where(x => people.ContainsKey(x.ViewerId))
                 .GroupBy(x => x.ViewerId)
                 .ToDictionary(
@@ -246,7 +246,7 @@ public static class CommunityHistoryReader
                     // Bounds are sorted by LastJulian, so this picks the viewer's latest activity
                     // that ended strictly before this cluster began. Activity inside the cluster
                     // itself never counts as "previous".
-                    var priorBounds = bySessionBounds[group.ViewerId]
+                    var priorBounds = boundsByViewer[group.ViewerId]
                         .LastOrDefault(x => x.LastJulian < startedJulian);
                     var previous = priorBounds is null ? (DateTimeOffset?)null : FromJulian(priorBounds.LastJulian);
                     var displayNickname = ViewerDisplayText.WithoutSymbols(string.IsNullOrWhiteSpace(

@@ -318,7 +318,7 @@ public sealed class CommunitySyncService : IDisposable
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (HttpRequestException) { _failures++; _state = "Offline or service unavailable — local changes are safe"; }
         catch (OperationCanceledException) { _failures++; _state = "Offline — retrying later"; }
-        catch (SqliteException db) { _failures++; _state = $"Error — local merge is waiting (SQLite {db.SqliteErrorCode}/{db.SqliteExtendedErrorCode}). Local data is safe."; }
+        catch (SqliteException exception) { _failures++; _state = $"Error — local merge is waiting (SQLite {exception.SqliteErrorCode}/{exception.SqliteExtendedErrorCode}). Local data is safe."; }
         catch (Exception) { _failures++; _state = "Error — local data is safe. Check activation, pairing, or sync limits."; }
         finally
         {

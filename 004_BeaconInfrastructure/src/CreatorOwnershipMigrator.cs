@@ -45,11 +45,11 @@ public static class CreatorOwnershipMigrator
             return new OwnershipPlan(null, null, classifications, 0, 0, 0, 0, 0, 0, 0, 0, consolidations, warnings);
 
         var viewers = await db.ViewerProfiles.ToListAsync(cancellationToken);
-        var topics = await db.CreatorStoryItems.Select(x => x.CreatorAccountId).ToListAsync(cancellationToken);
+        var storyOwnerIds = await db.CreatorStoryItems.Select(x => x.CreatorAccountId).ToListAsync(cancellationToken);
 
         // The workspace is chosen by how many creator story items each account owns, while the
         // community is chosen by how many viewers it owns.
-        var workspace = CreatorOwnershipRules.ChooseWorkspace(accounts, id => topics.Count(x => x == id));
+        var workspace = CreatorOwnershipRules.ChooseWorkspace(accounts, id => storyOwnerIds.Count(x => x == id));
         var community = CreatorOwnershipRules.ChooseCommunity(
             accounts, workspace.Id, activeProfileCommunityId,
             id => viewers.Count(x => x.CreatorAccountId == id));

@@ -96,9 +96,9 @@ public sealed class SyncCommunityStore
     {
         // An identity moved to another profile counts as an explicit detach only when its
         // CreatedAt is earlier than the target profile's CreatedAt.
-        if (!identity.TryGetValue("CreatedAt", out var createdAt) || !DateTimeOffset.TryParse(createdAt.ToString(), out var replacement)) return false;
+        if (!identity.TryGetValue("CreatedAt", out var createdAt) || !DateTimeOffset.TryParse(createdAt.ToString(), out var identityCreatedAt)) return false;
         var person = rows.FirstOrDefault(x => x.Kind == "ViewerProfiles" && x.LocalId == target);
-        return person != null && person.Fields.TryGetValue("CreatedAt", out var targetCreated) && DateTimeOffset.TryParse(targetCreated.ToString(), out var targetCreatedAt) && targetCreatedAt > replacement;
+        return person != null && person.Fields.TryGetValue("CreatedAt", out var targetCreated) && DateTimeOffset.TryParse(targetCreated.ToString(), out var targetCreatedAt) && targetCreatedAt > identityCreatedAt;
     }
     static async Task MergePeopleAsync(SqliteConnection db, SqliteTransaction tx, List<Row> rows, Guid source, Guid target, CancellationToken ct)
     {

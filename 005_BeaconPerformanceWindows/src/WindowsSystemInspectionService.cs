@@ -104,14 +104,14 @@ public sealed class WindowsSystemInspectionService : ISystemInspectionService
 
     private static async Task<double> SampleTotalCpuAsync(CancellationToken cancellationToken)
     {
-        var first = CaptureProcesses().Values.Aggregate(TimeSpan.Zero, (sum, next) => sum + next);
-        var second = Stopwatch.GetTimestamp();
+        var cpuBefore = CaptureProcesses().Values.Aggregate(TimeSpan.Zero, (sum, next) => sum + next);
+        var startTimestamp = Stopwatch.GetTimestamp();
         await Task.Delay(250, cancellationToken);
-        var third = CaptureProcesses().Values.Aggregate(TimeSpan.Zero, (sum, next) => sum + next);
-        var seconds = Stopwatch.GetElapsedTime(second).TotalSeconds;
+        var cpuAfter = CaptureProcesses().Values.Aggregate(TimeSpan.Zero, (sum, next) => sum + next);
+        var seconds = Stopwatch.GetElapsedTime(startTimestamp).TotalSeconds;
         // Processes that start or exit between the two captures shift the sum, which is why the
         // result is clamped to 0–100.
-        return Math.Clamp((third - first).TotalSeconds / seconds / Environment.ProcessorCount * 100d, 0, 100);
+        return Math.Clamp((cpuAfter - cpuBefore).TotalSeconds / seconds / Environment.ProcessorCount * 100d, 0, 100);
     }
 
     private static string? ReadWmiString(string className, string property)

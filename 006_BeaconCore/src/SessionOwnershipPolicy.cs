@@ -13,8 +13,8 @@ public static class SessionOwnershipPolicy
 
     /// <summary>The TikFinity source's owner; with validateSelection the profile must be the selected one.</summary>
     public static VerifiedSessionOwner? VerifiedTikFinityFromProfile(
-        TikFinityConnectionProfile profile, Guid fallbackProfileId, bool validateSelection) =>
-        (!validateSelection || profile.Id == fallbackProfileId) && CreatorOwnershipRules.IsRealStableId(profile.SourceCustomerId)
+        TikFinityConnectionProfile profile, Guid activeProfileId, bool validateSelection) =>
+        (!validateSelection || profile.Id == activeProfileId) && CreatorOwnershipRules.IsRealStableId(profile.SourceCustomerId)
             ? new VerifiedSessionOwner(profile.SourceCustomerId!.Trim(), "tikfinity")
             : null;
 

@@ -148,7 +148,7 @@ public sealed class AnimatedBackgroundHost : Grid, IDisposable
                 // count, then edge size and total pixels over all frames.
                 const long MaxGifBytes = 25L * 1024 * 1024;
                 const int MaxFrames = 180;
-                const int MaxEdge = 2560;
+                const int MaxWidth = 2560;
                 const int MaxHeight = 1440;
                 const long MaxPixels = 30_000_000;
 
@@ -171,12 +171,12 @@ public sealed class AnimatedBackgroundHost : Grid, IDisposable
                 int canvasHeight = ReadMetaInt(decoder.Metadata, "/logscrdesc/Height", 0);
                 if (canvasWidth < 1) canvasWidth = decoder.Frames[0].PixelWidth;
                 if (canvasHeight < 1) canvasHeight = decoder.Frames[0].PixelHeight;
-                if (canvasWidth > MaxEdge || canvasHeight > MaxHeight) return;
+                if (canvasWidth > MaxWidth || canvasHeight > MaxHeight) return;
                 var full = new Rect(0, 0, canvasWidth, canvasHeight);
                 BitmapSource? background = null;
                 foreach (var frame in decoder.Frames)
                 {
-                    if (frame.PixelWidth > MaxEdge || frame.PixelHeight > MaxHeight) return;
+                    if (frame.PixelWidth > MaxWidth || frame.PixelHeight > MaxHeight) return;
                     // Widened to long so a large width times height cannot overflow int.
                     pixels += (long)canvasWidth * canvasHeight;
                     if (pixels > MaxPixels) return;
