@@ -132,10 +132,9 @@ public sealed class LiveCoachCoordinator
         await _gate.WaitAsync();
         try
         {
-            var history = _repository is ICommunityHistorySource source
+            _history = _repository is ICommunityHistorySource source
                 ? await source.LoadAsync(_creatorId)
                 : new CommunityHistory(Array.Empty<LiveRecap>(), new Dictionary<Guid, string>(), new Dictionary<Guid, string[]>());
-            _history = history;
             var now = DateTimeOffset.UtcNow;
             var snapshot = CommunityBuilder.Build(_history.Sessions, CommunityRange.Last7Days, now);
             var observations = new List<LiveCoachObservation>();

@@ -46,16 +46,14 @@ public sealed partial class LiveEffectsPrototypeViewModel : ObservableObject, IA
         if (_initialized) return;
         try
         {
-            var saved = await _configurationStore.LoadAsync();
-            _configuration = saved;
+            _configuration = await _configurationStore.LoadAsync();
             SoundsEnabled = _configuration.SoundsEnabled;
             MasterVolume = _configuration.MasterVolume;
             // Applies the saved mute and volume before the server starts, so the first test
             // already uses the stored sound settings.
             if (_soundEngine != null) { _soundEngine.IsMuted = !SoundsEnabled; _soundEngine.MasterVolume = MasterVolume; }
             RefreshMyEffects();
-            var url = await _server.StartAsync();
-            OverlayUrl = url;
+            OverlayUrl = await _server.StartAsync();
             IsRunning = true;
             Status = "Ready for a local preview. Open the overlay, then test any effect without going LIVE.";
             // Set last, so any exception above leaves the view model uninitialized.

@@ -805,9 +805,9 @@ public sealed partial class LiveRoomViewModel(
 
     private async Task RefreshViewerContextAsync(Guid viewerId)
     {
-        // The pattern "is var count" always matches, so the pending count is refreshed for any
-        // viewer, while the focus panel reloads only for the selected viewer.
-        if (await _repository.CountPendingSuggestionsAsync(_creatorId) is var count) PendingSuggestionCount = count;
+        // The pending count is refreshed for any viewer, while the focus panel reloads only for
+        // the selected viewer.
+        PendingSuggestionCount = await _repository.CountPendingSuggestionsAsync(_creatorId);
         if (_selectedViewer?.Id != viewerId) return;
         await LoadViewerFocusAsync(viewerId, CardDecision, null);
     }

@@ -256,8 +256,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         FollowUpCount = all.Count(x => x.Reminders.Any(r => !r.IsResolved));
         BirthdayCount = all.Count(x => x.Memories.Any(m => !m.IsArchived && m.Summary.Contains("birthday", StringComparison.OrdinalIgnoreCase)));
         ReturningCount = all.Count(x => x.TotalSessionsSeen > 1);
-        var pendingSuggestions = await _repository.CountPendingSuggestionsAsync(_creatorId, cancellationToken);
-        PendingSuggestionCount = pendingSuggestions;
+        PendingSuggestionCount = await _repository.CountPendingSuggestionsAsync(_creatorId, cancellationToken);
         // Both counts come from ViewerActivity, so the subtitle count and the
         // "Inactive" filter agree about who is inactive.
         ActiveCount = ViewerActivity.Active(all, now).Count;

@@ -249,8 +249,7 @@ public sealed partial class ViewerMemoryViewModel : ObservableObject
         // Remembered choices come back before the page draws.
         await Engagement.LoadPreferencesAsync(_creatorId);
 
-        var identity = await _identityStore.LoadAsync();
-        _identity = identity;
+        _identity = await _identityStore.LoadAsync();
         await LoadMemoryColorsAsync();
 
         // LoadAsync can run more than once, and this flag keeps each visit from adding another

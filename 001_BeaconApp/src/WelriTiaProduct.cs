@@ -36,8 +36,7 @@ public static class WelriTiaProduct
         {
             // Split always returns at least one element, so this keeps the text before the first
             // '+'. For example, "1.3.6+abc123" becomes "1.3.6".
-            var semanticPart = informational.Split('+') is { Length: > 0 } parts ? parts[0] : informational;
-            return semanticPart;
+            return informational.Split('+') is { Length: > 0 } parts ? parts[0] : informational;
         }
 
         // This fallback is used only when InformationalVersion is missing or blank. Self.Location

@@ -285,9 +285,8 @@ public sealed partial class BeaconRepository : IBeaconRepository, ILiveSessionSt
 
         if (incomingStableId is not null)
         {
-            var id = incomingStableId;
             var byStableId = await accounts.FirstOrDefaultAsync(
-                x => x.StablePlatformViewerId == id, cancellationToken);
+                x => x.StablePlatformViewerId == incomingStableId, cancellationToken);
             if (byStableId is not null) return Match(byStableId);
         }
 

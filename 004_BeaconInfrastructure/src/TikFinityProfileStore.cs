@@ -44,8 +44,7 @@ public sealed class TikFinityProfileStore : ITikFinityProfileStore
         // Source URLs are filled from the secret store, overriding whatever the JSON held.
         foreach (var profile in collection.Profiles)
         {
-            var source = await _secrets.GetAsync(SourceSecretKey(profile.Id), cancellationToken);
-            profile.PersonalSourceUrl = source;
+            profile.PersonalSourceUrl = await _secrets.GetAsync(SourceSecretKey(profile.Id), cancellationToken);
         }
         // Loading can write: profiles without a community are assigned one only when exactly one
         // community exists, then saved.
