@@ -71,9 +71,9 @@ public sealed class HudDockServer : IAsyncDisposable, IDisposable
             // Rejects any connection whose remote address is not loopback, even though Kestrel
             // only listens on loopback, so a request that somehow arrives from elsewhere still
             // gets 403.
-            if (ctx.Connection.RemoteIpAddress is { } ip && !IPAddress.IsLoopback(ip)) { ctx.Response.StatusCode = 403; return; }
+            if (ctx.Connection.RemoteIpAddress is { } ip && !IPAddress.IsLoopback(ip)) { ctx.Response.StatusCode = StatusCodes.Status403Forbidden; return; }
             var host = ctx.Request.Host.Host;
-            if (host is not ("127.0.0.1" or "localhost")) { ctx.Response.StatusCode = 403; return; }
+            if (host is not ("127.0.0.1" or "localhost")) { ctx.Response.StatusCode = StatusCodes.Status403Forbidden; return; }
             await next();
         });
 

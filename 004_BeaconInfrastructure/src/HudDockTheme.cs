@@ -26,7 +26,7 @@ internal static class HudDockTheme
             .Append(";--content-opacity:").Append(Percent(appearance.ContentOpacity))
             .Append(";--header-opacity:").Append(Percent(appearance.TopBarOpacity))
             .Append(";--footer-opacity:").Append(Percent(appearance.BottomBarOpacity))
-            .Append(";--font-scale:").Append(Percent(appearance.FontScale, 0.75, 1.6))
+            .Append(";--font-scale:").Append(Percent(appearance.FontScale, ViewerHudAppearancePresets.MinimumScale, ViewerHudAppearancePresets.MaximumScale))
             .Append(";--row-padding:").Append(appearance.Density == ViewerHudDensity.Compact ? "7px" : "10px")
             .Append(";--card-border:").Append(appearance.ShowBorder ? "1px" : "0")
             .Append(";--card-shadow:").Append(appearance.ShowShadow ? "0 8px 24px #0005" : "none")
