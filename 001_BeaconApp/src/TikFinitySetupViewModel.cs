@@ -161,8 +161,8 @@ public sealed partial class TikFinitySetupViewModel : ObservableObject
             SetupStatus = endpoint.Message;
             return;
         }
-        // An empty source URL is allowed. In that case source stays null and lines 170 to 173
-        // clear all stored source fields on the profile.
+        // An empty source URL is allowed. In that case source stays null and the source-field
+        // assignments below clear all stored source fields on the profile.
         TikFinitySourceValidation? source = null;
         if (!string.IsNullOrWhiteSpace(PersonalSourceUrl))
         {

@@ -52,7 +52,7 @@ public partial class ViewerHudWindow : Window
     private bool _automaticCardWorkerRunning;
     private bool _initialized, _allowClose;
 
-    /// <summary>Returns the number of live native Viewer HUD windows. A VIEWER DISPLAY harness can use this to verify close-path cleanup.</summary>
+    /// <summary>Returns the number of live native Viewer HUD windows. A test harness can use this to verify close-path cleanup.</summary>
     public static int InstanceCount { get; private set; }
 
     public string HotkeyWarning => _viewModel.HotkeyWarning;
@@ -314,7 +314,7 @@ public partial class ViewerHudWindow : Window
         if (builder) { Height = 780; _viewModel.ToggleBuilderCommand.Execute(null); }
     }
 
-    // VIEWER DISPLAY captures use Windows-rendered PNG output for screenshot verification.
+    // Screenshot captures use Windows-rendered PNG output for verification.
     public void CapturePng(string path)
     {
         UpdateLayout();

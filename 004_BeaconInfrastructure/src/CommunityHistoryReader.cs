@@ -201,8 +201,8 @@ public static class CommunityHistoryReader
                 foreach (var session in cluster)
                     sessionMap[session.Id] = cluster[0].Id;
 
-            // Every cluster gets an entry, even one with no memories, so the indexing at 232 never
-            // throws.
+            // Every cluster gets an entry, even one with no memories, so the savedByCluster lookups
+            // below never throw.
             var savedByCluster = logicalClusters.ToDictionary(c => c[0].Id, _ => new List<SavedMemory>());
             var clusterBounds = logicalClusters.Select(c => (c[0].Id,
                 ToJulian(c.Min(s => s.StartedAt)), ToJulian(c.Max(s => s.EndedAt!.Value)))).ToArray();
