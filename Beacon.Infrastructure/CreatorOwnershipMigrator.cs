@@ -219,8 +219,7 @@ public static class CreatorOwnershipMigrator
             x => { x.ViewerProfileId = canonical.Id; x.CreatorAccountId = owner; },
             apply, cancellationToken);
 
-        await db.ViewerTags.Where(x => x.ViewerProfileId == canonical.Id).LoadAsync(cancellationToken);
-        var existingTags = db.ViewerTags.Local.Where(x => x.ViewerProfileId == canonical.Id).Select(x => x.NormalizedName).ToList();
+        var existingTags = (await CurrentRowsAsync(db.ViewerTags, x => x.ViewerProfileId == canonical.Id, cancellationToken)).Select(x => x.NormalizedName).ToList();
         var stagedTags = await db.ViewerTags.Where(x => x.ViewerProfileId == duplicate.Id).ToListAsync(cancellationToken);
         var tagMoved = 0;
         foreach (var tag in stagedTags)
@@ -234,11 +233,7 @@ public static class CreatorOwnershipMigrator
             if (apply) { tag.ViewerProfileId = canonical.Id; tag.CreatorAccountId = owner; }
         }
 
-        await db.ViewerSessionActivities
-            .Where(x => x.ViewerProfileId == canonical.Id)
-            .LoadAsync(cancellationToken);
-        var existing = db.ViewerSessionActivities.Local
-            .Where(x => x.ViewerProfileId == canonical.Id)
+        var existing = (await CurrentRowsAsync(db.ViewerSessionActivities, x => x.ViewerProfileId == canonical.Id, cancellationToken))
             .Select(x => new { x.StreamSessionId, x.OccurredAt, x.EventType, x.Message })
             .ToList();
         var staged = await db.ViewerSessionActivities.Where(x => x.ViewerProfileId == duplicate.Id).ToListAsync(cancellationToken);
@@ -255,11 +250,7 @@ public static class CreatorOwnershipMigrator
             if (apply) { activity.ViewerProfileId = canonical.Id; activity.CreatorAccountId = owner; }
         }
 
-        await db.ViewerPlatformIdentities
-            .Where(x => x.ViewerProfileId == canonical.Id)
-            .LoadAsync(cancellationToken);
-        var existingIdentities = db.ViewerPlatformIdentities.Local
-            .Where(x => x.ViewerProfileId == canonical.Id)
+        var existingIdentities = (await CurrentRowsAsync(db.ViewerPlatformIdentities, x => x.ViewerProfileId == canonical.Id, cancellationToken))
             .Select(x => new { x.Platform, x.StablePlatformViewerId })
             .ToList();
         var accounts = await db.ViewerPlatformIdentities.Where(x => x.ViewerProfileId == duplicate.Id).ToListAsync(cancellationToken);
@@ -314,6 +305,20 @@ public static class CreatorOwnershipMigrator
             mergedLast,
             sessions,
             comments);
+    }
+
+    /// <summary>
+    /// The rows the predicate matches as they stand in this run: stored rows are loaded into the
+    /// context, whose local view also holds rows an earlier merge in the same run moved there and
+    /// leaves out rows it removed.
+    /// </summary>
+    private static async Task<List<T>> CurrentRowsAsync<T>(
+        DbSet<T> set,
+        Expression<Func<T, bool>> predicate,
+        CancellationToken cancellationToken) where T : class
+    {
+        await set.Where(predicate).LoadAsync(cancellationToken);
+        return set.Local.Where(predicate.Compile()).ToList();
     }
 
     /// <summary>
