@@ -190,13 +190,7 @@ public sealed partial class ViewerHudViewModel : ObservableObject
                     // "follow-chat" unpins and goes back to following chat. All three actions
                     // return null when there is nowhere to move, and then nothing is loaded.
                     var presentation = command.Action == "previous" ? _controller.Previous(_settings) : command.Action == "next" ? _controller.Next(_settings) : _controller.Unpin(_settings);
-                    if (presentation is not null)
-                    {
-                        await LoadAndApplyAsync(presentation);
-                        // LoadAndApplyAsync does not load the suggestion, so it is loaded here for
-                        // the viewer just navigated to.
-                        await LoadSuggestionAsync(presentation.ViewerId);
-                    }
+                    if (presentation is not null) await NavigateToAsync(presentation);
                     break;
                 case "pin": TogglePin(); break;
                 case "expand": ToggleExpanded(); break;
@@ -537,6 +531,7 @@ public sealed partial class ViewerHudViewModel : ObservableObject
 
     private void RefreshFollowingState() { OnPropertyChanged(nameof(FollowingLabel)); OnPropertyChanged(nameof(IsBrowsingManually)); }
     private void ApplyNavigation(ViewerHudPresentation? p) { if (p is not null) _ = NavigateToAsync(p); }
+    /// <summary>LoadAndApplyAsync does not load the suggestion, so it is loaded here for the viewer navigated to.</summary>
     private async Task NavigateToAsync(ViewerHudPresentation p) { await LoadAndApplyAsync(p); await LoadSuggestionAsync(p.ViewerId); }
     /// <summary>
     /// Navigating by history is not a chat event, so the source identity is cleared before the
