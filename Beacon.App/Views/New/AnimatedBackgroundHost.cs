@@ -249,24 +249,9 @@ public sealed class AnimatedBackgroundHost : Grid, IDisposable
         // second as a ushort. Clamp it so a corrupt file cannot make the
         // timer spin, and fall back to 100 ms (10 fps) when the metadata
         // is absent.
-        try
-        {
-            if (frame.Metadata is BitmapMetadata meta && meta.ContainsQuery("/grctlext/Delay"))
-            {
-                if (meta.GetQuery("/grctlext/Delay") is ushort d)
-                {
-                    // For example, a stored 0 becomes 20 ms and a stored 500 (5 s) becomes 2000
-                    // ms.
-                    return Math.Clamp((int)d * 10, 20, 2000);
-                }
-            }
-        }
-        catch
-        {
-            // ignore - fall through to default
-        }
-
-        return 100;
+        var d = ReadMetaInt(frame.Metadata, "/grctlext/Delay", -1);
+        // For example, a stored 0 becomes 20 ms and a stored 500 (5 s) becomes 2000 ms.
+        return d < 0 ? 100 : Math.Clamp(d * 10, 20, 2000);
     }
 
     private static int ReadMetaInt(ImageMetadata metadata, string query, int fallback)
